@@ -301,11 +301,11 @@ namespace DraviFen
                 matcher
                     .MatchStartForward(new CodeMatch(i => i.Calls(Requirements)))
                         .ThrowIfInvalid("Hammer material check missing")
-                        .SetInstructionAndAdvance(CodeInstruction.Call(typeof(FreeBuildPlacement), nameof(CheckBeforeSnap)))
+                        .SetInstructionAndAdvance(CodeInstruction.Call(typeof(HammerCost), nameof(CheckBeforeSnap)))
                     .MatchStartForward(new CodeMatch(i => i.Calls(AccessTools.Method(typeof(Player), "TryPlacePiece"))))
                         .ThrowIfInvalid("Hammer placement missing")
                         .InsertAndAdvance(new CodeInstruction(OpCodes.Ldloca, placed))
-                        .SetInstructionAndAdvance(CodeInstruction.Call(typeof(FreeBuildPlacement), nameof(TryPlace)));
+                        .SetInstructionAndAdvance(CodeInstruction.Call(typeof(HammerCost), nameof(TryPlace)));
                 MethodInfo freeBuildKey = AccessTools.Method(typeof(Piece), "FreeBuildKey");
                 MethodInfo getKey = AccessTools.Method(typeof(ZoneSystem), nameof(ZoneSystem.GetGlobalKey),
                     new[] { typeof(GlobalKeys) });

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace DraviFen.BodyBounties;
 
 /// <summary>

@@ -1,0 +1,738 @@
+// Stand-in for the Unity engine: GameObject, Component, Behaviour, MonoBehaviour and Transform.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> Components = new List<Component>();
+        internal bool ActiveSelfField = true;
+        internal bool KeepOnLoad;
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name) : this(name, true) { }
+
+        public GameObject(string name, params Type[] components) : this(name, true)
+        {
+            foreach (Type type in components)
+            {
+                AddComponent(type);
+            }
+        }
+
+        internal GameObject(string name, bool track)
+        {
+            this.name = name;
+            Transform t = new Transform();
+            Attach(t);
+            Engine.Track(this);
+        }
+
+        public Transform transform => (Transform)Components[0];
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool isStatic { get; set; }
+        public bool activeSelf => ActiveSelfField;
+        public bool activeInHierarchy => !Destroyed && ActiveSelfField && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public SceneManagement.Scene scene => default(SceneManagement.Scene);
+
+        public bool CompareTag(string value) => tag == value;
+
+        public void SetActive(bool value)
+        {
+            if (ActiveSelfField == value)
+            {
+                return;
+            }
+            var before = transform.SelfAndDescendants().SelectMany(t => t.gameObject.Components.OfType<MonoBehaviour>())
+                .Where(b => b.isActiveAndEnabled).ToList();
+            ActiveSelfField = value;
+            if (value)
+            {
+                Engine.Awaken(this);
+                foreach (MonoBehaviour b in transform.SelfAndDescendants().SelectMany(t => t.gameObject.Components.OfType<MonoBehaviour>()).ToList())
+                {
+                    if (b.isActiveAndEnabled && !before.Contains(b) && b.AwakeDone)
+                    {
+                        Engine.Send(b, "OnEnable");
+                    }
+                }
+            }
+            else
+            {
+                foreach (MonoBehaviour b in before)
+                {
+                    b.StopAllCoroutines();
+                    Engine.Send(b, "OnDisable");
+                }
+            }
+        }
+
+        internal void Attach(Component c)
+        {
+            c.Owner = this;
+            c.name = name;
+            Components.Add(c);
+            Engine.Track(c);
+        }
+
+        public override string name
+        {
+            get => base.name;
+            set
+            {
+                base.name = value;
+                foreach (Component c in Components)
+                {
+                    c.SetName(value);
+                }
+            }
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == typeof(RectTransform) || componentType == typeof(Transform))
+            {
+                if (componentType == typeof(RectTransform) && !(transform is RectTransform))
+                {
+                    Transform old = transform;
+                    var rect = new RectTransform();
+                    rect.Owner = this;
+                    rect.name = name;
+                    rect.TakeOver(old);
+                    Components[0] = rect;
+                    Engine.Track(rect);
+                    old.Destroyed = true;
+                }
+                return transform;
+            }
+            var component = (Component)Activator.CreateInstance(componentType, true);
+            Attach(component);
+            if (component is MonoBehaviour behaviour && activeInHierarchy)
+            {
+                behaviour.WakeUp();
+            }
+            return component;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+
+        public Component GetComponent(Type type) => Components.FirstOrDefault(c => !c.Destroyed && type.IsInstanceOfType(c));
+
+        public Component GetComponent(string type) => Components.FirstOrDefault(c => !c.Destroyed && c.GetType().Name == type);
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null && !(component is Object o && o == null);
+        }
+
+        public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
+
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            results.AddRange(GetComponents<T>());
+        }
+
+        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
+        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
+        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>();
+        public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>();
+        public T[] GetComponentsInParent<T>(bool includeInactive) => transform.GetComponentsInParent<T>();
+
+        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
+            SendMessage(methodName, null, options);
+
+        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+        {
+            foreach (MonoBehaviour b in Components.OfType<MonoBehaviour>().ToList())
+            {
+                var method = b.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (method != null)
+                {
+                    method.Invoke(b, method.GetParameters().Length == 0 ? null : new[] { value });
+                }
+            }
+        }
+
+        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
+        {
+            foreach (Transform t in transform.SelfAndDescendants().ToList())
+            {
+                t.gameObject.SendMessage(methodName, value, options);
+            }
+        }
+
+        public static GameObject Find(string name) =>
+            Engine.Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && g.activeInHierarchy && (g.name == name || g.transform.GetPath() == name.TrimStart('/')));
+
+        public static GameObject FindWithTag(string tag) => Engine.Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && g.tag == tag);
+
+        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live.OfType<GameObject>().Where(g => !g.Destroyed && g.tag == tag).ToArray();
+
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<BoxCollider>(); break;
+            }
+            return go;
+        }
+
+        internal bool Destroying;
+
+        internal override void DestroyNow()
+        {
+            if (Destroying)
+            {
+                return;
+            }
+            Destroying = true;
+            Transform own = transform;
+            foreach (Transform child in own.Children.ToList())
+            {
+                child.gameObject.DestroyNow();
+            }
+            foreach (Component c in Components.ToList())
+            {
+                if (!c.Destroyed)
+                {
+                    c.DestroyNow();
+                }
+            }
+            if (own.parent != null)
+            {
+                own.parent.Children.Remove(own);
+            }
+            base.DestroyNow();
+            Engine.Live.Remove(this);
+        }
+    }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
+    public class Component : Object
+    {
+        internal GameObject Owner;
+
+        public GameObject gameObject => Owner;
+        public Transform transform => Owner?.transform;
+        public string tag { get => Owner.tag; set => Owner.tag = value; }
+
+        public override string name { get => base.name; set { if (Owner != null) Owner.name = value; else base.name = value; } }
+        internal void SetName(string value) => base.name = value;
+
+        public bool CompareTag(string value) => Owner.tag == value;
+        public T GetComponent<T>() => Owner.GetComponent<T>();
+        public Component GetComponent(Type type) => Owner.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
+        public T[] GetComponents<T>() => Owner.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) => Owner.GetComponents(results);
+        public T GetComponentInChildren<T>() => Owner.transform.GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => Owner.transform.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => Owner.transform.GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => Owner.transform.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => Owner.GetComponentsInChildren(includeInactive, results);
+        public void GetComponentsInChildren<T>(List<T> results) => Owner.GetComponentsInChildren(false, results);
+        public T GetComponentInParent<T>() => Owner.transform.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => Owner.transform.GetComponentInParent<T>();
+        public T[] GetComponentsInParent<T>() => Owner.transform.GetComponentsInParent<T>();
+        public T[] GetComponentsInParent<T>(bool includeInactive) => Owner.transform.GetComponentsInParent<T>();
+        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => Owner.SendMessage(methodName, value, options);
+
+        internal override void DestroyNow()
+        {
+            if (this is Transform && Owner != null && !Owner.Destroying)
+            {
+                Owner.DestroyNow();
+                return;
+            }
+            if (this is MonoBehaviour b && b.Awoken)
+            {
+                if (b.isActiveAndEnabled)
+                {
+                    Engine.Send(b, "OnDisable");
+                }
+                Engine.Send(b, "OnDestroy");
+            }
+            base.DestroyNow();
+            if (!(this is Transform))
+            {
+                Owner?.Components.Remove(this);
+            }
+            Engine.Live.Remove(this);
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        private bool _enabled = true;
+
+        public bool enabled
+        {
+            get => _enabled;
+            set
+            {
+                if (_enabled == value)
+                {
+                    return;
+                }
+                _enabled = value;
+                if (this is MonoBehaviour b && b.AwakeDone && gameObject.activeInHierarchy)
+                {
+                    Engine.Send(b, value ? "OnEnable" : "OnDisable");
+                }
+            }
+        }
+
+        public bool isActiveAndEnabled => _enabled && Owner != null && Owner.activeInHierarchy && !Destroyed;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool Awoken, AwakeDone, Started;
+        private readonly List<Coroutine> _routines = new List<Coroutine>();
+
+        public bool useGUILayout { get; set; } = true;
+
+        internal void WakeUp()
+        {
+            if (Awoken)
+            {
+                return;
+            }
+            Awoken = true;
+            Engine.Send(this, "Awake");
+            AwakeDone = true;
+            if (!Destroyed && isActiveAndEnabled)
+            {
+                Engine.Send(this, "OnEnable");
+            }
+        }
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            var coroutine = new Coroutine();
+            coroutine.Frames.Push(routine);
+            _routines.Add(coroutine);
+            Advance(coroutine);
+            return coroutine;
+        }
+
+        public Coroutine StartCoroutine(string methodName)
+        {
+            var method = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            return StartCoroutine((IEnumerator)method.Invoke(this, null));
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null)
+            {
+                routine.Done = true;
+                _routines.Remove(routine);
+            }
+        }
+
+        public void StopCoroutine(IEnumerator routine) => _routines.RemoveAll(c => c.Frames.Contains(routine) && (c.Done = true));
+
+        public void StopCoroutine(string methodName) { }
+
+        public void StopAllCoroutines()
+        {
+            foreach (Coroutine c in _routines)
+            {
+                c.Done = true;
+            }
+            _routines.Clear();
+        }
+
+        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time, -1f));
+
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeLater(methodName, time, repeatRate));
+
+        public void CancelInvoke() => StopAllCoroutines();
+        public void CancelInvoke(string methodName) => StopAllCoroutines();
+        public bool IsInvoking(string methodName) => _routines.Count > 0;
+
+        private IEnumerator InvokeLater(string methodName, float time, float repeat)
+        {
+            yield return new WaitForSeconds(time);
+            do
+            {
+                Engine.Send(this, methodName);
+                if (repeat < 0f)
+                {
+                    yield break;
+                }
+                yield return new WaitForSeconds(repeat);
+            }
+            while (true);
+        }
+
+        public static void print(object message) => Debug.Log(message);
+
+        internal void StepRoutines()
+        {
+            foreach (Coroutine c in _routines.ToList())
+            {
+                if (!Destroyed && !c.Done && Ready(c))
+                {
+                    Advance(c);
+                }
+            }
+        }
+
+        private static bool Ready(Coroutine c)
+        {
+            switch (c.Waiting)
+            {
+                case null: return true;
+                case float until: return Time.time + 1e-4f >= until;
+                case Coroutine inner: return inner.Done;
+                case CustomYieldInstruction custom: return !custom.keepWaiting;
+                case AsyncOperation operation: return operation.isDone;
+                case IEnumerator nested: return true;
+                default: return true;
+            }
+        }
+
+        private void Advance(Coroutine c)
+        {
+            c.Waiting = null;
+            while (c.Frames.Count > 0)
+            {
+                IEnumerator top = c.Frames.Peek();
+                bool more;
+                try
+                {
+                    more = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    c.Frames.Clear();
+                    break;
+                }
+                if (!more)
+                {
+                    c.Frames.Pop();
+                    continue;
+                }
+                object yielded = top.Current;
+                switch (yielded)
+                {
+                    case WaitForSeconds wait:
+                        c.Waiting = Time.time + wait.Seconds;
+                        return;
+                    case CustomYieldInstruction custom:
+                        if (custom.keepWaiting)
+                        {
+                            c.Waiting = custom;
+                            return;
+                        }
+                        continue;
+                    case Coroutine inner:
+                        if (!inner.Done)
+                        {
+                            c.Waiting = inner;
+                            return;
+                        }
+                        continue;
+                    case IEnumerator nested:
+                        c.Frames.Push(nested);
+                        continue;
+                    case AsyncOperation operation:
+                        c.Waiting = operation;
+                        return;
+                    default:
+                        return;
+                }
+            }
+            c.Done = true;
+            _routines.Remove(c);
+        }
+    }
+
+    public enum Space { World, Self }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal readonly List<Transform> Children = new List<Transform>();
+        private Transform _parent;
+
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+        public bool hasChanged { get; set; }
+
+        internal void TakeOver(Transform old)
+        {
+            _parent = old._parent;
+            if (_parent != null)
+            {
+                _parent.Children[_parent.Children.IndexOf(old)] = this;
+            }
+            Children.AddRange(old.Children);
+            foreach (Transform child in Children)
+            {
+                child._parent = this;
+            }
+            localPosition = old.localPosition;
+            localRotation = old.localRotation;
+            localScale = old.localScale;
+        }
+
+        public Transform parent
+        {
+            get => _parent;
+            set => SetParent(value, true);
+        }
+
+        public Transform root => _parent == null ? this : _parent.root;
+        public int childCount => Children.Count;
+
+        public Vector3 position
+        {
+            get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => _parent == null ? localRotation : _parent.rotation * localRotation;
+            set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        }
+
+        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
+
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            Vector3 worldPosition = position;
+            Quaternion worldRotation = rotation;
+            Vector3 worldScale = lossyScale;
+            _parent?.Children.Remove(this);
+            _parent = newParent;
+            _parent?.Children.Add(this);
+            if (worldPositionStays)
+            {
+                position = worldPosition;
+                rotation = worldRotation;
+                Vector3 parentScale = _parent == null ? Vector3.one : _parent.lossyScale;
+                localScale = new Vector3(Div(worldScale.x, parentScale.x), Div(worldScale.y, parentScale.y), Div(worldScale.z, parentScale.z));
+            }
+        }
+
+        private static float Div(float a, float b) => b == 0f ? a : a / b;
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
+        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            localPosition = position;
+            localRotation = rotation;
+        }
+
+        public Transform GetChild(int index) => Children[index];
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent == null)
+            {
+                return;
+            }
+            _parent.Children.Remove(this);
+            _parent.Children.Insert(Math.Max(0, Math.Min(index, _parent.Children.Count)), this);
+        }
+
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+
+        public void DetachChildren()
+        {
+            foreach (Transform child in Children.ToList())
+            {
+                child.SetParent(null);
+            }
+        }
+
+        public bool IsChildOf(Transform other)
+        {
+            for (Transform t = this; t != null; t = t._parent)
+            {
+                if (t == other)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public Transform Find(string path)
+        {
+            Transform current = this;
+            foreach (string part in path.Split('/'))
+            {
+                current = current.Children.FirstOrDefault(c => c.gameObject.name == part);
+                if (current == null)
+                {
+                    return null;
+                }
+            }
+            return current;
+        }
+
+        public Transform FindChild(string name) => Find(name);
+
+        internal string GetPath() => _parent == null ? gameObject.name : _parent.GetPath() + "/" + gameObject.name;
+
+        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
+            Vector3 scale = lossyScale;
+            return new Vector3(Div(local.x, scale.x), Div(local.y, scale.y), Div(local.z, scale.z));
+        }
+
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
+        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(position + vector);
+
+        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
+
+        public void Translate(Vector3 translation, Space relativeTo) =>
+            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
+
+        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
+        {
+            Quaternion q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self)
+            {
+                localRotation = localRotation * q;
+            }
+            else
+            {
+                rotation = q * rotation;
+            }
+        }
+
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
+        public void Rotate(Vector3 axis, float angle, Space relativeTo) => rotation = relativeTo == Space.Self ? rotation * Quaternion.AngleAxis(angle, axis) : Quaternion.AngleAxis(angle, axis) * rotation;
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            Vector3 direction = worldPosition - position;
+            if (direction.sqrMagnitude > 0f)
+            {
+                rotation = Quaternion.LookRotation(direction, worldUp);
+            }
+        }
+
+        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
+
+        internal IEnumerable<Transform> SelfAndDescendants()
+        {
+            yield return this;
+            foreach (Transform child in Children.ToList())
+            {
+                foreach (Transform t in child.SelfAndDescendants())
+                {
+                    yield return t;
+                }
+            }
+        }
+
+        internal new T GetComponentInChildren<T>(bool includeInactive)
+        {
+            foreach (Transform t in SelfAndDescendants())
+            {
+                if (!includeInactive && !t.gameObject.activeInHierarchy)
+                {
+                    continue;
+                }
+                T found = t.gameObject.GetComponent<T>();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return default(T);
+        }
+
+        internal new T[] GetComponentsInChildren<T>(bool includeInactive) =>
+            SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy)
+                .SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+
+        internal new T GetComponentInParent<T>()
+        {
+            for (Transform t = this; t != null; t = t._parent)
+            {
+                T found = t.gameObject.GetComponent<T>();
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return default(T);
+        }
+
+        internal new T[] GetComponentsInParent<T>()
+        {
+            var all = new List<T>();
+            for (Transform t = this; t != null; t = t._parent)
+            {
+                all.AddRange(t.gameObject.GetComponents<T>());
+            }
+            return all.ToArray();
+        }
+    }
+}

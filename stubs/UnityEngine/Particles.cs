@@ -1,0 +1,391 @@
+// Stand-in for the Unity engine: particle systems, asset bundles, resources and input, as plain
+// holders. No particle is simulated; an asset bundle is read from the blank placeholder file that
+// names its assets (see AssetBundle).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemShapeType { Sphere, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+
+    public class ParticleSystem : Component
+    {
+        private readonly List<Particle> _particles = new List<Particle>();
+        private bool _playing;
+
+        public struct MinMaxGradient
+        {
+            public ParticleSystemGradientMode mode { get; set; }
+            public Color color { get; set; }
+            public Color colorMin { get; set; }
+            public Color colorMax { get; set; }
+            public Gradient gradient { get; set; }
+            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; colorMin = colorMax = color; }
+            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; color = max; }
+            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+        }
+
+        public struct MinMaxCurve
+        {
+            public ParticleSystemCurveMode mode { get; set; }
+            public float constant { get; set; }
+            public float constantMin { get; set; }
+            public float constantMax { get; set; }
+            public float curveMultiplier { get; set; }
+            public MinMaxCurve(float constant) : this() { this.constant = constantMin = constantMax = constant; }
+            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; constant = max; }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+            public float Evaluate(float time) => constant;
+        }
+
+        public struct Particle
+        {
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public Color32 startColor { get; set; }
+            public float startSize { get; set; }
+            public float remainingLifetime { get; set; }
+            public float startLifetime { get; set; }
+        }
+
+        public class MainModule
+        {
+            public MinMaxGradient startColor { get; set; } = new MinMaxGradient(Color.white);
+            public MinMaxCurve startSize { get; set; } = 1f;
+            public float startSizeMultiplier { get; set; } = 1f;
+            public MinMaxCurve startSpeed { get; set; } = 5f;
+            public float startSpeedMultiplier { get; set; } = 1f;
+            public MinMaxCurve startLifetime { get; set; } = 5f;
+            public float startLifetimeMultiplier { get; set; } = 1f;
+            public MinMaxCurve gravityModifier { get; set; }
+            public float duration { get; set; } = 5f;
+            public bool loop { get; set; } = true;
+            public bool playOnAwake { get; set; } = true;
+            public int maxParticles { get; set; } = 1000;
+            public float simulationSpeed { get; set; } = 1f;
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public ParticleSystemScalingMode scalingMode { get; set; }
+            public ParticleSystemStopBehavior stopAction { get; set; }
+        }
+
+        public class EmissionModule
+        {
+            public bool enabled { get; set; } = true;
+            public MinMaxCurve rateOverTime { get; set; } = 10f;
+            public float rateOverTimeMultiplier { get; set; } = 1f;
+            public MinMaxCurve rateOverDistance { get; set; }
+            public void SetBursts(Burst[] bursts) { }
+        }
+
+        public struct Burst { public Burst(float time, short count) { } public Burst(float time, float count) { } }
+
+        public class ShapeModule
+        {
+            public bool enabled { get; set; } = true;
+            public ParticleSystemShapeType shapeType { get; set; }
+            public float radius { get; set; } = 1f;
+            public float angle { get; set; } = 25f;
+            public Vector3 scale { get; set; } = Vector3.one;
+            public Vector3 position { get; set; }
+            public Vector3 rotation { get; set; }
+        }
+
+        public class ColorOverLifetimeModule
+        {
+            public bool enabled { get; set; }
+            public MinMaxGradient color { get; set; }
+        }
+
+        public class VelocityOverLifetimeModule { public bool enabled { get; set; } }
+        public class NoiseModule { public bool enabled { get; set; } public MinMaxCurve strength { get; set; } }
+        public class SizeOverLifetimeModule { public bool enabled { get; set; } }
+
+        public MainModule main { get; } = new MainModule();
+        public EmissionModule emission { get; } = new EmissionModule();
+        public ShapeModule shape { get; } = new ShapeModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
+        public NoiseModule noise { get; } = new NoiseModule();
+        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
+        public int particleCount => _particles.Count;
+        public bool isPlaying => _playing;
+        public bool isEmitting => _playing;
+        public bool isStopped => !_playing;
+        public bool isPaused => false;
+        public float time { get; set; }
+        public bool useAutoRandomSeed { get; set; } = true;
+        public uint randomSeed { get; set; }
+
+        public void Play() => _playing = true;
+        public void Play(bool withChildren) => _playing = true;
+        public void Stop() => _playing = false;
+        public void Stop(bool withChildren) => _playing = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { _playing = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) _particles.Clear(); }
+        public void Pause() => _playing = false;
+        public void Clear() => _particles.Clear();
+        public void Clear(bool withChildren) => _particles.Clear();
+        public void Simulate(float t) { }
+        public void Simulate(float t, bool withChildren, bool restart) { }
+        public bool IsAlive() => _playing || _particles.Count > 0;
+        public bool IsAlive(bool withChildren) => IsAlive();
+
+        public void Emit(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _particles.Add(new Particle { position = transform.position, startColor = main.startColor.color, remainingLifetime = main.startLifetime.constant });
+            }
+        }
+
+        public int GetParticles(Particle[] particles)
+        {
+            int n = Math.Min(particles.Length, _particles.Count);
+            _particles.CopyTo(0, particles, 0, n);
+            return n;
+        }
+
+        public void SetParticles(Particle[] particles, int size)
+        {
+            _particles.Clear();
+            _particles.AddRange(particles.Take(size));
+        }
+    }
+
+    public class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; }
+        public Mesh mesh { get; set; }
+        public float maxParticleSize { get; set; } = 0.5f;
+        public float minParticleSize { get; set; }
+        public float lengthScale { get; set; } = 2f;
+        public float velocityScale { get; set; }
+    }
+
+    public class ParticleSystemForceField : Behaviour { }
+
+    /// <summary>
+    /// An asset bundle read from a placeholder file: each line "Name" or "Name: Component, Component"
+    /// names a blank asset the code loads. A line "Name/child" adds a child object to that asset.
+    /// </summary>
+    public class AssetBundle : Object
+    {
+        private static readonly List<AssetBundle> Loaded = new List<AssetBundle>();
+        private readonly Dictionary<string, Object> _assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+
+        public static Func<string, Type> ComponentResolver { get; set; } = name => Type.GetType("UnityEngine." + name + ", UnityEngine");
+
+        public static AssetBundle LoadFromMemory(byte[] binary) => LoadFromStream(new MemoryStream(binary));
+
+        public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path)) : null;
+
+        public static AssetBundle LoadFromStream(Stream stream)
+        {
+            if (stream == null)
+            {
+                return null;
+            }
+            var bundle = new AssetBundle();
+            string[] lines = new StreamReader(stream).ReadToEnd().Replace("\r", "").Split('\n');
+            var holder = new GameObject("AssetBundleHolder");
+            holder.SetActive(false);
+            foreach (string raw in lines)
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#"))
+                {
+                    continue;
+                }
+                if (line.StartsWith("name:"))
+                {
+                    bundle.name = line.Substring(5).Trim();
+                    continue;
+                }
+                string[] parts = line.Split(new[] { ':' }, 2);
+                string path = parts[0].Trim();
+                string[] components = parts.Length > 1 ? parts[1].Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray() : new string[0];
+                string[] names = path.Split('/');
+                string kind = components.FirstOrDefault() ?? "";
+                if (names.Length == 1 && (kind == "Sprite" || kind == "Texture2D" || kind == "Material" || kind == "AudioClip" || kind == "Mesh" || kind == "Shader"))
+                {
+                    Object asset = kind == "Sprite" ? Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)
+                        : kind == "Texture2D" ? new Texture2D(4, 4)
+                        : kind == "Material" ? new Material((Shader)null)
+                        : kind == "AudioClip" ? new AudioClip()
+                        : kind == "Mesh" ? new Mesh()
+                        : (Object)new Shader();
+                    asset.name = path;
+                    bundle._assets[path] = asset;
+                    continue;
+                }
+                GameObject go;
+                if (names.Length == 1)
+                {
+                    go = new GameObject(path);
+                    go.transform.SetParent(holder.transform, false);
+                    bundle._assets[path] = go;
+                }
+                else
+                {
+                    Transform parent = ((GameObject)bundle._assets[names[0]]).transform;
+                    for (int i = 1; i < names.Length - 1; i++)
+                    {
+                        parent = parent.Find(names[i]);
+                    }
+                    go = new GameObject(names[names.Length - 1]);
+                    go.transform.SetParent(parent, false);
+                }
+                foreach (string component in components)
+                {
+                    Type type = ComponentResolver(component);
+                    if (type == null)
+                    {
+                        throw new InvalidDataException("Unknown component " + component + " in asset bundle " + bundle.name);
+                    }
+                    go.AddComponent(type);
+                }
+            }
+            foreach (GameObject go in bundle._assets.Values.OfType<GameObject>())
+            {
+                go.transform.SetParent(null, false);
+                go.ActiveSelfField = true;
+                go.transform.SetParent(holder.transform, false);
+            }
+            Loaded.Add(bundle);
+            return bundle;
+        }
+
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.ToList();
+
+        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
+
+        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
+
+        public Object LoadAsset(string name, Type type)
+        {
+            string key = Path.GetFileNameWithoutExtension(name);
+            if (!_assets.TryGetValue(key, out Object asset) && !_assets.TryGetValue(name, out asset))
+            {
+                return null;
+            }
+            if (type.IsInstanceOfType(asset))
+            {
+                return asset;
+            }
+            if (asset is GameObject go && typeof(Component).IsAssignableFrom(type))
+            {
+                return go.GetComponent(type);
+            }
+            if (asset is Sprite sprite && type == typeof(Texture2D))
+            {
+                return sprite.texture;
+            }
+            return null;
+        }
+
+        public T[] LoadAllAssets<T>() where T : Object => _assets.Values.OfType<T>().ToArray();
+        public Object[] LoadAllAssets() => _assets.Values.ToArray();
+        public string[] GetAllAssetNames() => _assets.Keys.ToArray();
+        public bool Contains(string name) => _assets.ContainsKey(Path.GetFileNameWithoutExtension(name));
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            Loaded.Remove(this);
+            if (unloadAllLoadedObjects)
+            {
+                foreach (Object asset in _assets.Values)
+                {
+                    DestroyImmediate(asset);
+                }
+            }
+        }
+    }
+
+    public static class Resources
+    {
+        public static T Load<T>(string path) where T : Object => null;
+        public static Object Load(string path) => null;
+        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+        public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Live.Where(type.IsInstanceOfType).ToArray();
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127, Keypad0 = 256, KeypadEnter = 271, UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        Insert, Home, End, PageUp, PageDown, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
+    }
+
+    public static class Input
+    {
+        public static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta { get; set; }
+        public static string inputString { get; set; } = "";
+        public static bool anyKey => Held.Count > 0;
+        public static bool anyKeyDown => Held.Count > 0;
+        public static bool GetKey(KeyCode key) => Held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Held.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetKey(string name) => false;
+        public static bool GetKeyDown(string name) => false;
+        public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => Held.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => false;
+        public static float GetAxis(string name) => 0f;
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public class GUIStyle
+    {
+        public int fontSize { get; set; }
+        public bool richText { get; set; }
+        public bool wordWrap { get; set; }
+        public TextAnchor alignment { get; set; }
+        public GUIStyleState normal { get; } = new GUIStyleState();
+    }
+
+    public class GUIStyleState { public Color textColor { get; set; } public Texture2D background { get; set; } }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    public class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
+    }
+
+    public class Projector : Behaviour { public Material material { get; set; } public float orthographicSize { get; set; } public float farClipPlane { get; set; } }
+    public class ReflectionProbe : Behaviour { }
+    public class Terrain : Behaviour { public static Terrain activeTerrain => null; public float SampleHeight(Vector3 position) => 0f; }
+    public class Cloth : Component { }
+    public class WindZone : Component { }
+    public class Joint : Component { public Rigidbody connectedBody { get; set; } public float breakForce { get; set; } = float.PositiveInfinity; }
+    public class FixedJoint : Joint { }
+    public class ConfigurableJoint : Joint { }
+    public class HingeJoint : Joint { }
+    public class CharacterJoint : Joint { }
+    public class SpringJoint : Joint { }
+}
