@@ -14,8 +14,12 @@ Utils.SetSaveDataPath(Path.Combine(root, "save"));
 Chainloader.Load(typeof(Jotunn.Main), typeof(EpicLoot.EpicLoot), typeof(DraviFen.DraviFenPlugin));
 foreach (PluginInfo plugin in Chainloader.PluginInfos.Values)
 {
-    int patched = Harmony.GetAllPatchedMethods().Count(method => Harmony.GetPatchInfo(method).Owners.Contains(plugin.Metadata.GUID));
-    System.Console.WriteLine("Loaded " + plugin + ": " + patched + " game methods patched");
+    var methods = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).ToList();
+    var applied = methods.SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
+        .Where(patch => patch.owner == plugin.Metadata.GUID).Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();
+    int declared = plugin.Instance.GetType().Assembly.GetTypes().Count(type => type.IsDefined(typeof(HarmonyPatch), false));
+    System.Console.WriteLine("Loaded " + plugin + ": " + applied.Count + " patch classes applied (" + declared + " declared), "
+        + methods.Count(info => info.Owners.Contains(plugin.Metadata.GUID)) + " game methods patched");
 }
 StandInWorld.Start();
 StandInWorld.Frames(3);
