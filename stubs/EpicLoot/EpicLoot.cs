@@ -15,6 +15,9 @@ namespace EpicLoot
     {
         public const string PluginId = "randyknapp.mods.epicloot";
         public const string Version = "0.15.4";
+
+        /// <summary>Whether an item may be made magic: its item type's settings allow enchanting.</summary>
+        public static bool IsAllowedMagicItemType(ItemDrop.ItemData item) => GatedItemType.GatedItemTypeHelper.GetItemDetails(item).Enchantable;
     }
 
     public static class MagicEffectType

@@ -311,6 +311,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_nview != null && m_nview.IsValid())
         {
             _level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         }
     }
 

@@ -87,6 +87,11 @@ public static class StandInWorld
             Prefab("demister_ball", typeof(ZNetView)),
         };
         prefabs.AddRange(items);
+        // The ship and the cart are hammer pieces; a ship's hover text comes from its controls, a child.
+        GameObject karve = prefabs.Single(p => p.name == "Karve");
+        new GameObject("controls", typeof(ShipControlls)).transform.SetParent(karve.transform, false);
+        pieceTable.m_pieces.Add(karve);
+        pieceTable.m_pieces.Add(prefabs.Single(p => p.name == "Cart"));
 
         GameObject objectDb = new GameObject("ObjectDB");
         objectDb.SetActive(false);
