@@ -78,8 +78,8 @@ namespace UnityEngine
         internal void Attach(Component c)
         {
             c.Owner = this;
-            c.name = name;
             Components.Add(c);
+            c.name = name;
             Engine.Track(c);
         }
 
