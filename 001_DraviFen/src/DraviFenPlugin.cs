@@ -25,6 +25,7 @@ namespace DraviFen
             Log = Logger;
             _harmony.PatchAll(typeof(DraviFenPlugin).Assembly);
             FreeBuildFlight.Register();
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += FreeBuildWard.Register;
             FreeBuildBuilders.RegisterCommand();
             BountyWindow.Initialize();
             EndgameCompatibility.Initialize();

@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
 using UnityEngine;
 
 namespace DraviFen
@@ -10,6 +13,16 @@ namespace DraviFen
     internal static class FreeBuildWard
     {
         internal const string Prefab = "BraterelFreeBuildWard";
+
+        /// <summary>
+        /// Adds the ward to the hammer once, as a clone of the guard stone.
+        /// </summary>
+        internal static void Register()
+        {
+            PrefabManager.OnVanillaPrefabsAvailable -= Register;
+            PieceManager.Instance.AddPiece(new CustomPiece(PrefabManager.Instance.CreateClonedPrefab(Prefab, "guard_stone"), false,
+                new PieceConfig { PieceTable = PieceTables.Hammer, Name = "Free Build Ward" }));
+        }
 
         internal static bool LocalAdmin => ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
 
