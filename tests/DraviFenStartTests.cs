@@ -28,7 +28,7 @@ namespace Tests
                     }
                 }
             }
-            Assert.Equal(33, declared.Count);
+            Assert.Equal(34, declared.Count);
             Assert.Empty(declared.Except(applied));
         }
 

@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Logging;
 using DraviFen.BodyBounties;
 using HarmonyLib;
+using Jotunn.Managers;
 
 namespace DraviFen
 {
@@ -27,6 +28,7 @@ namespace DraviFen
             FreeBuildFlight.Register();
             FreeBuildBuilders.RegisterCommand();
             BountyWindow.Initialize();
+            PrefabManager.OnVanillaPrefabsAvailable += BountyStart.AddPrefabs;
             EndgameCompatibility.Initialize();
         }
 

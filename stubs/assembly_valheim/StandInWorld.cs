@@ -62,6 +62,7 @@ public static class StandInWorld
             Item("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f),
             Item("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f),
             Item("SpearFlint", "$item_spear_flint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1f),
+            Item("LeatherScraps", "$item_leatherscraps", ItemDrop.ItemData.ItemType.Material, 50, 0.5f),
             hammer,
         };
         items.Single(i => i.name == "Bow").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Bows;
@@ -112,6 +113,8 @@ public static class StandInWorld
             go.transform.SetParent(_root.transform, false);
             go.AddComponent(type);
         }
+        Minimap.instance.m_largeRoot = new GameObject("large", typeof(RectTransform));
+        Minimap.instance.m_largeRoot.transform.SetParent(Minimap.instance.transform, false);
         BuildInventoryGui();
         SpawnLocalPlayer(Vector3.zero);
     }
