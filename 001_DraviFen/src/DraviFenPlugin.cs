@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Logging;
 using DraviFen.BodyBounties;
 using HarmonyLib;
+using Jotunn.Managers;
 
 namespace DraviFen
 {
@@ -28,6 +29,7 @@ namespace DraviFen
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += FreeBuildWard.Register;
             FreeBuildBuilders.RegisterCommand();
             BountyWindow.Initialize();
+            PrefabManager.OnVanillaPrefabsAvailable += BountyStart.AddPrefabs;
             EndgameCompatibility.Initialize();
         }
 
