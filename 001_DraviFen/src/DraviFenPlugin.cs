@@ -26,7 +26,7 @@ namespace DraviFen
             Log = Logger;
             _harmony.PatchAll(typeof(DraviFenPlugin).Assembly);
             FreeBuildFlight.Register();
-            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += FreeBuildWard.Register;
+            PrefabManager.OnVanillaPrefabsAvailable += FreeBuildWard.Register;
             FreeBuildBuilders.RegisterCommand();
             BountyWindow.Initialize();
             PrefabManager.OnVanillaPrefabsAvailable += BountyStart.AddPrefabs;

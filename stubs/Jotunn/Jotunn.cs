@@ -440,7 +440,17 @@ namespace Jotunn.Managers
         private GameObject _container;
         internal ZNetScene Scene;
 
-        internal static void RaiseVanillaAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        private static bool _vanillaRaised;
+
+        /// <summary>The game's prefabs load once per run, so they become available once.</summary>
+        internal static void RaiseVanillaAvailable()
+        {
+            if (!_vanillaRaised)
+            {
+                _vanillaRaised = true;
+                OnVanillaPrefabsAvailable?.Invoke();
+            }
+        }
         internal static void RaiseRegistered() => OnPrefabsRegistered?.Invoke();
 
         /// <summary>Inactive holder for made prefabs, so their behaviours never run.</summary>

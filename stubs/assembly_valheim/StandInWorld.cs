@@ -1,6 +1,7 @@
-// Stand-in for the game's own start of a world: builds ZNetScene and ObjectDB with blank placeholder
-// prefabs (only the components the plugins read), the zone system, HUD, console, map and inventory
-// screen, then ZNet as server with a world, and spawns the local player with a hammer.
+// Stand-in for the game's own start of a world: the game's prefabs are blank placeholders (only the
+// components the plugins read), made once per process as the game loads its assets once; each world
+// start builds ZNet with a world, ZNetScene and ObjectDB over those prefabs, the zone system, HUD,
+// console, map and inventory screen, and spawns the local player with a hammer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +14,8 @@ public static class StandInWorld
 {
     private static GameObject _root;
     private static GameObject _prefabs;
+    private static List<GameObject> _items;
+    private static List<GameObject> _scenePrefabs;
 
     public static GameObject Root => _root;
 
@@ -40,14 +43,11 @@ public static class StandInWorld
         return prefab;
     }
 
-    /// <summary>Starts a world named "standin"; worldUid keeps a world's identity across restarts.</summary>
-    public static void Start(long worldUid = 4242L, bool server = true)
+    private static void LoadAssets()
     {
-        Stop();
-        _root = new GameObject("_GameMain");
         _prefabs = new GameObject("_Prefabs");
         _prefabs.SetActive(false);
-        _prefabs.transform.SetParent(_root.transform, false);
+        Object.DontDestroyOnLoad(_prefabs);
 
         GameObject hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         GameObject table = new GameObject(Jotunn_HammerTable);
@@ -93,11 +93,24 @@ public static class StandInWorld
         new GameObject("controls", typeof(ShipControlls)).transform.SetParent(karve.transform, false);
         pieceTable.m_pieces.Add(karve);
         pieceTable.m_pieces.Add(prefabs.Single(p => p.name == "Cart"));
+        _items = items;
+        _scenePrefabs = prefabs;
+    }
+
+    /// <summary>Starts a world named "standin"; worldUid keeps a world's identity across restarts.</summary>
+    public static void Start(long worldUid = 4242L, bool server = true)
+    {
+        Stop();
+        if (_prefabs == null)
+        {
+            LoadAssets();
+        }
+        _root = new GameObject("_GameMain");
 
         GameObject objectDb = new GameObject("ObjectDB");
         objectDb.SetActive(false);
         objectDb.transform.SetParent(_root.transform, false);
-        objectDb.AddComponent<ObjectDB>().m_items = items;
+        objectDb.AddComponent<ObjectDB>().m_items = new List<GameObject>(_items);
         objectDb.SetActive(true);
 
         ZNet.m_isServer = server;
@@ -109,7 +122,7 @@ public static class StandInWorld
         GameObject scene = new GameObject("ZNetScene");
         scene.SetActive(false);
         scene.transform.SetParent(_root.transform, false);
-        scene.AddComponent<ZNetScene>().m_prefabs = prefabs;
+        scene.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(_scenePrefabs);
         scene.SetActive(true);
 
         foreach (Type type in new[] { typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Hud), typeof(Console), typeof(Chat) })
