@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ValheimEndgame;
 
-internal static class EncounterPopulation
+internal static partial class EncounterPopulation
 {
     /// <summary>
     /// Roles without a multiplier keep their base amount; results are rounded up, so 3 at ×1.5

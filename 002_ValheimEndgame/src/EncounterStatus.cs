@@ -13,7 +13,7 @@ namespace ValheimEndgame {
     string progressSource = "";
     EncounterRunner.Progress progress;
     string definitionSource = "";
-    EventDefinition definition;
+    EncounterDefinition definition;
     string remaining = "…";
     int tier;
 
@@ -58,7 +58,7 @@ namespace ValheimEndgame {
         if (source != definitionSource) {
           definitionSource = source;
           definition = null;
-          if (source.Length > 0) definition = new DeserializerBuilder().IgnoreUnmatchedProperties().Build().Deserialize<EventDefinition>(source);
+          if (source.Length > 0) definition = new DeserializerBuilder().IgnoreUnmatchedProperties().Build().Deserialize<EncounterDefinition>(source);
         }
         int? count = null;
         // A cleared room shows 0; otherwise live progress counts only when it belongs to this run

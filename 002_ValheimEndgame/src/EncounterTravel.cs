@@ -409,7 +409,7 @@ internal sealed class EncounterTravel : MonoBehaviour {
             if (owner.Length != 0 && owner != encounter) retry = "Another encounter overlaps the room.";
             else {
                 RoomCleanup.Action action = RoomCleanup.Classify(ZNetScene.instance.GetPrefab(record.GetPrefab()));
-                if (action == RoomCleanup.Action.Ignore) continue;
+                if (action == RoomCleanup.Action.Player) continue;
                 if (action == RoomCleanup.Action.Recover) {
                     int count = controller.GetInt("VE_Room_RecoveredCount", 0);
                     // Items spread around the recovery point in a spiral: count 0 lands at the

@@ -13,6 +13,21 @@ namespace ValheimEndgame
         Failed,
         Recovery,
         Closing,
+        Cleared,
+        Clearing,
+        Combat,
+        Completed,
+        Defeated,
+        Cleanup,
+        Escalating,
+        Marked,
+        Resting,
+        Pending,
+        Resolving,
+        Resolved,
+        Collecting,
+        ReadyCountdown,
+        Restoring,
     }
 
     internal enum RoomPortalRole

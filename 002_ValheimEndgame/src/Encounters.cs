@@ -10,7 +10,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Reflection;
 using UnityEngine.SceneManagement;
-using Yaml;
+using static ValheimEndgame.Yaml;
 
 namespace ValheimEndgame
 {
@@ -340,7 +340,8 @@ namespace ValheimEndgame
                 // The layout is three rooms of three waves plus a final boss wave, matching
                 // WavesPerRoom: waves 3, 6 and 9 (indices 2, 5, 8) must be miniboss waves, wave 10
                 // the boss wave, and every other wave regular.
-                var wave = Layout[i], expected = i == 9 ? "boss" : (i == 2 || i == 5 || i == 8 ? "miniboss" : "regular");
+                var wave = Layout[i];
+                var expected = i == 9 ? "boss" : (i == 2 || i == 5 || i == 8 ? "miniboss" : "regular");
                 if (wave == null || wave.Kind != expected || wave.Standard < 0 || wave.Magic < 0 || wave.Rare < 0 ||
                     wave.Standard > 100 || wave.Magic > 100 || wave.Rare > 100 ||
                     wave.Standard + wave.Magic + wave.Rare == 0) throw new ArgumentException("Invalid wave layout entry " + (i + 1));

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using static Yaml;
+using static ValheimEndgame.Yaml;
 
 namespace ValheimEndgame
 {

@@ -9,7 +9,7 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using Yaml;
+using static ValheimEndgame.Yaml;
 using YamlDotNet.Serialization;
 
 namespace ValheimEndgame

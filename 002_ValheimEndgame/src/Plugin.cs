@@ -10,7 +10,7 @@ using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using ValheimEndgame.Yaml;
+using static ValheimEndgame.Yaml;
 
 namespace ValheimEndgame
 {
@@ -57,6 +57,8 @@ namespace ValheimEndgame
         {
             EncounterReports.Flush();
         }
+
+        internal string Text(string token) => Localization.instance.Localize(token);
 
         private void InitializeConfiguration()
         {

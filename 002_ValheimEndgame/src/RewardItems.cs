@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
-using static ValheimEndgame.EventManager;
 
 namespace ValheimEndgame
 {

@@ -1077,7 +1077,7 @@ namespace ValheimEndgame
                     var owner = record.GetString("VE_Encounter", "");
                     if (owner.Length > 0 && owner != RunId) { blocker = $"Overlapping encounter object {record.m_uid}; retained for recovery."; continue; }
                     var action = RoomCleanup.Classify(prefab);
-                    if (action == RoomCleanup.Action.None) continue;
+                    if (action == RoomCleanup.Action.Player) continue;
                     // Inside a cleared room, everything except graves is deleted, whatever its
                     // classification.
                     if (IsRoomCleared(RoomAt(record.GetPosition())) && prefab != null &&
@@ -1101,7 +1101,7 @@ namespace ValheimEndgame
                 // still present, the run falls back to Recovery.
                 yield return new WaitForSeconds(1f);
                 if (!Ready || !view.IsOwner() || Player.GetAllPlayers().Any(p => !p.IsDead() && Contains(p.transform.position))) yield break;
-                var remaining = CleanupRecords().Where(z => RoomCleanup.Classify(ZNetScene.instance.GetPrefab(z.GetPrefab())) != RoomCleanup.Action.None).ToArray();
+                var remaining = CleanupRecords().Where(z => RoomCleanup.Classify(ZNetScene.instance.GetPrefab(z.GetPrefab())) != RoomCleanup.Action.Player).ToArray();
                 if (remaining.Length > 0) {
                     ReportCleanup($"Waiting for removal of {remaining.Length} room objects.");
                     var startedAt = Data.GetLong("VE_Room_CleanupStarted", 0);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Yaml;
+using static ValheimEndgame.Yaml;
 
 namespace ValheimEndgame
 {

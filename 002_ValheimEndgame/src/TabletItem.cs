@@ -5,6 +5,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Configs;
+using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 

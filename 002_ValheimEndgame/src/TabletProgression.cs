@@ -135,7 +135,7 @@ internal sealed class DungeonMasterStock : MonoBehaviour
                 offerings[entry.Id] = item = new Trader.TradeItem
                 {
                     m_prefab = prefab,
-                    m_name = Plugin.Instance.Text("$item_endgame_offering_" + entry.Id + "_name"),
+                    m_name = Plugin.Instance.Text("$item_endgame_offering_" + entry.Id),
                     m_tooltip = Plugin.Instance.Text("$item_endgame_offering_" + entry.Id + "_description"),
                     m_stack = 1, m_buyPlayerEffects = new EffectList()
                 };

@@ -145,7 +145,7 @@ namespace ValheimEndgame
         }
     }
 
-    internal static class EncounterPopulation
+    internal static partial class EncounterPopulation
     {
         internal static int[] Counts(System.Collections.Generic.IReadOnlyList<CreatureEntry> wave,
             TabletEffects effects)

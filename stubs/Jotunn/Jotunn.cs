@@ -67,6 +67,41 @@ namespace Jotunn
     }
 }
 
+namespace Jotunn
+{
+    /// <summary>
+    /// Mock references: an asset bundle names a game object it needs as "JVLmock_name"; fixing an
+    /// object's references swaps each mock for the game's own prefab of that name.
+    /// </summary>
+    public static class PrefabExtension
+    {
+        private const string Mock = "JVLmock_";
+
+        public static void FixReferences(this object objectToFix)
+        {
+            foreach (FieldInfo field in objectToFix.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (field.GetValue(objectToFix) is Object value && value != null && value.name.StartsWith(Mock, StringComparison.Ordinal))
+                {
+                    Object real = PrefabManager.Instance.GetPrefab(value.name.Substring(Mock.Length));
+                    if (real != null && field.FieldType.IsInstanceOfType(real))
+                    {
+                        field.SetValue(objectToFix, real);
+                    }
+                }
+            }
+        }
+
+        public static void FixReferences(this GameObject gameObject, bool recursive)
+        {
+            foreach (Component component in recursive ? gameObject.GetComponentsInChildren<Component>(true) : gameObject.GetComponents<Component>())
+            {
+                component.FixReferences();
+            }
+        }
+    }
+}
+
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
@@ -204,6 +239,15 @@ namespace Jotunn.Configs
         public bool CenterFirst { get; set; }
         public bool IconAlways { get; set; }
         public bool IconPlaced { get; set; }
+        public float MaxTerrainDelta { get; set; } = 2f;
+        public bool InForest { get; set; }
+        public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
+    }
+
+    /// <summary>Settings shown by the configuration manager; an admin-only setting is kept in step with the server.</summary>
+    public class ConfigurationManagerAttributes
+    {
+        public bool? IsAdminOnly;
     }
 }
 
@@ -355,6 +399,8 @@ namespace Jotunn.Entities
                 }
             }
         }
+
+        public void AddTranslation(ref string language, Dictionary<string, string> translations) => AddTranslation(language, translations);
 
         public void AddTranslation(string language, string key, string value) => AddTranslation(language, new Dictionary<string, string> { [key] = value });
 
@@ -567,6 +613,7 @@ namespace Jotunn.Managers
                 Resources.FindObjectsOfTypeAll(type).GroupBy(o => o.name).ToDictionary(g => g.Key, g => g.First());
 
             public static void Clear() { }
+            public static void Clear<T>() where T : Object { }
         }
     }
 

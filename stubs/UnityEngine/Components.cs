@@ -137,6 +137,7 @@ namespace UnityEngine
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default(Quaternion), int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default(Quaternion), int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default(Quaternion), int layermask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
@@ -159,10 +160,16 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
+        public Vector4[] tangents { get; set; } = new Vector4[0];
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
+        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
+        public int subMeshCount { get; set; } = 1;
+        public bool isReadable => true;
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
         public void RecalculateNormals() { }
         public void RecalculateBounds() { }
+        public void RecalculateTangents() { }
         public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; }
         public void SetVertices(List<Vector3> values) => vertices = values.ToArray();
         public void SetTriangles(List<int> values, int submesh) => triangles = values.ToArray();
@@ -172,6 +179,15 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> values) => normals = values.ToArray();
         public void MarkDynamic() { }
     }
+
+    public struct BoneWeight
+    {
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+        public float weight0, weight1, weight2, weight3;
+    }
+
+    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
+    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
 
     public class MeshFilter : Component
     {
@@ -208,6 +224,21 @@ namespace UnityEngine
         public Color32[] GetPixels32() => Array.ConvertAll(_pixels, c => (Color32)c);
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
         public void SetPixels32(Color32[] colors) => _pixels = Array.ConvertAll(colors, c => (Color)c);
+
+        /// <summary>Copies the pixels of the active render target's content into this texture.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            if (RenderTexture.active?.Content is Texture2D from)
+            {
+                for (int y = 0; y < (int)source.height; y++)
+                {
+                    for (int x = 0; x < (int)source.width; x++)
+                    {
+                        SetPixel(destX + x, destY + y, from.GetPixel((int)source.x + x, (int)source.y + y));
+                    }
+                }
+            }
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         public bool Reinitialize(int width, int height) { this.width = width; this.height = height; _pixels = new Color[width * height]; return true; }
@@ -218,6 +249,10 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public static RenderTexture active { get; set; }
+        /// <summary>The texture last drawn into this one.</summary>
+        public Texture Content { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) { }
         public bool Create() => true;
         public void Release() { }
     }
@@ -227,6 +262,7 @@ namespace UnityEngine
         public Texture2D texture { get; set; }
         public Rect rect { get; set; }
         public Rect textureRect => rect;
+        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; set; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width, rect.height, 0));
 
@@ -238,6 +274,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
         public static Shader Find(string name) => new Shader { name = name };
+        public bool isSupported { get; set; } = true;
         public static int PropertyToID(string name)
         {
             if (!Ids.TryGetValue(name, out int id))
@@ -316,7 +353,9 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void CopyPropertiesFromMaterial(Material source) { foreach (var pair in source._values) _values[pair.Key] = pair.Value; }
-        public void SetOverrideTag(string tag, string value) { }
+        private readonly Dictionary<string, string> _tags = new Dictionary<string, string>();
+        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out string value) ? value : defaultValue;
     }
 
     public class MaterialPropertyBlock
@@ -357,6 +396,10 @@ namespace UnityEngine
         private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
         public void SetPropertyBlock(MaterialPropertyBlock block) { }
+        public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
+        public Rendering.LightProbeUsage lightProbeUsage { get; set; }
+        public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
+        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -366,6 +409,7 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+        public SkinQuality quality { get; set; }
         public void BakeMesh(Mesh mesh) { }
     }
     public class SpriteRenderer : Renderer
@@ -382,6 +426,7 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; }
         public Color endColor { get; set; }
+        public Gradient colorGradient { get; set; } = new Gradient();
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
@@ -498,7 +543,27 @@ namespace UnityEngine
         public static void OpenURL(string url) { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
+    public enum RuntimePlatform { OSXEditor = 0, WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
+
+    public static class SystemInfo
+    {
+        /// <summary>The stand-in engine draws nothing, as a game run without graphics.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+    }
+
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest) { if (dest != null) dest.Content = source; }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+    }
+
+    public class TextAsset : Object
+    {
+        public TextAsset() { }
+        public TextAsset(string text) { this.text = text; }
+        public string text { get; set; } = "";
+        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
+    }
 
     public class AnimationCurve
     {
@@ -530,9 +595,12 @@ namespace UnityEngine
         public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
+    public enum GradientMode { Blend, Fixed, PerceptualBlend }
+
     [Serializable]
     public class Gradient
     {
+        public GradientMode mode { get; set; }
         public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
         public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
@@ -638,6 +706,7 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off, Front, Back }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
 }
 

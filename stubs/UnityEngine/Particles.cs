@@ -28,6 +28,8 @@ namespace UnityEngine
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
             public Gradient gradient { get; set; }
+            public Gradient gradientMin { get; set; }
+            public Gradient gradientMax { get; set; }
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; colorMin = colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; color = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
@@ -105,7 +107,16 @@ namespace UnityEngine
             public MinMaxGradient color { get; set; }
         }
 
-        public class VelocityOverLifetimeModule { public bool enabled { get; set; } }
+        public class VelocityOverLifetimeModule
+        {
+            public bool enabled { get; set; }
+            public float xMultiplier { get; set; } = 1f;
+            public float yMultiplier { get; set; } = 1f;
+            public float zMultiplier { get; set; } = 1f;
+            public float radialMultiplier { get; set; } = 1f;
+        }
+
+        public class LimitVelocityOverLifetimeModule { public bool enabled { get; set; } public float limitMultiplier { get; set; } = 1f; }
         public class NoiseModule { public bool enabled { get; set; } public MinMaxCurve strength { get; set; } }
         public class SizeOverLifetimeModule { public bool enabled { get; set; } }
 
@@ -114,6 +125,7 @@ namespace UnityEngine
         public ShapeModule shape { get; } = new ShapeModule();
         public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
         public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
         public NoiseModule noise { get; } = new NoiseModule();
         public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
         public int particleCount => _particles.Count;
@@ -168,6 +180,7 @@ namespace UnityEngine
         public float minParticleSize { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
+        public Material trailMaterial { get; set; }
     }
 
     public class ParticleSystemForceField : Behaviour { }
@@ -375,6 +388,16 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
+        public Material material { get; set; }
+        /// <summary>Glyphs are rasterised into the font texture by the renderer; a drawless engine has none.</summary>
+        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
+        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size = 0, FontStyle style = FontStyle.Normal) { info = default(CharacterInfo); return false; }
+    }
+
+    public struct CharacterInfo
+    {
+        public int index, size, advance, minX, maxX, minY, maxY;
+        public Vector2 uvBottomLeft, uvBottomRight, uvTopLeft, uvTopRight;
     }
 
     public class Projector : Behaviour { public Material material { get; set; } public float orthographicSize { get; set; } public float farClipPlane { get; set; } }

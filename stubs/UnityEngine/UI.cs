@@ -558,7 +558,7 @@ namespace TMPro
         TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
         Left = 513, Center = 514, Right = 516, Justified = 520,
         BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-        Midline = 4608, MidlineLeft = 4609, CenterGeoAligned = 4626,
+        Midline = 4608, MidlineLeft = 4609, MidlineRight = 4612, CenterGeoAligned = 4626,
         Baseline = 2050, BaselineLeft = 2049, Capline = 8194
     }
 

@@ -176,6 +176,8 @@ public class StatusEffect : ScriptableObject
     public float GetRemaningTime() => m_ttl - m_time;
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
+    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
+    public virtual bool CanAdd(Character character) => true;
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
     public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
@@ -183,24 +185,83 @@ public class StatusEffect : ScriptableObject
     public StatusEffect Clone() => (StatusEffect)MemberwiseClone();
 }
 
+/// <summary>A status effect of plain stat changes; a health-per-tick effect heals or hurts its character each tick.</summary>
 public class SE_Stats : StatusEffect
 {
     public float m_healthRegenMultiplier = 1f;
     public float m_staminaRegenMultiplier = 1f;
+    public float m_eitrRegenMultiplier = 1f;
     public float m_speedModifier;
     public float m_damageModifier = 1f;
+    public float m_runStaminaDrainModifier;
+    public float m_jumpStaminaUseModifier;
+    public float m_attackStaminaUseModifier;
+    public float m_blockStaminaUseModifier;
+    public float m_dodgeStaminaUseModifier;
+    public Skills.SkillType m_raiseSkill;
+    public float m_raiseSkillModifier;
+    public float m_fallDamageModifier;
+    public float m_maxMaxFallSpeed;
+    public float m_tickInterval;
+    public float m_healthPerTick;
+    public HitData.HitType m_hitType;
+    private float m_tickTimer;
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        if (m_tickInterval <= 0f || m_healthPerTick == 0f)
+        {
+            return;
+        }
+        m_tickTimer += dt;
+        if (m_tickTimer < m_tickInterval)
+        {
+            return;
+        }
+        m_tickTimer = 0f;
+        if (m_healthPerTick > 0f)
+        {
+            m_character.Heal(m_healthPerTick);
+        }
+        else
+        {
+            var hit = new HitData { m_point = m_character.GetTopPoint(), m_hitType = m_hitType };
+            hit.m_damage.m_damage = -m_healthPerTick;
+            m_character.Damage(hit);
+        }
+    }
+}
+
+/// <summary>A shield that takes the damage its character is dealt until it has absorbed its limit.</summary>
+public class SE_Shield : StatusEffect
+{
+    public float m_absorbDamage = 100f;
+    public float m_damage;
+
+    public override void OnDamaged(HitData hit, Character attacker)
+    {
+        m_damage += hit.GetTotalDamage();
+        hit.ApplyModifier(0f);
+    }
+
+    public override bool IsDone() => base.IsDone() || m_damage > m_absorbDamage;
 }
 
 public class SEMan
 {
-    private readonly Character _character;
+    public readonly Character m_character;
     private readonly List<StatusEffect> _effects = new List<StatusEffect>();
 
-    public SEMan(Character character) { _character = character; }
+    public SEMan(Character character) { m_character = character; }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
         StatusEffect existing = GetStatusEffect(statusEffect.NameHash());
+        if (existing == null && !statusEffect.CanAdd(m_character))
+        {
+            return null;
+        }
         if (existing != null)
         {
             if (resetTime)
@@ -211,9 +272,12 @@ public class SEMan
         }
         StatusEffect copy = statusEffect.Clone();
         _effects.Add(copy);
-        copy.Setup(_character);
+        copy.Setup(m_character);
         return copy;
     }
+
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime, int itemLevel, float skillLevel, int variant) =>
+        AddStatusEffect(statusEffect, resetTime, itemLevel, skillLevel);
 
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -227,6 +291,31 @@ public class SEMan
     public StatusEffect GetStatusEffect(int nameHash) => _effects.FirstOrDefault(e => e.NameHash() == nameHash);
     public List<StatusEffect> GetStatusEffects() => _effects;
     public void RemoveAllStatusEffects(bool quiet = false) => _effects.Clear();
+
+    public void OnDamaged(HitData hit, Character attacker)
+    {
+        foreach (StatusEffect effect in _effects.ToList())
+        {
+            effect.OnDamaged(hit, attacker);
+        }
+    }
+
+    public void ModifyJump(Vector3 baseJump, ref Vector3 jump)
+    {
+        foreach (StatusEffect effect in _effects)
+        {
+            effect.ModifyJump(baseJump, ref jump);
+        }
+    }
+
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
+    {
+        float baseSpeed = speed;
+        foreach (StatusEffect effect in _effects)
+        {
+            effect.ModifySpeed(baseSpeed, ref speed, m_character, dir);
+        }
+    }
 
     public void Update(float dt)
     {
@@ -251,6 +340,8 @@ public class EffectList
         public bool m_enabled = true;
         public bool m_attach;
         public bool m_scale;
+        public bool m_inheritParentScale;
+        public bool m_multiplyParentVisualScale;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
@@ -269,11 +360,41 @@ public class Attack
     public float m_attackHealth;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
+    public int m_projectileBursts = 1;
     public float m_damageMultiplier = 1f;
     public float m_attackRange = 1.5f;
     public bool m_requiresReload;
     public float m_reloadTime = 2f;
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
     public Attack Clone() => (Attack)MemberwiseClone();
+
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        m_character = character;
+        m_weapon = weapon;
+        return true;
+    }
+
+    /// <summary>The hit moment: a projectile attack launches its projectile along the attacker's facing.</summary>
+    public void OnAttackTrigger()
+    {
+        if (m_attackProjectile == null || m_character == null)
+        {
+            return;
+        }
+        Transform origin = m_character.transform;
+        GameObject projectile = Object.Instantiate(m_attackProjectile, origin.position + Vector3.up, origin.rotation);
+        projectile.GetComponent<IProjectile>()?.Setup(m_character, origin.forward * m_projectileVel, -1f, null, m_weapon, null);
+    }
+
+    public void Stop()
+    {
+        if (m_character != null && m_character.m_currentAttack == this)
+        {
+            m_character.m_currentAttack = null;
+        }
+    }
 }
 
 public class Character : MonoBehaviour, IDestructible, Hoverable
@@ -291,6 +412,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Transform m_head;
     public Transform m_eye;
     public CapsuleCollider m_collider;
+    public Rigidbody m_body;
+    public Animator m_animator;
+    public float m_maxAirAltitude = -10000f;
+    public float m_eitr;
+    public float m_maxEitr;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -298,20 +424,53 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public SEMan m_seman;
     protected BaseAI m_baseAI;
     public bool m_tamed;
+    public string m_defeatSetGlobalKey = "";
+    public float m_jumpForce = 8f;
+    public Action m_onDeath;
+    protected Vector3 m_moveDir;
+    public Vector3 m_currentVel;
+    protected bool m_knockedBack;
+    protected float m_dodgeTime;
+    protected Vector3 m_rootMotion;
+    protected float m_currentSpeed;
+    private bool m_flying;
     private bool _dead;
     private int _level = 1;
     private float _currentHealth = -1f;
 
-    protected virtual void Awake()
+    public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
+        m_body = GetComponent<Rigidbody>();
+        m_animator = GetComponentInChildren<Animator>();
+        m_collider = m_collider != null ? m_collider : GetComponent<CapsuleCollider>();
         m_seman = new SEMan(this);
         s_characters.Add(this);
         if (m_nview != null && m_nview.IsValid())
         {
             _level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         }
+    }
+
+    public virtual void Start() { }
+
+    private void FixedUpdate()
+    {
+        if (m_nview != null && m_nview.IsOwner())
+        {
+            CustomFixedUpdate(Time.fixedDeltaTime);
+        }
+    }
+
+    /// <summary>The owner's movement step: the speed after status effects, the queued jump and root motion.</summary>
+    protected virtual void CustomFixedUpdate(float dt)
+    {
+        float speed = m_speed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
+        m_currentSpeed = speed;
+        AddRootMotion(ref m_currentVel);
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
@@ -344,6 +503,14 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public Vector3 GetVelocity() => Vector3.zero;
+    public CapsuleCollider GetCollider() => m_collider;
+    public Vector3 GetMoveDir() => m_moveDir;
+    public float GetMaxEitr() => m_maxEitr;
+    public void UseEitr(float eitr) => m_eitr = Mathf.Max(0f, m_eitr - eitr);
+    public bool InDodge() => Time.time < m_dodgeTime;
+    public bool IsKnockedBack() => m_knockedBack;
+    public virtual bool IsTeleporting() => false;
+    public virtual bool InCutscene() => false;
     public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
     public float GetHeight() => m_collider != null ? m_collider.height : 2f;
     public virtual bool InAttack() => false;
@@ -351,7 +518,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Transform GetTransform() => transform;
     public bool IsSwimming() => false;
     public bool IsOnGround() => true;
-    public bool IsFlying() => false;
+    public bool IsFlying() => m_flying;
     public bool InInterior() => false;
     public bool IsStaggering() => false;
     public bool IsBlocking() => false;
@@ -380,26 +547,63 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
+        m_seman.OnDamaged(hit, hit.GetAttacker());
         SetHealth(GetHealth() - hit.GetTotalDamage());
     }
 
-    protected virtual void OnDeath()
+    public void CheckDeath()
+    {
+        if (!IsDead() && GetHealth() <= 0f)
+        {
+            OnDeath();
+        }
+    }
+
+    /// <summary>Marks the character dead, runs the death handlers and effects (a ragdoll takes the drops) and removes it.</summary>
+    public virtual void OnDeath()
     {
         if (_dead)
         {
             return;
         }
         _dead = true;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_dead, true);
+        }
+        m_onDeath?.Invoke();
+        foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation, transform))
+        {
+            effect.GetComponent<Ragdoll>()?.Setup(GetVelocity(), 0f, 0f, 0f, GetComponent<CharacterDrop>());
+        }
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
         {
             ZNetScene.instance.Destroy(gameObject);
         }
     }
 
+    public void Jump(bool force = false)
+    {
+        if (IsOnGround() || force)
+        {
+            Vector3 jump = Vector3.up * m_jumpForce;
+            m_seman.ModifyJump(Vector3.up * m_jumpForce, ref jump);
+            m_currentVel += jump;
+        }
+    }
+
+    public void AddRootMotion(ref Vector3 vel) => vel += m_rootMotion;
+    public void Land() => m_flying = false;
+    public void TakeOff() => m_flying = true;
+
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
     public virtual void OnDamaged(HitData hit) { }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { }
-    public void TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) => transform.SetPositionAndRotation(pos, rot);
+    public virtual bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        transform.SetPositionAndRotation(pos, rot);
+        return true;
+    }
 }
 
 public class Humanoid : Character
@@ -415,14 +619,52 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_trinketItem;
     public ItemDrop.ItemData m_ammoItem;
     public ItemDrop.ItemData m_unarmedWeapon = new ItemDrop.ItemData();
-    public GameObject[] m_defaultItems = new GameObject[0];
-    protected bool m_inAttack;
+    [Serializable]
+    public class ItemSet
+    {
+        public string m_name = "";
+        public GameObject[] m_items = new GameObject[0];
+    }
 
-    protected override void Awake()
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public float m_walkSpeed = 5f;
+    public ZSyncAnimation m_zanim;
+    protected bool m_inAttack;
+    public Attack m_currentAttack;
+
+    public override void Awake()
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_zanim = GetComponent<ZSyncAnimation>();
     }
+
+    public override void Start()
+    {
+        base.Start();
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && !m_nview.GetZDO().GetBool(ZDOVars.s_addedDefaultItems))
+        {
+            GiveDefaultItems();
+            m_nview.GetZDO().Set(ZDOVars.s_addedDefaultItems, true);
+        }
+    }
+
+    /// <summary>Puts a copy of each default item into the inventory and equips it.</summary>
+    public void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems.Where(p => p != null))
+        {
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            m_inventory.AddItem(item);
+            EquipItem(item, false);
+        }
+    }
+
+    /// <summary>The attack animation's hit moment: the current attack strikes.</summary>
+    public void OnAttackTrigger() => m_currentAttack?.OnAttackTrigger();
 
     public Inventory GetInventory() => m_inventory;
     public override bool InAttack() => m_inAttack;
@@ -498,6 +740,13 @@ public class Humanoid : Character
 
     public bool StartAttack(Character target, bool secondaryAttack)
     {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        Attack attack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
+        if (!attack.Start(this, weapon))
+        {
+            return false;
+        }
+        m_currentAttack = attack;
         m_inAttack = true;
         return true;
     }
@@ -526,8 +775,22 @@ public class Player : Humanoid
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly HashSet<string> m_uniques = new HashSet<string>();
     private Vector3 _lookDir = Vector3.forward;
+    private Vector3 m_queuedDodgeDir;
+    public float m_queuedDodgeTimer;
+    private bool m_inShelter;
+    private bool m_intro;
+    private bool m_ghostMode;
+    private bool m_sleeping;
+    private bool m_inBed;
+    public bool m_teleporting;
+    public float m_teleportTimer;
+    public float m_teleportCooldown = 2f;
+    private Vector3 m_teleportTargetPos;
+    private Quaternion m_teleportTargetRot;
+    private bool m_distantTeleport;
+    public SoftReferenceableAssets.SoftReference<GameObject> m_valkyrie;
 
-    protected override void Awake()
+    public override void Awake()
     {
         base.Awake();
         m_faction = Faction.Players;
@@ -587,6 +850,103 @@ public class Player : Humanoid
         }
     }
 
+    /// <summary>A dead player leaves a tombstone holding the inventory, then dies as any character does.</summary>
+    public override void OnDeath()
+    {
+        if (IsDead())
+        {
+            return;
+        }
+        GameObject prefab = ZNetScene.instance?.GetPrefab("Player_tombstone");
+        if (prefab != null && m_inventory.NrOfItems() > 0)
+        {
+            GameObject stone = Object.Instantiate(prefab, GetCenterPoint(), transform.rotation);
+            stone.GetComponent<Container>().GetInventory().MoveAll(m_inventory);
+            stone.GetComponent<TombStone>().Setup(GetPlayerName(), GetPlayerID());
+        }
+        base.OnDeath();
+    }
+
+    public void Dodge(Vector3 dodgeDir)
+    {
+        m_queuedDodgeDir = dodgeDir;
+        m_queuedDodgeTimer = 0.5f;
+    }
+
+    public override bool IsTeleporting() => m_teleporting;
+    public bool InGhostMode() => m_ghostMode;
+    public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
+    public bool IsSleeping() => m_sleeping;
+    public bool InBed() => m_inBed;
+    public bool IsRiding() => false;
+    public bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+    public bool IsTeleportable(bool ignoreItems = false) => ignoreItems || m_inventory.GetAllItems().All(i => i.m_shared.m_teleportable);
+    public Vector3 GetHeadPoint() => m_head != null ? m_head.position : GetTopPoint();
+
+    public void ApplyPushback(Vector3 dir, float pushForce) => m_currentVel += dir * (pushForce / 100f);
+
+    public void ShowPickupMessage(ItemDrop.ItemData item, int amount) => Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, item.GetIcon());
+
+    /// <summary>Starts a teleport: the player lands once the timer has run and the destination area is ready.</summary>
+    public override bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting() || m_teleportCooldown < 2f)
+        {
+            return false;
+        }
+        m_teleporting = true;
+        m_teleportTimer = 0f;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        m_distantTeleport = distantTeleport;
+        return true;
+    }
+
+    private void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting)
+        {
+            m_teleportCooldown += dt;
+            return;
+        }
+        m_teleportCooldown = 0f;
+        m_teleportTimer += dt;
+        if (m_teleportTimer > (m_distantTeleport ? 8f : 0f) && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
+        {
+            transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+            m_teleporting = false;
+        }
+    }
+    public bool InShelter() => m_inShelter;
+    public void SetInShelter(bool inShelter) => m_inShelter = inShelter;
+    public bool InIntro() => m_intro;
+
+    public void SetIntro(bool intro) => m_intro = intro;
+
+    /// <summary>Shelter as the environment step sees it; the game shows it as the sheltered status.</summary>
+    private void UpdateEnvStatusEffects(float dt)
+    {
+        bool sheltered = InShelter();
+        int shelter = "Shelter".GetStableHashCode();
+        if (sheltered && !m_seman.HaveStatusEffect(shelter))
+        {
+            m_seman.AddStatusEffect(shelter);
+        }
+        else if (!sheltered)
+        {
+            m_seman.RemoveStatusEffect(shelter);
+        }
+    }
+
+    /// <summary>A player past the world's edge falls to its death.</summary>
+    private void EdgeOfWorldKill(float dt)
+    {
+        if (!IsDead() && Utils.DistanceXZ(Vector3.zero, transform.position) > 10500f)
+        {
+            SetHealth(0f);
+        }
+    }
+
     public bool NoCostCheat() => m_noPlacementCost;
     public bool PlacementCostDisabled => m_noPlacementCost;
     public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
@@ -611,7 +971,6 @@ public class Player : Humanoid
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
     public Vector3 GetLookDir() => _lookDir;
     public Vector3 GetAimDir(Vector3 fromPoint) => _lookDir;
-    public bool IsTeleporting() => false;
     public bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildTool() => m_buildPieces;
     public Piece GetSelectedPiece() => m_selectedPiece;
@@ -667,6 +1026,9 @@ public class Player : Humanoid
         }
         UpdatePlacement(ZInput.GetButtonDown("Attack"), Time.deltaTime);
         m_seman.Update(Time.deltaTime);
+        UpdateEnvStatusEffects(Time.deltaTime);
+        EdgeOfWorldKill(Time.deltaTime);
+        UpdateTeleport(Time.deltaTime);
     }
 
     private void UpdatePlacementGhost(bool flashGuardStone)
@@ -789,6 +1151,9 @@ public class Player : Humanoid
 public class BaseAI : MonoBehaviour
 {
     public bool m_aggravatable;
+    private bool m_alerted;
+    private bool m_huntPlayer;
+    private Vector3? m_moveTarget;
     protected Character m_character;
     protected ZNetView m_nview;
     private Character m_targetCreature;
@@ -818,12 +1183,39 @@ public class BaseAI : MonoBehaviour
     public void SetAggravated(bool aggro, BaseAI.AggravatedReason reason) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_aggravated, aggro); }
     public Character GetTargetCreature() => m_targetCreature;
     public void SetTargetCreature(Character target) => m_targetCreature = target;
-    public bool IsAlerted() => m_targetCreature != null;
-    public void SetAlerted(bool alert) { }
+    public bool IsAlerted() => m_alerted;
+    public void Alert() => m_alerted = true;
+    public void StopMoving() => m_moveTarget = null;
+
+    /// <summary>Walks toward a point until within the distance; true once there.</summary>
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        if (Utils.DistanceXZ(transform.position, point) <= dist)
+        {
+            StopMoving();
+            return true;
+        }
+        m_moveTarget = point;
+        float speed = run ? m_character.m_runSpeed : m_character.m_speed;
+        Vector3 next = Vector3.MoveTowards(transform.position, point, speed * dt);
+        transform.position = new Vector3(next.x, transform.position.y, next.z);
+        return false;
+    }
+    public void SetAlerted(bool alert) => m_alerted = alert;
     public virtual bool IsSleeping() => false;
-    public void SetHuntPlayer(bool hunt) { }
-    public bool HuntPlayer() => false;
+    public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
+    public bool HuntPlayer() => m_huntPlayer;
     public void SetPatrolPoint() { }
+
+    private void FixedUpdate()
+    {
+        if (m_nview != null && m_nview.IsOwner())
+        {
+            UpdateAI(Time.fixedDeltaTime);
+        }
+    }
+
+    public virtual bool UpdateAI(float dt) => m_nview != null && m_nview.IsValid();
 
     public enum AggravatedReason { Damage, Building, Theif }
 }
@@ -831,13 +1223,36 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public bool m_enableHuntPlayer;
-    public float m_attackPlayerObjects = 1f;
+    public bool m_attackPlayerObjects = true;
+    public bool m_sleeping;
+    public float m_wakeUpDelayMin;
+    public float m_wakeUpDelayMax;
+    public float m_minAttackInterval;
+    public float m_chanceToLand = 1f;
+    public string m_deathMessage = "";
+
+    /// <summary>The monster's think step: it keeps its target while that lives.</summary>
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt))
+        {
+            return false;
+        }
+        Character target = GetTargetCreature();
+        if (target != null && target.IsDead())
+        {
+            SetTargetCreature(null);
+        }
+        return true;
+    }
 }
 
 public class AnimalAI : BaseAI { }
 
-public class Projectile : MonoBehaviour
+public class Projectile : MonoBehaviour, IProjectile
 {
+    public bool m_respawnItemOnHit;
+    public GameObject m_spawnOnHit;
     public HitData.DamageTypes m_damage;
     public float m_gravity;
     public float m_ttl = 4f;
@@ -883,6 +1298,10 @@ public class Projectile : MonoBehaviour
             return;
         }
         m_didHit = true;
+        if (m_spawnOnHit != null)
+        {
+            Object.Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity).GetComponent<IProjectile>()?.Setup(m_owner, Vector3.zero, -1f, null, null, m_weapon);
+        }
         Character target = collider == null ? null : collider.GetComponentInParent<Character>();
         if (target != null)
         {
@@ -893,12 +1312,15 @@ public class Projectile : MonoBehaviour
     }
 
     public Vector3 GetVelocity() => m_vel;
+    public string GetTooltipString(int itemQuality) => "";
 }
 
 public static class Heightmap
 {
     [Flags]
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+    [Flags]
+    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
     public static float GetHeight(Vector3 point) => 0f;
 }
 

@@ -22,6 +22,8 @@ public class Terminal : MonoBehaviour
     public readonly List<string> m_chatBuffer = new List<string>();
     public TMP_InputField m_input;
     public TMP_Text m_output;
+    public TMP_Text m_search;
+    private int m_tabIndex;
 
     public class ConsoleEventArgs
     {
@@ -141,6 +143,28 @@ public class Terminal : MonoBehaviour
     }
 
     public void AddString(string user, string text, Talker.Type type, bool timestamp = false) => AddString(user + ": " + text);
+
+    /// <summary>Tab completion: the word being typed becomes the next option that starts with it.</summary>
+    private void tabCycle(string word, List<string> options, bool usePrefix)
+    {
+        List<string> matches = options?.Where(o => o.StartsWith(word, StringComparison.OrdinalIgnoreCase)).ToList() ?? new List<string>();
+        if (matches.Count == 0 || m_input == null)
+        {
+            return;
+        }
+        string chosen = matches[m_tabIndex++ % matches.Count];
+        string text = m_input.text;
+        m_input.text = text.Substring(0, text.Length - word.Length) + chosen;
+    }
+
+    /// <summary>The live search line: the options that start with the word being typed.</summary>
+    private void updateSearch(string word, List<string> options, bool usePrefix)
+    {
+        if (m_search != null)
+        {
+            m_search.text = string.Join("  ", options?.Where(o => o.StartsWith(word, StringComparison.OrdinalIgnoreCase)) ?? Enumerable.Empty<string>());
+        }
+    }
     public void Print(string text) => AddString(text);
     public static void InitTerminal() { }
     public bool IsCheatsEnabled() => m_cheat;
@@ -265,7 +289,44 @@ public class Minimap : MonoBehaviour
         }
     }
 
-    public void Update() { }
+    public float m_pixelSize = 64f;
+    public int m_textureSize = 256;
+    public float m_exploreRadius = 100f;
+    public Vector3 m_mapCenter;
+    public Vector2 m_playerMarker;
+
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null)
+        {
+            UpdateExplore(Time.deltaTime, player);
+            UpdateMap(player, Time.deltaTime, true);
+        }
+    }
+
+    public void UpdateExplore(float dt, Player player) => Explore(player.transform.position, m_exploreRadius);
+
+    /// <summary>Centres the large map on the player and moves the player's marker.</summary>
+    public void UpdateMap(Player player, float dt, bool takeInput)
+    {
+        m_mapCenter = player.transform.position;
+        UpdatePlayerMarker(player, player.transform.rotation);
+    }
+
+    private void UpdatePlayerMarker(Player player, Quaternion playerRot)
+    {
+        WorldToMapPoint(player.transform.position, out float mx, out float my);
+        m_playerMarker = new Vector2(mx, my);
+    }
+
+    /// <summary>A world point as a 0..1 position on the map texture.</summary>
+    public void WorldToMapPoint(Vector3 p, out float mx, out float my)
+    {
+        float half = m_textureSize / 2f;
+        mx = (p.x / m_pixelSize + half) / m_textureSize;
+        my = (p.z / m_pixelSize + half) / m_textureSize;
+    }
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default(Splatform.PlatformUserID))
     {
@@ -309,6 +370,7 @@ public class Hud : MonoBehaviour
     public static Hud instance { get; private set; }
     public GameObject m_rootObject;
     public TMP_Text m_hoverName;
+    public TMP_Text m_healthText;
     public RectTransform m_statusEffectListRoot;
     public GameObject m_buildHud;
 
@@ -326,18 +388,294 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_container;
     public RectTransform m_crafting;
     public TMP_Text m_recipeDecription;
+    public TMP_Text m_recipeName;
+    public TMP_Text m_craftingStationName;
+    public GameObject m_recipeElementPrefab;
     public Button m_craftButton;
     public Button m_tabCraft;
     public Scrollbar m_recipeListScroll;
     public GameObject m_inventoryRoot;
     private bool _visible;
 
-    private void Awake() => instance = this;
+    public void Awake() => instance = this;
+
+    public InventoryGrid m_playerGrid;
+    public InventoryGrid m_containerGrid;
+    public Container m_currentContainer;
+    public ItemDrop.ItemData m_dragItem;
+    public Inventory m_dragInventory;
+    public int m_dragAmount;
+    public GameObject m_dragGo;
 
     public static bool IsVisible() => instance != null && instance._visible;
-    public void Show(Container container, int activeGroup = 1) => _visible = true;
-    public void Hide() => _visible = false;
-    public bool IsContainerOpen() => false;
+
+    public void Show(Container container, int activeGroup = 1)
+    {
+        _visible = true;
+        if (container != m_currentContainer)
+        {
+            CloseContainer();
+        }
+        m_currentContainer = container;
+        container?.SetInUse(true);
+    }
+
+    public void Hide()
+    {
+        _visible = false;
+        CloseContainer();
+    }
+
+    public void CloseContainer()
+    {
+        m_currentContainer?.SetInUse(false);
+        m_currentContainer = null;
+        SetupDragItem(null, null, 0);
+    }
+
+    public bool IsContainerOpen() => m_currentContainer != null;
+
+    private void Update()
+    {
+        if (_visible && Player.m_localPlayer != null)
+        {
+            UpdateContainer(Player.m_localPlayer);
+        }
+    }
+
+    /// <summary>Shows the open container's items in the container grid.</summary>
+    public void UpdateContainer(Player player)
+    {
+        if (m_currentContainer != null && m_containerGrid != null)
+        {
+            m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, m_dragItem);
+        }
+    }
+
+    public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+    }
+
+    /// <summary>A click on a grid slot: Move sends the item to the other side, else it is picked up or put down.</summary>
+    public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return;
+        }
+        if (m_dragItem == null)
+        {
+            if (item == null)
+            {
+                return;
+            }
+            if (mod == InventoryGrid.Modifier.Move && m_currentContainer != null)
+            {
+                Inventory to = grid == m_playerGrid ? m_currentContainer.GetInventory() : player.GetInventory();
+                if (to.AddItem(item.Clone()))
+                {
+                    grid.GetInventory().RemoveItem(item);
+                }
+                return;
+            }
+            SetupDragItem(item, grid.GetInventory(), mod == InventoryGrid.Modifier.Split ? Mathf.Max(1, item.m_stack / 2) : item.m_stack);
+            return;
+        }
+        ItemDrop.ItemData moved = m_dragItem.Clone();
+        moved.m_stack = m_dragAmount;
+        if (grid.GetInventory().AddItem(moved, m_dragAmount, pos.x, pos.y))
+        {
+            m_dragInventory.RemoveItem(m_dragItem, m_dragAmount);
+        }
+        SetupDragItem(null, null, 0);
+    }
+
+    /// <summary>A right click on the player's grid equips the item, or takes it off when worn.</summary>
+    public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        Player player = Player.m_localPlayer;
+        if (item == null || player == null || grid.GetInventory() != player.GetInventory())
+        {
+            return;
+        }
+        if (player.IsItemEquiped(item))
+        {
+            player.UnequipItem(item);
+        }
+        else if (item.IsEquipable())
+        {
+            player.EquipItem(item);
+        }
+    }
+
+    public void OnStackAll() => m_currentContainer?.StackAll();
+
+    public void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+}
+
+/// <summary>An inventory shown as a grid of slot elements.</summary>
+public class InventoryGrid : MonoBehaviour
+{
+    public enum Modifier { Select, Split, Move }
+
+    public RectTransform m_gridRoot;
+    public GameObject m_elementPrefab;
+    public float m_elementSpace = 70f;
+    public Vector2i m_selected;
+    public List<GameObject> m_elements = new List<GameObject>();
+    private Inventory m_inventory;
+
+    public Inventory GetInventory() => m_inventory;
+
+    /// <summary>Shows an inventory: one slot element per grid cell.</summary>
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory;
+        while (m_elements.Count < inventory.GetWidth() * inventory.GetHeight())
+        {
+            var element = m_elementPrefab != null ? Object.Instantiate(m_elementPrefab, m_gridRoot) : new GameObject("Element", typeof(RectTransform));
+            if (m_gridRoot != null)
+            {
+                element.transform.SetParent(m_gridRoot, false);
+            }
+            m_elements.Add(element);
+        }
+    }
+}
+
+/// <summary>A trader's shop: the list of goods on sale, the selected one, and buying it for coins.</summary>
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance { get; private set; }
+    public GameObject m_rootPanel;
+    public Button m_buyButton;
+    public Button m_sellButton;
+    public RectTransform m_listRoot;
+    public GameObject m_listElement;
+    public RectTransform m_tooltipAnchor;
+    public ItemDrop m_coinPrefab;
+    public EffectList m_buyEffects = new EffectList();
+    public Trader m_trader;
+    public Trader.TradeItem m_selectedItem;
+    public List<GameObject> m_itemList = new List<GameObject>();
+
+    private void Awake() => instance = this;
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_rootPanel != null && instance.m_rootPanel.activeSelf;
+
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        m_rootPanel?.SetActive(true);
+        FillList();
+    }
+
+    public void Hide()
+    {
+        m_trader = null;
+        m_rootPanel?.SetActive(false);
+    }
+
+    /// <summary>One row per good on sale; the selection stays on a good still offered, else the first.</summary>
+    public void FillList()
+    {
+        foreach (GameObject row in m_itemList)
+        {
+            Object.Destroy(row);
+        }
+        m_itemList.Clear();
+        List<Trader.TradeItem> items = m_trader == null ? new List<Trader.TradeItem>() : m_trader.GetAvailableItems();
+        foreach (Trader.TradeItem item in items)
+        {
+            GameObject row = m_listElement != null ? Object.Instantiate(m_listElement, m_listRoot) : new GameObject(item.m_prefab.name);
+            row.SetActive(true);
+            m_itemList.Add(row);
+        }
+        if (!items.Contains(m_selectedItem))
+        {
+            m_selectedItem = items.FirstOrDefault();
+        }
+        UpdateBuyButton();
+    }
+
+    private bool CanAfford(Trader.TradeItem item) =>
+        Player.m_localPlayer != null && Player.m_localPlayer.GetInventory().CountItems(m_coinPrefab.m_itemData.m_shared.m_name) >= item.m_price;
+
+    private void UpdateBuyButton()
+    {
+        if (m_buyButton != null)
+        {
+            m_buyButton.interactable = m_selectedItem != null && CanAfford(m_selectedItem);
+        }
+    }
+
+    /// <summary>Pays the price in coins and puts the good into the player's inventory.</summary>
+    public void BuySelectedItem()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_selectedItem == null || player == null || !CanAfford(m_selectedItem))
+        {
+            return;
+        }
+        ItemDrop.ItemData item = m_selectedItem.m_prefab.m_itemData.Clone();
+        item.m_stack = m_selectedItem.m_stack;
+        item.m_dropPrefab = m_selectedItem.m_prefab.gameObject;
+        if (!player.GetInventory().AddItem(item))
+        {
+            return;
+        }
+        player.GetInventory().RemoveItem(m_coinPrefab.m_itemData.m_shared.m_name, m_selectedItem.m_price);
+        m_trader.OnBought(m_selectedItem);
+        m_buyEffects.Create(transform.position, Quaternion.identity);
+        FillList();
+    }
+}
+
+/// <summary>The texts window: a list of pages, one shown at a time in the text area.</summary>
+public class TextsDialog : MonoBehaviour
+{
+    public class TextInfo
+    {
+        public string m_topic;
+        public string m_text;
+
+        public TextInfo(string topic, string text)
+        {
+            m_topic = topic;
+            m_text = text;
+        }
+    }
+
+    public TMP_Text m_textArea;
+    public List<TextInfo> m_texts = new List<TextInfo>();
+
+    public void UpdateTextsList() => m_texts.Clear();
+
+    public void ShowText(TextInfo text)
+    {
+        if (m_textArea != null)
+        {
+            m_textArea.text = Localization.instance.Localize(text.m_text);
+        }
+    }
 }
 
 public class UIGamePad : MonoBehaviour
@@ -351,7 +689,91 @@ public class UITooltip : MonoBehaviour
 {
     public string m_text = "";
     public string m_topic = "";
+    public GameObject m_tooltipPrefab;
+    public RectTransform m_anchor;
     public void Set(string topic, string text) { m_topic = topic; m_text = text; }
+    public void Set(string topic, string text, RectTransform anchor) { Set(topic, text); m_anchor = anchor; }
+}
+
+/// <summary>Mouse presses on a UI element, handed to the code that listens.</summary>
+public class UIInputHandler : MonoBehaviour
+{
+    public Action<UIInputHandler> m_onLeftDown;
+    public Action<UIInputHandler> m_onRightDown;
+}
+
+/// <summary>The game's popups: a stack of which the top one shows.</summary>
+public static class UnifiedPopup
+{
+    private static readonly List<PopupBase> Popups = new List<PopupBase>();
+    public static bool IsVisible() => Popups.Count > 0;
+    public static void Push(PopupBase popup) => Popups.Add(popup);
+    public static void Pop() { if (Popups.Count > 0) Popups.RemoveAt(Popups.Count - 1); }
+    public static PopupBase Top => Popups.LastOrDefault();
+}
+
+public abstract class PopupBase
+{
+    public string Header;
+    public string Text;
+}
+
+/// <summary>A question with yes and no buttons; each runs its handler.</summary>
+public class YesNoPopup : PopupBase
+{
+    public readonly Action YesHandler;
+    public readonly Action NoHandler;
+
+    public YesNoPopup(string header, string text, Action yesHandler, Action noHandler, bool localizeText = true, bool showIcon = false)
+    {
+        Header = header;
+        Text = text;
+        YesHandler = yesHandler;
+        NoHandler = noHandler;
+    }
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance { get; private set; }
+    private void Awake() => instance = this;
+}
+
+public class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance { get; private set; }
+    private void Awake() => instance = this;
+}
+
+/// <summary>The player's game settings.</summary>
+public static class Settings
+{
+    public static bool ContinousMusic = true;
+}
+
+public enum GraphicsSettingInt { SimulationDistance = 8192 }
+
+/// <summary>A graphics setting's allowed values.</summary>
+public struct GraphicsSettingRange
+{
+    public int m_minValue;
+    public int m_maxValue;
+}
+
+public static class GraphicsSettingIntExtentions
+{
+    public static GraphicsSettingRange GetRange(GraphicsSettingInt setting) => new GraphicsSettingRange { m_minValue = 2, m_maxValue = 5 };
+}
+
+/// <summary>The save system's session state: a flag set when saving is blocked.</summary>
+[Flags]
+public enum SaveSystemSessionFlags { None = 0, IoDisabled = 1 }
+
+public static class SaveSystem
+{
+    private static SaveSystemSessionFlags s_flags;
+    public static bool HasSessionFlag(SaveSystemSessionFlags flag) => (s_flags & flag) != 0;
+    public static void SetSessionFlag(SaveSystemSessionFlags flag, bool value) => s_flags = value ? s_flags | flag : s_flags & ~flag;
 }
 
 public class ButtonTextColor : MonoBehaviour
@@ -391,6 +813,9 @@ public static class ZInput
     public static bool IsExclusiveGamepadActive() => false;
     public static float GetJoyLeftStickX(bool smooth = false) => 0f;
     public static float GetJoyLeftStickY(bool smooth = true) => 0f;
+    public static float GetJoyRightStickX(bool smooth = true) => 0f;
+    public static float GetJoyRightStickY(bool smooth = true) => 0f;
+    public static bool IsNonClassicFunctionality() => false;
     public static float GetMouseScrollWheel() => 0f;
     public static void ClearPressed() => Down.Clear();
 }
@@ -467,10 +892,21 @@ public class ZoneSystem : MonoBehaviour
         }
     }
 
-    public static Vector2i GetZone(Vector3 point) =>
-        new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+    public float m_waterLevel = 30f;
 
-    public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+    /// <summary>A sector's place in the world's save grid: its two short coordinates packed into one index.</summary>
+    public struct SectorIndex
+    {
+        public int Sector;
+    }
+
+    public static Vector2s GetZone(Vector3 point) =>
+        new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+
+    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
+
+    public static SectorIndex SectorToIndex(int x, int y) => new SectorIndex { Sector = (x & 0xFFFF) << 16 | (y & 0xFFFF) };
+    public static Vector2s IndexToSector(int index) => new Vector2s((short)(index >> 16), (short)(index & 0xFFFF));
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
@@ -482,12 +918,19 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) => 0f;
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
     public bool IsZoneLoaded(Vector3 point) => true;
-    public bool IsZoneLoaded(Vector2i zoneID) => true;
+    public bool IsZoneLoaded(Vector2s zoneID) => true;
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
     {
         closest = m_locationInstancesList.Where(l => l.m_location?.m_prefabName == name).OrderBy(l => Vector3.Distance(l.m_position, point)).FirstOrDefault();
         return closest.m_location != null;
     }
+}
+
+/// <summary>The world's terrain: the stand-in world is flat at height zero.</summary>
+public class WorldGenerator
+{
+    public static WorldGenerator instance { get; } = new WorldGenerator();
+    public float GetHeight(float wx, float wy) => 0f;
 }
 
 public static class Utils
@@ -605,6 +1048,15 @@ namespace Splatform
 
 namespace SoftReferenceableAssets
 {
+    /// <summary>The game's assets by name, handed out as soft references.</summary>
+    public class AssetManager
+    {
+        public static AssetManager Instance { get; } = new AssetManager();
+
+        public SoftReference<T> GetSoftReference<T>(string name) where T : Object =>
+            new SoftReference<T>(Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.name == name));
+    }
+
     public struct SoftReference<T> where T : Object
     {
         public SoftReference(T asset) { Asset = asset; }

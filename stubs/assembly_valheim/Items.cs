@@ -66,6 +66,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodBurnTime;
             public float m_foodRegen;
             public bool m_canBeReparied = true;
+            public float m_aiAttackInterval = 2f;
+            public bool m_tamedOnly;
             public bool m_destroyBroken = true;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
@@ -81,6 +83,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Vector2i m_gridPos = Vector2i.zero;
         public bool m_equipped;
         public bool m_pickedUp;
+        public bool m_cheated;
         public float m_lastAttackTime;
         public SharedData m_shared = new SharedData();
         [NonSerialized]
@@ -118,7 +121,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public int GetValue() => m_shared.m_value * m_stack;
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1) =>
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showSetBonus = true) =>
             item.m_shared.m_description + "\n$item_weight: " + item.GetWeight(stackOverride).ToString("0.0") + (item.m_shared.m_maxQuality > 1 ? "\n$item_quality: " + qualityLevel : "");
     }
 
@@ -136,7 +139,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    private void Awake()
+    public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         if (m_itemData.m_dropPrefab == null)
@@ -213,10 +216,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 /// <summary>A grid of item slots; items stack up to their shared maximum.</summary>
 public class Inventory
 {
-    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly string m_name;
     private readonly int m_width;
-    private readonly int m_height;
+    private int m_height;
     private float m_totalWeight;
     public Action m_onChanged;
 
@@ -245,6 +248,23 @@ public class Inventory
         m_totalWeight = m_inventory.Sum(i => i.GetWeight());
         m_onChanged?.Invoke();
     }
+
+    public void Changed(bool updateWeight, bool callOnChanged)
+    {
+        if (updateWeight)
+        {
+            m_totalWeight = m_inventory.Sum(i => i.GetWeight());
+        }
+        if (callOnChanged)
+        {
+            m_onChanged?.Invoke();
+        }
+    }
+
+    public void SetHeight(int height) => m_height = height;
+
+    /// <summary>Whether any stack of the named item was spawned by a cheat.</summary>
+    public bool ItemCheated(string name) => m_inventory.Any(i => i.m_shared.m_name == name && i.m_cheated);
 
     private Vector2i FindEmptySlot()
     {
@@ -546,11 +566,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public int m_height = 2;
     public bool m_checkGuardStone;
     public bool m_autoDestroyEmpty;
-    private Inventory m_inventory;
+    public Inventory m_inventory;
     private ZNetView m_nview;
     private bool m_inUse;
 
-    private void Awake()
+    public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
@@ -597,6 +617,23 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         _loading = true;
         m_inventory.Load(new ZPackage(data));
         _loading = false;
+    }
+
+    /// <summary>Moves the player's items that this container already holds into it.</summary>
+    public void StackAll()
+    {
+        Inventory inventory = Player.m_localPlayer?.GetInventory();
+        if (inventory == null)
+        {
+            return;
+        }
+        foreach (ItemDrop.ItemData item in inventory.GetAllItems().Where(i => !i.m_equipped && m_inventory.HaveItem(i.m_shared.m_name)).ToList())
+        {
+            if (m_inventory.AddItem(item.Clone()))
+            {
+                inventory.RemoveItem(item);
+            }
+        }
     }
 
     public bool TakeAll(Humanoid character)
@@ -855,6 +892,8 @@ public class LocationProxy : MonoBehaviour
     public void SpawnLocation() { }
 }
 
+public class Room : MonoBehaviour { }
+
 public class DungeonGenerator : MonoBehaviour
 {
     public void Generate(ZoneSystem.SpawnMode mode) { }
@@ -885,13 +924,61 @@ public class RandomObject : MonoBehaviour
     }
 }
 
-public class ItemStand : MonoBehaviour { }
+/// <summary>A stand that holds one item on show; the item's name hash is kept in its network record.</summary>
+public class ItemStand : MonoBehaviour
+{
+    public string m_name = "$piece_itemstand";
+    public string m_currentItemName = "";
+    public ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_item) != 0;
+
+    /// <summary>The item prefab a stand can show: one with an "attach" child holding its look.</summary>
+    public static GameObject GetAttachPrefab(GameObject item) => item != null && item.transform.Find("attach") != null ? item : null;
+
+    public static GameObject GetAttachGameObject(GameObject prefab) => prefab.transform.Find("attach").gameObject;
+}
 public class Smelter : MonoBehaviour { }
 public class Fermenter : MonoBehaviour { }
-public class Fireplace : MonoBehaviour { }
+public class Fireplace : MonoBehaviour
+{
+    public GameObject m_enabledObject;
+    public GameObject m_enabledObjectHigh;
+}
 public class Plant : MonoBehaviour { }
-public class Door : MonoBehaviour { }
+public class Door : MonoBehaviour
+{
+    public string m_name = "door";
+    public ItemDrop m_keyItem;
+}
 public class Bed : MonoBehaviour { }
 public class Sign : MonoBehaviour { }
 public class Beehive : MonoBehaviour { }
-public class Trader : MonoBehaviour { }
+public class Trader : MonoBehaviour
+{
+    public class TradeItem
+    {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+        public int m_price = 100;
+        public string m_requiredGlobalKey = "";
+        public string m_name = "";
+        public string m_tooltip = "";
+        public Sprite m_icon;
+        public EffectList m_buyPlayerEffects = new EffectList();
+    }
+
+    public List<ItemDrop> m_useItems = new List<ItemDrop>();
+
+    public string m_name = "Haldor";
+    public List<TradeItem> m_items = new List<TradeItem>();
+
+    /// <summary>The goods on sale: those without a required key, or whose key the world has.</summary>
+    public List<TradeItem> GetAvailableItems() =>
+        m_items.Where(i => string.IsNullOrEmpty(i.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(i.m_requiredGlobalKey)).ToList();
+
+    // The trader's thanks for a purchase are speech and animation only.
+    public void OnBought(TradeItem item) { }
+}

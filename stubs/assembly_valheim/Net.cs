@@ -180,6 +180,38 @@ public struct Vector2i : IEquatable<Vector2i>
     public override string ToString() => x + "," + y;
 }
 
+/// <summary>A zone's coordinates, as the sector grid keeps them.</summary>
+public struct Vector2s : IEquatable<Vector2s>
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+    public static bool operator ==(Vector2s a, Vector2s b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2s a, Vector2s b) => !(a == b);
+    public bool Equals(Vector2s other) => this == other;
+    public override bool Equals(object obj) => obj is Vector2s v && this == v;
+    public override int GetHashCode() => x * 73856093 ^ y;
+    public override string ToString() => x + "," + y;
+}
+
+/// <summary>How many zones around a point are simulated, and how many more hold only distant objects.</summary>
+public struct SimulationDistance
+{
+    public SimulationDistance(int area, int distantArea, bool includeDistant)
+    {
+        Area = area;
+        DistantArea = distantArea;
+        IncludeDistant = includeDistant;
+    }
+
+    public int Area { get; }
+    public int DistantArea { get; }
+    public bool IncludeDistant { get; }
+    public int TotalSimulationDistance => Area + DistantArea;
+
+    /// <summary>The simulation distance of a graphics setting's value: that many zones, no distant ring.</summary>
+    public static SimulationDistance GetSimulationDistance(int setting) => new SimulationDistance(setting, 0, false);
+}
+
 public struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0U);
@@ -223,6 +255,7 @@ public class ZDO
     public uint DataRevision;
     public ushort OwnerRevision;
     public bool Created = true;
+    public bool SaveClone;
 
     public enum ObjectType : byte { Default, Prioritized, Solid, Terrain }
 
@@ -238,7 +271,7 @@ public class ZDO
 
     public Vector3 GetPosition() => _position;
     public void SetPosition(Vector3 pos) { _position = pos; DataRevision++; }
-    public Vector2i GetSector() => ZoneSystem.GetZone(_position);
+    public Vector2s GetSector() => ZoneSystem.GetZone(_position);
     public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rot) { _rotation = rot; DataRevision++; }
     public int GetPrefab() => _prefab;
@@ -314,6 +347,74 @@ public class ZDO
     public bool RemoveVec3(int hash) => _vecs.Remove(hash);
     public bool RemoveString(int hash) => _strings.Remove(hash);
 
+    /// <summary>Writes the object's place, owner and values as it travels to a peer.</summary>
+    public void Serialize(ZPackage pkg)
+    {
+        pkg.Write(_position);
+        pkg.Write(_rotation);
+        pkg.Write(_prefab);
+        pkg.Write(_owner);
+        pkg.Write(Persistent);
+        Write(pkg, _floats, pkg.Write);
+        Write(pkg, _vecs, pkg.Write);
+        Write(pkg, _quats, pkg.Write);
+        Write(pkg, _ints, pkg.Write);
+        Write(pkg, _longs, pkg.Write);
+        Write(pkg, _strings, pkg.Write);
+        Write(pkg, _bytes, pkg.Write);
+    }
+
+    /// <summary>Takes the place, owner and values a peer sent.</summary>
+    public void Deserialize(ZPackage pkg)
+    {
+        _position = pkg.ReadVector3();
+        _rotation = pkg.ReadQuaternion();
+        _prefab = pkg.ReadInt();
+        _owner = pkg.ReadLong();
+        Persistent = pkg.ReadBool();
+        Read(pkg, _floats, pkg.ReadSingle);
+        Read(pkg, _vecs, pkg.ReadVector3);
+        Read(pkg, _quats, pkg.ReadQuaternion);
+        Read(pkg, _ints, pkg.ReadInt);
+        Read(pkg, _longs, pkg.ReadLong);
+        Read(pkg, _strings, pkg.ReadString);
+        Read(pkg, _bytes, pkg.ReadByteArray);
+        DataRevision++;
+    }
+
+    private static void Write<T>(ZPackage pkg, Dictionary<int, T> values, Action<T> write)
+    {
+        pkg.Write(values.Count);
+        foreach (KeyValuePair<int, T> pair in values)
+        {
+            pkg.Write(pair.Key);
+            write(pair.Value);
+        }
+    }
+
+    private static void Read<T>(ZPackage pkg, Dictionary<int, T> values, Func<T> read)
+    {
+        values.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            int key = pkg.ReadInt();
+            values[key] = read();
+        }
+    }
+
+    /// <summary>Empties a released object, as the game does before it reuses one.</summary>
+    public void Reset()
+    {
+        m_uid = ZDOID.None;
+        _floats.Clear(); _vecs.Clear(); _quats.Clear(); _ints.Clear(); _longs.Clear(); _strings.Clear(); _bytes.Clear();
+        _position = Vector3.zero;
+        _rotation = Quaternion.identity;
+        _prefab = 0;
+        _owner = 0L;
+        Persistent = true;
+    }
+
     public override string ToString() => m_uid.ToString();
 }
 
@@ -352,13 +453,16 @@ public static class ZDOVars
     public static readonly int s_location = "location".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_state = "state".GetStableHashCode();
+    public static readonly int s_item = "item".GetStableHashCode();
+    public static readonly int s_scale = "scale".GetStableHashCode();
+    public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
 }
 
 /// <summary>Holds the world's ZDOs by id; ids are made from this session's uid.</summary>
 public class ZDOMan
 {
     public static ZDOMan instance { get; private set; }
-    private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
+    public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private uint _nextId = 1;
     private static long _sessionId;
 
@@ -375,7 +479,7 @@ public class ZDOMan
         var zdo = new ZDO(new ZDOID(_sessionId, _nextId++), position);
         zdo.SetPrefab(prefabHash);
         zdo.SetOwner(_sessionId);
-        _objects[zdo.m_uid] = zdo;
+        m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
 
@@ -383,22 +487,22 @@ public class ZDOMan
     {
         var zdo = new ZDO(uid, position);
         zdo.SetPrefab(prefabHash);
-        _objects[uid] = zdo;
+        m_objectsByID[uid] = zdo;
         return zdo;
     }
 
-    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : _objects.TryGetValue(id, out ZDO zdo) ? zdo : null;
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
     public void DestroyZDO(ZDO zdo)
     {
-        if (zdo != null)
+        if (zdo != null && m_objectsByID.Remove(zdo.m_uid))
         {
-            _objects.Remove(zdo.m_uid);
+            zdo.Reset();
         }
     }
 
-    public int NrOfObjects() => _objects.Count;
-    public IEnumerable<ZDO> GetObjects() => _objects.Values.ToList();
+    public int NrOfObjects() => m_objectsByID.Count;
+    public IEnumerable<ZDO> GetObjects() => m_objectsByID.Values.ToList();
 
     /// <summary>Adds every ZDO of the prefab; returns true once the scan is complete.</summary>
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
@@ -408,37 +512,23 @@ public class ZDOMan
         {
             return true;
         }
-        zdos.AddRange(_objects.Values.Where(z => z.GetPrefab() == hash));
+        zdos.AddRange(m_objectsByID.Values.Where(z => z.GetPrefab() == hash));
         index++;
         return false;
     }
 
-    public List<ZDO> GetImportantZDOs(int prefabHash) => _objects.Values.Where(z => z.GetPrefab() == prefabHash).ToList();
-
-    public struct SearchArea
-    {
-        public SearchArea(int area, int distantArea, bool includeDistant)
-        {
-            Area = area;
-            DistantArea = distantArea;
-            IncludeDistant = includeDistant;
-        }
-
-        public int Area { get; }
-        public int DistantArea { get; }
-        public bool IncludeDistant { get; }
-    }
+    public List<ZDO> GetImportantZDOs(int prefabHash) => m_objectsByID.Values.Where(z => z.GetPrefab() == prefabHash).ToList();
 
     /// <summary>The ZDOs within area sectors of the given one.</summary>
-    public void FindSectorObjects(Vector2i sector, SearchArea area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects) =>
-        sectorObjects.AddRange(_objects.Values.Where(z => Math.Abs(z.GetSector().x - sector.x) <= area.Area && Math.Abs(z.GetSector().y - sector.y) <= area.Area));
+    public void FindSectorObjects(Vector2s sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null) =>
+        sectorObjects.AddRange(m_objectsByID.Values.Where(z => Math.Abs(z.GetSector().x - sector.x) <= area.Area && Math.Abs(z.GetSector().y - sector.y) <= area.Area));
 
     public void ForceSendZDO(ZDOID id) { }
     public void ForceSendZDO(long peerID, ZDOID id) { }
 
     private void RPC_ZDOData(ZRpc rpc, ZPackage pkg) { }
 
-    internal void Clear() => _objects.Clear();
+    internal void Clear() => m_objectsByID.Clear();
 }
 
 public class ZRpc
@@ -491,7 +581,18 @@ public class ZRpc
     public ISocket GetSocket() => null;
 }
 
-public interface ISocket { }
+public interface ISocket
+{
+    string GetHostName();
+}
+
+/// <summary>The connection of a peer joined through the stand-in world; it knows the peer's host name.</summary>
+public class StandInSocket : ISocket
+{
+    private readonly string m_hostName;
+    public StandInSocket(string hostName) { m_hostName = hostName; }
+    public string GetHostName() => m_hostName;
+}
 
 public class ZNetPeer
 {
@@ -508,8 +609,12 @@ public class ZNetPeer
     /// <summary>The routed calls sent to this peer, in order: method name and package.</summary>
     public readonly List<KeyValuePair<string, ZPackage>> Outbox = new List<KeyValuePair<string, ZPackage>>();
 
+    public long m_playerID;
+    public ISocket m_socket;
+
     public ZNetPeer(ISocket socket, bool server)
     {
+        m_socket = socket;
         m_rpc = new ZRpc();
         m_server = server;
     }

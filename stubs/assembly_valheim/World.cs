@@ -10,16 +10,6 @@ using Object = UnityEngine.Object;
 
 public enum OnlineBackendType { Steamworks, PlayFab, CustomSocket }
 
-public class PlayerInfo
-{
-    public Splatform.PlatformUserID m_userInfo;
-    public string m_name = "";
-    public ZDOID m_characterID;
-    public Vector3 m_position;
-    public bool m_publicPosition;
-    public string m_serverAssignedDisplayName = "";
-}
-
 public class World
 {
     public string m_name = "";
@@ -48,6 +38,16 @@ public static class FileHelpers
 
 public class ZNet : MonoBehaviour
 {
+    public struct PlayerInfo
+    {
+        public Splatform.PlatformUserID m_userInfo;
+        public string m_name;
+        public ZDOID m_characterID;
+        public Vector3 m_position;
+        public bool m_publicPosition;
+        public string m_serverAssignedDisplayName;
+    }
+
     public static ZNet instance { get; private set; }
     public static OnlineBackendType m_onlineBackend = OnlineBackendType.Steamworks;
     public static bool m_isServer = true;
@@ -71,9 +71,35 @@ public class ZNet : MonoBehaviour
         ZDOMan.SetSessionID(_uid);
         _routedRpc = new ZRoutedRpc(m_isServer);
         _zdoMan = new ZDOMan(10);
+        if (m_isServer)
+        {
+            ServerLoadWorld();
+        }
+    }
+
+    /// <summary>Loads the world's saved objects; the stand-in world keeps them in memory, so nothing can fail.</summary>
+    public void ServerLoadWorld() => m_loadError = false;
+
+    /// <summary>Writes the player list as peers receive it: names, characters and the positions players share.</summary>
+    public void WritePlayerInfo(ZPackage pkg, List<PlayerInfo> playerInfoList)
+    {
+        pkg.Write(playerInfoList.Count);
+        foreach (PlayerInfo info in playerInfoList)
+        {
+            pkg.Write(info.m_name);
+            pkg.Write(info.m_characterID);
+            pkg.Write(info.m_publicPosition);
+            if (info.m_publicPosition)
+            {
+                pkg.Write(info.m_position);
+            }
+        }
     }
 
     public bool IsServer() => m_isServer;
+    public World GetWorld() => m_world;
+    public SimulationDistance GetSyncedSimulationDistance() => m_syncedSimulationDistance;
+    public SimulationDistance m_syncedSimulationDistance = new SimulationDistance(2, 0, false);
     public bool IsDedicated() => _dedicated;
     public void SetDedicated(bool dedicated) => _dedicated = dedicated;
     public long GetWorldUID() => m_world?.m_uid ?? 0L;
@@ -106,7 +132,7 @@ public class ZNet : MonoBehaviour
     /// <summary>Connects a peer as the game does: its rpc, the new-connection hook, then its peer info.</summary>
     public ZNetPeer Connect(long uid, string hostName, string playerName)
     {
-        var peer = new ZNetPeer(null, false) { m_uid = uid, m_hostName = hostName, m_playerName = playerName, Ready = false };
+        var peer = new ZNetPeer(new StandInSocket(hostName), false) { m_uid = uid, m_hostName = hostName, m_playerName = playerName, Ready = false };
         peer.m_rpc.Remote = new ZRpc();
         _peers.Add(peer);
         OnNewConnection(peer);
@@ -157,7 +183,7 @@ public class ZNet : MonoBehaviour
         }
     }
 
-    private void OnDestroy()
+    public void OnDestroy()
     {
         if (instance == this)
         {
@@ -216,6 +242,8 @@ public class ZNetView : MonoBehaviour
     public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
     public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
     public void ResetZDO() => m_zdo = null;
+    // The view keeps a loaded asset alive while it exists; the stand-in never unloads assets.
+    public void HoldReferenceTo<T>(SoftReferenceableAssets.SoftReference<T> reference) where T : Object { }
     public void Destroy() { ZDOMan.instance?.DestroyZDO(m_zdo); Object.Destroy(gameObject); }
     public static void StartGhostInit() { }
     public static void FinishGhostInit() { }
@@ -335,7 +363,7 @@ public class PlayerProfile
     private string _playerName = "";
     private long _playerID;
     public readonly Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    private byte[] _playerData;
+    public byte[] m_playerData;
     public PlayerProfile.PlayerStats m_playerStats = new PlayerProfile.PlayerStats();
     public readonly Dictionary<long, byte[]> m_worldData = new Dictionary<long, byte[]>();
 
@@ -345,8 +373,11 @@ public class PlayerProfile
         public float this[PlayerStatType type] { get => m_stats.TryGetValue(type, out float v) ? v : 0f; set => m_stats[type] = value; }
     }
 
+    public FileHelpers.FileSource m_fileSource;
+
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
     {
+        m_fileSource = fileSource;
         m_filename = filename ?? "";
         _file = Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters", m_filename + ".fch");
     }
@@ -362,14 +393,31 @@ public class PlayerProfile
     {
         var pkg = new ZPackage();
         player.Save(pkg);
-        _playerData = pkg.GetArray();
+        m_playerData = pkg.GetArray();
     }
 
     public void LoadPlayerData(Player player)
     {
-        if (_playerData != null)
+        if (m_playerData != null)
         {
-            player.Load(new ZPackage(_playerData));
+            player.Load(new ZPackage(m_playerData));
+        }
+    }
+
+    /// <summary>Reads the character file; false when there is none or it cannot be read.</summary>
+    public bool Load()
+    {
+        try
+        {
+            var pkg = new ZPackage(File.ReadAllBytes(_file));
+            _playerID = pkg.ReadLong();
+            _playerName = pkg.ReadString();
+            m_playerData = pkg.ReadByteArray();
+            return true;
+        }
+        catch (IOException)
+        {
+            return false;
         }
     }
 
@@ -382,7 +430,7 @@ public class PlayerProfile
             var pkg = new ZPackage();
             pkg.Write(_playerID);
             pkg.Write(_playerName);
-            pkg.Write(_playerData ?? new byte[0]);
+            pkg.Write(m_playerData ?? new byte[0]);
             File.WriteAllBytes(_file, pkg.GetArray());
             return true;
         }
@@ -434,4 +482,52 @@ public class Game : MonoBehaviour
     public static bool IsPaused() => false;
     public static float m_localDamgeTakenRate = 1f;
     public static GameObject GetAnyPrefab(string name) => ZNetScene.instance?.GetPrefab(name) ?? ObjectDB.instance?.GetItemPrefab(name);
+}
+
+/// <summary>Keeps an object's position, rotation and body in step across the network.</summary>
+public class ZSyncTransform : MonoBehaviour
+{
+    public bool m_useGravity = true;
+    public bool m_syncPosition = true;
+    public bool m_syncRotation = true;
+    public bool m_syncScale;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    /// <summary>Writes the object's place into its network record at once.</summary>
+    public void SyncNow()
+    {
+        if (m_nview != null && m_nview.IsValid())
+        {
+            if (m_syncPosition)
+            {
+                m_nview.GetZDO().SetPosition(transform.position);
+            }
+            if (m_syncRotation)
+            {
+                m_nview.GetZDO().SetRotation(transform.rotation);
+            }
+            if (m_syncScale)
+            {
+                m_nview.GetZDO().Set(ZDOVars.s_scale, transform.localScale);
+            }
+        }
+    }
+}
+
+/// <summary>Keeps an animator's values and speed in step across the network.</summary>
+public class ZSyncAnimation : MonoBehaviour
+{
+    private Animator m_animator;
+
+    private void Awake() => m_animator = GetComponentInChildren<Animator>();
+
+    public void SetSpeed(float speed)
+    {
+        if (m_animator != null)
+        {
+            m_animator.speed = speed;
+        }
+    }
 }
