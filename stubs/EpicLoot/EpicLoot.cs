@@ -1,9 +1,13 @@
 // Stand-in for the Epic Loot plugin: the members this project's plugins call, doing their work on
-// the item's data. A magic item is kept in the item's custom data as "rarity|effect=value;...".
+// the item's data. A magic item is kept in the item's custom data as "rarity|effect=value;...|set".
+// The API registers magic effect definitions and requirements, hands out the legendary items and
+// their sets, makes set items and describes an item's magic as JSON.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using BepInEx;
 
 namespace EpicLoot
@@ -39,6 +43,7 @@ namespace EpicLoot
         public const string DataKey = "EpicLoot.MagicItem";
         public ItemRarity Rarity;
         public List<MagicItemEffect> Effects = new List<MagicItemEffect>();
+        public string SetID = "";
 
         public float GetTotalEffectValue(string effectType, float scale = 1f, bool includeSet = false) =>
             Effects.Where(e => e.EffectType == effectType).Sum(e => e.EffectValue) * scale;
@@ -46,7 +51,7 @@ namespace EpicLoot
         public bool HasEffect(string effectType) => Effects.Any(e => e.EffectType == effectType);
 
         public string Serialize() =>
-            Rarity + "|" + string.Join(";", Effects.Select(e => e.EffectType + "=" + e.EffectValue.ToString(CultureInfo.InvariantCulture)));
+            Rarity + "|" + string.Join(";", Effects.Select(e => e.EffectType + "=" + e.EffectValue.ToString(CultureInfo.InvariantCulture))) + "|" + SetID;
 
         public static MagicItem Parse(string text)
         {
@@ -57,6 +62,7 @@ namespace EpicLoot
                 string[] pair = effect.Split('=');
                 item.Effects.Add(new MagicItemEffect(pair[0], float.Parse(pair[1], CultureInfo.InvariantCulture)));
             }
+            item.SetID = parts.Length > 2 ? parts[2] : "";
             return item;
         }
     }
@@ -82,6 +88,142 @@ namespace EpicLoot
             IEnumerable<ItemDrop.ItemData> items = new[] { weapon }.Concat(player.GetEquippedItems().Where(i => i != weapon && !i.IsWeapon()));
             return items.Where(i => i.IsMagic()).Sum(i => i.GetMagicItem().GetTotalEffectValue(effectType, scale));
         }
+    }
+}
+
+namespace EpicLoot
+{
+    /// <summary>The API other mods call, found by name through reflection.</summary>
+    public static class API
+    {
+        /// <summary>Magic effect definitions added through the API, by effect name, as their JSON.</summary>
+        public static readonly Dictionary<string, string> MagicEffects = new Dictionary<string, string>();
+        public static readonly Dictionary<string, Func<ItemDrop.ItemData, object, string, bool, bool, bool, bool>> Requirements =
+            new Dictionary<string, Func<ItemDrop.ItemData, object, string, bool, bool, bool, bool>>();
+
+        public static int GetApiVersion() => 4;
+
+        /// <summary>Adds a magic effect defined in JSON; returns its name, or null when the definition has none or it is taken.</summary>
+        public static string AddMagicEffect(string json)
+        {
+            string name = JsonNode.Parse(json)?["effect"]?.GetValue<string>();
+            if (string.IsNullOrEmpty(name) || MagicEffects.ContainsKey(name))
+            {
+                return null;
+            }
+            MagicEffects[name] = json;
+            return name;
+        }
+
+        public static bool UpdateMagicEffect(string name, string json)
+        {
+            if (!MagicEffects.ContainsKey(name))
+            {
+                return false;
+            }
+            MagicEffects[name] = json;
+            return true;
+        }
+
+        public static bool RegisterMagicEffectRequirement(string name, Func<ItemDrop.ItemData, object, string, bool, bool, bool, bool> requirement)
+        {
+            if (string.IsNullOrEmpty(name) || requirement == null)
+            {
+                return false;
+            }
+            Requirements[name] = requirement;
+            return true;
+        }
+
+        public static List<string> GetLegendaryIDs(int rarity) =>
+            LegendarySystem.UniqueLegendaryHelper.Legendaries.Values.Where(l => l.Rarity == rarity).Select(l => l.ID).ToList();
+
+        /// <summary>An item's magic as JSON: its rarity and its effects; null for an item without magic.</summary>
+        public static string GetMagicItemJson(ItemDrop.ItemData item)
+        {
+            MagicItem magic = item.GetMagicItem();
+            if (magic == null)
+            {
+                return null;
+            }
+            return JsonSerializer.Serialize(new
+            {
+                Rarity = (int)magic.Rarity,
+                Effects = magic.Effects.Select(e => new { e.EffectType, e.EffectValue }),
+                magic.SetID
+            });
+        }
+
+        /// <summary>
+        /// Makes a magic item from a JSON build: its rarity, set and effects. The item is a blank
+        /// set runestone carrying that magic; error tells why none could be made.
+        /// </summary>
+        public static ItemDrop.ItemData CreateMagicItem(string json, out string error)
+        {
+            error = null;
+            JsonNode build;
+            try
+            {
+                build = JsonNode.Parse(json);
+            }
+            catch (JsonException exception)
+            {
+                error = exception.Message;
+                return null;
+            }
+            int rarity = build?["rarity"]?.GetValue<int>() ?? -1;
+            if (!Enum.IsDefined(typeof(ItemRarity), rarity))
+            {
+                error = "Unknown rarity " + rarity;
+                return null;
+            }
+            var magic = new MagicItem { Rarity = (ItemRarity)rarity, SetID = build["set"]?.GetValue<string>() ?? "" };
+            foreach (JsonNode effect in build["effects"]?.AsArray() ?? new JsonArray())
+            {
+                magic.Effects.Add(new MagicItemEffect(effect["type"].GetValue<string>(), effect["value"]?.GetValue<float>() ?? 1f));
+            }
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = "$mod_epicloot_runestone";
+            item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            item.SaveMagicItem(magic);
+            return item;
+        }
+    }
+
+    /// <summary>Handlers that change a character's animation speed, applied in priority order.</summary>
+    public static class AnimationSpeedManager
+    {
+        public delegate double Handler(Character character, double speed);
+
+        private static readonly List<KeyValuePair<int, Handler>> Handlers = new List<KeyValuePair<int, Handler>>();
+
+        public static void Add(Handler handler, int priority = 400)
+        {
+            Handlers.Add(new KeyValuePair<int, Handler>(priority, handler));
+            Handlers.Sort((a, b) => a.Key.CompareTo(b.Key));
+        }
+    }
+}
+
+namespace EpicLoot.LegendarySystem
+{
+    /// <summary>A legendary item: its id, rarity and the set it belongs to.</summary>
+    public class LegendaryInfo
+    {
+        public string ID = "";
+        public int Rarity;
+        public string SetID = "";
+    }
+
+    public static class UniqueLegendaryHelper
+    {
+        /// <summary>The legendary items Epic Loot knows, by id.</summary>
+        public static readonly Dictionary<string, LegendaryInfo> Legendaries = new Dictionary<string, LegendaryInfo>();
+
+        public static bool TryGetLegendaryInfo(string legendaryID, out LegendaryInfo legendaryInfo) =>
+            Legendaries.TryGetValue(legendaryID, out legendaryInfo);
+
+        public static string GetSetForLegendaryItem(LegendaryInfo itemInfo) => itemInfo?.SetID;
     }
 }
 

@@ -663,6 +663,13 @@ public class Humanoid : Character
         }
     }
 
+    /// <summary>The owner's step: the humanoid is in an attack while it has a current one.</summary>
+    protected override void CustomFixedUpdate(float dt)
+    {
+        base.CustomFixedUpdate(dt);
+        m_inAttack = m_currentAttack != null;
+    }
+
     /// <summary>The attack animation's hit moment: the current attack strikes.</summary>
     public void OnAttackTrigger() => m_currentAttack?.OnAttackTrigger();
 

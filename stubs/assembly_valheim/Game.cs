@@ -779,6 +779,7 @@ public static class SaveSystem
 public class ButtonTextColor : MonoBehaviour
 {
     public Color m_defaultColor = Color.white;
+    public Color m_defaultMeshColor = Color.white;
     public Color m_disabledColor = Color.grey;
 }
 

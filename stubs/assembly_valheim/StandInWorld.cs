@@ -158,10 +158,8 @@ public static class StandInWorld
     /// <summary>Spawns the local player from the Player prefab, with a hammer equipped.</summary>
     public static Player SpawnLocalPlayer(Vector3 position, long playerId = 1001L, string name = "Tester")
     {
-        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity);
-        Player player = go.GetComponent<Player>();
-        player.SetPlayerID(playerId, name);
-        player.SetLocalPlayer();
+        Game.instance.GetPlayerProfile().SetPlayerID(playerId, name);
+        Player player = Game.instance.SpawnPlayer(position);
         ItemDrop.ItemData hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
         hammer.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Hammer");
         player.GetInventory().AddItem(hammer);

@@ -476,6 +476,16 @@ public class Game : MonoBehaviour
     }
 
     public static void RequestRespawn(float delay, bool afterDeath = false) { }
+
+    /// <summary>Makes the local player at a point, with the profile's id and name.</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        GameObject go = Object.Instantiate(m_playerPrefab != null ? m_playerPrefab : ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity);
+        Player player = go.GetComponent<Player>();
+        player.SetPlayerID(_profile.GetPlayerID(), _profile.GetName());
+        player.SetLocalPlayer();
+        return player;
+    }
     public void DiscoverClosestLocation(string name, Vector3 point, string pinName, int pinType, bool showMap = true, bool discoverAll = false) { }
     public bool IsShuttingDown() => false;
 
