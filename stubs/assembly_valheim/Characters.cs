@@ -1,6 +1,8 @@
 // Stand-in for the game's creatures and the player (assembly_valheim): Character, Humanoid, Player
 // with its inventory, custom data, debug flight and build placement, BaseAI, Projectile, HitData,
-// Skills, StatusEffect. Animation, movement physics and combat visuals are left out.
+// Skills, StatusEffect (stat, tick and shield effects), Attack. Deaths leave ragdolls and
+// tombstones; a player's teleport lands once the destination is ready. Animation, movement physics
+// and combat visuals are left out.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,9 @@
 // Stand-in for the game's console, HUD, map and input (assembly_valheim): Terminal and Console keep
 // a command registry and run a typed line; AddString keeps the output. MessageHud, Chat and Minimap
-// keep what is shown; ZInput holds the buttons a start or test presses. Plus Utils, ZoneSystem,
-// Localization and the platform ids.
+// keep what is shown; ZInput holds the buttons a start or test presses. InventoryGui and
+// InventoryGrid move items between the player and an open container; StoreGui sells a trader's
+// goods for coins; TextsDialog shows pages; UnifiedPopup keeps popups. Plus Utils, ZoneSystem (zones
+// and save-grid sectors), Localization, settings, the save system's flags and the platform ids.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,7 @@
 // Stand-in for the game's items (assembly_valheim): ItemDrop.ItemData with its shared data, stacks
 // and custom data; Inventory with slots, stacking, weight and its binary save format; ObjectDB;
-// Container, TombStone, Piece and the building pieces the plugins name.
+// Container, TombStone, Piece, Trader with its goods, ItemStand and the building pieces the plugins
+// name.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,7 @@
 // Stand-in for the game's network layer (assembly_valheim): ZPackage writes and reads binary data,
 // ZDOs keep typed values under hashed keys, ZRpc and ZRoutedRpc deliver calls to handlers registered
-// by name on this process. A remote peer is a ZNetPeer whose calls land in its Outbox.
+// by name on this process. A remote peer is a ZNetPeer whose calls land in its Outbox. ZDOs travel
+// as a serialized package and are emptied when released.
 using System;
 using System.Collections.Generic;
 using System.IO;

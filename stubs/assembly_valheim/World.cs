@@ -1,6 +1,6 @@
 // Stand-in for the game's session objects (assembly_valheim): ZNet, ZNetView, ZNetScene, World,
-// Game and PlayerProfile, and StandInWorld, which builds a world as the game does when a server
-// starts with a local player.
+// Game and PlayerProfile (with its character file), ZSyncTransform and ZSyncAnimation, and
+// StandInWorld, which builds a world as the game does when a server starts with a local player.
 using System;
 using System.Collections.Generic;
 using System.IO;
