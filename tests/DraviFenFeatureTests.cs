@@ -146,7 +146,7 @@ namespace Tests
             ItemDrop.ItemData spear = Item("SpearFlint", "BraterelHomingMissile", 30f);
             Player.m_localPlayer.EquipItem(spear);
             StandInWorld.Frames(15);
-            Assert.True(Vector3.Distance(Wisp().transform.position, new Vector3(0f, 1.3f, 10f)) < 0.3f);
+            Assert.True(Vector3.Distance(Wisp().transform.position, new Vector3(0f, boar.m_collider.bounds.max.y + 0.8f, 10f)) < 0.3f);
 
             Player.m_localPlayer.UnequipItem(spear);
             StandInWorld.Frames(15);
