@@ -20,7 +20,8 @@ namespace Tests
         {
             Paths.SetRoot(Path.Combine(Root, "BepInEx"));
             Utils.SetSaveDataPath(Path.Combine(Root, "save"));
-            Chainloader.Load(typeof(Jotunn.Main), typeof(EpicLoot.EpicLoot), typeof(DraviFen.DraviFenPlugin));
+            Chainloader.Load(typeof(Jotunn.Main), typeof(EpicLoot.EpicLoot), typeof(StarLevelSystem.StarLevelSystem),
+            typeof(ValheimEndgame.Plugin), typeof(DraviFen.DraviFenPlugin));
         }
 
         protected Started()

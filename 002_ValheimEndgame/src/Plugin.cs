@@ -104,6 +104,7 @@ namespace ValheimEndgame
             harmony.PatchAll(typeof(FrozenHordeRewardHud));
             harmony.PatchAll(typeof(FrozenHordeEnvironment));
             harmony.PatchAll(typeof(UberOwnedAttacks));
+            harmony.PatchAll(typeof(UberAdditionalAttacks));
             harmony.PatchAll(typeof(UberElder));
             harmony.PatchAll(typeof(EikthyrVortexSlam));
             harmony.PatchAll(typeof(LightningRunner));

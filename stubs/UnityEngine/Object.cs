@@ -167,7 +167,17 @@ namespace UnityEngine
             {
                 return;
             }
-            object result = method.Invoke(target, null);
+            object result;
+            try
+            {
+                result = method.Invoke(target, null);
+            }
+            catch (TargetInvocationException error)
+            {
+                // As the engine does, an exception in a message is logged and the caller goes on.
+                Debug.LogException(error.InnerException);
+                return;
+            }
             if (result is IEnumerator routine && target is MonoBehaviour behaviour)
             {
                 behaviour.StartCoroutine(routine);
