@@ -129,10 +129,10 @@ public class ZNet : MonoBehaviour
     public static bool IsSinglePlayer => false;
     public static bool m_loadError;
 
-    /// <summary>Connects a peer as the game does: its rpc, the new-connection hook, then its peer info.</summary>
+    /// <summary>Connects a peer as the game does: its rpc, the new-connection hook, then its peer info; a client's peer is its server.</summary>
     public ZNetPeer Connect(long uid, string hostName, string playerName)
     {
-        var peer = new ZNetPeer(new StandInSocket(hostName), false) { m_uid = uid, m_hostName = hostName, m_playerName = playerName, Ready = false };
+        var peer = new ZNetPeer(new StandInSocket(hostName), !m_isServer) { m_uid = uid, m_hostName = hostName, m_playerName = playerName, Ready = false };
         peer.m_rpc.Remote = new ZRpc();
         _peers.Add(peer);
         OnNewConnection(peer);
