@@ -1,7 +1,8 @@
 // Stand-in for the Jotunn modding library, itself a plugin: its managers keep what is registered and
 // put it into the game when the game's objects wake (prefabs into ZNetScene, items and status
 // effects into ObjectDB, pieces into their piece table, commands into the console), and raise the
-// vanilla-available events as the real library does. Custom RPCs ride on the game's routed RPCs.
+// vanilla-available events as the real library does (a handler that throws is logged, the next still
+// runs). Custom RPCs ride on the game's routed RPCs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -69,6 +70,27 @@ namespace Jotunn
 
 namespace Jotunn
 {
+    /// <summary>Raises a library event: each handler in turn; one that throws is logged and the rest still run.</summary>
+    internal static class Events
+    {
+        private static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(Main.ModName);
+
+        internal static void Raise(Action handlers, string name)
+        {
+            foreach (Action handler in handlers?.GetInvocationList() ?? new Delegate[0])
+            {
+                try
+                {
+                    handler();
+                }
+                catch (Exception error)
+                {
+                    Log.LogWarning("Exception thrown at event " + name + " in " + handler.Method.DeclaringType + "." + handler.Method.Name + ": " + error.Message);
+                }
+            }
+        }
+    }
+
     /// <summary>
     /// Mock references: an asset bundle names a game object it needs as "JVLmock_name"; fixing an
     /// object's references swaps each mock for the game's own prefab of that name.
@@ -494,10 +516,10 @@ namespace Jotunn.Managers
             if (!_vanillaRaised)
             {
                 _vanillaRaised = true;
-                OnVanillaPrefabsAvailable?.Invoke();
+                Events.Raise(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
             }
         }
-        internal static void RaiseRegistered() => OnPrefabsRegistered?.Invoke();
+        internal static void RaiseRegistered() => Events.Raise(OnPrefabsRegistered, nameof(OnPrefabsRegistered));
 
         /// <summary>Inactive holder for made prefabs, so their behaviours never run.</summary>
         internal GameObject Container
@@ -673,7 +695,7 @@ namespace Jotunn.Managers
 
         internal void Register(ObjectDB db)
         {
-            OnVanillaItemsAvailable?.Invoke();
+            Events.Raise(OnVanillaItemsAvailable, nameof(OnVanillaItemsAvailable));
             foreach (CustomItem item in _items)
             {
                 if (!db.m_items.Contains(item.ItemPrefab))
@@ -704,7 +726,7 @@ namespace Jotunn.Managers
             }
         }
 
-        internal void RaiseRegistered() => OnItemsRegistered?.Invoke();
+        internal void RaiseRegistered() => Events.Raise(OnItemsRegistered, nameof(OnItemsRegistered));
     }
 
     public class PieceManager
@@ -754,7 +776,7 @@ namespace Jotunn.Managers
                 }
                 PrefabManager.Instance.RegisterToZNetScene(piece.PiecePrefab);
             }
-            OnPiecesRegistered?.Invoke();
+            Events.Raise(OnPiecesRegistered, nameof(OnPiecesRegistered));
         }
     }
 
@@ -774,25 +796,35 @@ namespace Jotunn.Managers
         private readonly List<CustomLocation> _locations = new List<CustomLocation>();
         private GameObject _container;
 
-        internal static void RaiseVanillaLocations() => OnVanillaLocationsAvailable?.Invoke();
+        internal static void RaiseVanillaLocations() => Events.Raise(OnVanillaLocationsAvailable, nameof(OnVanillaLocationsAvailable));
+
+        /// <summary>Inactive holder for made locations, so their behaviours never run.</summary>
+        private GameObject Holder
+        {
+            get
+            {
+                if (_container == null)
+                {
+                    _container = new GameObject("Locations");
+                    _container.SetActive(false);
+                }
+                return _container;
+            }
+        }
 
         public GameObject CreateLocationContainer(string name)
         {
-            if (_container == null)
-            {
-                _container = new GameObject("Locations");
-                _container.SetActive(false);
-            }
             var container = new GameObject(name);
-            container.transform.SetParent(_container.transform, false);
+            container.transform.SetParent(Holder.transform, false);
             return container;
         }
 
+        /// <summary>Copies a location prefab into the inactive holder and returns the copy.</summary>
         public GameObject CreateLocationContainer(GameObject gameObject)
         {
-            GameObject container = CreateLocationContainer(gameObject.name);
-            Object.Instantiate(gameObject, container.transform).name = gameObject.name;
-            return container;
+            GameObject copy = Object.Instantiate(gameObject, Holder.transform);
+            copy.name = gameObject.name;
+            return copy;
         }
 
         public bool AddCustomLocation(CustomLocation customLocation)

@@ -647,8 +647,10 @@ namespace UnityEngine
     public class AnimationClip : Object { public float length { get; set; } }
     public class Animation : Behaviour { public bool Play() => true; public bool Play(string name) => true; public void Stop() { } public bool isPlaying => false; }
 
+    /// <summary>A loaded sound; as the engine's loaded assets, Resources finds it by type.</summary>
     public class AudioClip : Object
     {
+        public AudioClip() { Engine.Track(this); }
         public float length { get; set; }
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, length = lengthSamples / (float)frequency };
     }

@@ -188,13 +188,17 @@ namespace UnityEngine
     /// <summary>
     /// An asset bundle read from a placeholder file: each line "Name" or "Name: Component, Component"
     /// names a blank asset the code loads. A line "Name/child" adds a child object to that asset.
+    /// A line "Name/child.Component.member = value" sets a value the code checks: a number, a word
+    /// or an enum name, or for an object field the bundle's assets of those names (commas between).
+    /// Components are found in UnityEngine and then in the loaded assemblies (the game's, a mod's).
     /// </summary>
     public class AssetBundle : Object
     {
         private static readonly List<AssetBundle> Loaded = new List<AssetBundle>();
         private readonly Dictionary<string, Object> _assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
-        public static Func<string, Type> ComponentResolver { get; set; } = name => Type.GetType("UnityEngine." + name + ", UnityEngine");
+        public static Func<string, Type> ComponentResolver { get; set; } = name => Type.GetType("UnityEngine." + name + ", UnityEngine")
+            ?? AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(name, false)).FirstOrDefault(type => type != null && typeof(Component).IsAssignableFrom(type));
 
         public static AssetBundle LoadFromMemory(byte[] binary) => LoadFromStream(new MemoryStream(binary));
 
@@ -222,18 +226,24 @@ namespace UnityEngine
                     bundle.name = line.Substring(5).Trim();
                     continue;
                 }
+                if (line.Contains("="))
+                {
+                    bundle.SetValue(line);
+                    continue;
+                }
                 string[] parts = line.Split(new[] { ':' }, 2);
                 string path = parts[0].Trim();
                 string[] components = parts.Length > 1 ? parts[1].Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray() : new string[0];
                 string[] names = path.Split('/');
                 string kind = components.FirstOrDefault() ?? "";
-                if (names.Length == 1 && (kind == "Sprite" || kind == "Texture2D" || kind == "Material" || kind == "AudioClip" || kind == "Mesh" || kind == "Shader"))
+                if (names.Length == 1 && (kind == "Sprite" || kind == "Texture2D" || kind == "Material" || kind == "AudioClip" || kind == "Mesh" || kind == "Shader" || kind == "RuntimeAnimatorController"))
                 {
                     Object asset = kind == "Sprite" ? Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)
                         : kind == "Texture2D" ? new Texture2D(4, 4)
                         : kind == "Material" ? new Material((Shader)null)
                         : kind == "AudioClip" ? new AudioClip()
                         : kind == "Mesh" ? new Mesh()
+                        : kind == "RuntimeAnimatorController" ? new RuntimeAnimatorController()
                         : (Object)new Shader();
                     asset.name = path;
                     bundle._assets[path] = asset;
@@ -274,6 +284,71 @@ namespace UnityEngine
             }
             Loaded.Add(bundle);
             return bundle;
+        }
+
+        /// <summary>Sets "Name/child.Component.member.member = value" on an asset read before it.</summary>
+        private void SetValue(string line)
+        {
+            string[] sides = line.Split(new[] { '=' }, 2);
+            string[] members = sides[0].Trim().Split('.');
+            // A component of the project's own is named with its namespace: "Ns.Component.member".
+            int first = 2;
+            Type component = ComponentResolver(members[1]);
+            for (; component == null; first++)
+            {
+                component = ComponentResolver(string.Join(".", members, 1, first));
+            }
+            object target = Find(members[0]).GetComponent(component);
+            for (int i = first; i < members.Length; i++)
+            {
+                var field = target.GetType().GetField(members[i]);
+                var property = field == null ? target.GetType().GetProperty(members[i]) : null;
+                Type type = field?.FieldType ?? property.PropertyType;
+                if (i < members.Length - 1)
+                {
+                    target = field != null ? field.GetValue(target) : property.GetValue(target);
+                    continue;
+                }
+                string text = sides[1].Trim();
+                object value = type.IsArray && typeof(Object).IsAssignableFrom(type.GetElementType())
+                    ? ToArray(type.GetElementType(), text.Split(',').Select(name => Asset(name.Trim(), type.GetElementType())))
+                    : typeof(Object).IsAssignableFrom(type) ? Asset(text, type)
+                    : type.IsEnum ? Enum.Parse(type, text)
+                    : Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+                if (field != null)
+                {
+                    field.SetValue(target, value);
+                }
+                else
+                {
+                    property.SetValue(target, value);
+                }
+            }
+        }
+
+        /// <summary>An asset of the bundle, or one of its objects by path ("Name/child"), as the type asked.</summary>
+        private Object Asset(string path, Type type) =>
+            typeof(Component).IsAssignableFrom(type) ? Find(path).GetComponent(type)
+            : path.Contains("/") ? Find(path)
+            : _assets[path];
+
+        private GameObject Find(string path)
+        {
+            string[] names = path.Split('/');
+            Transform transform = ((GameObject)_assets[names[0]]).transform;
+            for (int i = 1; i < names.Length; i++)
+            {
+                transform = transform.Find(names[i]);
+            }
+            return transform.gameObject;
+        }
+
+        private static Array ToArray(Type element, IEnumerable<Object> assets)
+        {
+            Object[] list = assets.ToArray();
+            Array array = Array.CreateInstance(element, list.Length);
+            Array.Copy(list, array, list.Length);
+            return array;
         }
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.ToList();

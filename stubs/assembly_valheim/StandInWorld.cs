@@ -1,7 +1,8 @@
 // Stand-in for the game's own start of a world: the game's prefabs are blank placeholders (only the
 // components the plugins read), made once per process as the game loads its assets once; each world
-// start builds ZNet with a world, ZNetScene and ObjectDB over those prefabs, the zone system, HUD,
-// console, map and inventory screen, and spawns the local player with a hammer.
+// start builds ZNet with a world (the server loads it), ZNetScene and ObjectDB over those prefabs,
+// the music manager, the zone system, HUD, console, map and inventory screen, and spawns the local
+// player with a hammer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -87,6 +88,7 @@ public static class StandInWorld
             Prefab("Cart", typeof(ZNetView), typeof(Piece), typeof(Vagon)),
             Prefab("demister_ball", typeof(ZNetView)),
         };
+        LoadEndgameAssets(items, prefabs, guardStone);
         prefabs.AddRange(items);
         // The ship and the cart are hammer pieces; a ship's hover text comes from its controls, a child.
         GameObject karve = prefabs.Single(p => p.name == "Karve");
@@ -95,6 +97,96 @@ public static class StandInWorld
         pieceTable.m_pieces.Add(prefabs.Single(p => p.name == "Cart"));
         _items = items;
         _scenePrefabs = prefabs;
+    }
+
+    /// <summary>Makes the children of a path under a prefab; the last one gets the components.</summary>
+    private static GameObject Child(GameObject prefab, string path, params Type[] components)
+    {
+        Transform parent = prefab.transform;
+        foreach (string part in path.Split('/'))
+        {
+            Transform child = parent.Find(part) ?? new GameObject(part).transform;
+            child.SetParent(parent, false);
+            parent = child;
+        }
+        foreach (Type type in components)
+        {
+            parent.gameObject.AddComponent(type);
+        }
+        return parent.gameObject;
+    }
+
+    /// <summary>
+    /// The game's prefabs that Valheim Endgame clones or looks up when the game's prefabs and
+    /// locations become available, with only the components, children and values it reads.
+    /// </summary>
+    private static void LoadEndgameAssets(List<GameObject> items, List<GameObject> prefabs, GameObject guardStone)
+    {
+        foreach (string name in new[] { "DvergrKey", "DvergrKeyFragment", "Crystal", "SurtlingCore", "FreezeGland", "Feathers" })
+        {
+            items.Add(Item(name, "$item_" + name.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 1f));
+        }
+        // A totem shows a trophy's "attach" visual, sized by its mesh.
+        foreach (string name in new[] { "TrophyEikthyr", "TrophyTheElder", "TrophyBonemass", "TrophyDragonQueen", "TrophyGoblinKing", "TrophySeekerQueen",
+            "TrophyFader", "TrophySkeleton", "TrophyHare", "TrophyGoblinBrute", "TrophyDvergr", "TrophyTick",
+            "TrophySGolem", "TrophyCultist_Hildir", "TrophyCharredMage", "TrophySurtling", "TrophyFenring", "TrophySeekerBrute" })
+        {
+            GameObject trophy = Item(name, "$item_" + name.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Trophy, 20, 1f);
+            Child(trophy, "attach", typeof(MeshRenderer)).GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, Vector3.one * 0.5f);
+            items.Add(trophy);
+        }
+        foreach (string name in new[] { "Eikthyr_antler", "dragon_spit_shotgun" })
+        {
+            items.Add(Item(name, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1f));
+        }
+        foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "Neck", "TentaRoot",
+            "staff_greenroots_tentaroot", "SeekerBrood", "Seeker", "Blob", "BlobElite", "Hatchling", "Tick", "Charred_Melee_Fader", "Charred_Archer_Fader" })
+        {
+            prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI)));
+        }
+        GameObject ragdoll = Prefab("eikthyr_ragdoll", typeof(ZNetView), typeof(Ragdoll));
+        prefabs.Single(p => p.name == "Eikthyr").GetComponent<Humanoid>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
+        prefabs.Add(ragdoll);
+        foreach (string name in new[] { "fx_fireskeleton_nova", "fx_fenring_icenova", "staff_fireball_projectile", "fx_fireball_staff_explosion",
+            "staff_iceshard_projectile", "fx_iceshard_hit", "Mistile", "fx_DvergerMage_Mistile_attack", "fx_eikthyr_stomp", "vfx_mistlands_mist",
+            "DvergerStaffFire_clusterbomb_aoe", "SeekerEgg" })
+        {
+            prefabs.Add(Prefab(name));
+        }
+        prefabs.Add(Prefab("skeleton_firenova_aoe", typeof(Aoe)));
+        prefabs.Add(Prefab("FenringIceNova_aoe", typeof(Aoe)));
+        GameObject fireHit = Prefab("fx_DvergerMage_Fire_hit");
+        Child(fireHit, "sfx");
+        prefabs.Add(fireHit);
+        prefabs.Add(Prefab("Rock_3", typeof(MeshRenderer)));
+        prefabs.Add(Prefab("piece_trap_troll", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Trap)));
+        prefabs.Add(Prefab("piece_Charred_Balista", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Turret)));
+        prefabs.Add(Prefab("piece_groundtorch_blue", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Fireplace)));
+        GameObject marble = Prefab("blackmarble_1x1", typeof(ZNetView), typeof(MeshRenderer));
+        marble.GetComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "blackmarble" };
+        prefabs.Add(marble);
+        GameObject demister = Prefab("dverger_demister_large");
+        Child(demister, "_enabled/energy", typeof(ParticleSystem));
+        Child(demister, "_enabled/sparcs_front", typeof(ParticleSystem));
+        prefabs.Add(demister);
+        // The ward's range ring is made of segments.
+        GameObject segment = Prefab("AreaMarkerSegment", typeof(MeshRenderer));
+        segment.GetComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "AreaMarker" };
+        Child(guardStone, "AreaMarker", typeof(CircleProjector)).GetComponent<CircleProjector>().m_prefab = segment;
+        prefabs.Add(Prefab("dungeon_queen_door", typeof(ZNetView), typeof(Door)));
+        prefabs.Add(Prefab("RuneStone_Mistlands_bosshint", typeof(RuneStone)));
+        GameObject portal = Prefab("portal_wood", typeof(ZNetView));
+        Child(portal, "_target_found_red/SFX", typeof(AudioSource));
+        prefabs.Add(portal);
+        foreach (string path in new[] { "offeraltar_deer/altar", "goblinking_totemholder/socket" })
+        {
+            string[] names = path.Split('/');
+            GameObject holder = Prefab(names[0]);
+            Child(holder, names[1], typeof(MeshFilter), typeof(MeshRenderer)).GetComponent<MeshFilter>().sharedMesh = new Mesh { name = names[1], vertices = new Vector3[3] };
+            prefabs.Add(holder);
+        }
+        // Music the game streams by name.
+        new AudioClip { name = "Ashland - Fortress" };
     }
 
     /// <summary>Starts a world named "standin"; worldUid keeps a world's identity across restarts.</summary>
@@ -125,7 +217,7 @@ public static class StandInWorld
         scene.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(_scenePrefabs);
         scene.SetActive(true);
 
-        foreach (Type type in new[] { typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Hud), typeof(Console), typeof(Chat) })
+        foreach (Type type in new[] { typeof(MusicMan), typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Console), typeof(Chat) })
         {
             GameObject go = new GameObject(type.Name);
             go.transform.SetParent(_root.transform, false);
@@ -133,11 +225,26 @@ public static class StandInWorld
         }
         Minimap.instance.m_largeRoot = new GameObject("large", typeof(RectTransform));
         Minimap.instance.m_largeRoot.transform.SetParent(Minimap.instance.transform, false);
+        BuildHud();
         BuildInventoryGui();
         SpawnLocalPlayer(Vector3.zero);
     }
 
     private const string Jotunn_HammerTable = "_HammerPieceTable";
+
+    /// <summary>The HUD as the game's prefab holds it: its fields are set before it wakes.</summary>
+    private static void BuildHud()
+    {
+        GameObject go = new GameObject("Hud");
+        go.SetActive(false);
+        go.transform.SetParent(_root.transform, false);
+        Hud hud = go.AddComponent<Hud>();
+        hud.m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+        hud.m_rootObject.transform.SetParent(go.transform, false);
+        hud.m_healthText = new GameObject("HealthText", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        hud.m_healthText.transform.SetParent(hud.m_rootObject.transform, false);
+        go.SetActive(true);
+    }
 
     private static void BuildInventoryGui()
     {
