@@ -188,8 +188,8 @@ namespace UnityEngine
     /// <summary>
     /// An asset bundle read from a placeholder file: each line "Name" or "Name: Component, Component"
     /// names a blank asset the code loads. A line "Name/child" adds a child object to that asset.
-    /// A line "Name/child.Component.member = value" sets a value the code checks: a number, a word
-    /// or an enum name, or for an object field the bundle's assets of those names (commas between).
+    /// A line "Name/child.Component.field.field = value" sets a reference the code checks to the
+    /// bundle's asset of that name or its object at that path (for a list, names with commas between).
     /// Components are found in UnityEngine and then in the loaded assemblies (the game's, a mod's).
     /// </summary>
     public class AssetBundle : Object
@@ -286,12 +286,12 @@ namespace UnityEngine
             return bundle;
         }
 
-        /// <summary>Sets "Name/child.Component.member.member = value" on an asset read before it.</summary>
+        /// <summary>Sets "Name/child.Component.field.field = value" on an asset read before it.</summary>
         private void SetValue(string line)
         {
             string[] sides = line.Split(new[] { '=' }, 2);
             string[] members = sides[0].Trim().Split('.');
-            // A component of the project's own is named with its namespace: "Ns.Component.member".
+            // A component of the project's own is named with its namespace: "Ns.Component.field".
             int first = 2;
             Type component = ComponentResolver(members[1]);
             for (; component == null; first++)
@@ -299,38 +299,20 @@ namespace UnityEngine
                 component = ComponentResolver(string.Join(".", members, 1, first));
             }
             object target = Find(members[0]).GetComponent(component);
-            for (int i = first; i < members.Length; i++)
+            for (int i = first; i < members.Length - 1; i++)
             {
-                var field = target.GetType().GetField(members[i]);
-                var property = field == null ? target.GetType().GetProperty(members[i]) : null;
-                Type type = field?.FieldType ?? property.PropertyType;
-                if (i < members.Length - 1)
-                {
-                    target = field != null ? field.GetValue(target) : property.GetValue(target);
-                    continue;
-                }
-                string text = sides[1].Trim();
-                object value = type.IsArray && typeof(Object).IsAssignableFrom(type.GetElementType())
-                    ? ToArray(type.GetElementType(), text.Split(',').Select(name => Asset(name.Trim(), type.GetElementType())))
-                    : typeof(Object).IsAssignableFrom(type) ? Asset(text, type)
-                    : type.IsEnum ? Enum.Parse(type, text)
-                    : Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
-                if (field != null)
-                {
-                    field.SetValue(target, value);
-                }
-                else
-                {
-                    property.SetValue(target, value);
-                }
+                target = target.GetType().GetField(members[i]).GetValue(target);
             }
+            var field = target.GetType().GetField(members[members.Length - 1]);
+            string text = sides[1].Trim();
+            field.SetValue(target, field.FieldType.IsArray
+                ? ToArray(field.FieldType.GetElementType(), text.Split(',').Select(name => Asset(name.Trim(), field.FieldType.GetElementType())))
+                : Asset(text, field.FieldType));
         }
 
-        /// <summary>An asset of the bundle, or one of its objects by path ("Name/child"), as the type asked.</summary>
+        /// <summary>An asset of the bundle, or for a component the one on its object at that path ("Name/child").</summary>
         private Object Asset(string path, Type type) =>
-            typeof(Component).IsAssignableFrom(type) ? Find(path).GetComponent(type)
-            : path.Contains("/") ? Find(path)
-            : _assets[path];
+            typeof(Component).IsAssignableFrom(type) ? Find(path).GetComponent(type) : _assets[path];
 
         private GameObject Find(string path)
         {

@@ -162,7 +162,7 @@ public static class StandInWorld
         prefabs.Add(Prefab("piece_trap_troll", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Trap)));
         prefabs.Add(Prefab("piece_Charred_Balista", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Turret)));
         prefabs.Add(Prefab("piece_groundtorch_blue", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Fireplace)));
-        GameObject marble = Prefab("blackmarble_1x1", typeof(ZNetView), typeof(MeshRenderer));
+        GameObject marble = Prefab("blackmarble_1x1", typeof(MeshRenderer));
         marble.GetComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "blackmarble" };
         prefabs.Add(marble);
         GameObject demister = Prefab("dverger_demister_large");
@@ -175,7 +175,7 @@ public static class StandInWorld
         Child(guardStone, "AreaMarker", typeof(CircleProjector)).GetComponent<CircleProjector>().m_prefab = segment;
         prefabs.Add(Prefab("dungeon_queen_door", typeof(ZNetView), typeof(Door)));
         prefabs.Add(Prefab("RuneStone_Mistlands_bosshint", typeof(RuneStone)));
-        GameObject portal = Prefab("portal_wood", typeof(ZNetView));
+        GameObject portal = Prefab("portal_wood");
         Child(portal, "_target_found_red/SFX", typeof(AudioSource));
         prefabs.Add(portal);
         foreach (string path in new[] { "offeraltar_deer/altar", "goblinking_totemholder/socket" })
