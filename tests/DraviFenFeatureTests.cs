@@ -177,31 +177,41 @@ namespace Tests
             dialog.Description = dialog.gameObject.AddComponent<Text>();
             dialog.Icon = dialog.gameObject.AddComponent<Image>();
             Behaviour[] parts = { dialog.NameText, dialog.Description, dialog.Icon };
-            Chainloader.PluginInfos["melravex.ValheimEndgame"] = new PluginInfo();
+            // The loader started Valheim Endgame before DraviFen, so the start took this branch.
+            Assert.Equal(new[] { "Show" }, PatchedByCompatibility().Select(m => m.Name));
+            Array.ForEach(parts, p => p.enabled = false);
+            dialog.Show(Item("Bow"));
+            Assert.All(parts, p => Assert.True(p.enabled));
             try
             {
-                Compatibility("Initialize");
-                Assert.Equal(new[] { "Show" }, PatchedByCompatibility().Select(m => m.Name));
+                Compatibility("Shutdown");
+                Assert.Empty(PatchedByCompatibility());
                 Array.ForEach(parts, p => p.enabled = false);
                 dialog.Show(Item("Bow"));
-                Assert.All(parts, p => Assert.True(p.enabled));
+                Assert.All(parts, p => Assert.False(p.enabled));
             }
             finally
             {
-                Chainloader.PluginInfos.Remove("melravex.ValheimEndgame");
-                Compatibility("Shutdown");
+                Compatibility("Initialize");
             }
-            Assert.Empty(PatchedByCompatibility());
-            Array.ForEach(parts, p => p.enabled = false);
-            dialog.Show(Item("Bow"));
-            Assert.All(parts, p => Assert.False(p.enabled));
         }
 
         [Fact]
         public void WithoutEndgameEpicLootIsLeftUnpatched()
         {
-            Compatibility("Initialize");
-            Assert.Empty(PatchedByCompatibility());
+            PluginInfo endgame = Chainloader.PluginInfos["melravex.ValheimEndgame"];
+            Chainloader.PluginInfos.Remove("melravex.ValheimEndgame");
+            try
+            {
+                Compatibility("Shutdown");
+                Compatibility("Initialize");
+                Assert.Empty(PatchedByCompatibility());
+            }
+            finally
+            {
+                Chainloader.PluginInfos["melravex.ValheimEndgame"] = endgame;
+                Compatibility("Initialize");
+            }
         }
     }
 }
