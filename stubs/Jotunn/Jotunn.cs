@@ -807,6 +807,7 @@ namespace Jotunn.Managers
                 {
                     _container = new GameObject("Locations");
                     _container.SetActive(false);
+                    Object.DontDestroyOnLoad(_container);
                 }
                 return _container;
             }

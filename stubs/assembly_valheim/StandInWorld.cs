@@ -175,6 +175,8 @@ public static class StandInWorld
         Child(guardStone, "AreaMarker", typeof(CircleProjector)).GetComponent<CircleProjector>().m_prefab = segment;
         prefabs.Add(Prefab("dungeon_queen_door", typeof(ZNetView), typeof(Door)));
         prefabs.Add(Prefab("RuneStone_Mistlands_bosshint", typeof(RuneStone)));
+        // A placed location is a proxy network object holding the location's hash; the map room altar reads it.
+        prefabs.Add(Prefab("LocationProxy", typeof(ZNetView), typeof(LocationProxy)));
         GameObject portal = Prefab("portal_wood");
         Child(portal, "_target_found_red/SFX", typeof(AudioSource));
         prefabs.Add(portal);
@@ -270,6 +272,31 @@ public static class StandInWorld
         gui.m_tabCraft = Button("TabCraft", gui.m_crafting);
         gui.m_recipeListScroll = new GameObject("RecipeListScroll", typeof(RectTransform)).AddComponent<Scrollbar>();
         gui.m_recipeListScroll.transform.SetParent(gui.m_crafting, false);
+        BuildCraftingParts(gui);
+    }
+
+    /// <summary>
+    /// The crafting panel's artwork, titles, the player grid's slot element and the recipe row, which
+    /// the altar panel copies.
+    /// </summary>
+    private static void BuildCraftingParts(InventoryGui gui)
+    {
+        Child(gui.m_crafting.gameObject, "Decription/requirements/res_bkg", typeof(RectTransform), typeof(Image));
+        foreach (Image image in gui.m_crafting.GetComponentsInChildren<Image>(true))
+        {
+            image.sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+        }
+        gui.m_craftingStationName = Child(gui.m_crafting.gameObject, "StationName", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        gui.m_recipeName = Child(gui.m_crafting.gameObject, "RecipeName", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        GameObject templates = Child(gui.gameObject, "Templates");
+        templates.SetActive(false);
+        GameObject element = Child(templates, "InventoryElement", typeof(RectTransform), typeof(UITooltip), typeof(UIInputHandler));
+        Child(element, "icon", typeof(RectTransform), typeof(Image));
+        gui.m_playerGrid = Child(gui.gameObject, "PlayerGrid", typeof(InventoryGrid)).GetComponent<InventoryGrid>();
+        gui.m_playerGrid.m_elementPrefab = element;
+        gui.m_recipeElementPrefab = Child(templates, "RecipeElement", typeof(RectTransform), typeof(Button));
+        Child(gui.m_recipeElementPrefab, "icon", typeof(RectTransform), typeof(Image));
+        Child(gui.m_recipeElementPrefab, "name", typeof(RectTransform), typeof(TextMeshProUGUI));
     }
 
     private static Button Button(string name, Transform parent)
