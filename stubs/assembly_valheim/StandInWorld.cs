@@ -84,6 +84,7 @@ public static class StandInWorld
         {
             player, tombstone, guardStone, workbench,
             Prefab("Haldor", typeof(ZNetView), typeof(Trader), typeof(CapsuleCollider)),
+            Prefab("LocationProxy", typeof(ZNetView), typeof(LocationProxy)),
             Prefab("Karve", typeof(ZNetView), typeof(Piece), typeof(Ship)),
             Prefab("Cart", typeof(ZNetView), typeof(Piece), typeof(Vagon)),
             Prefab("demister_ball", typeof(ZNetView)),
@@ -122,7 +123,7 @@ public static class StandInWorld
     /// </summary>
     private static void LoadEndgameAssets(List<GameObject> items, List<GameObject> prefabs, GameObject guardStone)
     {
-        foreach (string name in new[] { "DvergrKey", "DvergrKeyFragment", "Crystal", "SurtlingCore", "FreezeGland", "Feathers" })
+        foreach (string name in new[] { "DvergrKey", "DvergrKeyFragment", "Crystal", "SurtlingCore", "FreezeGland", "Feathers", "Upgrader0Weapon", "Upgrader0Armor" })
         {
             items.Add(Item(name, "$item_" + name.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Material, 50, 1f));
         }
@@ -227,6 +228,8 @@ public static class StandInWorld
         Minimap.instance.m_largeRoot.transform.SetParent(Minimap.instance.transform, false);
         BuildHud();
         BuildInventoryGui();
+        BuildStoreGui();
+        BuildTextsDialog();
         SpawnLocalPlayer(Vector3.zero);
     }
 
@@ -270,6 +273,67 @@ public static class StandInWorld
         gui.m_tabCraft = Button("TabCraft", gui.m_crafting);
         gui.m_recipeListScroll = new GameObject("RecipeListScroll", typeof(RectTransform)).AddComponent<Scrollbar>();
         gui.m_recipeListScroll.transform.SetParent(gui.m_crafting, false);
+    }
+
+    /// <summary>
+    /// The shop window, closed: its heading, the goods list (a scroll area with a background and a
+    /// row template: icon, name, price with its coin icon, selection frame, tooltip), the buy and
+    /// sell buttons and the coin item prices are paid in.
+    /// </summary>
+    private static void BuildStoreGui()
+    {
+        GameObject go = new GameObject("Store", typeof(RectTransform));
+        go.SetActive(false);
+        go.transform.SetParent(_root.transform, false);
+        StoreGui store = go.AddComponent<StoreGui>();
+        store.m_rootPanel = new GameObject("StorePanel", typeof(RectTransform), typeof(Image));
+        store.m_rootPanel.transform.SetParent(go.transform, false);
+        store.m_rootPanel.GetComponent<Image>().sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+        ((RectTransform)store.m_rootPanel.transform).sizeDelta = new Vector2(500, 600);
+        GameObject heading = new GameObject("topic", typeof(RectTransform));
+        heading.transform.SetParent(store.m_rootPanel.transform, false);
+        heading.AddComponent<TextMeshProUGUI>().text = "$store_topic";
+        GameObject list = new GameObject("ItemList", typeof(RectTransform), typeof(Image), typeof(ScrollRect));
+        list.transform.SetParent(store.m_rootPanel.transform, false);
+        ((RectTransform)list.transform).sizeDelta = new Vector2(300, 400);
+        store.m_listRoot = (RectTransform)new GameObject("ListRoot", typeof(RectTransform)).transform;
+        store.m_listRoot.SetParent(list.transform, false);
+        list.GetComponent<ScrollRect>().verticalScrollbar = new GameObject("Scrollbar", typeof(RectTransform)).AddComponent<Scrollbar>();
+        list.GetComponent<ScrollRect>().verticalScrollbar.transform.SetParent(list.transform, false);
+        store.m_listElement = new GameObject("ItemElement", typeof(RectTransform), typeof(Image), typeof(UITooltip));
+        store.m_listElement.transform.SetParent(go.transform, false);
+        store.m_listElement.SetActive(false);
+        store.m_listElement.AddComponent<Button>();
+        foreach (string name in new[] { "icon", "coin icon", "selected" })
+        {
+            new GameObject(name, typeof(RectTransform), typeof(Image)).transform.SetParent(store.m_listElement.transform, false);
+        }
+        foreach (string name in new[] { "name", "price" })
+        {
+            GameObject text = new GameObject(name, typeof(RectTransform));
+            text.transform.SetParent(store.m_listElement.transform, false);
+            text.AddComponent<TextMeshProUGUI>();
+        }
+        store.m_buyButton = Button("BuyButton", store.m_rootPanel.transform);
+        store.m_buyButton.gameObject.AddComponent<UITooltip>();
+        store.m_sellButton = Button("SellButton", store.m_rootPanel.transform);
+        store.m_tooltipAnchor = (RectTransform)store.m_rootPanel.transform;
+        store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+        store.m_rootPanel.SetActive(false);
+        go.SetActive(true);
+    }
+
+    /// <summary>The texts window (the compendium): its text area inside the frame.</summary>
+    private static void BuildTextsDialog()
+    {
+        GameObject go = new GameObject("TextsDialog", typeof(RectTransform));
+        go.transform.SetParent(_root.transform, false);
+        TextsDialog dialog = go.AddComponent<TextsDialog>();
+        GameObject area = new GameObject("TextArea", typeof(RectTransform), typeof(ScrollRect));
+        area.transform.SetParent(new GameObject("Texts_frame", typeof(RectTransform)).transform, false);
+        area.transform.parent.SetParent(go.transform, false);
+        dialog.m_textArea = new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        dialog.m_textArea.transform.SetParent(area.transform, false);
     }
 
     private static Button Button(string name, Transform parent)
