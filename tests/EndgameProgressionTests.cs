@@ -7,7 +7,9 @@ using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using ValheimEndgame;
 using Xunit;
+using YamlDotNet.Serialization;
 
 namespace Tests
 {
@@ -31,7 +33,7 @@ namespace Tests
             wrapper.SetPos(0);
             peer.Outbox.Clear();
             ZRoutedRpc.instance.Receive(peer.m_uid, "JotunnRPC_" + rpc, wrapper);
-            StandInWorld.Frames(15);
+            StandInWorld.Frames(30);
             return peer.Outbox.Where(call => call.Key == "JotunnRPC_" + rpc).Select(call => call.Value.ReadPackage()).LastOrDefault();
         }
 
@@ -60,6 +62,16 @@ namespace Tests
             StoreGui.instance.BuySelectedItem();
         }
 
+        private static string Board(ZPackage board)
+        {
+            string text = board.ReadString();
+            for (int rows = board.ReadInt(); rows > 0; rows--)
+            {
+                text += " " + board.ReadLong() + ":" + board.ReadString() + ":" + Enumerable.Range(0, 15).Sum(_ => board.ReadLong()) + ":" + board.ReadInt();
+            }
+            return text;
+        }
+
         private static string Message(string reply) => Regex.Match(reply, @"\nmessage: (.*)").Groups[1].Value;
 
         [Fact]
@@ -79,6 +91,7 @@ namespace Tests
                 Assert.Equal("Progress tier must be 0–15.", Message(Quest(peer, "setProgress", 16)));
                 Assert.Equal("Progress tier set to 3.", Message(Quest(peer, "setProgress", 3)));
                 Assert.Equal("Complete this tier before claiming its reward.", Message(Quest(peer, "claim", 4)));
+                Assert.Equal("This encounter reward is unavailable or already claimed.", Message(Quest(peer, "encounter", 0, Guid.NewGuid().ToString("N"))));
                 string claim = Quest(peer, "claim", 3);
                 string transaction = Regex.Match(claim, @"transaction: (\w{32})").Groups[1].Value;
                 Assert.Contains("prefab: ve_tablet_tier04", claim);
@@ -147,6 +160,113 @@ namespace Tests
             Buy(goods.First(item => item.m_prefab?.name == "Upgrader0Weapon"));
             Assert.Equal(1, Count("Upgrader0Weapon"));
             Assert.Equal(0, Count("ve_frost_shards"));
+            StoreGui.instance.Hide();
+        }
+
+        [Fact]
+        public void TheLeaderboardKeepsItsPlayersAcrossARestartAndCountsNoRunItCannotReward()
+        {
+            StandInWorld.Start(9103);
+            ZNetPeer peer = Join(81, "peer.host", 6006);
+            StandInWorld.Frames();
+            // The roster pass saves the players and sends the peer its own progress.
+            ZPackage progress = peer.Outbox.Last(call => call.Key == "JotunnRPC_PersonalProgress").Value.ReadPackage();
+            Assert.Equal(6006L, progress.ReadLong());
+            Assert.Equal(0L, Enumerable.Range(0, 15).Sum(_ => progress.ReadLong()));
+
+            // A completed map room run is refused when its reward cannot be rolled: here Epic Loot lists no
+            // legendary set for the set rune reward, and no room loads to give the next-tier tablet a theme.
+            string run = Guid.NewGuid().ToString("N");
+            ZDO room = ZDOMan.instance.CreateNewZDO(Vector3.zero, "LocationProxy".GetStableHashCode());
+            room.Set(ZDOVars.s_location, "MWL_MapRoom1".GetStableHashCode());
+            room.Set("VE_Room_RunId", run);
+            room.Set("VE_Room_Tier", 3);
+            room.Set("VE_Room_CompletedAt", DateTime.UtcNow.Ticks);
+            room.Set("VE_Room_CompletionPlayers", "- Id: 6006\n  Name: Peer81\n");
+            room.Set("VE_Room_Definition", new Serializer().Serialize(Plugin.Instance.Catalog.Resolve(3)));
+            room.Set("VE_Room_Effects", new Serializer().Serialize(new TabletEffects()));
+            foreach (string claimed in new[] { "not-a-run", Guid.NewGuid().ToString("N"), run })
+            {
+                var completion = new ZPackage();
+                completion.Write(room.m_uid);
+                completion.Write(claimed);
+                Assert.Null(Call(peer, "EncounterCompletion", completion));
+            }
+            Assert.Contains("completed: []", Quest(peer, "status"));
+            Assert.Equal(" 6006:Peer81:0:0 1001:Tester:0:0", Board(Call(peer, "Leaderboard", new ZPackage())));
+
+            StandInWorld.Stop();
+            StandInWorld.Start(9103);
+            ZPackage board = Call(Join(82, "other.host", 6007), "Leaderboard", new ZPackage());
+            Assert.StartsWith(" 6006:Peer81:0:0 1001:Tester:0:0", Board(new ZPackage(board.GetArray())));
+
+            // A client shows the server's board on the compendium page, asking for it as the page opens.
+            StandInWorld.Stop();
+            StandInWorld.Start(9103, server: false);
+            ZNetPeer server = ZNet.instance.Connect(1L, "server", "Server");
+            TextsDialog dialog = UnityEngine.Object.FindObjectOfType<TextsDialog>();
+            dialog.UpdateTextsList();
+            dialog.ShowText(dialog.m_texts.Single(page => page.m_topic == "Endgame Leaderboard"));
+            Assert.Contains(server.Outbox, call => call.Key == "JotunnRPC_Leaderboard");
+            var wrapper = new ZPackage();
+            wrapper.Write(board);
+            wrapper.SetPos(0);
+            ZRoutedRpc.instance.Receive(1L, "JotunnRPC_Leaderboard", wrapper);
+            StandInWorld.Frames();
+            string table = dialog.GetComponentsInChildren<TMP_Text>(true).Single(text => text.name == "Table").text;
+            Assert.Contains("Peer81<pos=260>0", table);
+            Assert.Contains("No Uber boss kills recorded yet.", table);
+        }
+    
+        [Fact]
+        public void AnEncounterRewardIsCollectedAtTheDungeonMasterAndRetiredAtTheNextProfileSave()
+        {
+            string run = Guid.NewGuid().ToString("N"), death = Guid.NewGuid().ToString("N"), held = Guid.NewGuid().ToString("N");
+            var rewards = new Inventory("Rewards", null, 8, 8);
+            rewards.AddItem("Coins", 60, 1, 0, 0L, "");
+            rewards.AddItem("Wood", 20, 1, 0, 0L, "");
+            var items = new ZPackage();
+            rewards.Save(items);
+            // The ledger as the server saved it when the run completed.
+            string ledger = Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", "quests-9104.yaml");
+            Directory.CreateDirectory(Path.GetDirectoryName(ledger));
+            File.WriteAllText(ledger, $"version: 2\nplayers:\n- id: 1001\n  account: local\n  completed: [2]\n  claims: []\n  encounterRewards:\n" +
+                $"  - {{run: {run}, tier: 2, height: 8, completedAt: {DateTime.UtcNow.Ticks}, items: {Convert.ToBase64String(items.GetArray())}, collected: false}}\nrewardedRuns: [{run}]\n");
+            StandInWorld.Start(9104);
+            Player player = Player.m_localPlayer;
+            StoreGui.instance.Show(UnityEngine.Object.Instantiate(PrefabManager.Instance.GetPrefab("VE_DungeonMaster")).GetComponent<Trader>());
+            StandInWorld.Frames();
+            Click("RewardsTab");
+            Assert.Equal("1 encounter reward(s) ready to collect.", Find<TMP_Text>("EncounterSummary").text);
+            Click("EncounterReward_" + run);
+
+            // The rewards open as a container that cannot be closed while it holds anything.
+            Container container = InventoryGui.instance.m_currentContainer;
+            Assert.Equal(2, container.GetInventory().NrOfItems());
+            InventoryGui.instance.Hide();
+            Assert.Equal("Take every reward item before closing.", MessageHud.instance.m_messages.Last());
+            Assert.Same(container, InventoryGui.instance.m_currentContainer);
+            Assert.True(container.TakeAll(player));
+            InventoryGui.instance.Hide();
+            StandInWorld.Frames();
+            Assert.Null(InventoryGui.instance.m_currentContainer);
+            Assert.Equal(60, Count("Coins"));
+            Assert.Equal(20, Count("Wood"));
+
+            // The next profile save asks the server to retire the collected reward and the death records it may;
+            // a death whose run a room still holds, and a record of another world, stay.
+            ZDOMan.instance.CreateNewZDO(Vector3.zero, "LocationProxy".GetStableHashCode()).Set("VE_Room_RunId", held);
+            player.m_customData["melravex.ValheimEndgame.Deaths.9104." + death] = death + "|3";
+            player.m_customData["melravex.ValheimEndgame.Deaths.9104." + held] = held + "|3";
+            player.m_customData["melravex.ValheimEndgame.Deaths.7." + death] = death + "|3";
+            player.m_customData["melravex.ValheimEndgame.HighestCompletedTier"] = "2";
+            PlayerProfile profile = Game.instance.GetPlayerProfile();
+            profile.SavePlayerData(player);
+            Assert.True(profile.Save());
+            StandInWorld.Frames();
+            Assert.Equal(new[] { "melravex.ValheimEndgame.Deaths.7." + death, "melravex.ValheimEndgame.Deaths.9104." + held },
+                player.m_customData.Keys.Where(key => key.StartsWith("melravex.ValheimEndgame.")).OrderBy(key => key));
+            Assert.Single(Regex.Matches(File.ReadAllText(ledger), run));
             StoreGui.instance.Hide();
         }
     }

@@ -414,7 +414,7 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         _visible = true;
-        if (container != m_currentContainer)
+        if (m_currentContainer != null && container != m_currentContainer)
         {
             CloseContainer();
         }

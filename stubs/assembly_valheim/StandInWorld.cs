@@ -273,6 +273,9 @@ public static class StandInWorld
         gui.m_tabCraft = Button("TabCraft", gui.m_crafting);
         gui.m_recipeListScroll = new GameObject("RecipeListScroll", typeof(RectTransform)).AddComponent<Scrollbar>();
         gui.m_recipeListScroll.transform.SetParent(gui.m_crafting, false);
+        gui.m_containerGrid = new GameObject("ContainerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
+        gui.m_containerGrid.transform.SetParent(go.transform, false);
+        gui.m_containerGrid.m_gridRoot = (RectTransform)gui.m_containerGrid.transform;
     }
 
     /// <summary>
