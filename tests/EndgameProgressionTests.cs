@@ -25,15 +25,21 @@ namespace Tests
             return peer;
         }
 
-        /// <summary>Delivers a peer's package for a Jotunn RPC and returns the server's reply package to that peer, or null.</summary>
-        private static ZPackage Call(ZNetPeer peer, string rpc, ZPackage package)
+        /// <summary>Delivers a sender's package for a Jotunn RPC as its routed call arrives, and lets the handler run.</summary>
+        private static void Receive(long sender, string rpc, ZPackage package)
         {
             var wrapper = new ZPackage();
             wrapper.Write(package);
             wrapper.SetPos(0);
-            peer.Outbox.Clear();
-            ZRoutedRpc.instance.Receive(peer.m_uid, "JotunnRPC_" + rpc, wrapper);
+            ZRoutedRpc.instance.Receive(sender, "JotunnRPC_" + rpc, wrapper);
             StandInWorld.Frames(30);
+        }
+
+        /// <summary>Delivers a peer's package for a Jotunn RPC and returns the server's reply package to that peer, or null.</summary>
+        private static ZPackage Call(ZNetPeer peer, string rpc, ZPackage package)
+        {
+            peer.Outbox.Clear();
+            Receive(peer.m_uid, rpc, package);
             return peer.Outbox.Where(call => call.Key == "JotunnRPC_" + rpc).Select(call => call.Value.ReadPackage()).LastOrDefault();
         }
 
@@ -108,7 +114,19 @@ namespace Tests
                 ZNet.instance.AddAdmin("peer.host");
                 Assert.Equal("Reward already claimed.", Message(Quest(peer, "claim", 3)));
                 Assert.Equal("Progress tier set to 4.", Message(Quest(peer, "setProgress", 4)));
-                Assert.Matches(@"prefab: Coins\s+quantity: 250", Quest(peer, "claim", 4));
+                string coins = Quest(peer, "claim", 4);
+                Assert.Matches(@"prefab: Coins\s+quantity: 250", coins);
+
+                // That peer's client puts the claimed reward into its inventory and acknowledges it.
+                StandInWorld.Stop();
+                StandInWorld.Start(9101, server: false);
+                ZNetPeer server = ZNet.instance.Connect(1L, "server", "Server");
+                StandInWorld.SpawnLocalPlayer(Vector3.zero, 5005, "Peer73");
+                var reply = new ZPackage();
+                reply.Write(coins);
+                Receive(1L, "TierQuests", reply);
+                Assert.Equal(250, Count("Coins"));
+                Assert.Equal("ack", server.Outbox.Last(call => call.Key == "JotunnRPC_TierQuests").Value.ReadPackage().ReadString());
             }
             finally
             {
@@ -208,16 +226,12 @@ namespace Tests
             dialog.UpdateTextsList();
             dialog.ShowText(dialog.m_texts.Single(page => page.m_topic == "Endgame Leaderboard"));
             Assert.Contains(server.Outbox, call => call.Key == "JotunnRPC_Leaderboard");
-            var wrapper = new ZPackage();
-            wrapper.Write(board);
-            wrapper.SetPos(0);
-            ZRoutedRpc.instance.Receive(1L, "JotunnRPC_Leaderboard", wrapper);
-            StandInWorld.Frames();
+            Receive(1L, "Leaderboard", board);
             string table = dialog.GetComponentsInChildren<TMP_Text>(true).Single(text => text.name == "Table").text;
             Assert.Contains("Peer81<pos=260>0", table);
             Assert.Contains("No Uber boss kills recorded yet.", table);
         }
-    
+
         [Fact]
         public void AnEncounterRewardIsCollectedAtTheDungeonMasterAndRetiredAtTheNextProfileSave()
         {
