@@ -1,7 +1,7 @@
 // Stand-in for the game's own start of a world: the game's prefabs are blank placeholders (only the
 // components the plugins read), made once per process as the game loads its assets once; each world
 // start builds ZNet with a world (the server loads it), ZNetScene and ObjectDB over those prefabs,
-// the music manager, the zone system, HUD, console, map and inventory screen, and spawns the local
+// the music manager, the zone system, HUD, console, map, inventory screen, shop and texts window, and spawns the local
 // player with a hammer.
 using System;
 using System.Collections.Generic;
