@@ -547,8 +547,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        /// <summary>The stand-in engine draws nothing, as a game run without graphics.</summary>
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        /// <summary>A game client with a graphics device; the stand-in's rendering calls are plain holders.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Vulkan;
     }
 
     public static class Graphics

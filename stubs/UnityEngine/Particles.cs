@@ -190,7 +190,8 @@ namespace UnityEngine
     /// names a blank asset the code loads. A line "Name/child" adds a child object to that asset.
     /// A line "Name/child.Component.field.field = value" sets a reference the code checks to the
     /// bundle's asset of that name or its object at that path (for a list, names with commas between).
-    /// Components are found in UnityEngine and then in the loaded assemblies (the game's, a mod's).
+    /// A line "Name: TextAsset text" names a text asset holding the text after the kind; a material
+    /// comes with a blank shader, as every material has one. Components are found in UnityEngine and then in the loaded assemblies (the game's, a mod's).
     /// </summary>
     public class AssetBundle : Object
     {
@@ -236,11 +237,16 @@ namespace UnityEngine
                 string[] components = parts.Length > 1 ? parts[1].Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray() : new string[0];
                 string[] names = path.Split('/');
                 string kind = components.FirstOrDefault() ?? "";
+                if (names.Length == 1 && kind.StartsWith("TextAsset"))
+                {
+                    bundle._assets[path] = new TextAsset(parts[1].Trim().Substring("TextAsset".Length).Trim()) { name = path };
+                    continue;
+                }
                 if (names.Length == 1 && (kind == "Sprite" || kind == "Texture2D" || kind == "Material" || kind == "AudioClip" || kind == "Mesh" || kind == "Shader" || kind == "RuntimeAnimatorController"))
                 {
                     Object asset = kind == "Sprite" ? Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)
                         : kind == "Texture2D" ? new Texture2D(4, 4)
-                        : kind == "Material" ? new Material((Shader)null)
+                        : kind == "Material" ? new Material(new Shader())
                         : kind == "AudioClip" ? new AudioClip()
                         : kind == "Mesh" ? new Mesh()
                         : kind == "RuntimeAnimatorController" ? new RuntimeAnimatorController()
@@ -304,10 +310,14 @@ namespace UnityEngine
                 target = target.GetType().GetField(members[i]).GetValue(target);
             }
             var field = target.GetType().GetField(members[members.Length - 1]);
+            // A member the engine keeps as a property (a renderer's sharedMaterial) is set the same way.
+            var property = target.GetType().GetProperty(members[members.Length - 1]);
+            Type type = field?.FieldType ?? property.PropertyType;
             string text = sides[1].Trim();
-            field.SetValue(target, field.FieldType.IsArray
-                ? ToArray(field.FieldType.GetElementType(), text.Split(',').Select(name => Asset(name.Trim(), field.FieldType.GetElementType())))
-                : Asset(text, field.FieldType));
+            object value = type.IsArray
+                ? ToArray(type.GetElementType(), text.Split(',').Select(name => Asset(name.Trim(), type.GetElementType())))
+                : Asset(text, type);
+            if (field != null) field.SetValue(target, value); else property.SetValue(target, value);
         }
 
         /// <summary>An asset of the bundle, or for a component the one on its object at that path ("Name/child").</summary>

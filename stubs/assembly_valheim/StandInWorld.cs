@@ -144,6 +144,14 @@ public static class StandInWorld
         {
             prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI)));
         }
+        // A boss's model: the skin renderer that its Ascendant look names, with a mesh and a root bone.
+        foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" })
+        {
+            GameObject visual = Child(prefabs.Single(p => p.name == name), "Visual");
+            SkinnedMeshRenderer skin = Child(visual, "Body", typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = new Mesh { name = "Body" };
+            skin.rootBone = visual.transform;
+        }
         GameObject ragdoll = Prefab("eikthyr_ragdoll", typeof(ZNetView), typeof(Ragdoll));
         prefabs.Single(p => p.name == "Eikthyr").GetComponent<Humanoid>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
         prefabs.Add(ragdoll);
