@@ -215,6 +215,8 @@ namespace UnityEngine
             string[] lines = new StreamReader(stream).ReadToEnd().Replace("\r", "").Split('\n');
             var holder = new GameObject("AssetBundleHolder");
             holder.SetActive(false);
+            // A bundle's assets are not scene objects: a scene change leaves them.
+            DontDestroyOnLoad(holder);
             foreach (string raw in lines)
             {
                 string line = raw.Trim();

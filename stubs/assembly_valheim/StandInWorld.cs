@@ -144,10 +144,10 @@ public static class StandInWorld
         {
             prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI)));
         }
-        // A boss's model: the skin renderer that its Ascendant look names, with a mesh and a root bone.
+        // A boss's model: its animator and the skin renderer that its Ascendant look names, with a mesh and a root bone.
         foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" })
         {
-            GameObject visual = Child(prefabs.Single(p => p.name == name), "Visual");
+            GameObject visual = Child(prefabs.Single(p => p.name == name), "Visual", typeof(Animator));
             SkinnedMeshRenderer skin = Child(visual, "Body", typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>();
             skin.sharedMesh = new Mesh { name = "Body" };
             skin.rootBone = visual.transform;
