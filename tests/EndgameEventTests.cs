@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx;
+using BepInEx.Configuration;
 using ValheimEndgame;
 using UnityEngine;
 using Xunit;
@@ -128,6 +130,141 @@ namespace Tests
             ItemDrop.ItemData antler = heldyr.GetInventory().GetAllItems().Single();
             Assert.Equal("VE_Heldyr_Antler", antler.m_dropPrefab.name);
             Assert.NotSame(antler.m_dropPrefab.GetComponent<ItemDrop>().m_itemData.m_shared, antler.m_shared);
+        }
+
+        [Fact]
+        public void AFrozenHordeStaysFrozenAndUnstartedWithoutItsRun()
+        {
+            Humanoid member = Spawn("Neck").GetComponent<Humanoid>();
+            member.m_nview.GetZDO().Set("VE_HordeKey", "horde");
+            member.m_currentAttack = new Attack();
+            StandInWorld.Frames();
+            float health = member.GetHealth();
+            Hit(member, new HitData(10f));
+            Assert.Equal(health, member.GetHealth());
+            Assert.False(member.InAttack());
+            Assert.Equal(Character.Faction.Boss, member.m_faction);
+
+            GameObject shell = Spawn("ve_event_horde_ice");
+            Hit(shell.GetComponent<Destructible>(), new HitData(10f));
+            Assert.Equal(-1f, shell.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, -1f));
+
+            var monolith = Spawn("ve_event_horde_monolith", 1f).GetComponent<Interactable>();
+            Assert.True(monolith.Interact(Player.m_localPlayer, false, false));
+            Call((Component)monolith, "VE_HordeRelease", p => p.Write(0));
+            ZDO anchor = ((Component)monolith).GetComponent<ZNetView>().GetZDO();
+            Assert.Equal(0L, anchor.GetLong("VE_HordeEnd"));
+            Assert.Equal(0, anchor.GetInt("VE_HordeReleased"));
+            Assert.False(Hud.instance.transform.Find("hudroot/FrozenHordeRewards").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheFrozenHordeWeatherJoinsTheGamesEnvironments()
+        {
+            EnvMan Environments(params string[] names)
+            {
+                var manager = new GameObject("EnvMan");
+                manager.SetActive(false);
+                EnvMan env = manager.AddComponent<EnvMan>();
+                env.m_environments.AddRange(names.Select(name => new EnvSetup { m_name = name, m_ambientLoop = new AudioClip { name = name } }));
+                manager.SetActive(true);
+                return env;
+            }
+            Assert.Contains("The Crypt environment is missing, so the Frozen Horde keeps each room's own weather.", Logged(() => Environments("SnowStorm")));
+            Object.DestroyImmediate(EnvMan.instance.gameObject);
+
+            EnvSetup frozen = Environments("Crypt", "SnowStorm").GetEnv("VE_FrozenHorde");
+            Assert.True(frozen.m_isFreezing && frozen.m_isCold && !frozen.m_isWet && !frozen.m_default);
+            Assert.Equal("SnowStorm", frozen.m_ambientLoop.name);
+            EnvMan.instance.SetForceEnvironment("Crypt");
+            Assert.Equal("Crypt", EnvMan.instance.GetEnvironmentOverride());
+        }
+
+        [Fact]
+        public void ABuffShrineShowsItsBuffAndGrantsNothingOutsideAnActiveRoom()
+        {
+            ZNetView shrine = Spawn("ve_event_buff_shrine", 1f).GetComponent<ZNetView>();
+            shrine.GetZDO().Set("VE_ShrineBuff", "health");
+            shrine.GetZDO().Set("VE_ShrineStrength", 25);
+            shrine.GetZDO().Set("VE_ShrineDuration", 120);
+            Assert.StartsWith("Shrine of Health Regeneration\n+25% health regeneration for 120 seconds\n", shrine.GetComponent<Hoverable>().GetHoverText());
+
+            Assert.True(shrine.GetComponent<Interactable>().Interact(Player.m_localPlayer, false, false));
+            Call(shrine, "VE_GrantShrine", p => { });
+            Assert.False(shrine.GetZDO().GetBool("VE_ShrineUsed_" + Player.m_localPlayer.GetPlayerID()));
+            Assert.Empty(Player.m_localPlayer.GetSEMan().GetStatusEffects());
+        }
+
+        [Fact]
+        public void AKilledHordeCreatureCountsTowardItsOfferingOnlyUnderAKnownKey()
+        {
+            string run = Guid.NewGuid().ToString("N");
+            ZDO record = ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
+            record.Set("VE_Room_RunId", run);
+            record.Set("VE_Room_State", (int)RoomState.Active);
+            record.Set("VE_Room_Events", "- Id: frozen_horde\n  Slot: 0\n  Parameters: { creatures: '6', duration: '60', currencyPerKill: '10' }\n");
+            void Kill(string key)
+            {
+                record.Set("VE_Hazard_Event/frozen_horde/0/" + key + "/Room/0", run);
+                record.Set("VE_ObjectObjective_" + key, "frozen_horde:0:0:" + key);
+                Character creature = Spawn("Neck").GetComponent<Character>();
+                creature.m_nview.GetZDO().Set("VE_EncounterCreature", key);
+                creature.m_nview.GetZDO().Set("VE_Encounter", run);
+                creature.SetHealth(0f);
+            }
+            Kill("horde3");
+            Kill("horde6");
+            Assert.Equal(1, record.GetInt("VE_EventCounter_frozen_horde_0_kills"));
+            Assert.True(record.GetBool("VE_EventDone_frozen_horde:0:0:horde3"));
+        }
+
+        [Fact]
+        public void EachOfferingEventChecksItsOwnParametersInTheConfigFolder()
+        {
+            string folder = Path.Combine(Paths.ConfigPath, "ValheimEndgame");
+            string embedded = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("ValheimEndgame.offerings.yaml")).ReadToEnd();
+            Plugin.Instance.Config.TryGetEntry("Configuration", "UseCustomConfiguration", out ConfigEntry<bool> custom);
+            custom.Value = true;
+            try
+            {
+                foreach ((string from, string to, string reason) in new[]
+                {
+                    ("shrines: \"1\"", "shrines: \"4\"", "events.buff_shrine: shrines must be a whole number from 1 to 3."),
+                    ("price: 800", "price: 800\n    parameters: { rounds: \"1\" }", "events.fallen_warrior: This event has no parameters."),
+                    ("creatures: \"6\"", "creatures: \"7\"", "events.frozen_horde: creatures must be between 1 and 6."),
+                    ("rewardRolls: \"5\"", "rewardRolls: \"-5\"", "events.boss_eikthyr: rewardRolls must be a whole number from 0 to 100."),
+                    ("events:", "events:\n  - id: test_marker\n    enabled: true\n    parameters: { rewardQuantity: \"2\" }", "events.test_marker: rewardPrefab is required."),
+                })
+                {
+                    Directory.CreateDirectory(folder);
+                    File.WriteAllText(Path.Combine(folder, "offerings.yaml"), embedded.Replace(from, to));
+                    Assert.Contains(reason, Logged(() => { StandInWorld.Start(); StandInWorld.Frames(); }));
+                    Assert.Null(Plugin.Instance.Catalog);
+                }
+            }
+            finally
+            {
+                custom.Value = false;
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void HazardsOutsideAMarkedRoomHurtNobodyAndTotemsTakeOnlyToolDamage()
+        {
+            GameObject totem = Spawn("VE_Hazard_movement");
+            Hit(totem.GetComponent<Destructible>(), new HitData { m_damage = { m_slash = 50f, m_chop = 20f } });
+            Assert.Equal(880f, totem.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health));
+
+            Player player = Player.m_localPlayer;
+            float health = player.GetHealth();
+            GameObject pulse = StandInWorld.Spawn("VE_Hazard_fire_pulse", player.transform.position);
+            pulse.GetComponentInChildren<Aoe>().m_damage.m_fire = 50f;
+            GameObject orbs = Spawn("VE_Hazard_fireball", 1f);
+            StandInWorld.Frames();
+            Call(orbs.transform, "VE_OrbHit", p => { p.Write(0); p.Write(player.GetZDOID()); });
+            StandInWorld.Frames();
+            Assert.Equal(health, player.GetHealth());
         }
     }
 }

@@ -50,7 +50,8 @@ public class Destructible : MonoBehaviour, IDestructible
         {
             return;
         }
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        // A breakable object also takes the tools' chop and pickaxe damage.
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage() - hit.m_damage.m_chop - hit.m_damage.m_pickaxe;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         m_onDamaged?.Invoke();
         if (health <= 0f)
