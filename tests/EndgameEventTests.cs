@@ -1,8 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using cameraTools.Replay;
+using cameraTools.Staging;
+using EpicLoot;
 using ValheimEndgame;
 using UnityEngine;
 using Xunit;
@@ -265,6 +270,103 @@ namespace Tests
             Call(orbs.transform, "VE_OrbHit", p => { p.Write(0); p.Write(player.GetZDOID()); });
             StandInWorld.Frames();
             Assert.Equal(health, player.GetHealth());
+        }
+
+        private static string TabletTooltip(params (string Effect, float Value)[] effects)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab("ve_tablet_tier03");
+            ItemDrop.ItemData tablet = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            tablet.m_dropPrefab = prefab;
+            var magic = new MagicItem { Rarity = ItemRarity.Rare };
+            magic.Effects.AddRange(effects.Select(e => new MagicItemEffect(e.Effect, e.Value)));
+            tablet.SaveMagicItem(magic);
+            return ItemDrop.ItemData.GetTooltip(tablet, 1, false, 0f);
+        }
+
+        [Fact]
+        public void ATabletsEpicLootEffectsSetItsRewardBudget()
+        {
+            Assert.Contains("\nReward budget from modifiers: +45%", TabletTooltip(("VE_PopulationStandard", 25f), ("VE_BearTraps", 1f), ("VE_SLS_0_426967", 1f)));
+            Assert.Contains("<color=red>Unsupported tablet effect VE_Flying. Create a new tablet with current effects.</color>", TabletTooltip(("VE_Flying", 1f)));
+            Assert.Contains("<color=red>Totem modifiers require a whole spawn count from 1 to 4.</color>", TabletTooltip(("VE_SlowTotems", 5f)));
+        }
+
+        [Fact]
+        public void ForcedCreatureEffectsFollowTheModifiersTheStarLevelSystemOffers()
+        {
+            Assert.Contains("VE_SLS_0_426967", EpicLoot.API.MagicEffects.Keys);
+            Assert.Contains("VE_SLS_2_426F737353756D6D6F6E6572", EpicLoot.API.MagicEffects.Keys);
+            var available = EpicLoot.API.Requirements["melravex.ValheimEndgame.SlsAvailable"];
+            Assert.True(available(null, null, "VE_SLS_0_426967", true, false, false));
+            Assert.False(available(null, null, "VE_BearTraps", true, false, false));
+            var major = StarLevelSystem.modules.APIReciever.ModifiersByType[0];
+            major.Remove("Big");
+            try { Assert.False(available(null, null, "VE_SLS_0_426967", true, false, false)); }
+            finally { major.Insert(0, "Big"); }
+        }
+
+        [Fact]
+        public void CameraToolsGetsTheReplayAndStagingHooksOnlyOnceItIsLoaded()
+        {
+            string ShieldedQueen() => Logged(() =>
+            {
+                ZDO queen = Spawn("VE_UberQueen").GetComponent<ZNetView>().GetZDO();
+                queen.SetOwner(Peer);
+                queen.Set("VE_LegionShield", true);
+                StandInWorld.Frames();
+            });
+            // The start found no cameraTools, so its replay state reaches nothing.
+            ReplayHooks.Replaying = true;
+            try
+            {
+                Assert.Contains("Uber boss visual missing: vfx_GoblinShield", ShieldedQueen());
+
+                Chainloader.Load(typeof(cameraTools.CameraTools));
+                foreach (string link in new[] { "ValheimEndgame.CameraToolsReplay", "ValheimEndgame.CameraToolsStaging" })
+                    typeof(Plugin).Assembly.GetType(link).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                Assert.DoesNotContain("Uber boss visual missing", ShieldedQueen());
+                Assert.Null(ReplayHooks.Builders["VE_Room_"]("VE_Room_mines_hall", Vector3.zero, Quaternion.identity));
+                Assert.Empty(StageHooks.Rooms());
+                Assert.Null(StageHooks.Build("mines_hall", Vector3.zero));
+
+                GameObject eikthyr = Spawn("VE_UberEikthyr");
+                StandInWorld.Frames();
+                MonoBehaviour[] own = eikthyr.GetComponents<MonoBehaviour>().Where(b => b.GetType().Namespace == "ValheimEndgame").ToArray();
+                StageHooks.Staged(eikthyr, true);
+                Assert.Equal(new[] { "EikthyrAscendantLook" }, own.Where(b => b.enabled).Select(b => b.GetType().Name));
+                StageHooks.Staged(eikthyr, false);
+                StandInWorld.Frames();
+                Assert.All(own, b => Assert.True(b.enabled));
+            }
+            finally { ReplayHooks.Replaying = false; }
+        }
+
+        [Fact]
+        public void EveryOfferingEventHasItsOfferingItem()
+        {
+            foreach ((string id, string name) in new[] { ("test_marker", "Marker Test"), ("buff_shrine", "Shrine"), ("fallen_warrior", "Fallen Warrior"),
+                ("frozen_horde", "Frozen Horde"), ("boss_eikthyr", "Uber Eikthyr"), ("boss_elder", "Uber Elder"), ("boss_bonemass", "Uber Bonemass"),
+                ("boss_moder", "Uber Moder"), ("boss_yagluth", "Uber Yagluth"), ("boss_queen", "Uber Queen"), ("boss_fader", "Uber Fader") })
+            {
+                ItemDrop.ItemData.SharedData offering = ObjectDB.instance.GetItemPrefab("ve_offering_" + id).GetComponent<ItemDrop>().m_itemData.m_shared;
+                Assert.Equal(name + " Offering", Localization.instance.Localize(offering.m_name));
+                Assert.EndsWith("Place it in a room altar's offering slot beside a tablet. Activation consumes it.", Localization.instance.Localize(offering.m_description));
+            }
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("ve_frost_shards"));
+        }
+
+        [Fact]
+        public void WithoutTheStarLevelSystemTheLoaderLeavesEndgameOut()
+        {
+            PluginInfo sls = Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"];
+            Chainloader.PluginInfos.Remove("MidnightsFX.StarLevelSystem");
+            try
+            {
+                Plugin started = Plugin.Instance;
+                Assert.Contains("Could not load [Valheim Endgame 1.7.0] because it has a missing dependency: MidnightsFX.StarLevelSystem", Logged(() => Chainloader.Load(typeof(Plugin))));
+                Assert.Same(started, Plugin.Instance);
+            }
+            finally { Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"] = sls; }
         }
     }
 }

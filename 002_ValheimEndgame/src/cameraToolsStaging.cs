@@ -68,14 +68,15 @@ namespace ValheimEndgame
         }
 
         /// <summary>
-        /// Only registered uber bosses. Staging disables their enabled behaviours from this
+        /// Only registered uber bosses, or bosses already staged (disabling a boss's own
+        /// behaviour unregisters it). Staging disables their enabled behaviours from this
         /// namespace except AscendantLook and records them; unstaging destroys the marker, which
         /// re-enables them. Behaviours already disabled are not recorded, so they stay off.
         /// </summary>
         private static void Staged(GameObject creature, bool staged)
         {
             if (!creature.TryGetComponent(out Character character) ||
-                !UberBossRegistry.Loaded.Contains(character)) return;
+                !UberBossRegistry.Loaded.Contains(character) && creature.GetComponent<StagedBossMechanics>() == null) return;
             var mechanics = creature.GetComponent<StagedBossMechanics>();
             if (!staged)
             {
