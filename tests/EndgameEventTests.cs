@@ -59,25 +59,29 @@ namespace Tests
         }
 
         [Fact]
-        public void TheElderOwnersCurseRootsAnEligiblePlayerOncePerCast()
+        public void TheEldersScreamCursesEligiblePlayersOncePerCastFromItsOwner()
         {
             ZNet.instance.Connect(Peer, "peer", "Peer");
-            ZNetView elder = Spawn("VE_UberElder").GetComponent<ZNetView>();
-            elder.GetZDO().SetOwner(Peer);
+            Humanoid elder = Spawn("VE_UberElder").GetComponent<Humanoid>();
+            StandInWorld.Frames();
             Player player = Player.m_localPlayer;
-            void Curse(int sequence) => Call(player, "VE_ElderCurse", p => { p.Write(elder.GetZDO().m_uid); p.Write(sequence); p.Write(ZNet.instance.GetTime().Ticks); });
+            ZDO cursed = player.m_nview.GetZDO();
             int curse = "VE_ElderMovementCurse".GetStableHashCode();
-
-            elder.GetZDO().SetOwner(Peer + 1);
-            Curse(1);
-            Assert.False(player.GetSEMan().HaveStatusEffect(curse));
-            elder.GetZDO().SetOwner(Peer);
-            Curse(1);
+            elder.EquipItem(elder.GetInventory().GetAllItems().Single(item => item.m_dropPrefab.name == "gd_king_scream"));
+            elder.StartAttack(null, false);
+            elder.OnAttackTrigger();
             Assert.True(player.GetSEMan().HaveStatusEffect(curse));
-            Assert.Equal(elder.GetZDO().m_uid, player.m_nview.GetZDO().GetZDOID("VE_ElderCurseBoss"));
+            Assert.Equal(elder.GetZDOID(), cursed.GetZDOID("VE_ElderCurseBoss"));
+
             player.GetSEMan().RemoveStatusEffect(curse);
+            void Curse(int sequence) => Call(player, "VE_ElderCurse", p => { p.Write(elder.GetZDOID()); p.Write(sequence); p.Write(ZNet.instance.GetTime().Ticks); });
+            Curse(2);
+            Assert.False(player.GetSEMan().HaveStatusEffect(curse));
+            elder.m_nview.GetZDO().SetOwner(Peer);
             Curse(1);
             Assert.False(player.GetSEMan().HaveStatusEffect(curse));
+            Curse(2);
+            Assert.True(player.GetSEMan().HaveStatusEffect(curse));
         }
 
         [Fact]
@@ -125,6 +129,10 @@ namespace Tests
             Assert.Equal(40f, projectile.m_damage.m_fire);
             Assert.Equal(0f, projectile.m_damage.m_frost);
             Assert.Equal("VE_Moder_GroundFire", projectile.m_spawnOnHit.name);
+
+            moder.Land();
+            StandInWorld.Frames(40);
+            Assert.NotNull(GameObject.Find("VE_FrostShockwave(Clone)"));
         }
 
         [Fact]
@@ -367,6 +375,31 @@ namespace Tests
                 Assert.Same(started, Plugin.Instance);
             }
             finally { Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"] = sls; }
+        }
+
+        [Fact]
+        public void UberSummonsServeTheNearestBoss()
+        {
+            Character bonemass = Spawn("VE_UberBonemass", 20f).GetComponent<Character>();
+            StandInWorld.Frames();
+            bonemass.SetHealth(bonemass.GetMaxHealth() * 0.5f);
+            GameObject blob = Spawn("VE_Bonemass_Blob", 23f);
+            StandInWorld.Frames(10);
+            Assert.True(blob == null);
+            Assert.True(bonemass.GetHealthPercentage() > 0.5f);
+
+            Character queen = Spawn("VE_UberQueen", 30f).GetComponent<Character>();
+            queen.m_nview.GetZDO().SetOwner(Peer);
+            queen.m_nview.GetZDO().Set("VE_LegionShield", true);
+            float health = queen.GetHealth();
+            Hit(queen, new HitData(100f));
+            Assert.Equal(health - 40f, queen.GetHealth(), 3);
+
+            Spawn("VE_UberEikthyr", 10f);
+            Character neck = Spawn("VE_Eikthyr_LightningNeck", 6f).GetComponent<Character>();
+            StandInWorld.Frames(40);
+            Assert.True(Player.m_localPlayer == null || Player.m_localPlayer.IsDead());
+            Assert.True(neck == null);
         }
     }
 }

@@ -135,7 +135,7 @@ public static class StandInWorld
             Child(trophy, "attach", typeof(MeshRenderer)).GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, Vector3.one * 0.5f);
             items.Add(trophy);
         }
-        foreach (string name in new[] { "Eikthyr_antler", "dragon_spit_shotgun" })
+        foreach (string name in new[] { "Eikthyr_antler", "dragon_spit_shotgun", "gd_king_scream" })
         {
             items.Add(Item(name, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1f));
         }
@@ -152,6 +152,8 @@ public static class StandInWorld
             skin.sharedMesh = new Mesh { name = "Body" };
             skin.rootBone = visual.transform;
         }
+        // The Elder screams with its own weapon.
+        prefabs.Single(p => p.name == "gd_king").GetComponent<Humanoid>().m_defaultItems = new[] { items.Single(i => i.name == "gd_king_scream") };
         GameObject ragdoll = Prefab("eikthyr_ragdoll", typeof(ZNetView), typeof(Ragdoll));
         prefabs.Single(p => p.name == "Eikthyr").GetComponent<Humanoid>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
         prefabs.Add(ragdoll);
