@@ -72,6 +72,8 @@ namespace Tests
             elder.OnAttackTrigger();
             Assert.True(player.GetSEMan().HaveStatusEffect(curse));
             Assert.Equal(elder.GetZDOID(), cursed.GetZDOID("VE_ElderCurseBoss"));
+            StandInWorld.Frames();
+            Assert.True(GameObject.Find("Elder curse seed").activeSelf);
 
             player.GetSEMan().RemoveStatusEffect(curse);
             void Curse(int sequence) => Call(player, "VE_ElderCurse", p => { p.Write(elder.GetZDOID()); p.Write(sequence); p.Write(ZNet.instance.GetTime().Ticks); });

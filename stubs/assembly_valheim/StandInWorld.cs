@@ -135,6 +135,10 @@ public static class StandInWorld
             Child(trophy, "attach", typeof(MeshRenderer)).GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, Vector3.one * 0.5f);
             items.Add(trophy);
         }
+        // The Elder's curse shows the ancient seed's "attach" visual over the cursed player.
+        GameObject seed = Item("AncientSeed", "$item_ancientseed", ItemDrop.ItemData.ItemType.Material, 50, 1f);
+        Child(seed, "attach");
+        items.Add(seed);
         foreach (string name in new[] { "Eikthyr_antler", "dragon_spit_shotgun", "gd_king_scream" })
         {
             items.Add(Item(name, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1f));
