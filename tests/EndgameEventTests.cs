@@ -396,6 +396,14 @@ namespace Tests
             float health = queen.GetHealth();
             Hit(queen, new HitData(100f));
             Assert.Equal(health - 40f, queen.GetHealth(), 3);
+            Character tick = Spawn("VE_VampiricTick", 31f).GetComponent<Character>();
+            StandInWorld.Frames();
+            Hit(tick, new HitData(1f));
+            Assert.Equal(tick.GetMaxHealth() * 2f / 3f - 0.01f, tick.GetHealth(), 2);
+            var bite = new HitData(4f);
+            bite.SetAttacker(tick);
+            Player.m_localPlayer.Damage(bite);
+            Assert.Equal(health - 36f, queen.GetHealth(), 3);
 
             Spawn("VE_UberEikthyr", 10f);
             Character neck = Spawn("VE_Eikthyr_LightningNeck", 6f).GetComponent<Character>();
