@@ -135,7 +135,11 @@ public static class StandInWorld
             Child(trophy, "attach", typeof(MeshRenderer)).GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, Vector3.one * 0.5f);
             items.Add(trophy);
         }
-        foreach (string name in new[] { "Eikthyr_antler", "dragon_spit_shotgun" })
+        // The Elder's curse shows the ancient seed's "attach" visual over the cursed player.
+        GameObject seed = Item("AncientSeed", "$item_ancientseed", ItemDrop.ItemData.ItemType.Material, 50, 1f);
+        Child(seed, "attach");
+        items.Add(seed);
+        foreach (string name in new[] { "Eikthyr_antler", "dragon_spit_shotgun", "gd_king_scream" })
         {
             items.Add(Item(name, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1f));
         }
@@ -144,6 +148,16 @@ public static class StandInWorld
         {
             prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI)));
         }
+        // A boss's model: its animator and the skin renderer that its Ascendant look names, with a mesh and a root bone.
+        foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" })
+        {
+            GameObject visual = Child(prefabs.Single(p => p.name == name), "Visual", typeof(Animator));
+            SkinnedMeshRenderer skin = Child(visual, "Body", typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = new Mesh { name = "Body" };
+            skin.rootBone = visual.transform;
+        }
+        // The Elder screams with its own weapon.
+        prefabs.Single(p => p.name == "gd_king").GetComponent<Humanoid>().m_defaultItems = new[] { items.Single(i => i.name == "gd_king_scream") };
         GameObject ragdoll = Prefab("eikthyr_ragdoll", typeof(ZNetView), typeof(Ragdoll));
         prefabs.Single(p => p.name == "Eikthyr").GetComponent<Humanoid>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
         prefabs.Add(ragdoll);
