@@ -61,7 +61,8 @@ namespace Tests
             ItemDrop.ItemData picked = player.GetInventory().GetAllItems().Last();
             Assert.Equal("ve_tablet_tier07", picked.m_dropPrefab.name);
             Assert.Contains(shown, picked.GetTooltip());
-            Assert.Equal("ve_tablet_tier05_icon", picked.GetIcon().name);
+            // The tier group's artwork with the tier number drawn over it.
+            Assert.Equal("ve_tablet_icon_7", picked.GetIcon().name);
         }
 
         [Fact]

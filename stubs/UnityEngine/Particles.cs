@@ -457,10 +457,30 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
-        public Material material { get; set; }
-        /// <summary>Glyphs are rasterised into the font texture by the renderer; a drawless engine has none.</summary>
-        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
-        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size = 0, FontStyle style = FontStyle.Normal) { info = default(CharacterInfo); return false; }
+        private readonly Dictionary<(char, int), CharacterInfo> _glyphs = new Dictionary<(char, int), CharacterInfo>();
+        public Material material { get; set; } = new Material((Shader)null) { mainTexture = new Texture2D(1024, 1024) };
+
+        /// <summary>Gives each requested character a glyph box in the font texture; nothing is drawn into it.</summary>
+        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal)
+        {
+            foreach (char ch in characters)
+            {
+                if (_glyphs.ContainsKey((ch, size)))
+                {
+                    continue;
+                }
+                int cell = _glyphs.Count, cells = 1024 / Math.Max(size, 1);
+                float u = cell % cells / (float)cells, v = cell / cells / (float)cells, step = 1f / cells;
+                _glyphs[(ch, size)] = new CharacterInfo
+                {
+                    index = ch, size = size, advance = size * 3 / 5, maxX = size / 2, maxY = size * 7 / 10,
+                    uvBottomLeft = new Vector2(u, v), uvBottomRight = new Vector2(u + step, v),
+                    uvTopLeft = new Vector2(u, v + step), uvTopRight = new Vector2(u + step, v + step)
+                };
+            }
+        }
+
+        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size = 0, FontStyle style = FontStyle.Normal) => _glyphs.TryGetValue((ch, size), out info);
     }
 
     public struct CharacterInfo
