@@ -69,7 +69,6 @@ namespace BepInEx
         public static string BepInExRootPath { get; private set; } = Path.Combine(Path.GetTempPath(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string GameRootPath => Path.GetDirectoryName(BepInExRootPath);
 
         /// <summary>Roots the BepInEx folder at the path the start chooses.</summary>
         public static void SetRoot(string root)
@@ -187,12 +186,10 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) =>
             Console.Out.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

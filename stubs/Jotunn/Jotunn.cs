@@ -141,25 +141,13 @@ namespace Jotunn.Utils
         public CompatibilityLevel EnforceModOnClients { get; }
         public VersionStrictness EnforceSameVersion { get; }
     }
-
-    public static class AssetUtils
-    {
-        public static AssetBundle LoadAssetBundleFromResources(string bundleName, Assembly resourceAssembly)
-        {
-            string name = resourceAssembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(bundleName, StringComparison.Ordinal));
-            return name == null ? null : AssetBundle.LoadFromStream(resourceAssembly.GetManifestResourceStream(name));
-        }
-
-        public static AssetBundle LoadAssetBundle(string bundlePath) => AssetBundle.LoadFromFile(bundlePath);
-    }
 }
 
 namespace Jotunn.Extensions
 {
+    /// <summary>The library's extension helpers; Endgame's files import the namespace and call none of them.</summary>
     public static class GameObjectExtensions
     {
-        public static T GetOrAddComponent<T>(this GameObject gameObject) where T : Component => gameObject.GetComponent<T>() ?? gameObject.AddComponent<T>();
-        public static Transform FindDeepChild(this Transform transform, string name) => global::Utils.FindChild(transform, name);
     }
 }
 
@@ -168,23 +156,6 @@ namespace Jotunn.Configs
     public static class PieceTables
     {
         public const string Hammer = "_HammerPieceTable";
-        public const string Cultivator = "_CultivatorPieceTable";
-        public const string Hoe = "_HoePieceTable";
-    }
-
-    public static class PieceCategories
-    {
-        public const string Misc = "Misc";
-        public const string Crafting = "Crafting";
-        public const string Building = "BuildingWorkbench";
-        public const string Furniture = "Furniture";
-    }
-
-    public static class CraftingStations
-    {
-        public const string None = "";
-        public const string Workbench = "piece_workbench";
-        public const string Forge = "forge";
     }
 
     public class RequirementConfig
@@ -250,17 +221,8 @@ namespace Jotunn.Configs
         public string Group { get; set; } = "";
         public float MinDistanceFromSimilar { get; set; }
         public float MinDistance { get; set; }
-        public float MaxDistance { get; set; }
         public float MinAltitude { get; set; }
-        public float MaxAltitude { get; set; }
-        public bool SlopeRotation { get; set; }
         public bool RandomRotation { get; set; } = true;
-        public bool SnapToWater { get; set; }
-        public bool HasInterior { get; set; }
-        public float InteriorRadius { get; set; }
-        public bool CenterFirst { get; set; }
-        public bool IconAlways { get; set; }
-        public bool IconPlaced { get; set; }
         public float MaxTerrainDelta { get; set; } = 2f;
         public bool InForest { get; set; }
         public Heightmap.BiomeArea BiomeArea { get; set; } = Heightmap.BiomeArea.Everything;
@@ -396,12 +358,6 @@ namespace Jotunn.Entities
         public static bool IsCustomLocation(string name) => Names.Contains(name);
     }
 
-    public class CustomRoom
-    {
-        private static readonly HashSet<string> Names = new HashSet<string>();
-        public static bool IsCustomRoom(string name) => Names.Contains(name);
-    }
-
     public class CustomLocalization
     {
         private readonly Dictionary<string, Dictionary<string, string>> _translations = new Dictionary<string, Dictionary<string, string>>();
@@ -449,7 +405,6 @@ namespace Jotunn.Entities
         internal CoroutineHandler OnServerReceive { get; }
         internal CoroutineHandler OnClientReceive { get; }
         internal string Routed => "JotunnRPC_" + Name;
-        public bool IsSending => false;
 
         public void Initiate() => SendPackage(ZRoutedRpc.instance.GetServerPeerID(), new ZPackage());
 
@@ -465,12 +420,6 @@ namespace Jotunn.Entities
             {
                 SendPackage(peer.m_uid, package);
             }
-        }
-
-        public IEnumerator SendPackageRoutine(long target, ZPackage package)
-        {
-            SendPackage(target, package);
-            yield break;
         }
 
         internal void Receive(long sender, ZPackage package)
@@ -602,11 +551,6 @@ namespace Jotunn.Managers
             }
         }
 
-        public void DestroyPrefab(string name)
-        {
-            _prefabs.RemoveAll(p => p.Prefab.name == name);
-        }
-
         internal void Register(ZNetScene scene)
         {
             foreach (CustomPrefab prefab in _prefabs)
@@ -640,9 +584,6 @@ namespace Jotunn.Managers
 
             public static Object GetPrefab(Type type, string name) =>
                 Resources.FindObjectsOfTypeAll(type).FirstOrDefault(o => o.name == name);
-
-            public static Dictionary<string, Object> GetPrefabs(Type type) =>
-                Resources.FindObjectsOfTypeAll(type).GroupBy(o => o.name).ToDictionary(g => g.Key, g => g.First());
 
             public static void Clear() { }
             public static void Clear<T>() where T : Object { }
@@ -751,8 +692,6 @@ namespace Jotunn.Managers
             return true;
         }
 
-        public CustomPiece GetPiece(string name) => _pieces.FirstOrDefault(p => p.PiecePrefab.name == name);
-
         public PieceTable GetPieceTable(string name) =>
             Resources.FindObjectsOfTypeAll<PieceTable>().FirstOrDefault(t => t.gameObject.name == name || t.name == name);
 
@@ -792,7 +731,6 @@ namespace Jotunn.Managers
     {
         public static ZoneManager Instance { get; } = new ZoneManager();
         public static event Action OnVanillaLocationsAvailable;
-        public static event Action OnVanillaClutterAvailable;
         private readonly List<CustomLocation> _locations = new List<CustomLocation>();
         private GameObject _container;
 
@@ -839,9 +777,6 @@ namespace Jotunn.Managers
         }
 
         public CustomLocation GetCustomLocation(string name) => _locations.FirstOrDefault(l => l.Name == name);
-
-        public ZoneSystem.ZoneLocation GetZoneLocation(string name) =>
-            ZoneSystem.instance?.m_locationInstancesList.Select(l => l.m_location).FirstOrDefault(l => l?.m_prefabName == name);
     }
 
     public class GUIManager
@@ -850,7 +785,6 @@ namespace Jotunn.Managers
         private static GameObject _front;
         public static bool InputBlocked { get; private set; }
         public Font AveriaSerifBold { get; } = new Font("AveriaSerifLibre-Bold");
-        public Font AveriaSerif { get; } = new Font("AveriaSerifLibre-Regular");
 
         public static GameObject CustomGUIFront
         {
@@ -865,16 +799,13 @@ namespace Jotunn.Managers
             }
         }
 
-        public static GameObject CustomGUIBack => CustomGUIFront;
         public static void BlockInput(bool block) => InputBlocked = block;
-        public static bool IsHeadless() => true;
     }
 
     public class CommandManager
     {
         public static CommandManager Instance { get; } = new CommandManager();
         private readonly List<ConsoleCommand> _commands = new List<ConsoleCommand>();
-        public ReadOnlyCollectionOfCommands CustomCommands => new ReadOnlyCollectionOfCommands(_commands);
 
         /// <summary>Puts the command into the game console.</summary>
         public void AddConsoleCommand(ConsoleCommand cmd)
@@ -912,8 +843,6 @@ namespace Jotunn.Managers
             return rpc;
         }
 
-        public CustomRPC GetRPC(string name) => _rpcs.FirstOrDefault(r => r.Name == name);
-
         internal void Register(ZRoutedRpc routed)
         {
             foreach (CustomRPC rpc in _rpcs)
@@ -927,8 +856,6 @@ namespace Jotunn.Managers
     {
         public static SynchronizationManager Instance { get; } = new SynchronizationManager();
         private readonly List<KeyValuePair<CustomRPC, Func<ZPackage>>> _initial = new List<KeyValuePair<CustomRPC, Func<ZPackage>>>();
-        public static event Action<bool> OnAdminStatusChanged;
-        public bool PlayerIsAdmin => ZNet.instance != null && ZNet.instance.IsServer();
 
         public void AddInitialSynchronization(CustomRPC rpc, Func<ZPackage> packageGenerator) =>
             _initial.Add(new KeyValuePair<CustomRPC, Func<ZPackage>>(rpc, packageGenerator));

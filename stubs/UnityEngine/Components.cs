@@ -6,9 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public struct RaycastHit
@@ -26,11 +23,9 @@ namespace UnityEngine
         public Vector3 origin { get; set; }
         public Vector3 direction { get; set; }
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
     }
 
     public class PhysicsMaterial : Object { public float dynamicFriction, staticFriction, bounciness; }
-    public class PhysicMaterial : PhysicsMaterial { }
 
     public class Collider : Component
     {
@@ -41,7 +36,6 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.one);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { hit = default(RaycastHit); return false; }
     }
 
@@ -74,41 +68,17 @@ namespace UnityEngine
         public bool convex { get; set; }
     }
 
-    public class TerrainCollider : Collider { }
-
-    public class CharacterController : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public Vector3 center { get; set; }
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float linearDamping { get => drag; set => drag = value; }
-        public float angularDrag { get; set; }
-        public float angularDamping { get => angularDrag; set => angularDrag = value; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.position + centerOfMass;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocity += mode == ForceMode.VelocityChange ? force : force / mass;
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void Sleep() { }
         public void WakeUp() { }
         public bool IsSleeping() => false;
     }
@@ -116,8 +86,6 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
@@ -130,27 +98,10 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default(Quaternion), int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default(Quaternion), int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default(Quaternion), int layermask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
         public static void SyncTransforms() { }
-    }
-
-    public struct Collision
-    {
-        public Collider collider { get; set; }
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
-        public Vector3 relativeVelocity { get; set; }
     }
 
     public class Mesh : Object
@@ -171,13 +122,8 @@ namespace UnityEngine
         public void RecalculateBounds() { }
         public void RecalculateTangents() { }
         public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; }
-        public void SetVertices(List<Vector3> values) => vertices = values.ToArray();
         public void SetTriangles(List<int> values, int submesh) => triangles = values.ToArray();
         public void SetTriangles(int[] values, int submesh) => triangles = values;
-        public void SetUVs(int channel, List<Vector2> values) => uv = values.ToArray();
-        public void SetColors(List<Color> values) => colors = values.ToArray();
-        public void SetNormals(List<Vector3> values) => normals = values.ToArray();
-        public void MarkDynamic() { }
     }
 
     public struct BoneWeight
@@ -195,7 +141,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get => mesh; set => mesh = value; }
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
 
@@ -203,7 +148,6 @@ namespace UnityEngine
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
     }
 
@@ -220,8 +164,6 @@ namespace UnityEngine
         public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * width), (int)(v * height));
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color; }
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public Color32[] GetPixels32() => Array.ConvertAll(_pixels, c => (Color32)c);
         public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
         public void SetPixels32(Color32[] colors) => _pixels = Array.ConvertAll(colors, c => (Color)c);
 
@@ -317,16 +259,10 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get; set; }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public string[] shaderKeywords { get => new List<string>(_keywords).ToArray(); set { _keywords.Clear(); _keywords.UnionWith(value); } }
 
         private T Get<T>(int id, T fallback) => _values.TryGetValue(id, out object v) && v is T t ? t : fallback;
         public bool HasProperty(string name) => true;
         public bool HasProperty(int id) => true;
-        public bool HasFloat(string name) => _values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasColor(string name) => _values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasTexture(string name) => _values.ContainsKey(Shader.PropertyToID(name));
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => _values[id] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
@@ -347,14 +283,9 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) => _values[id] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id, null);
-        public void SetTextureOffset(string name, Vector2 value) { }
-        public void SetTextureScale(string name, Vector2 value) { }
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material source) { foreach (var pair in source._values) _values[pair.Key] = pair.Value; }
         private readonly Dictionary<string, string> _tags = new Dictionary<string, string>();
-        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out string value) ? value : defaultValue;
     }
 
@@ -371,15 +302,12 @@ namespace UnityEngine
         public float GetFloat(int id) => _values.GetFloat(id);
         public Color GetColor(int id) => _values.GetColor(id);
         public void Clear() { }
-        public bool isEmpty => false;
     }
-
 
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
@@ -389,10 +317,6 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; }
-        public uint renderingLayerMask { get; set; }
-        public bool forceRenderingOff { get; set; }
         private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
         public void SetPropertyBlock(MaterialPropertyBlock block) { }
@@ -410,46 +334,22 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public SkinQuality quality { get; set; }
-        public void BakeMesh(Mesh mesh) { }
-    }
-    public class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
     }
     public class LineRenderer : Renderer
     {
         private Vector3[] _points = new Vector3[0];
         public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; }
-        public Color endColor { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         public void SetPosition(int index, Vector3 position) => _points[index] = position;
         public Vector3 GetPosition(int index) => _points[index];
-        public void SetPositions(Vector3[] positions) { _points = (Vector3[])positions.Clone(); }
     }
     public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile }
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; }
-        public bool emitting { get; set; } = true;
-        public float startWidth { get; set; }
-        public float endWidth { get; set; }
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; }
-        public Color endColor { get; set; }
-        public void Clear() { }
-    }
 
     public class LODGroup : Component
     {
@@ -476,11 +376,8 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; }
     }
 
@@ -490,57 +387,29 @@ namespace UnityEngine
     {
         public static Camera main { get; set; }
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public float depth { get; set; }
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float aspect { get; set; } = 16f / 9f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 local = transform.InverseTransformPoint(position);
             float scale = Screen.height / (2f * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * Math.Max(local.z, 0.001f));
             return new Vector3(Screen.width / 2f + local.x * scale, Screen.height / 2f + local.y * scale, local.z);
         }
-        public Vector3 WorldToViewportPoint(Vector3 position) { Vector3 s = WorldToScreenPoint(position); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
         public Vector3 ScreenToWorldPoint(Vector3 position) => transform.position + transform.forward * position.z;
-        public Ray ScreenPointToRay(Vector3 position) => new Ray(transform.position, transform.forward);
-        public Ray ViewportPointToRay(Vector3 position) => new Ray(transform.position, transform.forward);
-        public void Render() { }
     }
-
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
     }
 
     public static class Application
     {
         public static bool isPlaying => true;
-        public static bool isBatchMode => true;
         public static bool isFocused => true;
         public static string version => "0.221.4";
-        public static string unityVersion => "6000.0";
-        public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "valheim");
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string streamingAssetsPath => AppContext.BaseDirectory;
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; }
-        public static event Action quitting;
-        public static event Action<string, string, LogType> logMessageReceived;
-        public static void Quit() => quitting?.Invoke();
-        public static void OpenURL(string url) { }
     }
 
     public enum RuntimePlatform { OSXEditor = 0, WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
@@ -570,10 +439,8 @@ namespace UnityEngine
         public Keyframe[] keys { get; set; }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => Linear(timeStart, valueStart, timeEnd, valueEnd);
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
         public int length => keys.Length;
-        public void AddKey(float time, float value) { var list = new List<Keyframe>(keys) { new Keyframe(time, value) }; list.Sort((a, b) => a.time.CompareTo(b.time)); keys = list.ToArray(); }
         public float Evaluate(float time)
         {
             if (keys.Length == 0) return 0f;
@@ -615,11 +482,9 @@ namespace UnityEngine
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public void SetTrigger(string name) => _values[name] = true;
         public void SetTrigger(int id) => _values[id.ToString()] = true;
-        public void ResetTrigger(string name) => _values.Remove(name);
         public void SetBool(string name, bool value) => _values[name] = value;
         public void SetBool(int id, bool value) => _values[id.ToString()] = value;
         public bool GetBool(string name) => _values.TryGetValue(name, out object v) && v is bool b && b;
@@ -632,19 +497,13 @@ namespace UnityEngine
         public void SetInteger(int id, int value) => _values[id.ToString()] = value;
         public int GetInteger(string name) => _values.TryGetValue(name, out object v) && v is int i ? i : 0;
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) { }
-        public void CrossFade(string stateName, float duration) { }
-        public void Rebind() { }
         public void Update(float deltaTime) { }
-        public static int StringToHash(string name) => name.GetHashCode();
-        public Transform GetBoneTransform(HumanBodyBones bone) => null;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => default(AnimatorStateInfo);
     }
 
     public struct AnimatorStateInfo { public float normalizedTime => 0f; public bool IsName(string name) => false; public bool IsTag(string tag) => false; }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum HumanBodyBones { Hips, Head = 10, LeftHand = 17, RightHand = 18 }
     public class RuntimeAnimatorController : Object { }
-    public class AnimationClip : Object { public float length { get; set; } }
     public class Animation : Behaviour { public bool Play() => true; public bool Play(string name) => true; public void Stop() { } public bool isPlaying => false; }
 
     /// <summary>A loaded sound; as the engine's loaded assets, Resources finds it by type.</summary>
@@ -655,8 +514,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, length = lengthSamples / (float)frequency };
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-
     public class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
@@ -665,48 +522,27 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
-        public float spatialBlend { get; set; }
-        public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float time { get; set; }
-        public bool mute { get; set; }
         public int priority { get; set; } = 128;
-        public float dopplerLevel { get; set; } = 1f;
         public float spread { get; set; }
-        public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public void Play() => isPlaying = true;
-        public void PlayDelayed(float delay) => isPlaying = true;
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = true;
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) { }
     }
-
-    public class AudioListener : Behaviour { public static float volume { get; set; } = 1f; }
-    public class AudioReverbZone : Behaviour { }
-    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency { get; set; } }
 }
 
 namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
-    public class AudioMixer : Object
-    {
-        public bool SetFloat(string name, float value) => true;
-        public bool GetFloat(string name, out float value) { value = 0f; return true; }
-    }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum CullMode { Off, Front, Back }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
@@ -718,23 +554,5 @@ namespace UnityEngine.SceneManagement
     {
         public string name => "main";
         public bool IsValid() => true;
-        public bool isLoaded => true;
-        public GameObject[] GetRootGameObjects() => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<GameObject>(Engine.Live), g => g.transform.parent == null));
-    }
-
-    public enum LoadSceneMode { Single, Additive }
-
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => default(Scene);
-        public static event System.Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event System.Action<Scene> sceneUnloaded;
-        public static event System.Action<Scene, Scene> activeSceneChanged;
-        public static void LoadScene(string name) { }
-        public static AsyncOperation LoadSceneAsync(string name) => new AsyncOperation();
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) => new AsyncOperation();
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) { }
-        public static int sceneCount => 1;
-        public static Scene GetSceneAt(int index) => default(Scene);
     }
 }

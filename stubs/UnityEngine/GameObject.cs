@@ -38,7 +38,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool activeSelf => ActiveSelfField;
         public bool activeInHierarchy => !Destroyed && ActiveSelfField && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public SceneManagement.Scene scene => default(SceneManagement.Scene);
@@ -170,34 +169,8 @@ namespace UnityEngine
             }
         }
 
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (Transform t in transform.SelfAndDescendants().ToList())
-            {
-                t.gameObject.SendMessage(methodName, value, options);
-            }
-        }
-
         public static GameObject Find(string name) =>
             Engine.Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && g.activeInHierarchy && (g.name == name || g.transform.GetPath() == name.TrimStart('/')));
-
-        public static GameObject FindWithTag(string tag) => Engine.Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && g.tag == tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live.OfType<GameObject>().Where(g => !g.Destroyed && g.tag == tag).ToArray();
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<BoxCollider>(); break;
-            }
-            return go;
-        }
 
         internal bool Destroying;
 
@@ -228,8 +201,6 @@ namespace UnityEngine
             Engine.Live.Remove(this);
         }
     }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Component : Object
     {
@@ -313,8 +284,6 @@ namespace UnityEngine
         internal bool Awoken, AwakeDone, Started;
         private readonly List<Coroutine> _routines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         internal void WakeUp()
         {
             if (Awoken)
@@ -369,11 +338,8 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time, -1f));
 
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeLater(methodName, time, repeatRate));
-
         public void CancelInvoke() => StopAllCoroutines();
         public void CancelInvoke(string methodName) => StopAllCoroutines();
-        public bool IsInvoking(string methodName) => _routines.Count > 0;
 
         private IEnumerator InvokeLater(string methodName, float time, float repeat)
         {
@@ -389,8 +355,6 @@ namespace UnityEngine
             }
             while (true);
         }
-
-        public static void print(object message) => Debug.Log(message);
 
         internal void StepRoutines()
         {
@@ -484,7 +448,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public bool hasChanged { get; set; }
 
         internal void TakeOver(Transform old)
         {
@@ -527,7 +490,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -562,12 +524,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            localPosition = position;
-            localRotation = rotation;
-        }
-
         public Transform GetChild(int index) => Children[index];
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
 
@@ -582,15 +538,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in Children.ToList())
-            {
-                child.SetParent(null);
-            }
-        }
 
         public bool IsChildOf(Transform other)
         {
@@ -634,7 +581,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
         public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(position + vector);
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
@@ -658,12 +604,6 @@ namespace UnityEngine
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
         public void Rotate(Vector3 axis, float angle, Space relativeTo) => rotation = relativeTo == Space.Self ? rotation * Quaternion.AngleAxis(angle, axis) : Quaternion.AngleAxis(angle, axis) * rotation;
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
 
         public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);

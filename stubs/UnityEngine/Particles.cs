@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
 
@@ -42,7 +41,6 @@ namespace UnityEngine
             public float constant { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float curveMultiplier { get; set; }
             public MinMaxCurve(float constant) : this() { this.constant = constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; constant = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -64,28 +62,19 @@ namespace UnityEngine
             public MinMaxGradient startColor { get; set; } = new MinMaxGradient(Color.white);
             public MinMaxCurve startSize { get; set; } = 1f;
             public float startSizeMultiplier { get; set; } = 1f;
-            public MinMaxCurve startSpeed { get; set; } = 5f;
             public float startSpeedMultiplier { get; set; } = 1f;
             public MinMaxCurve startLifetime { get; set; } = 5f;
-            public float startLifetimeMultiplier { get; set; } = 1f;
-            public MinMaxCurve gravityModifier { get; set; }
             public float duration { get; set; } = 5f;
             public bool loop { get; set; } = true;
             public bool playOnAwake { get; set; } = true;
             public int maxParticles { get; set; } = 1000;
-            public float simulationSpeed { get; set; } = 1f;
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
             public ParticleSystemScalingMode scalingMode { get; set; }
-            public ParticleSystemStopBehavior stopAction { get; set; }
         }
 
         public class EmissionModule
         {
             public bool enabled { get; set; } = true;
-            public MinMaxCurve rateOverTime { get; set; } = 10f;
-            public float rateOverTimeMultiplier { get; set; } = 1f;
-            public MinMaxCurve rateOverDistance { get; set; }
-            public void SetBursts(Burst[] bursts) { }
         }
 
         public struct Burst { public Burst(float time, short count) { } public Burst(float time, float count) { } }
@@ -93,18 +82,11 @@ namespace UnityEngine
         public class ShapeModule
         {
             public bool enabled { get; set; } = true;
-            public ParticleSystemShapeType shapeType { get; set; }
             public float radius { get; set; } = 1f;
             public float angle { get; set; } = 25f;
             public Vector3 scale { get; set; } = Vector3.one;
             public Vector3 position { get; set; }
             public Vector3 rotation { get; set; }
-        }
-
-        public class ColorOverLifetimeModule
-        {
-            public bool enabled { get; set; }
-            public MinMaxGradient color { get; set; }
         }
 
         public class VelocityOverLifetimeModule
@@ -118,24 +100,17 @@ namespace UnityEngine
 
         public class LimitVelocityOverLifetimeModule { public bool enabled { get; set; } public float limitMultiplier { get; set; } = 1f; }
         public class NoiseModule { public bool enabled { get; set; } public MinMaxCurve strength { get; set; } }
-        public class SizeOverLifetimeModule { public bool enabled { get; set; } }
 
         public MainModule main { get; } = new MainModule();
         public EmissionModule emission { get; } = new EmissionModule();
         public ShapeModule shape { get; } = new ShapeModule();
-        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
         public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
         public NoiseModule noise { get; } = new NoiseModule();
-        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
         public int particleCount => _particles.Count;
         public bool isPlaying => _playing;
         public bool isEmitting => _playing;
-        public bool isStopped => !_playing;
-        public bool isPaused => false;
         public float time { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public uint randomSeed { get; set; }
 
         public void Play() => _playing = true;
         public void Play(bool withChildren) => _playing = true;
@@ -176,10 +151,6 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public Mesh mesh { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float minParticleSize { get; set; }
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
         public Material trailMaterial { get; set; }
     }
 
@@ -345,8 +316,6 @@ namespace UnityEngine
             return array;
         }
 
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.ToList();
-
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 
         public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
@@ -398,7 +367,6 @@ namespace UnityEngine
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
         public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Live.Where(type.IsInstanceOfType).ToArray();
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
     public enum KeyCode
@@ -415,40 +383,13 @@ namespace UnityEngine
     public static class Input
     {
         public static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
-        public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString { get; set; } = "";
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Held.Count > 0;
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetKey(string name) => false;
         public static bool GetKeyDown(string name) => false;
-        public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => false;
-        public static float GetAxis(string name) => 0f;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
-
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-    }
-
-    public class GUIStyle
-    {
-        public int fontSize { get; set; }
-        public bool richText { get; set; }
-        public bool wordWrap { get; set; }
-        public TextAnchor alignment { get; set; }
-        public GUIStyleState normal { get; } = new GUIStyleState();
-    }
-
-    public class GUIStyleState { public Color textColor { get; set; } public Texture2D background { get; set; } }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -456,7 +397,6 @@ namespace UnityEngine
     {
         public Font() { }
         public Font(string name) { this.name = name; }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
         private readonly Dictionary<(char, int), CharacterInfo> _glyphs = new Dictionary<(char, int), CharacterInfo>();
         public Material material { get; set; } = new Material((Shader)null) { mainTexture = new Texture2D(1024, 1024) };
 
@@ -489,15 +429,5 @@ namespace UnityEngine
         public Vector2 uvBottomLeft, uvBottomRight, uvTopLeft, uvTopRight;
     }
 
-    public class Projector : Behaviour { public Material material { get; set; } public float orthographicSize { get; set; } public float farClipPlane { get; set; } }
-    public class ReflectionProbe : Behaviour { }
     public class Terrain : Behaviour { public static Terrain activeTerrain => null; public float SampleHeight(Vector3 position) => 0f; }
-    public class Cloth : Component { }
-    public class WindZone : Component { }
-    public class Joint : Component { public Rigidbody connectedBody { get; set; } public float breakForce { get; set; } = float.PositiveInfinity; }
-    public class FixedJoint : Joint { }
-    public class ConfigurableJoint : Joint { }
-    public class HingeJoint : Joint { }
-    public class CharacterJoint : Joint { }
-    public class SpringJoint : Joint { }
 }

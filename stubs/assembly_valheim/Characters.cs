@@ -67,18 +67,12 @@ public class HitData
     public Vector3 m_point;
     public Vector3 m_dir;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;
     public bool m_dodgeable;
     public bool m_blockable;
-    public int m_toolTier;
     public Skills.SkillType m_skill;
-    public float m_skillLevel;
-    public float m_skillRaiseAmount = 1f;
-    public float m_healthReturn;
     public bool m_ranged;
     public ZDOID m_attacker = ZDOID.None;
-    public string m_statusEffect = "";
     public int m_statusEffectHash;
     public HitType m_hitType;
 
@@ -88,8 +82,6 @@ public class HitData
     public HitData(float damage) { m_damage.m_damage = damage; }
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-    public float GetTotalPhysicalDamage() => m_damage.m_blunt + m_damage.m_slash + m_damage.m_pierce;
-    public float GetTotalElementalDamage() => m_damage.m_fire + m_damage.m_frost + m_damage.m_lightning;
     public Character GetAttacker() => m_attacker.IsNone() ? null : Character.GetAllCharacters().FirstOrDefault(c => c.GetZDOID() == m_attacker);
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
@@ -139,9 +131,6 @@ public class Skills : MonoBehaviour
 
     private readonly Dictionary<SkillType, float> _levels = new Dictionary<SkillType, float>();
     public float GetSkillLevel(SkillType type) => _levels.TryGetValue(type, out float level) ? level : 0f;
-    public float GetSkillFactor(SkillType type) => GetSkillLevel(type) / 100f;
-    public void RaiseSkill(SkillType type, float factor = 1f) => _levels[type] = Mathf.Min(100f, GetSkillLevel(type) + factor);
-    public void SetSkillLevel(SkillType type, float level) => _levels[type] = level;
 }
 
 public class StatusEffect : ScriptableObject
@@ -154,9 +143,6 @@ public class StatusEffect : ScriptableObject
     public float m_time;
     public Character m_character;
     public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
-    public string m_startMessage = "";
-    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public int m_nameHash;
 
     public int NameHash()
@@ -175,14 +161,9 @@ public class StatusEffect : ScriptableObject
     public virtual void ResetTime() => m_time = 0f;
     public virtual string GetTooltipString() => m_tooltip;
     public virtual string GetIconText() => m_ttl > 0f ? ((int)(m_ttl - m_time)).ToString() : "";
-    public float GetRemaningTime() => m_ttl - m_time;
-    public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
     public virtual bool CanAdd(Character character) => true;
-    public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
-    public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
-    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
     public virtual void OnDamaged(HitData hit, Character attacker) { }
     public StatusEffect Clone() => (StatusEffect)MemberwiseClone();
 }
@@ -191,10 +172,8 @@ public class StatusEffect : ScriptableObject
 public class SE_Stats : StatusEffect
 {
     public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
     public float m_speedModifier;
-    public float m_damageModifier = 1f;
     public float m_runStaminaDrainModifier;
     public float m_jumpStaminaUseModifier;
     public float m_attackStaminaUseModifier;
@@ -292,7 +271,6 @@ public class SEMan
     public bool HaveStatusEffect(int nameHash) => _effects.Any(e => e.NameHash() == nameHash);
     public StatusEffect GetStatusEffect(int nameHash) => _effects.FirstOrDefault(e => e.NameHash() == nameHash);
     public List<StatusEffect> GetStatusEffects() => _effects;
-    public void RemoveAllStatusEffects(bool quiet = false) => _effects.Clear();
 
     public void OnDamaged(HitData hit, Character attacker)
     {
@@ -341,7 +319,6 @@ public class EffectList
         public GameObject m_prefab;
         public bool m_enabled = true;
         public bool m_attach;
-        public bool m_scale;
         public bool m_inheritParentScale;
         public bool m_multiplyParentVisualScale;
     }
@@ -350,23 +327,14 @@ public class EffectList
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) =>
         m_effectPrefabs.Where(e => e.m_enabled && e.m_prefab != null).Select(e => Object.Instantiate(e.m_prefab, basePos, baseRot)).ToArray();
-
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 }
 
 public class Attack
 {
     public string m_attackAnimation = "";
-    public float m_attackStamina = 20f;
-    public float m_attackEitr;
-    public float m_attackHealth;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public int m_projectileBursts = 1;
-    public float m_damageMultiplier = 1f;
-    public float m_attackRange = 1.5f;
-    public bool m_requiresReload;
-    public float m_reloadTime = 2f;
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     public Attack Clone() => (Attack)MemberwiseClone();
@@ -484,10 +452,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual bool IsPlayer() => false;
-    public bool IsBoss() => m_boss;
     public virtual bool IsDead() => _dead;
     public bool IsTamed() => m_tamed || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed));
-    public void SetTamed(bool tamed) { m_tamed = tamed; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); }
     public Faction GetFaction() => m_faction;
     public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;
@@ -496,7 +462,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetHealth() => _currentHealth < 0f ? GetMaxHealth() : _currentHealth;
     public void SetHealth(float health) { _currentHealth = Mathf.Max(0f, health); if (_currentHealth <= 0f) OnDeath(); }
     public virtual float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health) : m_health;
-    public void SetMaxHealth(float health) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_maxHealth, health); }
     public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
     public void Heal(float hp, bool showText = true) => SetHealth(Mathf.Min(GetMaxHealth(), GetHealth() + hp));
     public virtual string GetHoverText() => m_name;
@@ -517,13 +482,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetHeight() => m_collider != null ? m_collider.height : 2f;
     public virtual bool InAttack() => false;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
-    public Transform GetTransform() => transform;
     public bool IsSwimming() => false;
     public bool IsOnGround() => true;
-    public bool IsFlying() => m_flying;
     public bool InInterior() => false;
-    public bool IsStaggering() => false;
-    public bool IsBlocking() => false;
     public virtual bool IsAttached() => false;
     public virtual bool IsDebugFlying() => false;
     public Heightmap.Biome GetCurrentBiome() => Heightmap.Biome.Meadows;
@@ -619,7 +580,6 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_shoulderItem;
     public ItemDrop.ItemData m_utilityItem;
     public ItemDrop.ItemData m_trinketItem;
-    public ItemDrop.ItemData m_ammoItem;
     public ItemDrop.ItemData m_unarmedWeapon = new ItemDrop.ItemData();
     [Serializable]
     public class ItemSet
@@ -678,9 +638,6 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
     public override bool InAttack() => m_inAttack;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem != null && m_rightItem.IsWeapon() ? m_rightItem : m_leftItem != null && m_leftItem.IsWeapon() ? m_leftItem : m_unarmedWeapon;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
     public List<ItemDrop.ItemData> GetEquippedItems() => new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }.Where(i => i != null).ToList();
 
@@ -713,14 +670,6 @@ public class Humanoid : Character
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
         item.m_equipped = false;
-    }
-
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in GetEquippedItems())
-        {
-            UnequipItem(item, false);
-        }
     }
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
@@ -768,7 +717,6 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     public static List<Player> s_players = new List<Player>();
     public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NoRayHits }
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     private bool m_debugFly;
@@ -824,11 +772,6 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players.Where(p => p != null).ToList();
     public static Player GetPlayer(long playerID) => GetAllPlayers().FirstOrDefault(p => p.GetPlayerID() == playerID);
-    public static Player GetClosestPlayer(Vector3 point, float maxRange) =>
-        GetAllPlayers().Where(p => Vector3.Distance(p.transform.position, point) <= maxRange).OrderBy(p => Vector3.Distance(p.transform.position, point)).FirstOrDefault();
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) =>
-        players.AddRange(GetAllPlayers().Where(p => Vector3.Distance(p.transform.position, point) <= range));
-    public static bool IsPlayerInRange(Vector3 point, float range) => GetAllPlayers().Any(p => Vector3.Distance(p.transform.position, point) <= range);
 
     public void SetLocalPlayer()
     {
@@ -884,7 +827,6 @@ public class Player : Humanoid
 
     public override bool IsTeleporting() => m_teleporting;
     public bool InGhostMode() => m_ghostMode;
-    public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
     public bool IsSleeping() => m_sleeping;
     public bool InBed() => m_inBed;
     public bool IsRiding() => false;
@@ -927,7 +869,6 @@ public class Player : Humanoid
         }
     }
     public bool InShelter() => m_inShelter;
-    public void SetInShelter(bool inShelter) => m_inShelter = inShelter;
     public bool InIntro() => m_intro;
 
     public void SetIntro(bool intro) => m_intro = intro;
@@ -956,11 +897,8 @@ public class Player : Humanoid
         }
     }
 
-    public bool NoCostCheat() => m_noPlacementCost;
     public bool PlacementCostDisabled => m_noPlacementCost;
     public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
-    public bool InGodMode() => m_godMode;
-    public void SetGodMode(bool godMode) => m_godMode = godMode;
 
     public bool ToggleDebugFly()
     {
@@ -971,19 +909,11 @@ public class Player : Humanoid
     public override bool IsDebugFlying() => m_debugFly;
     public bool InDebugFlyMode() => m_debugFly;
     public float GetMaxCarryWeight() => m_maxCarryWeight;
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public void AddKnownRecipe(Recipe recipe) => m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
-    public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
-    public void AddUniqueKey(string name) => m_uniques.Add(name);
-    public void RemoveUniqueKey(string name) => m_uniques.Remove(name);
-    public Skills GetSkills() => m_skills;
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
-    public Vector3 GetLookDir() => _lookDir;
     public Vector3 GetAimDir(Vector3 fromPoint) => _lookDir;
     public bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildTool() => m_buildPieces;
     public Piece GetSelectedPiece() => m_selectedPiece;
-    public GameObject GetPlacementGhost() => m_placementGhost;
 
     public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -1153,8 +1083,6 @@ public class Player : Humanoid
             m_customData[pkg.ReadString()] = pkg.ReadString();
         }
     }
-
-    public void ShowTutorial(string name, bool force = false) { }
 }
 
 public class BaseAI : MonoBehaviour
@@ -1188,11 +1116,8 @@ public class BaseAI : MonoBehaviour
     }
 
     public bool IsAggravatable() => m_aggravatable;
-    public bool IsAggravated() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_aggravated);
-    public void SetAggravated(bool aggro, BaseAI.AggravatedReason reason) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_aggravated, aggro); }
     public Character GetTargetCreature() => m_targetCreature;
     public void SetTargetCreature(Character target) => m_targetCreature = target;
-    public bool IsAlerted() => m_alerted;
     public void Alert() => m_alerted = true;
     public void StopMoving() => m_moveTarget = null;
 
@@ -1210,11 +1135,8 @@ public class BaseAI : MonoBehaviour
         transform.position = new Vector3(next.x, transform.position.y, next.z);
         return false;
     }
-    public void SetAlerted(bool alert) => m_alerted = alert;
     public virtual bool IsSleeping() => false;
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
-    public bool HuntPlayer() => m_huntPlayer;
-    public void SetPatrolPoint() { }
 
     private void FixedUpdate()
     {
@@ -1225,8 +1147,6 @@ public class BaseAI : MonoBehaviour
     }
 
     public virtual bool UpdateAI(float dt) => m_nview != null && m_nview.IsValid();
-
-    public enum AggravatedReason { Damage, Building, Theif }
 }
 
 public class MonsterAI : BaseAI
@@ -1256,8 +1176,6 @@ public class MonsterAI : BaseAI
     }
 }
 
-public class AnimalAI : BaseAI { }
-
 public class Projectile : MonoBehaviour, IProjectile
 {
     public bool m_respawnItemOnHit;
@@ -1271,8 +1189,6 @@ public class Projectile : MonoBehaviour, IProjectile
     public Character m_owner;
     public ZNetView m_nview;
     public EffectList m_hitEffects = new EffectList();
-    public float m_aoe;
-    public bool m_canHitWater;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 

@@ -175,7 +175,6 @@ public class Trap : MonoBehaviour
 
 public class SpawnAbility : MonoBehaviour, IProjectile
 {
-    public GameObject[] m_spawnPrefab = new GameObject[0];
     public float m_getSolidHeightMargin = 1000f;
     private Character m_owner;
 

@@ -56,7 +56,6 @@ public class EnvMan : MonoBehaviour
 
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
     public void AppendEnvironment(EnvSetup env) => m_environments.Add(env);
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 
     /// <summary>The environment that overrides the biome's weather: the debug one, else the forced one.</summary>
     public string GetEnvironmentOverride() => !string.IsNullOrEmpty(m_debugEnv) ? m_debugEnv : m_forceEnv;
@@ -80,7 +79,6 @@ public class EnvZone : MonoBehaviour
 {
     public static EnvZone s_triggered;
     public string m_environment = "";
-    public bool m_force = true;
 }
 
 /// <summary>Music that plays while the local player is inside its bounds.</summary>

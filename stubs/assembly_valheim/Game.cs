@@ -41,18 +41,6 @@ public class Terminal : MonoBehaviour
         public Terminal Context;
         public int Length => Args.Length;
         public string this[int i] => Args[i];
-
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            value = defaultValue;
-            return Args.Length > parameterIndex && int.TryParse(Args[parameterIndex], out value);
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            value = defaultValue;
-            return Args.Length > parameterIndex && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
-        }
     }
 
     public class ConsoleCommand
@@ -168,8 +156,6 @@ public class Terminal : MonoBehaviour
         }
     }
     public void Print(string text) => AddString(text);
-    public static void InitTerminal() { }
-    public bool IsCheatsEnabled() => m_cheat;
 }
 
 public class Console : Terminal
@@ -188,7 +174,6 @@ public class Console : Terminal
     }
 
     public static bool IsVisible() => instance != null && instance._visible;
-    public void SetVisible(bool visible) => _visible = visible;
 }
 
 public class Chat : Terminal
@@ -207,8 +192,6 @@ public class Chat : Terminal
     }
 
     public bool HasFocus() => _focus;
-    public void SetFocus(bool focus) => _focus = focus;
-    public void SendText(Talker.Type type, string text) => AddString(Player.m_localPlayer?.GetPlayerName() ?? "", text, type);
 }
 
 public class Talker : MonoBehaviour
@@ -238,9 +221,6 @@ public class MessageHud : MonoBehaviour
         m_messages.Add(shown);
         System.Console.WriteLine("[Hud:" + type + "] " + shown);
     }
-
-    public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
-    public void QueueUnlockMsg(Sprite icon, string topic, string description) => ShowMessage(MessageType.TopLeft, topic + ": " + description);
 }
 
 public class Minimap : MonoBehaviour
@@ -251,7 +231,6 @@ public class Minimap : MonoBehaviour
     public class PinNameData
     {
         public TMP_Text PinNameText;
-        public GameObject PinNameGameObject;
     }
 
     public class PinData
@@ -262,10 +241,8 @@ public class Minimap : MonoBehaviour
         public bool m_save;
         public bool m_checked;
         public bool m_doubleSize;
-        public bool m_animate;
         public long m_ownerID;
         public Sprite m_icon;
-        public RectTransform m_uiElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
     }
@@ -276,7 +253,6 @@ public class Minimap : MonoBehaviour
     public bool m_pinUpdateRequired;
     public float inputDelay;
     public GameObject m_largeRoot;
-    public GameObject m_smallRoot;
     public float PinInteractRadius = 10f;
     public readonly List<PinData> m_pins = new List<PinData>();
     private static bool _textInput;
@@ -363,7 +339,6 @@ public class Minimap : MonoBehaviour
     public void RemovePinUnderPointer() { }
     public static bool InTextInput() => _textInput;
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
-    public void DiscoverLocation(Vector3 pos, PinType type, string name, bool showMap) => AddPin(pos, type, name, true, false);
     public void Explore(Vector3 p, float radius) { }
 }
 
@@ -371,22 +346,15 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance { get; private set; }
     public GameObject m_rootObject;
-    public TMP_Text m_hoverName;
     public TMP_Text m_healthText;
-    public RectTransform m_statusEffectListRoot;
-    public GameObject m_buildHud;
 
     private void Awake() => instance = this;
-    public static bool IsPieceSelectionVisible() => false;
-    public static bool InRadial() => false;
     public void SetupPieceInfo(Piece piece) { }
-    public static bool IsUserHidden() => false;
 }
 
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance { get; private set; }
-    public RectTransform m_player;
     public RectTransform m_container;
     public RectTransform m_crafting;
     public TMP_Text m_recipeDecription;
@@ -396,7 +364,6 @@ public class InventoryGui : MonoBehaviour
     public Button m_craftButton;
     public Button m_tabCraft;
     public Scrollbar m_recipeListScroll;
-    public GameObject m_inventoryRoot;
     private bool _visible;
 
     public void Awake() => instance = this;
@@ -683,8 +650,6 @@ public class TextsDialog : MonoBehaviour
 public class UIGamePad : MonoBehaviour
 {
     public GameObject m_hint;
-    public KeyCode m_keyCode;
-    public string m_zinputKey = "";
 }
 
 public class UITooltip : MonoBehaviour
@@ -775,7 +740,6 @@ public static class SaveSystem
 {
     private static SaveSystemSessionFlags s_flags;
     public static bool HasSessionFlag(SaveSystemSessionFlags flag) => (s_flags & flag) != 0;
-    public static void SetSessionFlag(SaveSystemSessionFlags flag, bool value) => s_flags = value ? s_flags | flag : s_flags & ~flag;
 }
 
 public class ButtonTextColor : MonoBehaviour
@@ -806,20 +770,15 @@ public static class ZInput
     public static void Press(string name) => Down.Add(name);
 
     public static bool GetButtonDown(string name) => Down.Contains(name);
-    public static bool GetButton(string name) => Down.Contains(name);
-    public static bool GetButtonUp(string name) => false;
     public static void ResetButtonStatus(string name) => Down.Remove(name);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Down.Contains(key.ToString());
     public static bool GetKey(KeyCode key, bool logWarning = true) => Down.Contains(key.ToString());
     public static bool GetMouseButtonDown(int button) => Down.Contains("Mouse" + button);
     public static bool IsGamepadActive() => false;
     public static bool IsExclusiveGamepadActive() => false;
-    public static float GetJoyLeftStickX(bool smooth = false) => 0f;
-    public static float GetJoyLeftStickY(bool smooth = true) => 0f;
     public static float GetJoyRightStickX(bool smooth = true) => 0f;
     public static float GetJoyRightStickY(bool smooth = true) => 0f;
     public static bool IsNonClassicFunctionality() => false;
-    public static float GetMouseScrollWheel() => 0f;
     public static void ClearPressed() => Down.Clear();
 }
 
@@ -848,7 +807,6 @@ public class Localization
     }
 
     public void AddWord(string key, string value) => _words[key] = value;
-    public string GetSelectedLanguage() => "English";
     public static bool IsLoaded => true;
 }
 
@@ -862,28 +820,9 @@ public enum GlobalKeys
 
 public class ZoneSystem : MonoBehaviour
 {
-    public enum SpawnMode { Full, Client, Ghost }
     public static ZoneSystem instance { get; private set; }
     public const float c_ZoneSize = 64f;
     private readonly HashSet<string> m_globalKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-    public List<LocationInstance> m_locationInstancesList = new List<LocationInstance>();
-
-    public struct LocationInstance
-    {
-        public ZoneLocation m_location;
-        public Vector3 m_position;
-        public bool m_placed;
-    }
-
-    public class ZoneLocation
-    {
-        public string m_prefabName = "";
-        public bool m_enable = true;
-        public Heightmap.Biome m_biome;
-        public int m_quantity;
-        public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
-        public int Hash => m_prefabName.GetStableHashCode();
-    }
 
     private void Awake() => instance = this;
 
@@ -906,8 +845,6 @@ public class ZoneSystem : MonoBehaviour
     public static Vector2s GetZone(Vector3 point) =>
         new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
-
     public static SectorIndex SectorToIndex(int x, int y) => new SectorIndex { Sector = (x & 0xFFFF) << 16 | (y & 0xFFFF) };
     public static Vector2s IndexToSector(int index) => new Vector2s((short)(index >> 16), (short)(index & 0xFFFF));
 
@@ -917,16 +854,10 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
     public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
     public float GetGroundHeight(Vector3 p) => 0f;
     public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zoneID) => true;
-    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
-    {
-        closest = m_locationInstancesList.Where(l => l.m_location?.m_prefabName == name).OrderBy(l => Vector3.Distance(l.m_position, point)).FirstOrDefault();
-        return closest.m_location != null;
-    }
 }
 
 /// <summary>The world's terrain: the stand-in world is flat at height zero.</summary>
@@ -948,9 +879,6 @@ public static class Utils
         float x = v1.x - v0.x, z = v1.z - v0.z;
         return Mathf.Sqrt(x * x + z * z);
     }
-
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
-    public static Vector3 DirectionXZ(Vector3 dir) { dir.y = 0f; return dir.normalized; }
 
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
 
@@ -993,7 +921,6 @@ public static class Utils
     public enum IterativeSearchType { DepthFirst, BreadthFirst }
 
     public static float Pull(float value, float target, float pull) => Mathf.MoveTowards(value, target, pull);
-    public static double GetRealTimeSeconds() => Time.realtimeSinceStartup;
 }
 
 public static class PlayFabManager

@@ -11,8 +11,6 @@ using Object = UnityEngine.Object;
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     private ZNetView m_nview;
 
     [Serializable]
@@ -31,7 +29,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             public string m_name = "";
             public string m_description = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
@@ -39,37 +36,16 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
             public float m_maxDurability = 100f;
-            public bool m_useDurability;
             public float m_durabilityPerLevel = 50f;
-            public int m_variants;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
-            public float m_attackForce = 30f;
-            public float m_armor;
-            public float m_armorPerLevel;
-            public float m_blockPower;
-            public float m_movementModifier;
-            public string m_ammoType = "";
             public PieceTable m_buildPieces;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
-            public StatusEffect m_equipStatusEffect;
-            public StatusEffect m_consumeStatusEffect;
-            public StatusEffect m_setStatusEffect;
-            public string m_setName = "";
-            public int m_setSize;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodEitr;
-            public float m_foodBurnTime;
-            public float m_foodRegen;
-            public bool m_canBeReparied = true;
             public float m_aiAttackInterval = 2f;
             public bool m_tamedOnly;
-            public bool m_destroyBroken = true;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
 
@@ -99,15 +75,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public float GetWeight() => m_shared.m_weight * m_stack;
         public float GetWeight(int stack) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
-        public float GetNonStackedWeight() => m_shared.m_weight;
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Misc && m_shared.m_itemType != ItemType.Trophy;
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Torch;
-        public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null;
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null;
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
@@ -118,7 +90,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             }
             return damage;
         }
-        public float GetArmor() => m_shared.m_armor + Math.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
         public int GetValue() => m_shared.m_value * m_stack;
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
@@ -204,14 +175,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public bool CanPickup(bool autoPickupDelay = true) => true;
-    public bool RemoveOne() { if (m_itemData.m_stack <= 1) { ZNetScene.instance.Destroy(gameObject); return true; } m_itemData.m_stack--; Save(); return false; }
-    public void SetStack(int stack) { m_itemData.m_stack = stack; Save(); }
     public string GetHoverText() => m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
     public string GetHoverName() => m_itemData.m_shared.m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt) => character.Pickup(gameObject);
     public bool UseItem(Humanoid user, ItemData item) => false;
-    public void MakePiece(bool destroyCheckPiece = false) { }
 }
 
 /// <summary>A grid of item slots; items stack up to their shared maximum.</summary>
@@ -237,9 +204,7 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public List<ItemDrop.ItemData> GetAllItemsInGridOrder() => m_inventory.OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToList();
     public int NrOfItems() => m_inventory.Count;
-    public int NrOfItemsIncludingStacks() => m_inventory.Sum(i => i.m_stack);
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public float GetTotalWeight() => m_totalWeight;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -506,7 +471,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
@@ -543,18 +507,9 @@ public class ObjectDB : MonoBehaviour
         }
     }
 
-    public void CopyOtherDB(ObjectDB other)
-    {
-        m_items = other.m_items;
-        m_recipes = other.m_recipes;
-        m_StatusEffects = other.m_StatusEffects;
-        UpdateRegisters();
-    }
-
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
     public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
     public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith) =>
         m_items.Select(i => i.GetComponent<ItemDrop>()).Where(d => d != null && d.m_itemData.m_shared.m_itemType == type && d.name.StartsWith(startWith)).ToList();
@@ -565,8 +520,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Container";
     public int m_width = 3;
     public int m_height = 2;
-    public bool m_checkGuardStone;
-    public bool m_autoDestroyEmpty;
     public Inventory m_inventory;
     private ZNetView m_nview;
     private bool m_inUse;
@@ -663,7 +616,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 public class TombStone : MonoBehaviour, Hoverable, Interactable
 {
     public string m_text = "$piece_tombstone";
-    public float m_spawnUpVel = 5f;
     private ZNetView m_nview;
     private Container m_container;
 
@@ -703,32 +655,26 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public float m_rangeBuild = 20f;
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) => null;
     public int GetLevel(bool checkExtensions = true) => 1;
 }
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_canRemovePieces = true;
     public Piece GetSelectedPiece() => m_pieces.Count > 0 ? m_pieces[0].GetComponent<Piece>() : null;
 }
 
 public class Piece : StaticTarget, Hoverable
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public string m_name = "";
@@ -739,18 +685,7 @@ public class Piece : StaticTarget, Hoverable
     public bool m_enabled = true;
     public bool m_canBeRemoved = true;
     public bool m_allowedInDungeons;
-    public bool m_onlyInTeleportArea;
-    public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_groundPiece;
-    public bool m_targetNonPlayerBuilt = true;
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
-    public bool m_isUpgrade;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
     public CraftingStation m_craftingStation;
-    public EffectList m_placeEffect = new EffectList();
     public GlobalKeys m_freeBuildKey = GlobalKeys.FreeBuild;
     private ZNetView m_nview;
     private long m_creator;
@@ -777,8 +712,6 @@ public class Piece : StaticTarget, Hoverable
     }
 
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator) : m_creator;
-    public bool IsCreator() => GetCreator() == Player.m_localPlayer?.GetPlayerID();
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
     /// <summary>Drops the piece's recoverable resources where it stood.</summary>
     public void DropResources(HitData hitData = null)
@@ -795,14 +728,10 @@ public class Piece : StaticTarget, Hoverable
 
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
-    public bool CanBeRemoved() => m_canBeRemoved;
-    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
-        pieces.AddRange(Object.FindObjectsOfType<Piece>().Where(piece => Vector3.Distance(piece.transform.position, p) <= radius));
 }
 
 public class StaticTarget : MonoBehaviour
 {
-    public bool IsValidMonsterTarget() => true;
 }
 
 public class WearNTear : MonoBehaviour
@@ -822,10 +751,6 @@ public class WearNTear : MonoBehaviour
 
 public class Ship : MonoBehaviour
 {
-    public float m_backwardForce = 0.5f;
-    public List<Player> m_players = new List<Player>();
-    public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
-    public bool HasPlayerOnboard() => m_players.Count > 0;
 }
 
 public class ShipControlls : MonoBehaviour, Hoverable, Interactable
@@ -850,8 +775,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Guard stone";
     public float m_radius = 10f;
-    public GameObject m_enabledEffect;
-    public MeshRenderer m_model;
     private ZNetView m_nview;
     public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
 
@@ -863,11 +786,8 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     private void OnDestroy() => m_allAreas.Remove(this);
 
-    public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
     public void SetEnabled(bool enabled) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled); }
-    public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;
-    public static bool InsideFactionArea(Vector3 point, Character.Faction faction) => false;
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid human, bool hold, bool alt) => false;
@@ -879,25 +799,19 @@ public class Location : MonoBehaviour
     public Heightmap.Biome m_biome;
     public Transform m_interiorTransform;
     public DungeonGenerator m_generator;
-    public bool m_applyRandomDamage;
-    public float m_exteriorRadius = 20f;
     public bool m_noBuild = true;
-    public static Location GetLocation(Vector3 point, bool checkDungeons = true) => null;
-    public static bool IsInsideNoBuildLocation(Vector3 point) => false;
 }
 
 public class LocationProxy : MonoBehaviour
 {
     private ZNetView m_nview;
     private void Awake() => m_nview = GetComponent<ZNetView>();
-    public void SpawnLocation() { }
 }
 
 public class Room : MonoBehaviour { }
 
 public class DungeonGenerator : MonoBehaviour
 {
-    public void Generate(ZoneSystem.SpawnMode mode) { }
 }
 
 public class RandomSpawn : MonoBehaviour
@@ -956,7 +870,6 @@ public class Door : MonoBehaviour
 }
 public class Bed : MonoBehaviour { }
 public class Sign : MonoBehaviour { }
-public class Beehive : MonoBehaviour { }
 public class Trader : MonoBehaviour
 {
     public class TradeItem

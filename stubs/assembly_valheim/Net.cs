@@ -90,7 +90,6 @@ public class ZPackage
     public bool ReadBool() => _reader.ReadBoolean();
     public byte ReadByte() => _reader.ReadByte();
     public char ReadChar() => _reader.ReadChar();
-    public short ReadShort() => _reader.ReadInt16();
     public string ReadString() => _reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(_reader.ReadInt32(), _reader.ReadInt32());
@@ -102,7 +101,6 @@ public class ZPackage
     public byte[] GetArray() => _stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)_stream.Length;
-    public int GetPos() => (int)_stream.Position;
     public void SetPos(int pos) => _stream.Position = pos;
 
     public void Clear()
@@ -251,7 +249,6 @@ public class ZDO
 
     public ZDOID m_uid;
     public bool Persistent = true;
-    public bool Distant;
     public ZDO.ObjectType Type;
     public uint DataRevision;
     public ushort OwnerRevision;
@@ -279,12 +276,8 @@ public class ZDO
     public void SetPrefab(int prefab) => _prefab = prefab;
     public long GetOwner() => _owner;
     public void SetOwner(long uid) { _owner = uid; OwnerRevision++; }
-    public void SetOwnerInternal(long uid) => _owner = uid;
     public bool HasOwner() => _owner != 0L;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
-    public void SetLocal() => SetOwner(ZDOMan.GetSessionID());
-    public void SetType(ObjectType type) => Type = type;
-    public void SetDistant(bool distant) => Distant = distant;
 
     private void Changed() => DataRevision++;
 
@@ -341,12 +334,6 @@ public class ZDO
         uint id = (uint)GetLong(hashPair.Value);
         return user == 0L || id == 0U ? ZDOID.None : new ZDOID(user, id);
     }
-
-    public bool RemoveInt(int hash) => _ints.Remove(hash);
-    public bool RemoveLong(int hash) => _longs.Remove(hash);
-    public bool RemoveFloat(int hash) => _floats.Remove(hash);
-    public bool RemoveVec3(int hash) => _vecs.Remove(hash);
-    public bool RemoveString(int hash) => _strings.Remove(hash);
 
     /// <summary>Writes the object's place, owner and values as it travels to a peer.</summary>
     public void Serialize(ZPackage pkg)
@@ -426,7 +413,6 @@ public static class ZDOVars
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_seed = "seed".GetStableHashCode();
@@ -435,8 +421,6 @@ public static class ZDOVars
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
-    public static readonly int s_permitted = "permitted".GetStableHashCode();
-    public static readonly int s_text = "text".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_variant = "variant".GetStableHashCode();
@@ -445,15 +429,8 @@ public static class ZDOVars
     public static readonly int s_crafterName = "crafterName".GetStableHashCode();
     public static readonly int s_dataCount = "dataCount".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
-    public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_aggravated = "aggravated".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
-    public static readonly int s_noise = "noise".GetStableHashCode();
     public static readonly int s_location = "location".GetStableHashCode();
-    public static readonly int s_tag = "tag".GetStableHashCode();
-    public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_item = "item".GetStableHashCode();
     public static readonly int s_scale = "scale".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
@@ -502,7 +479,6 @@ public class ZDOMan
         }
     }
 
-    public int NrOfObjects() => m_objectsByID.Count;
     public IEnumerable<ZDO> GetObjects() => m_objectsByID.Values.ToList();
 
     /// <summary>Adds every ZDO of the prefab; returns true once the scan is complete.</summary>
@@ -518,8 +494,6 @@ public class ZDOMan
         return false;
     }
 
-    public List<ZDO> GetImportantZDOs(int prefabHash) => m_objectsByID.Values.Where(z => z.GetPrefab() == prefabHash).ToList();
-
     /// <summary>The ZDOs within area sectors of the given one.</summary>
     public void FindSectorObjects(Vector2s sector, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null) =>
         sectorObjects.AddRange(m_objectsByID.Values.Where(z => Math.Abs(z.GetSector().x - sector.x) <= area.Area && Math.Abs(z.GetSector().y - sector.y) <= area.Area));
@@ -534,8 +508,6 @@ public class ZDOMan
 
 public class ZRpc
 {
-    public delegate void RpcMethod(ZRpc rpc, ZPackage pkg);
-
     private readonly Dictionary<int, Action<ZRpc, ZPackage>> _handlers = new Dictionary<int, Action<ZRpc, ZPackage>>();
 
     /// <summary>The other end of this connection; a call made here runs the handler registered there.</summary>
@@ -579,7 +551,6 @@ public class ZRpc
     }
 
     public bool IsConnected() => Remote != null;
-    public ISocket GetSocket() => null;
 }
 
 public interface ISocket
@@ -601,7 +572,6 @@ public class ZNetPeer
     public long m_uid;
     public string m_playerName = "";
     public Vector3 m_refPos;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_hostName = "";
     public bool m_server;

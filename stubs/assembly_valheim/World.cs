@@ -14,10 +14,7 @@ public class World
 {
     public string m_name = "";
     public string m_seedName = "";
-    public int m_seed;
     public long m_uid;
-    public int m_worldGenVersion;
-    public string m_fileName = "";
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
 
     public class PlayerHistoryEntry
@@ -27,8 +24,6 @@ public class World
     }
 
     public List<PlayerHistoryEntry> m_playerHistory = new List<PlayerHistoryEntry>();
-
-    public string GetRootPath(FileHelpers.FileSource fileSource) => Path.Combine(Utils.GetSaveDataPath(fileSource), "worlds_local", m_name);
 }
 
 public static class FileHelpers
@@ -45,14 +40,12 @@ public class ZNet : MonoBehaviour
         public ZDOID m_characterID;
         public Vector3 m_position;
         public bool m_publicPosition;
-        public string m_serverAssignedDisplayName;
     }
 
     public static ZNet instance { get; private set; }
     public static OnlineBackendType m_onlineBackend = OnlineBackendType.Steamworks;
     public static bool m_isServer = true;
     public static World m_world;
-    public static string m_ServerName = "";
     private static long _uid;
     private readonly List<ZNetPeer> _peers = new List<ZNetPeer>();
     private readonly List<PlayerInfo> _players = new List<PlayerInfo>();
@@ -103,30 +96,19 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => _dedicated;
     public void SetDedicated(bool dedicated) => _dedicated = dedicated;
     public long GetWorldUID() => m_world?.m_uid ?? 0L;
-    public string GetWorldName() => m_world?.m_name ?? "";
     public List<ZNetPeer> GetPeers() => _peers.ToList();
     public List<ZNetPeer> GetConnectedPeers() => _peers.Where(p => p.IsReady()).ToList();
-    public int GetNrOfPlayers() => _players.Count;
     public List<PlayerInfo> GetPlayerList() => _players;
     public ZNetPeer GetPeer(ZRpc rpc) => _peers.FirstOrDefault(p => p.m_rpc == rpc);
     public ZNetPeer GetPeer(long uid) => _peers.FirstOrDefault(p => p.m_uid == uid);
-    public ZNetPeer GetPeerByPlayerName(string name) => _peers.FirstOrDefault(p => p.m_playerName == name);
-    public ZNetPeer GetPeerByHostName(string endpoint) => _peers.FirstOrDefault(p => p.m_hostName == endpoint);
     public ZNetPeer GetServerPeer() => _peers.FirstOrDefault(p => p.m_server);
-    public ZRpc GetServerRPC() => GetServerPeer()?.m_rpc;
     public bool IsAdmin(string hostName) => _adminList.Contains(hostName);
     public void AddAdmin(string hostName) => _adminList.Add(hostName);
     public bool LocalPlayerIsAdminOrHost() => IsServer() || IsAdmin(ZNet.GetUID().ToString());
     public bool IsConnected(long uid) => uid == _uid || _peers.Any(p => p.m_uid == uid);
-    public float GetWrappedDayTimeSeconds() => 0f;
     public double GetTimeSeconds() => Time.time;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(Time.time);
-    public bool HaveStopped() => false;
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { }
-    public void SetCharacterID(ZDOID id) { }
-    public void SetReferencePosition(Vector3 pos) { }
-    public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-    public static bool IsSinglePlayer => false;
     public static bool m_loadError;
 
     /// <summary>Connects a peer as the game does: its rpc, the new-connection hook, then its peer info; a client's peer is its server.</summary>
@@ -201,7 +183,6 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<int, Action<long, ZPackage>> _functions = new Dictionary<int, Action<long, ZPackage>>();
     public bool m_persistent = true;
-    public bool m_distant;
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
 
@@ -239,14 +220,10 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
     public void ResetZDO() => m_zdo = null;
     // The view keeps a loaded asset alive while it exists; the stand-in never unloads assets.
     public void HoldReferenceTo<T>(SoftReferenceableAssets.SoftReference<T> reference) where T : Object { }
     public void Destroy() { ZDOMan.instance?.DestroyZDO(m_zdo); Object.Destroy(gameObject); }
-    public static void StartGhostInit() { }
-    public static void FinishGhostInit() { }
 
     public void Register(string name, Action<long> f) => _functions[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => _functions[name.GetStableHashCode()] = (s, p) => f(s, (T)ZPackage.ReadValue(p, typeof(T)));
@@ -313,7 +290,6 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
     public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public List<string> GetPrefabNames() => m_namedPrefabs.Values.Select(p => p.name).ToList();
     public bool IsAreaReady(Vector3 point) => true;
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view : null;
@@ -325,7 +301,6 @@ public class ZNetScene : MonoBehaviour
 
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     public void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 
     public void Destroy(GameObject go)
     {
@@ -364,14 +339,6 @@ public class PlayerProfile
     private long _playerID;
     public readonly Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public byte[] m_playerData;
-    public PlayerProfile.PlayerStats m_playerStats = new PlayerProfile.PlayerStats();
-    public readonly Dictionary<long, byte[]> m_worldData = new Dictionary<long, byte[]>();
-
-    public class PlayerStats
-    {
-        public Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
-        public float this[PlayerStatType type] { get => m_stats.TryGetValue(type, out float v) ? v : 0f; set => m_stats[type] = value; }
-    }
 
     public FileHelpers.FileSource m_fileSource;
 
@@ -445,8 +412,6 @@ public class PlayerProfile
     }
 }
 
-public enum PlayerStatType { Deaths, EnemyKills, BossKills, Builds, Crafts }
-
 public class Game : MonoBehaviour
 {
     public static Game instance { get; private set; }
@@ -465,7 +430,6 @@ public class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => _profile;
-    public void SetProfile(PlayerProfile profile) => _profile = profile;
 
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
@@ -474,8 +438,6 @@ public class Game : MonoBehaviour
             ZNetScene.instance?.Destroy(Player.m_localPlayer.gameObject);
         }
     }
-
-    public static void RequestRespawn(float delay, bool afterDeath = false) { }
 
     /// <summary>Makes the local player at a point, with the profile's id and name.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
@@ -486,12 +448,6 @@ public class Game : MonoBehaviour
         player.SetLocalPlayer();
         return player;
     }
-    public void DiscoverClosestLocation(string name, Vector3 point, string pinName, int pinType, bool showMap = true, bool discoverAll = false) { }
-    public bool IsShuttingDown() => false;
-
-    public static bool IsPaused() => false;
-    public static float m_localDamgeTakenRate = 1f;
-    public static GameObject GetAnyPrefab(string name) => ZNetScene.instance?.GetPrefab(name) ?? ObjectDB.instance?.GetItemPrefab(name);
 }
 
 /// <summary>Keeps an object's position, rotation and body in step across the network.</summary>
