@@ -365,18 +365,30 @@ namespace Tests
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("ve_frost_shards"));
         }
 
+        [BepInPlugin("randyknapp.mods.epicloot", "Epic Loot", "0.14.13")]
+        private sealed class OlderEpicLoot : BaseUnityPlugin { }
+
         [Fact]
-        public void WithoutTheStarLevelSystemTheLoaderLeavesEndgameOut()
+        public void WithoutTheStarLevelSystemOrWithAnOlderEpicLootTheLoaderLeavesEndgameOut()
         {
             PluginInfo sls = Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"];
+            PluginInfo epicLoot = Chainloader.PluginInfos["randyknapp.mods.epicloot"];
+            Plugin started = Plugin.Instance;
             Chainloader.PluginInfos.Remove("MidnightsFX.StarLevelSystem");
             try
             {
-                Plugin started = Plugin.Instance;
                 Assert.Contains("Could not load [Valheim Endgame 1.7.0] because it has a missing dependency: MidnightsFX.StarLevelSystem", Logged(() => Chainloader.Load(typeof(Plugin))));
+                Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"] = sls;
+                Chainloader.Load(typeof(OlderEpicLoot));
+                Assert.Contains("Could not load [Valheim Endgame 1.7.0] because it has a missing dependency: randyknapp.mods.epicloot 0.15.4", Logged(() => Chainloader.Load(typeof(Plugin))));
                 Assert.Same(started, Plugin.Instance);
             }
-            finally { Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"] = sls; }
+            finally
+            {
+                Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"] = sls;
+                Chainloader.PluginInfos["randyknapp.mods.epicloot"] = epicLoot;
+                UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject.GetComponent<OlderEpicLoot>());
+            }
         }
 
         [Fact]
