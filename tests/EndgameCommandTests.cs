@@ -23,11 +23,11 @@ namespace Tests
         }
 
         [Fact]
-        public void GiveTabletOffersNoThemeAndRefusesWhileNoRoomLoads()
+        public void GiveTabletOffersTheLoadedThemesAndRefusesBadLines()
         {
-            Assert.Empty(Terminal.commands["ve_givetablet"].GetTabOptions());
+            Assert.Equal(new[] { "Ashlands" }, Terminal.commands["ve_givetablet"].GetTabOptions());
 
-            Assert.Equal("Room configuration and prefabs are not ready.", Run("ve_givetablet 3 Ashlands"));
+            Assert.Equal("Added Tier 3 Ashlands tablet with 7 attempts.", Run("ve_givetablet 3 Ashlands"));
             Assert.All(new[] { "ve_givetablet 3", "ve_givetablet 16 Ashlands" },
                 line => Assert.StartsWith("ve_givetablet <1-15> <theme> [room id]:", Run(line)));
         }

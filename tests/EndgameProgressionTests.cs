@@ -182,7 +182,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheLeaderboardKeepsItsPlayersAcrossARestartAndCountsNoRunItCannotReward()
+        public void TheLeaderboardKeepsItsPlayersAcrossARestartAndCountsOnlyTheRunTheRoomHolds()
         {
             StandInWorld.Start(9103);
             ZNetPeer peer = Join(81, "peer.host", 6006);
@@ -192,8 +192,7 @@ namespace Tests
             Assert.Equal(6006L, progress.ReadLong());
             Assert.Equal(0L, Enumerable.Range(0, 15).Sum(_ => progress.ReadLong()));
 
-            // A completed map room run is refused when its reward cannot be rolled: here Epic Loot lists no
-            // legendary set for the set rune reward, and no room loads to give the next-tier tablet a theme.
+            // A completed map room run is counted for the run id the room holds; other ids are refused.
             string run = Guid.NewGuid().ToString("N");
             ZDO room = ZDOMan.instance.CreateNewZDO(Vector3.zero, "LocationProxy".GetStableHashCode());
             room.Set(ZDOVars.s_location, "MWL_MapRoom1".GetStableHashCode());
@@ -208,15 +207,15 @@ namespace Tests
                 var completion = new ZPackage();
                 completion.Write(room.m_uid);
                 completion.Write(claimed);
-                Assert.Null(Call(peer, "EncounterCompletion", completion));
+                ZPackage reply = Call(peer, "EncounterCompletion", completion);
+                Assert.Equal(claimed == run ? run : null, reply?.ReadString());
             }
-            Assert.Contains("completed: []", Quest(peer, "status"));
-            Assert.Equal(" 6006:Peer81:0:0 1001:Tester:0:0", Board(Call(peer, "Leaderboard", new ZPackage())));
+            Assert.Equal(" 6006:Peer81:1:0 1001:Tester:0:0", Board(Call(peer, "Leaderboard", new ZPackage())));
 
             StandInWorld.Stop();
             StandInWorld.Start(9103);
             ZPackage board = Call(Join(82, "other.host", 6007), "Leaderboard", new ZPackage());
-            Assert.StartsWith(" 6006:Peer81:0:0 1001:Tester:0:0", Board(new ZPackage(board.GetArray())));
+            Assert.StartsWith(" 6006:Peer81:1:0 1001:Tester:0:0", Board(new ZPackage(board.GetArray())));
 
             // A client shows the server's board on the compendium page, asking for it as the page opens.
             StandInWorld.Stop();
@@ -228,7 +227,7 @@ namespace Tests
             Assert.Contains(server.Outbox, call => call.Key == "JotunnRPC_Leaderboard");
             Receive(1L, "Leaderboard", board);
             string table = dialog.GetComponentsInChildren<TMP_Text>(true).Single(text => text.name == "Table").text;
-            Assert.Contains("Peer81<pos=260>0", table);
+            Assert.Contains("Peer81<pos=260>1", table);
             Assert.Contains("No Uber boss kills recorded yet.", table);
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: physics, rendering, light, audio and particle components as
-// plain holders of their settings. Physics queries find nothing: there is no collision world.
+// plain holders of their settings. A ray finds the box colliders it crosses; other physics queries
+// find nothing.
 using System;
 using System.Collections.Generic;
 
@@ -86,10 +87,49 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5) => false;
+public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, q);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5) => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask);
+
+        /// <summary>The nearest enabled, active, non-trigger box collider of a masked layer that the ray enters (boxes are unrotated).</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default(RaycastHit);
+            direction = direction.normalized;
+            foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
+            {
+                if (!box.enabled || box.isTrigger || (layerMask & (1 << box.gameObject.layer)) == 0)
+                {
+                    continue;
+                }
+                // Slab test: the ray's entry is the latest of the three axes' near planes.
+                Bounds bounds = box.bounds;
+                float enter = 0f, exit = maxDistance;
+                Vector3 normal = Vector3.zero;
+                for (int axis = 0; axis < 3 && enter <= exit; axis++)
+                {
+                    if (Mathf.Abs(direction[axis]) < 1e-6f)
+                    {
+                        if (origin[axis] < bounds.min[axis] || origin[axis] > bounds.max[axis]) exit = -1f;
+                        continue;
+                    }
+                    float near = ((direction[axis] > 0f ? bounds.min[axis] : bounds.max[axis]) - origin[axis]) / direction[axis];
+                    float far = ((direction[axis] > 0f ? bounds.max[axis] : bounds.min[axis]) - origin[axis]) / direction[axis];
+                    if (near > enter)
+                    {
+                        enter = near;
+                        normal = Vector3.zero;
+                        normal[axis] = -Mathf.Sign(direction[axis]);
+                    }
+                    exit = Mathf.Min(exit, far);
+                }
+                if (enter <= exit && (hitInfo.collider == null || enter < hitInfo.distance))
+                {
+                    hitInfo = new RaycastHit { point = origin + direction * enter, normal = normal, distance = enter, collider = box };
+                }
+            }
+            return hitInfo.collider != null;
+        }
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;

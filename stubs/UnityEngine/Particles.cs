@@ -3,6 +3,7 @@
 // names its assets (see AssetBundle).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -168,6 +169,7 @@ namespace UnityEngine
     {
         private static readonly List<AssetBundle> Loaded = new List<AssetBundle>();
         private readonly Dictionary<string, Object> _assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> _paths = new Dictionary<string, string>();
 
         public static Func<string, Type> ComponentResolver { get; set; } = name => Type.GetType("UnityEngine." + name + ", UnityEngine")
             ?? AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(name, false)).FirstOrDefault(type => type != null && typeof(Component).IsAssignableFrom(type));
@@ -188,6 +190,7 @@ namespace UnityEngine
             holder.SetActive(false);
             // A bundle's assets are not scene objects: they outlive a change of scene.
             DontDestroyOnLoad(holder);
+            string folder = null;
             foreach (string raw in lines)
             {
                 string line = raw.Trim();
@@ -198,6 +201,12 @@ namespace UnityEngine
                 if (line.StartsWith("name:"))
                 {
                     bundle.name = line.Substring(5).Trim();
+                    continue;
+                }
+                // The assets after "folder: assets/x/rooms" stand at "assets/x/rooms/<name>.prefab" in the bundle.
+                if (line.StartsWith("folder:"))
+                {
+                    folder = line.Substring(7).Trim();
                     continue;
                 }
                 if (line.Contains("="))
@@ -234,6 +243,7 @@ namespace UnityEngine
                     go = new GameObject(path);
                     go.transform.SetParent(holder.transform, false);
                     bundle._assets[path] = go;
+                    if (folder != null) bundle._paths[path] = folder + "/" + path.ToLowerInvariant() + ".prefab";
                 }
                 else
                 {
@@ -289,8 +299,19 @@ namespace UnityEngine
             string text = sides[1].Trim();
             object value = type.IsArray
                 ? ToArray(type.GetElementType(), text.Split(',').Select(name => Asset(name.Trim(), type.GetElementType())))
-                : Asset(text, type);
+                : typeof(Object).IsAssignableFrom(type) ? Asset(text, type) : Plain(text, type);
             if (field != null) field.SetValue(target, value); else property.SetValue(target, value);
+        }
+
+        /// <summary>A plain value: text, a number, true/false, an enum name or "x, y, z".</summary>
+        private static object Plain(string text, Type type)
+        {
+            if (type == typeof(Vector3))
+            {
+                float[] axes = text.Split(',').Select(axis => float.Parse(axis, CultureInfo.InvariantCulture)).ToArray();
+                return new Vector3(axes[0], axes[1], axes[2]);
+            }
+            return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         /// <summary>An asset of the bundle, or for a component the one on its object at that path ("Name/child").</summary>
@@ -344,7 +365,7 @@ namespace UnityEngine
 
         public T[] LoadAllAssets<T>() where T : Object => _assets.Values.OfType<T>().ToArray();
         public Object[] LoadAllAssets() => _assets.Values.ToArray();
-        public string[] GetAllAssetNames() => _assets.Keys.ToArray();
+        public string[] GetAllAssetNames() => _assets.Keys.Select(name => _paths.TryGetValue(name, out string path) ? path : name).ToArray();
         public bool Contains(string name) => _assets.ContainsKey(Path.GetFileNameWithoutExtension(name));
 
         public void Unload(bool unloadAllLoadedObjects)

@@ -888,10 +888,10 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>A player past the world's edge falls to its death.</summary>
+    /// <summary>A player swimming past the world's edge is pulled under; one standing there is not.</summary>
     private void EdgeOfWorldKill(float dt)
     {
-        if (!IsDead() && Utils.DistanceXZ(Vector3.zero, transform.position) > 10500f)
+        if (!IsDead() && IsSwimming() && Utils.DistanceXZ(Vector3.zero, transform.position) > 10500f)
         {
             SetHealth(0f);
         }

@@ -1,7 +1,7 @@
 // Stand-in for the game's own start of a world: the game's prefabs are blank placeholders (only the
 // components the plugins read), made once per process as the game loads its assets once; each world
 // start builds ZNet with a world (the server loads it), ZNetScene and ObjectDB over those prefabs,
-// the music manager, the zone system, HUD, console, map, inventory screen, shop and texts window, and spawns the local
+// the music and environment managers, the zone system, HUD, console, map, inventory screen, shop and texts window, and spawns the local
 // player with a hammer.
 using System;
 using System.Collections.Generic;
@@ -144,7 +144,8 @@ public static class StandInWorld
             items.Add(Item(name, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 1f));
         }
         foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "Neck", "TentaRoot",
-            "staff_greenroots_tentaroot", "SeekerBrood", "Seeker", "Blob", "BlobElite", "Hatchling", "Tick", "Charred_Melee_Fader", "Charred_Archer_Fader" })
+            "staff_greenroots_tentaroot", "SeekerBrood", "Seeker", "Blob", "BlobElite", "Hatchling", "Tick", "Charred_Melee_Fader", "Charred_Archer_Fader",
+            "SeekerBrute", "GoblinBrute", "FallenWarrior" })
         {
             prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI)));
         }
@@ -239,6 +240,12 @@ public static class StandInWorld
             go.transform.SetParent(_root.transform, false);
             go.AddComponent(type);
         }
+        // The environment manager as the game's prefab holds it, with the environment encounter rooms name.
+        GameObject weather = new GameObject("EnvMan");
+        weather.SetActive(false);
+        weather.transform.SetParent(_root.transform, false);
+        weather.AddComponent<EnvMan>().m_environments.Add(new EnvSetup { m_name = "Crypt" });
+        weather.SetActive(true);
         Minimap.instance.m_largeRoot = new GameObject("large", typeof(RectTransform));
         Minimap.instance.m_largeRoot.transform.SetParent(Minimap.instance.transform, false);
         BuildHud();
