@@ -368,8 +368,8 @@ sealed class GroveDeerTracking : MonoBehaviour
         refreshIn -= Time.deltaTime;
         if (refreshIn > 0f) return;
         refreshIn = .5f;
-        // Tracking happens only while the run is in this room and in Combat or Clearing.
-        bool active = run.RoomIndex == roomIndex && run.State is RoomState.Combat or RoomState.Clearing;
+        // Tracking happens only while the run is in this room and in Starting or Active.
+        bool active = run.RoomIndex == roomIndex && run.State is RoomState.Starting or RoomState.Active;
         // The owner books the target in the shared key so every client turns
         // the head toward the same player.
         long bookedFor = run.HazardData.GetLong(targetKey);

@@ -146,7 +146,7 @@ internal static class EncounterEvents
         // is this one, and only when events were saved.
         if (!run.IsOwner || run.Geometry != geometry || run.CurrentGroup < 1
             || run.RoomForWave(run.CurrentGroup - 1) != run.RoomIndex
-            || run.State is not (RoomState.Active or RoomState.Cleared)
+            || run.State is not (RoomState.Active or RoomState.Complete)
             || run.SavedData.GetString(SnapshotKey, "").Length == 0)
         {
             return;

@@ -113,9 +113,9 @@ public sealed class EncounterRunner {
  [HarmonyPatch(typeof(Character),nameof(Character.Start)),HarmonyPostfix]
  static void RestoreFaction(Character __instance) {
   if(!IsEncounter(__instance)&&!__instance.IsPlayer()&&!IsPlayerOwned(__instance)){
-   // An untagged wild creature that starts inside an open or escalating room this client owns is
+   // An untagged wild creature that starts inside an open or active room this client owns is
    // adopted into the run, along with the run's effects.
-   var room=RoomRun.Loaded.FirstOrDefault(r=>r.IsOwner&&r.State is RoomState.Open or RoomState.Escalating&&r.Contains(__instance.transform.position));
+   var room=RoomRun.Loaded.FirstOrDefault(r=>r.IsOwner&&r.State is RoomState.Open or RoomState.Active&&r.Contains(__instance.transform.position));
    var view=__instance.GetComponent<ZNetView>();
    if(room!=null&&view!=null&&view.IsValid()&&view.IsOwner()){
     view.GetZDO().Set("VE_Encounter",room.RunId);

@@ -25,14 +25,14 @@ internal sealed class EncounterShrineBuff : SE_Stats
     }
 
     /// <summary>
-    /// The effect ends at its duration, or when the run leaves Active/Cleared, moves to another
+    /// The effect ends at its duration, or when the run leaves Active/Complete, moves to another
     /// stage, or the player leaves the active room.
     /// </summary>
     public override bool IsDone()
     {
         return base.IsDone()
             || run == null
-            || run.State is not (RoomState.Active or RoomState.Cleared)
+            || run.State is not (RoomState.Active or RoomState.Complete)
             || run.RoomIndex != Stage
             || !run.ContainsActiveRoom(m_character.transform.position);
     }

@@ -280,8 +280,8 @@ internal sealed class EncounterTravel : MonoBehaviour {
             int count = Mathf.Min(controller.GetInt("VE_Room_ClearedRooms", 0), controller.GetInt("VE_Room_RoomIndex", 0) + 1);
             int closed = controller.GetInt("VE_Room_ClosedRooms", 0);
             for (int index = 0; index < count; index++) {
-                // The current room stays open while its state is Defeated.
-                if (index == controller.GetInt("VE_Room_RoomIndex", 0) && controller.GetInt("VE_Room_State", 0) == (int)RoomState.Defeated) continue;
+                // The current room stays open while its state is Starting.
+                if (index == controller.GetInt("VE_Room_RoomIndex", 0) && controller.GetInt("VE_Room_State", 0) == (int)RoomState.Starting) continue;
                 int bit = 1 << index;
                 if ((closed & bit) != 0) continue;
                 Bounds bounds = RoomLayout.Bounds(controller, index);
@@ -309,7 +309,7 @@ internal sealed class EncounterTravel : MonoBehaviour {
             WriteSummary(controller);
             // A completed run whose rooms are all closed moves on to full closure, unless a close
             // is already under way.
-            if (controller.GetInt("VE_Room_State", 0) == (int)RoomState.Completed && Enumerable.Range(0, controller.GetInt("VE_Room_RoomIndex", 0) + 1).All(b => (closed & (1 << b)) != 0) && closing.Add(controller.m_uid)) StartCoroutine(CloseEncounter(controller));
+            if (controller.GetInt("VE_Room_State", 0) == (int)RoomState.Complete && Enumerable.Range(0, controller.GetInt("VE_Room_RoomIndex", 0) + 1).All(b => (closed & (1 << b)) != 0) && closing.Add(controller.m_uid)) StartCoroutine(CloseEncounter(controller));
         } finally { retiring.Remove(id); }
     }
 

@@ -13,21 +13,7 @@ namespace ValheimEndgame
         Failed,
         Recovery,
         Closing,
-        Cleared,
-        Clearing,
-        Combat,
-        Completed,
-        Defeated,
-        Cleanup,
-        Escalating,
-        Marked,
-        Resting,
-        Pending,
-        Resolving,
-        Resolved,
-        Collecting,
-        ReadyCountdown,
-        Restoring,
+        Cleanup = 13,
     }
 
     internal enum RoomPortalRole

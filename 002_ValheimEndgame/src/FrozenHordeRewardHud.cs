@@ -82,9 +82,9 @@ namespace ValheimEndgame
                 foreach (RoomRun run in RoomRun.Loaded)
                 {
                     RoomState state = run.State;
-                    // Takes the first loaded run in countdown or active state where the player is
+                    // Takes the first loaded run in starting or active state where the player is
                     // a participant and inside the room.
-                    if ((state == RoomState.ReadyCountdown || state == RoomState.Active) && run.IsParticipant(player.GetPlayerID())
+                    if ((state == RoomState.Starting || state == RoomState.Active) && run.IsParticipant(player.GetPlayerID())
                         && run.Contains(player.transform.position))
                     {
                         owner = run;

@@ -82,8 +82,8 @@ namespace ValheimEndgame
             manager.Run = run; manager.effects = effects;
             // Only the run's owner places hazards. It places them only in this run's geometry,
             // only while the room is uncleared and is the room for the current wave, and only
-            // during Marked or Resting.
-            if (!run.IsOwner || run.Geometry != geometry || run.CurrentRoomCleared || run.CurrentGroup < 1 || run.RoomForWave(run.CurrentGroup - 1) != run.RoomIndex || run.State is not (RoomState.Marked or RoomState.Resting))
+            // during Starting or Active.
+            if (!run.IsOwner || run.Geometry != geometry || run.CurrentRoomCleared || run.CurrentGroup < 1 || run.RoomForWave(run.CurrentGroup - 1) != run.RoomIndex || run.State is not (RoomState.Starting or RoomState.Active))
                 return;
             manager.Place(effects.BearTraps, "trap", "HazardPositions/BearTraps");
             manager.Place(effects.Ballistae, "ballista", "HazardPositions/Ballistae");
@@ -186,9 +186,9 @@ namespace ValheimEndgame
             if (hazard == null) return true;
             Player player = collider.GetComponentInParent<Player>();
             RoomRun run = hazard.Owner;
-            // An area hazard damages only run participants standing inside the run during Marked
-            // or Resting. Any other collider gets no hit and a false result.
-            if (player != null && run != null && run.State is RoomState.Marked or RoomState.Resting && run.IsParticipant(player.GetPlayerID()) && run.Contains(player.transform.position))
+            // An area hazard damages only run participants standing inside the run during Starting
+            // or Active. Any other collider gets no hit and a false result.
+            if (player != null && run != null && run.State is RoomState.Starting or RoomState.Active && run.IsParticipant(player.GetPlayerID()) && run.Contains(player.transform.position))
             {
                 HazardDamage.Configure(__instance, hazard.Kind, run);
                 return true;
@@ -225,7 +225,7 @@ namespace ValheimEndgame
             RoomRun run = EncounterIdentity.LoadedOwner(record);
             // Characters other than participant players inside the run are passed through. OnHit
             // is skipped for them.
-            return target is Player player && run != null && run.State is RoomState.Marked or RoomState.Resting
+            return target is Player player && run != null && run.State is RoomState.Starting or RoomState.Active
                 && run.IsParticipant(player.GetPlayerID()) && run.Contains(player.transform.position);
         }
 
@@ -251,9 +251,9 @@ namespace ValheimEndgame
             if (hazard == null) return true;
             RoomRun run = hazard.Owner;
             Player player = collider.GetComponentInParent<Player>();
-            // Any participant triggers the trap during Marked or Resting. Unlike the area and
+            // Any participant triggers the trap during Starting or Active. Unlike the area and
             // turret checks, there is no position test.
-            return run != null && player != null && run.State is RoomState.Marked or RoomState.Resting && run.IsParticipant(player.GetPlayerID());
+            return run != null && player != null && run.State is RoomState.Starting or RoomState.Active && run.IsParticipant(player.GetPlayerID());
         }
     }
     internal sealed class RoomHazard : MonoBehaviour,Hoverable
@@ -313,7 +313,7 @@ namespace ValheimEndgame
             RoomRun run=Owner;
             // Without a loaded owning run, every part of the hazard is switched off.
             if(run==null){HazardActive=false; totemArea?.Configure(null,false); ShowRange(false); foreach(Aoe area in areas)area.enabled=false; if(turret!=null)turret.enabled=false; if(ai!=null)ai.enabled=false; return;}
-            bool active = run.State is RoomState.Marked or RoomState.Resting && !run.CurrentRoomCleared && run.ContainsActiveRoom(transform.position);
+            bool active = run.State is RoomState.Starting or RoomState.Active && !run.CurrentRoomCleared && run.ContainsActiveRoom(transform.position);
             HazardActive=active;
             // A destroyed totem, with health 0, stops applying its effect and hides its range.
             totemArea?.Configure(run, active && Health > 0f);

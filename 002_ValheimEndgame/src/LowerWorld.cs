@@ -63,7 +63,7 @@ namespace ValheimEndgame
                 var state=(RoomState)owner.GetInt("VE_Room_State",0);
                 // Once the room is resolving or later, or this id is already marked done, a report
                 // can no longer count, so it is dropped instead of retried.
-                if(state==RoomState.Resolving || state==RoomState.Resolved || state==RoomState.Collecting ||
+                if(state==RoomState.Complete || state==RoomState.Failed || state==RoomState.Recovery ||
                    state==RoomState.Closing || owner.GetBool(DoneKey+item.Id)){ pending.Remove(item); continue; }
                 var loaded=RoomRun.Loaded.FirstOrDefault(room=>room.NetworkId==owner.m_uid);
                 // If the room is not loaded here and this peer does not own its ZDO, the item
@@ -76,13 +76,13 @@ namespace ValheimEndgame
         private static bool Active(ZDO owner,string run)
         {
             return owner.GetString("VE_Room_RunId","")==run &&
-                ((RoomState)owner.GetInt("VE_Room_State",0)==RoomState.Pending ||
+                ((RoomState)owner.GetInt("VE_Room_State",0)==RoomState.Starting ||
                  (RoomState)owner.GetInt("VE_Room_State",0)==RoomState.Active);
         }
         internal static void Complete(ZDO owner,string id,string run,EncounterRunner encounter)
         {
             // This is idempotent. An empty id, a run that no longer matches, a room that is
-            // neither Pending nor Active, or an id already done changes nothing.
+            // neither Starting nor Active, or an id already done changes nothing.
             if(id.Length==0 || !Active(owner,run) || owner.GetBool(DoneKey+id,false)) return;
             var objective=owner.GetString(ObjectiveKey+id);
             if(objective.Length!=0){

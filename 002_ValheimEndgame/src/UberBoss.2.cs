@@ -101,9 +101,9 @@ internal static class UberBossRegistry
         // A boss with no encounter tag is not tied to a room and always counts as active.
         if (record.GetString("VE_Encounter", "").Length == 0) return true;
         RoomRun owner = EncounterIdentity.LoadedOwner(record);
-        // The pattern binds as (Active or Restoring) before the &&. An encounter whose run is not
+        // The pattern binds as (Active or Starting) before the &&. An encounter whose run is not
         // loaded here counts as inactive, so its owned objects are destroyed.
-        return owner != null && owner.State is RoomState.Active or RoomState.Restoring && !owner.CurrentRoomCleared;
+        return owner != null && owner.State is RoomState.Active or RoomState.Starting && !owner.CurrentRoomCleared;
     }
     /// <summary>
     /// The range check is strict. Returns null when no living, valid boss is in range.
