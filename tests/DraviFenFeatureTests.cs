@@ -101,8 +101,9 @@ namespace Tests
             Place("guard_stone");
             Assert.Empty(Placed<PrivateArea>());
 
-            ZNetScene.instance.GetPrefab("guard_stone").AddComponent(Plugin.GetType("DraviFen.CreatureOwnership.CreatureOwnerWard"));
+            Component ward = ZNetScene.instance.GetPrefab("guard_stone").AddComponent(Plugin.GetType("DraviFen.CreatureOwnership.CreatureOwnerWard"));
             Place("guard_stone");
+            Object.DestroyImmediate(ward);
             Assert.Single(Placed<PrivateArea>());
         }
 

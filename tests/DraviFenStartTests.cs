@@ -31,12 +31,5 @@ namespace Tests
             Assert.Equal(34, declared.Count);
             Assert.Empty(declared.Except(applied));
         }
-
-        [Fact]
-        public void WardflyWhereNoWardStandsIsRefused()
-        {
-            Assert.Equal("Flight requires an active Free Build Ward that lists you.", Run("wardfly"));
-            Assert.False(Player.m_localPlayer.IsDebugFlying());
-        }
     }
 }

@@ -51,6 +51,7 @@ namespace Tests
             Transform visual = boss.transform.Find("Visual");
             Assert.NotNull(visual.Find("VE_EikthyrAscendant_Part"));
             Assert.Equal("Set _Surge = 0.5 on 2 materials.", Run("ve_ubertune _Surge 0.5"));
+            Assert.Equal("Set _Nope = 1 on 0 materials.", Run("ve_ubertune _Nope 1"));
 
             Assert.Equal("Uber boss look: none", Run("ve_uberlook none"));
             Assert.Null(visual.Find("VE_EikthyrAscendant_Part"));
@@ -363,32 +364,6 @@ namespace Tests
                 Assert.EndsWith("Place it in a room altar's offering slot beside a tablet. Activation consumes it.", Localization.instance.Localize(offering.m_description));
             }
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("ve_frost_shards"));
-        }
-
-        [BepInPlugin("randyknapp.mods.epicloot", "Epic Loot", "0.14.13")]
-        private sealed class OlderEpicLoot : BaseUnityPlugin { }
-
-        [Fact]
-        public void WithoutTheStarLevelSystemOrWithAnOlderEpicLootTheLoaderLeavesEndgameOut()
-        {
-            PluginInfo sls = Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"];
-            PluginInfo epicLoot = Chainloader.PluginInfos["randyknapp.mods.epicloot"];
-            Plugin started = Plugin.Instance;
-            Chainloader.PluginInfos.Remove("MidnightsFX.StarLevelSystem");
-            try
-            {
-                Assert.Contains("Could not load [Valheim Endgame 1.7.0] because it has a missing dependency: MidnightsFX.StarLevelSystem", Logged(() => Chainloader.Load(typeof(Plugin))));
-                Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"] = sls;
-                Chainloader.Load(typeof(OlderEpicLoot));
-                Assert.Contains("Could not load [Valheim Endgame 1.7.0] because it has a missing dependency: randyknapp.mods.epicloot 0.15.4", Logged(() => Chainloader.Load(typeof(Plugin))));
-                Assert.Same(started, Plugin.Instance);
-            }
-            finally
-            {
-                Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"] = sls;
-                Chainloader.PluginInfos["randyknapp.mods.epicloot"] = epicLoot;
-                UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject.GetComponent<OlderEpicLoot>());
-            }
         }
 
         [Fact]

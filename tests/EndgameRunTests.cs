@@ -155,5 +155,19 @@ namespace Tests
             ZPackage reply = Send(peer, "ValkyrieRide", request);
             Assert.Equal(("", room.GetPosition()), (reply.ReadString(), reply.ReadVector3()));
         }
+
+        [Fact]
+        public void AnotherPlayersWardClosesTheValkyriePlatform()
+        {
+            var platform = new GameObject("StartPlatform", typeof(ZNetView), typeof(ItemStand), typeof(BossStone), typeof(MeshFilter), typeof(MeshRenderer));
+            platform.GetComponent<MeshFilter>().sharedMesh = new Mesh();
+            platform.GetComponent<BossStone>().m_itemStand = platform.GetComponent<ItemStand>();
+            platform.GetComponent<BossStone>().m_mesh = platform.GetComponent<MeshRenderer>();
+            StandInWorld.Frames();
+            var ride = platform.transform.Find("ValkyrieRide").GetComponent<Hoverable>();
+            Assert.EndsWith("Drelthor's Machine", ride.GetHoverText());
+            StandInWorld.Spawn("guard_stone", new Vector3(3f, 0f, 0f)).GetComponent<PrivateArea>().SetEnabled(true);
+            Assert.EndsWith("$piece_noaccess", ride.GetHoverText());
+        }
     }
 }

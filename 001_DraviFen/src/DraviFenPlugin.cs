@@ -41,6 +41,7 @@ namespace DraviFen
 
         private void OnDestroy()
         {
+            PrefabManager.OnVanillaPrefabsAvailable -= BountyStart.AddPrefabs;
             EndgameCompatibility.Shutdown();
             _harmony.UnpatchSelf();
         }

@@ -244,6 +244,8 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
         private readonly HashSet<string> _keywords = new HashSet<string>();
+        /// <summary>The properties its shader has, as a bundle's material line names them.</summary>
+        internal HashSet<int> Properties = new HashSet<int>();
 
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
@@ -253,6 +255,7 @@ namespace UnityEngine
             renderQueue = source.renderQueue;
             foreach (var pair in source._values) _values[pair.Key] = pair.Value;
             _keywords.UnionWith(source._keywords);
+            Properties.UnionWith(source.Properties);
         }
 
         public Shader shader { get; set; }
@@ -261,8 +264,8 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         private T Get<T>(int id, T fallback) => _values.TryGetValue(id, out object v) && v is T t ? t : fallback;
-        public bool HasProperty(string name) => true;
-        public bool HasProperty(int id) => true;
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public bool HasProperty(int id) => Properties.Contains(id);
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int id, float value) => _values[id] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));

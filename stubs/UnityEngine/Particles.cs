@@ -162,7 +162,8 @@ namespace UnityEngine
     /// A line "Name/child.Component.field.field = value" sets a reference the code checks to the
     /// bundle's asset of that name or its object at that path (for a list, names with commas between).
     /// A line "Name: TextAsset text" names a text asset holding the text after the kind; a material
-    /// comes with a blank shader, as every material has one. Components are found in UnityEngine and then in the loaded assemblies (the game's, a mod's).
+    /// comes with a blank shader, as every material has one, and has the shader properties its line names
+    /// after the kind ("Name: Material, _Property, ..."). Components are found in UnityEngine and then in the loaded assemblies (the game's, a mod's).
     /// </summary>
     public class AssetBundle : Object
     {
@@ -219,7 +220,7 @@ namespace UnityEngine
                 {
                     Object asset = kind == "Sprite" ? Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)
                         : kind == "Texture2D" ? new Texture2D(4, 4)
-                        : kind == "Material" ? new Material(new Shader())
+                        : kind == "Material" ? new Material(new Shader()) { Properties = new HashSet<int>(components.Skip(1).Select(Shader.PropertyToID)) }
                         : kind == "AudioClip" ? new AudioClip()
                         : kind == "Mesh" ? new Mesh()
                         : kind == "RuntimeAnimatorController" ? new RuntimeAnimatorController()

@@ -787,7 +787,11 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
     private void OnDestroy() => m_allAreas.Remove(this);
 
     public void SetEnabled(bool enabled) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled); }
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;
+    /// <summary>Whether the local player may use things at a point: every enabled ward whose radius reaches it is one they placed.</summary>
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) =>
+        m_allAreas.All(area => area.m_nview == null || !area.m_nview.IsValid() || !area.m_nview.GetZDO().GetBool(ZDOVars.s_enabled)
+            || Utils.DistanceXZ(area.transform.position, point) > area.m_radius + radius
+            || (Player.m_localPlayer != null && area.GetComponent<Piece>().GetCreator() == Player.m_localPlayer.GetPlayerID()));
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid human, bool hold, bool alt) => false;

@@ -1,13 +1,13 @@
-using System;
-using System.Collections.Generic;
-
 namespace DraviFen.BodyBounties;
 
+using System;
+using System.Collections.Generic;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
+using Console = global::Console;
 
 internal static class BountyMapPicker
 {
