@@ -1,10 +1,11 @@
+using System.IO;
 using System.Linq;
+using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 using ValheimEndgame;
 using Xunit;
-using Xunit.Abstractions;
 using Object = UnityEngine.Object;
 
 namespace Tests
@@ -12,39 +13,91 @@ namespace Tests
     /// <summary>The encounter run in the placeholder rooms, from a tablet at the map room altar to its rewards and closure.</summary>
     public class EndgameEncounterTests : Started
     {
-        private readonly ITestOutputHelper output;
-        public EndgameEncounterTests(ITestOutputHelper output) => this.output = output;
-
-        private static ZDO Place()
+        /// <summary>
+        /// The map room placed as a server admin places a location, the console line giving a tablet, and the
+        /// altar panel opened from the tablet stand with the tablet moved into it.
+        /// </summary>
+        internal static Transform PlaceTablet(string line)
         {
             GameObject proxy = StandInWorld.Spawn("LocationProxy", new Vector3(0f, 0f, 2f));
             proxy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_location, "MWL_MapRoom1".GetStableHashCode());
             Object.Instantiate(ZoneManager.Instance.GetCustomLocation("MWL_MapRoom1").Prefab, proxy.transform);
             StandInWorld.Frames();
-            return proxy.GetComponent<ZNetView>().GetZDO();
-        }
-
-        [Fact]
-        public void ARunGoesFromATabletToItsRewardsAndCloses()
-        {
-            ZDO altar = Place();
             Player player = Player.m_localPlayer;
-            output.WriteLine(Run("ve_givetablet 1 Ashlands"));
+            Run(line);
             ItemDrop.ItemData tablet = player.GetInventory().GetAllItems().Last();
-            Assert.True(Object.FindObjectOfType<TabletStand>().Interact(player, false, false));
+            Object.FindObjectOfType<TabletStand>().Interact(player, false, false);
             InventoryGui gui = InventoryGui.instance;
-            Transform panel = gui.transform.Find("EndgameAltar");
             gui.OnSelectedItem(gui.m_playerGrid, tablet, tablet.m_gridPos, InventoryGrid.Modifier.Move);
             StandInWorld.Frames(5);
-            output.WriteLine(string.Join("\n", MessageHud.instance.m_messages));
-            output.WriteLine("zdo tablet: " + altar.GetString("VE_Room_Tablet", "") + " player " + altar.GetLong("VE_Room_Player", 0) + " owner " + altar.GetOwner() + " uid " + ZDOMan.GetSessionID());
-            foreach (var r in Object.FindObjectsOfType<RoomRun>()) output.WriteLine("run " + r.name + " " + r.HasTablet + " " + r.GetComponentInParent<ZNetView>().name + " " + (r.GetComponentInParent<ZNetView>().GetZDO() == altar));
-            output.WriteLine(panel.Find("TabletName").GetComponent<TMPro.TMP_Text>().text);
+            return gui.transform.Find("EndgameAltar");
+        }
+
+        /// <summary>Activates the placed tablet in the panel and enters the first portal.</summary>
+        internal static void Enter(Transform panel)
+        {
             panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "Activate").onClick.Invoke();
             StandInWorld.Frames(30);
-            output.WriteLine(string.Join("\n", MessageHud.instance.m_messages));
-            RoomPortal[] portals = Object.FindObjectsOfType<RoomPortal>();
-            output.WriteLine("portals " + portals.Length);
+            Use(Portal("Enter room"));
+        }
+
+        internal static RoomPortal Portal(string hover) => Object.FindObjectsOfType<RoomPortal>().FirstOrDefault(p => p.Index == 0 && p.GetHoverName() == hover);
+
+        /// <summary>Walks to a portal and uses it, then waits out the teleport.</summary>
+        internal static void Use(RoomPortal portal)
+        {
+            Player.m_localPlayer.transform.position = portal.transform.position;
+            Assert.True(portal.Interact(Player.m_localPlayer, false, false));
+            StandInWorld.Frames(600);
+        }
+
+        /// <summary>Kills the run's creatures as a player does, with damage, until the room's exit opens.</summary>
+        internal static void ClearRoom()
+        {
+            for (int i = 0; i < 100 && Portal("Clear this room to unlock the exit") != null; i++)
+            {
+                StandInWorld.Frames(100);
+                foreach (Character creature in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToArray())
+                {
+                    var hit = new HitData { m_attacker = Player.m_localPlayer.GetZDOID() };
+                    hit.m_damage.m_blunt = 1e7f;
+                    creature.Damage(hit);
+                }
+            }
+        }
+
+        private static string Data(string file) => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", file));
+
+        [Fact]
+        public void ARunGoesFromATabletThroughItsRoomsToItsRewardsAndClosesItself()
+        {
+            StandInWorld.Start(9201);
+            Transform panel = PlaceTablet("ve_givetablet 1 Ashlands");
+            string shown = string.Join("\n", panel.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(text => text.text));
+            Assert.Contains("Offering slots:</color> 1", shown);
+            Assert.Contains("Reward rolls</color><pos=72%>3", shown);
+            Assert.Contains("a new Tier 2 tablet for each rewarded player", shown);
+
+            Enter(panel);
+            Assert.InRange(Player.m_localPlayer.transform.position.x, 10500f, 12000f);
+            for (int room = 0; room < 3; room++)
+            {
+                ClearRoom();
+                Use(Portal("Enter next room"));
+            }
+            ClearRoom();
+            RoomRun altar = Object.FindObjectsOfType<RoomRun>().Single(run => run.name == "Altar");
+            Assert.Equal(RoomState.Complete, altar.State);
+            Assert.Equal(new[] { "Wave 10 of 10", "Room cleared. The exit gate is open.", "Progress tier 1. Dungeon Master tablets: Tier 1 and Tier 2.", "Tier 1 complete." },
+                MessageHud.instance.m_messages.TakeLast(4));
+
+            Use(Portal("Return to Dungeon Master"));
+            Assert.Equal(new Vector3(0f, 0f, 2f), Player.m_localPlayer.transform.position);
+            StandInWorld.Frames(600);
+            Assert.Equal((RoomState.Idle, false), (altar.State, altar.HasTablet));
+            Assert.Single(Object.FindObjectsOfType<RoomRun>());
+            Assert.Contains("encounterRewards:\n  - run: ", Data("quests-9201.yaml"));
+            Assert.Contains("Completions:\n  - 1\n", Data("leaderboard-9201.yaml"));
         }
     }
 }

@@ -862,9 +862,13 @@ public class Player : Humanoid
         }
         m_teleportCooldown = 0f;
         m_teleportTimer += dt;
-        if (m_teleportTimer > (m_distantTeleport ? 8f : 0f) && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
+        // A distant teleport moves the player after 2 s and waits there while the area loads.
+        if (m_teleportTimer > (m_distantTeleport ? 2f : 0f))
         {
             transform.SetPositionAndRotation(m_teleportTargetPos, m_teleportTargetRot);
+        }
+        if (m_teleportTimer > (m_distantTeleport ? 8f : 0f) && ZNetScene.instance.IsAreaReady(m_teleportTargetPos))
+        {
             m_teleporting = false;
         }
     }
