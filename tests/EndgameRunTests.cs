@@ -141,7 +141,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AValkyrieRideFromAPlatformIsAnsweredWithTheMapRoomLanding()
+        public void AValkyrieRideAskedByAPeerIsAnsweredWithTheMapRoomLanding()
         {
             ZDO room = PlaceMapRoom(new Vector3(0f, 0f, 2f));
             ZNetPeer peer = ZNet.instance.Connect(Peer, "client", "Client");
@@ -157,17 +157,29 @@ namespace Tests
         }
 
         [Fact]
-        public void AnotherPlayersWardClosesTheValkyriePlatform()
+        public void ATrophyOnTheStartPlatformCallsAValkyrieToTheMapRoomLanding()
         {
-            var platform = new GameObject("StartPlatform", typeof(ZNetView), typeof(ItemStand), typeof(BossStone), typeof(MeshFilter), typeof(MeshRenderer));
-            platform.GetComponent<MeshFilter>().sharedMesh = new Mesh();
-            platform.GetComponent<BossStone>().m_itemStand = platform.GetComponent<ItemStand>();
-            platform.GetComponent<BossStone>().m_mesh = platform.GetComponent<MeshRenderer>();
+            ZDO room = PlaceMapRoom(new Vector3(0f, 0f, 400f));
+            GameObject platform = StandInWorld.Spawn("StartPlatform", Vector3.zero);
+            Player player = Player.m_localPlayer;
+            Assert.True(platform.GetComponent<ItemStand>().UseItem(player, player.GetInventory().AddItem("TrophyEikthyr", 1, 1, 0, 0L, "")));
             StandInWorld.Frames();
-            var ride = platform.transform.Find("ValkyrieRide").GetComponent<Hoverable>();
-            Assert.EndsWith("Drelthor's Machine", ride.GetHoverText());
-            StandInWorld.Spawn("guard_stone", new Vector3(3f, 0f, 0f)).GetComponent<PrivateArea>().SetEnabled(true);
-            Assert.EndsWith("$piece_noaccess", ride.GetHoverText());
+            Transform ride = platform.transform.Find("ValkyrieRide");
+            Assert.EndsWith("( $item_trophyeikthyr )\n[<color=yellow><b>$KEY_Use</b></color>] Ride a Valkyrie to Drelthor's Machine", ride.GetComponent<Hoverable>().GetHoverText());
+            GameObject ward = StandInWorld.Spawn("guard_stone", new Vector3(3f, 0f, 0f));
+            ward.GetComponent<PrivateArea>().SetEnabled(true);
+            Assert.EndsWith("$piece_noaccess", ride.GetComponent<Hoverable>().GetHoverText());
+            Assert.True(ride.GetComponent<Interactable>().Interact(player, false, false) && !UnifiedPopup.IsVisible());
+
+            ward.GetComponent<PrivateArea>().SetEnabled(false);
+            // The hammer is put away: no ride in build mode.
+            player.UnequipItem(player.GetInventory().GetAllItems().First());
+            Assert.True(ride.GetComponent<Interactable>().Interact(player, false, false));
+            ((YesNoPopup)UnifiedPopup.Top).YesHandler();
+            // The distant teleport to the takeoff (8 s), then 300 m of flight at 15 m/s.
+            StandInWorld.Frames(1600);
+            Assert.Equal("A Valkyrie carries you to Drelthor's Machine.", MessageHud.instance.m_messages.Last());
+            Assert.Equal((room.GetPosition().x, room.GetPosition().z), (player.transform.position.x, player.transform.position.z));
         }
     }
 }

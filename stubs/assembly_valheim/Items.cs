@@ -1,7 +1,7 @@
 // Stand-in for the game's items (assembly_valheim): ItemDrop.ItemData with its shared data, stacks
 // and custom data; Inventory with slots, stacking, weight and its binary save format; ObjectDB;
-// Container, TombStone, Piece, Trader with its goods, ItemStand and the building pieces the plugins
-// name.
+// Container, TombStone, Piece, Trader with its goods, ItemStand (an item put on show) and the building
+// pieces the plugins name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -853,6 +853,14 @@ public class ItemStand : MonoBehaviour
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
     public bool HaveAttachment() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_item) != 0;
+
+    /// <summary>Puts one of the user's items on show: its prefab's hash in the record, its name on the stand.</summary>
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name.GetStableHashCode());
+        m_currentItemName = item.m_shared.m_name;
+        return user.GetInventory().RemoveItem(item, 1);
+    }
 
     /// <summary>The item prefab a stand can show: one with an "attach" child holding its look.</summary>
     public static GameObject GetAttachPrefab(GameObject item) => item != null && item.transform.Find("attach") != null ? item : null;

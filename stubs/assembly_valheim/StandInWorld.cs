@@ -69,7 +69,7 @@ public static class StandInWorld
         items.Single(i => i.name == "Bow").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Bows;
         items.Single(i => i.name == "SpearFlint").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Spears;
 
-        GameObject player = Prefab("Player", typeof(ZNetView), typeof(Player), typeof(PlayerController), typeof(CapsuleCollider));
+        GameObject player = Prefab("Player", typeof(ZNetView), typeof(Player), typeof(PlayerController), typeof(CapsuleCollider), typeof(Rigidbody));
         GameObject tombstone = Prefab("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone), typeof(BoxCollider));
         tombstone.GetComponent<Container>().m_width = 8;
         tombstone.GetComponent<Container>().m_height = 4;
@@ -202,6 +202,17 @@ public static class StandInWorld
             Child(holder, names[1], typeof(MeshFilter), typeof(MeshRenderer)).GetComponent<MeshFilter>().sharedMesh = new Mesh { name = names[1], vertices = new Vector3[3] };
             prefabs.Add(holder);
         }
+        // The start platform: a boss stone whose item stand is on the platform's network object, and its mesh.
+        GameObject platform = Prefab("StartPlatform", typeof(ZNetView), typeof(ItemStand), typeof(BossStone));
+        platform.GetComponent<BossStone>().m_itemStand = platform.GetComponent<ItemStand>();
+        GameObject disc = Child(platform, "mesh", typeof(MeshFilter), typeof(MeshRenderer));
+        disc.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "mesh" };
+        platform.GetComponent<BossStone>().m_mesh = disc.GetComponent<MeshRenderer>();
+        prefabs.Add(platform);
+        // The Valkyrie that the player prefab calls for a ride.
+        GameObject valkyrie = Prefab("Valkyrie", typeof(ZNetView), typeof(Valkyrie));
+        prefabs.Single(p => p.name == "Player").GetComponent<Player>().m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(valkyrie);
+        prefabs.Add(valkyrie);
         // Music the game streams by name.
         new AudioClip { name = "Ashland - Fortress" };
     }
