@@ -99,5 +99,57 @@ namespace Tests
             Assert.Contains("encounterRewards:\n  - run: ", Data("quests-9201.yaml"));
             Assert.Contains("Completions:\n  - 1\n", Data("leaderboard-9201.yaml"));
         }
+
+        [Fact]
+        public void EachDeathInTheRoomCostsAnAttemptTheLastFailsTheRunAndTheTombstoneWaitsAtTheRecoveryPoint()
+        {
+            Enter(PlaceTablet("ve_givetablet 1 Ashlands"));
+            RoomRun altar = Object.FindObjectsOfType<RoomRun>().Single(run => run.name == "Altar");
+            for (int attempts = 6; attempts >= 0; attempts--)
+            {
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1e7f;
+                Player.m_localPlayer.Damage(hit);
+                StandInWorld.Frames(50);
+                // The game takes the body away and respawns the player at the world's start.
+                ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject);
+                Game.instance.SpawnPlayer(Vector3.zero);
+                if (attempts == 0) break;
+                Assert.Contains($"Room 1 — Active — {attempts}/7 attempts", Portal("Enter room").GetHoverText());
+                Use(Portal("Enter room"));
+            }
+            StandInWorld.Frames(600);
+            Assert.Equal((RoomState.Idle, false), (altar.State, altar.HasTablet));
+            Assert.Single(Object.FindObjectsOfType<RoomRun>());
+            TombStone stone = Object.FindObjectOfType<TombStone>();
+            Assert.Equal(altar.RecoveryPoint.position + Vector3.up * 0.2f, stone.transform.position);
+            Assert.True(stone.Interact(Player.m_localPlayer, false, false));
+            Assert.Equal("$item_hammer", Player.m_localPlayer.GetInventory().GetAllItems().Single().m_shared.m_name);
+        }
+
+        [Fact]
+        public void TheRoomCommandsEndAWaveSkipARoomAndEndTheRunRecoveringBelongings()
+        {
+            Enter(PlaceTablet("ve_givetablet 1 Ashlands"));
+            const string wave = "Clearing this wave. The room exit opens after its final wave.";
+            Assert.Equal(wave, Run("ve_nextwave"));
+            StandInWorld.Frames(200);
+            Assert.Equal("Clearing this room and skipping its remaining waves. Use the exit when it opens.", Run("ve_nextroom"));
+            StandInWorld.Frames(200);
+            Use(Portal("Enter next room"));
+            Assert.Equal(wave, Run("ve_clearroom"));
+            StandInWorld.Frames(200);
+            Assert.Equal(new[] { "Wave 1 of 10", "Wave 2 of 10", "Room cleared. The exit gate is open.", "Wave 4 of 10", "Wave 5 of 10" },
+                MessageHud.instance.m_messages.TakeLast(5));
+
+            Player player = Player.m_localPlayer;
+            player.DropItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(), 1);
+            Assert.Equal("Ending encounter without completion credit. Returning you and recovering belongings beside the Dungeon Master.", Run("ve_endencounter"));
+            StandInWorld.Frames(600);
+            RoomRun altar = Object.FindObjectsOfType<RoomRun>().Single();
+            Assert.Equal((RoomState.Idle, false), (altar.State, altar.HasTablet));
+            Assert.Equal(new Vector3(0f, 0f, 2f), player.transform.position);
+            Assert.Equal(altar.RecoveryPoint.position + Vector3.up * 0.2f, Object.FindObjectOfType<ItemDrop>().transform.position);
+        }
     }
 }

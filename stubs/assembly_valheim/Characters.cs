@@ -522,7 +522,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    /// <summary>Marks the character dead, runs the death handlers and effects (a ragdoll takes the drops) and removes it.</summary>
+    /// <summary>
+    /// Marks the character dead, runs the death handlers and effects (a ragdoll takes the drops) and removes it;
+    /// a dead player stays until the game respawns it.
+    /// </summary>
     public virtual void OnDeath()
     {
         if (_dead)
@@ -539,7 +542,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             effect.GetComponent<Ragdoll>()?.Setup(GetVelocity(), 0f, 0f, 0f, GetComponent<CharacterDrop>());
         }
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && !IsPlayer())
         {
             ZNetScene.instance.Destroy(gameObject);
         }
