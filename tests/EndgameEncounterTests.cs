@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BepInEx;
+using EpicLoot;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
@@ -15,9 +16,9 @@ namespace Tests
     {
         /// <summary>
         /// The map room placed as a server admin places a location, the console line giving a tablet, and the
-        /// altar panel opened from the tablet stand with the tablet moved into it.
+        /// altar panel opened from the tablet stand with the tablet moved into it; magic, if given, rolled on the tablet as Epic Loot keeps it.
         /// </summary>
-        internal static Transform PlaceTablet(string line)
+        internal static Transform PlaceTablet(string line, MagicItem magic = null)
         {
             GameObject proxy = StandInWorld.Spawn("LocationProxy", new Vector3(0f, 0f, 2f));
             proxy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_location, "MWL_MapRoom1".GetStableHashCode());
@@ -26,6 +27,7 @@ namespace Tests
             Player player = Player.m_localPlayer;
             Run(line);
             ItemDrop.ItemData tablet = player.GetInventory().GetAllItems().Last();
+            if (magic != null) tablet.SaveMagicItem(magic);
             Object.FindObjectOfType<TabletStand>().Interact(player, false, false);
             InventoryGui gui = InventoryGui.instance;
             gui.OnSelectedItem(gui.m_playerGrid, tablet, tablet.m_gridPos, InventoryGrid.Modifier.Move);

@@ -337,7 +337,7 @@ namespace Tests
                     typeof(Plugin).Assembly.GetType(link).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
                 Assert.DoesNotContain("Uber boss visual missing", ShieldedQueen());
                 Assert.Null(ReplayHooks.Builders["VE_Room_"]("VE_Room_mines_hall", Vector3.zero, Quaternion.identity));
-                Assert.Equal(new[] { "ashlands_gate", "ashlands_keep", "uber_arena" }, StageHooks.Rooms());
+                Assert.Equal(new[] { "ashlands_gate", "ashlands_keep", "uber_eikthyr_grove", "uber_arena" }, StageHooks.Rooms());
                 Assert.Null(StageHooks.Build("mines_hall", Vector3.zero));
                 Assert.NotNull(StageHooks.Build("ashlands_gate", Vector3.zero));
 

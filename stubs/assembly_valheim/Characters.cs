@@ -396,6 +396,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool m_tamed;
     public string m_defeatSetGlobalKey = "";
     public float m_jumpForce = 8f;
+    public float m_swimDepth = 1.5f;
     public Action m_onDeath;
     protected Vector3 m_moveDir;
     public Vector3 m_currentVel;
@@ -482,7 +483,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float GetHeight() => m_collider != null ? m_collider.height : 2f;
     public virtual bool InAttack() => false;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
-    public bool IsSwimming() => false;
+    /// <summary>Swimming: deeper than the swim depth under the surface (the top) of a water volume's box the character stands in.</summary>
+    public bool IsSwimming() => Object.FindObjectsOfType<WaterVolume>().Select(water => water.GetComponent<Collider>()?.bounds).Any(box =>
+        box is Bounds water && water.Contains(transform.position) && water.max.y - transform.position.y > m_swimDepth);
     public bool IsOnGround() => true;
     public bool InInterior() => false;
     public virtual bool IsAttached() => false;

@@ -1,5 +1,6 @@
 // Stand-in for the game's environment and location pieces (assembly_valheim): EnvMan keeps the
-// forced environment, MusicVolume, CircleProjector, Teleport and BossStone hold their settings.
+// forced environment, a MusicVolume asks MusicMan for its music while the local player is inside,
+// CircleProjector, Teleport and BossStone hold their settings.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,6 +92,20 @@ public class MusicVolume : MonoBehaviour
     public bool m_addRadiusFromLocation = true;
     public Room m_sizeFromRoom;
     public Bounds m_boundsInner;
+    private bool m_inside;
+
+    /// <summary>The local player entering its bounds asks for its music, looping if it loops.</summary>
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        bool inside = player != null && new Bounds(transform.TransformPoint(m_boundsInner.center), m_boundsInner.size).Contains(player.transform.position);
+        if (inside && !m_inside)
+        {
+            m_isLooping = m_loopMusic;
+            MusicMan.instance?.LocationMusic(m_musicName);
+        }
+        m_inside = inside;
+    }
 }
 
 /// <summary>The music player: its tracks by name and the location music playing now.</summary>
@@ -121,6 +136,17 @@ public class MusicMan : MonoBehaviour
     {
         instance = this;
         m_musicSource = GetComponent<AudioSource>();
+    }
+
+    /// <summary>The location music asked for is the music playing.</summary>
+    private void Update()
+    {
+        NamedMusic music = string.IsNullOrEmpty(m_locationMusic) ? null : FindMusic(m_locationMusic);
+        if (music != null && music != m_currentMusic)
+        {
+            m_lastStartedMusic = music;
+        }
+        m_currentMusic = music;
     }
 
     public NamedMusic FindMusic(string name) => m_musicHashes.TryGetValue(name.GetStableHashCode(), out NamedMusic music) ? music : null;
