@@ -103,21 +103,6 @@ namespace Tests
         }
 
         [Fact]
-        public void UberFaderSummonsAtItsHealthBracketsAndItsMinionsDieWithIt()
-        {
-            Character fader = Spawn("VE_UberFader").GetComponent<Character>();
-            StandInWorld.Frames();
-            fader.SetHealth(fader.GetMaxHealth() * 0.5f);
-            StandInWorld.Frames();
-            Character[] minions = Character.GetAllCharacters().Where(c => c.m_nview.GetZDO().GetZDOID("VE_UberBossOwner") == fader.GetZDOID()).ToArray();
-            Assert.Equal(new[] { "VE_Fader_Charred", "VE_Fader_Charred", "VE_Fader_Charred", "VE_Fader_CharredArcher" }, minions.Select(m => Utils.GetPrefabName(m.gameObject)));
-
-            fader.SetHealth(0f);
-            StandInWorld.Frames(2);
-            Assert.All(minions, minion => Assert.True(minion == null));
-        }
-
-        [Fact]
         public void ModersFirePhaseTurnsItsFrostProjectilesToFire()
         {
             Character moder = Spawn("VE_UberModer").GetComponent<Character>();

@@ -12,7 +12,7 @@ using BepInEx;
 
 namespace EpicLoot
 {
-    public enum ItemRarity { Magic, Rare, Epic, Legendary, Mythic }
+    public enum ItemRarity { Magic, Rare, Epic, Legendary, Mythic, Ancient }
 
     [BepInPlugin(PluginId, "Epic Loot", Version)]
     public class EpicLoot : BaseUnityPlugin

@@ -147,7 +147,7 @@ public static class StandInWorld
             "staff_greenroots_tentaroot", "SeekerBrood", "Seeker", "Blob", "BlobElite", "Hatchling", "Tick", "Charred_Melee_Fader", "Charred_Archer_Fader",
             "SeekerBrute", "GoblinBrute", "FallenWarrior" })
         {
-            prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI)));
+            prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(Rigidbody)));
         }
         // A boss's model: its animator and the skin renderer that its Ascendant look names, with a mesh and a root bone.
         foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" })

@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using EpicLoot.LegendarySystem;
+using UnityEngine;
+using ValheimEndgame;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    /// <summary>Each Uber boss fought in its arena, from a tier-15 tablet with the boss's offering, to its kill on the leaderboard.</summary>
+    public class EndgameUberBossTests : Started
+    {
+        /// <summary>
+        /// Starts a tier-15 run as a player does, with the boss's offering in the altar panel's offering slot, skips
+        /// each stage room's waves with ve_nextroom and walks on to the arena. There the boss must stand at the arena's
+        /// boss point; fight runs the boss's own check, then every guardian and creature is struck down until the exit
+        /// opens, and the kill must count on the world's leaderboard.
+        /// </summary>
+        private static void Fight(string offering, long world, Action<Character> fight)
+        {
+            StandInWorld.Start(world);
+            // The tier-15 completion reward rolls a set rune, which needs an Epic Loot legendary set.
+            UniqueLegendaryHelper.Legendaries["TestLegendary"] = new LegendaryInfo { ID = "TestLegendary", Rarity = 5, SetID = "TestSet" };
+            try
+            {
+                Transform panel = EndgameEncounterTests.PlaceTablet("ve_givetablet 15 Ashlands");
+                Player player = Player.m_localPlayer;
+                Run("ve_giveoffering " + offering);
+                InventoryGui.instance.SetupDragItem(player.GetInventory().GetAllItems().Last(), player.GetInventory(), 1);
+                panel.Find("OfferingSlot0").GetComponent<UIInputHandler>().m_onLeftDown(null);
+                StandInWorld.Frames(5);
+                EndgameEncounterTests.Enter(panel);
+                for (int room = 0; room < 3; room++)
+                {
+                    Run("ve_nextroom");
+                    EndgameEncounterTests.ClearRoom();
+                    EndgameEncounterTests.Use(EndgameEncounterTests.Portal("Enter next room"));
+                }
+                // A well-fed player, who outlives a hit.
+                player.m_health = 5000f;
+                player.SetHealth(5000f);
+                StandInWorld.Frames(50);
+                Character boss = Character.GetAllCharacters().Single(c => c.name.StartsWith("VE_Uber"));
+                Assert.Equal(0f, Utils.DistanceXZ(Arena.BossSpawn.position, boss.transform.position), 3);
+
+                fight(boss);
+                foreach (Destructible guardian in Object.FindObjectsOfType<Destructible>()) guardian.Damage(new HitData { m_damage = { m_chop = 1e7f } });
+                EndgameEncounterTests.ClearRoom();
+                string kills = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", $"leaderboard-{world}.yaml"));
+                Assert.Contains("UberKills:\n    " + Utils.GetPrefabName(boss.gameObject) + ": 1\n", kills);
+            }
+            finally { UniqueLegendaryHelper.Legendaries.Remove("TestLegendary"); }
+        }
+
+        private static EndgameRoom Arena => Object.FindObjectsOfType<EndgameRoom>().Single(room => room.RoomId == "uber_arena");
+
+        private static void Hurt(Character character, float fraction)
+        {
+            var hit = new HitData { m_attacker = Player.m_localPlayer.GetZDOID() };
+            hit.m_damage.m_blunt = character.GetMaxHealth() * fraction;
+            character.Damage(hit);
+        }
+
+        private static GameObject[] Spawned(string prefab) =>
+            Object.FindObjectsOfType<ZNetView>().Select(view => view.gameObject).Where(o => o.name == prefab + "(Clone)").ToArray();
+
+        [Fact]
+        public void UberEikthyrCallsAStormCloudOverThePlayerAtHalfHealth()
+        {
+            Fight("boss_eikthyr", 9301, eikthyr =>
+            {
+                Hurt(eikthyr, 0.55f);
+                StandInWorld.Frames(400);
+                Player player = Player.m_localPlayer;
+                Vector3 cloud = Spawned("VE_Eikthyr_StormCloud").Single().transform.position;
+                Assert.Equal((player.transform.position.x, player.transform.position.z), (cloud.x, cloud.z));
+                Assert.True(player.GetHealth() < player.GetMaxHealth());
+            });
+        }
+
+        [Fact]
+        public void UberElderIsShieldedByItsNestsOnTheArenasPilePoints()
+        {
+            Fight("boss_elder", 9302, elder =>
+            {
+                StandInWorld.Frames(100);
+                Assert.Equal(Arena.PileSpawns.Select(p => (p.position.x, p.position.z)), Spawned("VE_Elder_ProtectiveNest").Select(n => (n.transform.position.x, n.transform.position.z)));
+                Hurt(elder, 0.5f);
+                Assert.Equal(elder.GetMaxHealth(), elder.GetHealth());
+            });
+        }
+
+        [Fact]
+        public void UberBonemassRaisesARockWaveTowardThePlayer()
+        {
+            Fight("boss_bonemass", 9303, bonemass =>
+            {
+                StandInWorld.Frames(400);
+                Assert.NotEmpty(Spawned("VE_Uber_RisingRock"));
+                Player player = Player.m_localPlayer;
+                Assert.True(player.GetHealth() < player.GetMaxHealth());
+            });
+        }
+
+        [Fact]
+        public void UberModerSummonsFlyingWyvernsAtHalfHealth()
+        {
+            Fight("boss_moder", 9304, moder =>
+            {
+                Hurt(moder, 0.55f);
+                StandInWorld.Frames(400);
+                Assert.Equal(2, Spawned("VE_Moder_Wyvern").Count(w => w.transform.position.y > moder.transform.position.y + 8f));
+            });
+        }
+
+        [Fact]
+        public void UberYagluthEruptsUnderThePlayer()
+        {
+            Fight("boss_yagluth", 9305, yagluth =>
+            {
+                StandInWorld.Frames(400);
+                Player player = Player.m_localPlayer;
+                Assert.Equal(player.transform.position, Spawned("VE_fx_LightningStrike").Single().transform.position);
+                Assert.Equal(player.GetMaxHealth() - 800f, player.GetHealth());
+            });
+        }
+
+        [Fact]
+        public void UberQueenHatchesVampiricTicksAtItsHealthBrackets()
+        {
+            Fight("boss_queen", 9306, queen =>
+            {
+                Hurt(queen, 0.55f);
+                StandInWorld.Frames(60);
+                Assert.Equal(8, Spawned("VE_VampiricTick").Length);
+            });
+        }
+
+        [Fact]
+        public void UberFaderSummonsAtItsHealthBracketsAndItsMinionsDieWithIt()
+        {
+            Fight("boss_fader", 9307, fader =>
+            {
+                StandInWorld.Frames(100);
+                foreach (GameObject cross in Spawned("VE_Fader_ProtectiveCross")) cross.GetComponent<Destructible>().Damage(new HitData { m_damage = { m_pickaxe = 1e4f } });
+                Hurt(fader, 0.4f);
+                StandInWorld.Frames();
+                GameObject[] minions = Spawned("VE_Fader_Charred").Concat(Spawned("VE_Fader_CharredArcher")).ToArray();
+                Assert.Equal(4, minions.Length);
+                Hurt(fader, 1f);
+                StandInWorld.Frames(2);
+                Assert.All(minions, minion => Assert.True(minion == null));
+            });
+        }
+    }
+}
