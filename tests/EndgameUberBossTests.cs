@@ -19,7 +19,7 @@ namespace Tests
         /// boss point; fight runs the boss's own check, then every guardian and creature is struck down until the exit
         /// opens, and the kill must count on the world's leaderboard.
         /// </summary>
-        private static void Fight(string offering, long world, Action<Character> fight)
+        private static void Fight(string offering, long world, Action<Character> fight, string arena = "uber_arena")
         {
             StandInWorld.Start(world);
             // The tier-15 completion reward rolls a set rune, which needs an Epic Loot legendary set.
@@ -44,7 +44,7 @@ namespace Tests
                 player.SetHealth(5000f);
                 StandInWorld.Frames(50);
                 Character boss = Character.GetAllCharacters().Single(c => c.name.StartsWith("VE_Uber"));
-                Assert.Equal(0f, Utils.DistanceXZ(Arena.BossSpawn.position, boss.transform.position), 3);
+                Assert.Equal(0f, Utils.DistanceXZ(Room(arena).BossSpawn.position, boss.transform.position), 3);
 
                 fight(boss);
                 foreach (Destructible guardian in Object.FindObjectsOfType<Destructible>()) guardian.Damage(new HitData { m_damage = { m_chop = 1e7f } });
@@ -55,7 +55,8 @@ namespace Tests
             finally { UniqueLegendaryHelper.Legendaries.Remove("TestLegendary"); }
         }
 
-        private static EndgameRoom Arena => Object.FindObjectsOfType<EndgameRoom>().Single(room => room.RoomId == "uber_arena");
+        private static EndgameRoom Room(string id) => Object.FindObjectsOfType<EndgameRoom>().Single(room => room.RoomId == id);
+        private static EndgameRoom Arena => Room("uber_arena");
 
         private static void Hurt(Character character, float fraction)
         {
@@ -68,17 +69,19 @@ namespace Tests
             Object.FindObjectsOfType<ZNetView>().Select(view => view.gameObject).Where(o => o.name == prefab + "(Clone)").ToArray();
 
         [Fact]
-        public void UberEikthyrCallsAStormCloudOverThePlayerAtHalfHealth()
+        public void UberEikthyrSummonsHeldyrAtItsGroveMarkersAndCallsAStormCloudOverThePlayer()
         {
             Fight("boss_eikthyr", 9301, eikthyr =>
             {
                 Hurt(eikthyr, 0.55f);
                 StandInWorld.Frames(400);
+                EndgameRoom grove = Room("uber_eikthyr_grove");
+                Assert.Equal(grove.HeldyrSpawns.Select(m => (m.position.x, m.position.z)), Spawned("VE_Eikthyr_Heldyr").Select(s => (s.transform.position.x, s.transform.position.z)));
                 Player player = Player.m_localPlayer;
                 Vector3 cloud = Spawned("VE_Eikthyr_StormCloud").Single().transform.position;
                 Assert.Equal((player.transform.position.x, player.transform.position.z), (cloud.x, cloud.z));
                 Assert.True(player.GetHealth() < player.GetMaxHealth());
-            });
+            }, "uber_eikthyr_grove");
         }
 
         [Fact]
