@@ -1,0 +1,179 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx;
+using EpicLoot;
+using EpicLoot.LegendarySystem;
+using TMPro;
+using UnityEngine;
+using ValheimEndgame;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    /// <summary>Offering events placed with the tablet, each inside a room of an encounter started as a player starts it.</summary>
+    public class EndgameOfferingEventTests : Started
+    {
+        /// <summary>Places the tablet, gives each offering by console and drags it into the altar panel's next offering slot.</summary>
+        private static Transform Offer(string tablet, params string[] offerings)
+        {
+            Transform panel = EndgameEncounterTests.PlaceTablet(tablet);
+            InventoryGui gui = InventoryGui.instance;
+            for (int slot = 0; slot < offerings.Length; slot++)
+            {
+                Run("ve_giveoffering " + offerings[slot]);
+                gui.SetupDragItem(Player.m_localPlayer.GetInventory().GetAllItems().Last(), Player.m_localPlayer.GetInventory(), 1);
+                panel.Find("OfferingSlot" + slot).GetComponent<UIInputHandler>().m_onLeftDown(null);
+                StandInWorld.Frames(5);
+            }
+            return panel;
+        }
+
+        /// <summary>The placed objects of a prefab, nearest to the player first.</summary>
+        private static GameObject[] Placed(string prefab) => Object.FindObjectsOfType<ZNetView>().Select(view => view.gameObject)
+            .Where(placed => Utils.GetPrefabName(placed) == prefab)
+            .OrderBy(placed => (placed.transform.position - Player.m_localPlayer.transform.position).sqrMagnitude).ToArray();
+
+        private static void Hit(Component target, float damage)
+        {
+            var hit = new HitData { m_attacker = Player.m_localPlayer.GetZDOID() };
+            hit.m_damage.m_blunt = damage;
+            if (target is Character character) character.Damage(hit);
+            else target.GetComponent<Destructible>().Damage(hit);
+        }
+
+        /// <summary>Clears the room by console and walks through its exit to the next stage.</summary>
+        private static void NextStage()
+        {
+            Run("ve_nextroom");
+            StandInWorld.Frames(100);
+            Vector3 at = Player.m_localPlayer.transform.position;
+            EndgameEncounterTests.Use(Object.FindObjectsOfType<RoomPortal>().Where(portal => portal.GetHoverName() == "Enter next room")
+                .OrderBy(portal => (portal.transform.position - at).sqrMagnitude).First());
+        }
+
+        /// <summary>Runs a test with an Epic Loot legendary of a set at a rarity, which set runestones need, and removes it after.</summary>
+        private static void WithLegendarySet(int rarity, Action test)
+        {
+            UniqueLegendaryHelper.Legendaries.Add("TestBlade", new LegendaryInfo { ID = "TestBlade", Rarity = rarity, SetID = "TestSet" });
+            try { test(); }
+            finally { UniqueLegendaryHelper.Legendaries.Remove("TestBlade"); }
+        }
+
+        [Fact]
+        public void AShrineGrantsItsBuffOncePerPlayerInsideTheRoomForItsDuration()
+        {
+            EndgameEncounterTests.Enter(Offer("ve_givetablet 1 Ashlands", "buff_shrine"));
+            GameObject shrine = Placed("ve_event_buff_shrine").Single();
+            var hover = shrine.GetComponent<Hoverable>();
+            bool health = hover.GetHoverName() == "Shrine of Health Regeneration";
+            Assert.EndsWith(" for 120 seconds\n[<color=yellow><b>$KEY_Use</b></color>] Receive the buff (once per player)", hover.GetHoverText());
+
+            Player player = Player.m_localPlayer;
+            player.transform.position = shrine.transform.position;
+            Assert.True(shrine.GetComponent<Interactable>().Interact(player, false, false));
+            StandInWorld.Frames(50);
+            var buff = (SE_Stats)player.GetSEMan().GetStatusEffects().Single(effect => effect.name.StartsWith("VE_Shrine_"));
+            Assert.Equal((120f, health ? 1.25f : 1f, health ? 0f : 0.1f), (buff.m_ttl, buff.m_healthRegenMultiplier, buff.m_speedModifier));
+            // A second use grants nothing: the running buff keeps its clock.
+            shrine.GetComponent<Interactable>().Interact(player, false, false);
+            StandInWorld.Frames();
+            Assert.Same(buff, player.GetSEMan().GetStatusEffect(buff.NameHash()));
+
+            player.transform.position = Vector3.zero;
+            StandInWorld.Frames();
+            Assert.DoesNotContain(buff, player.GetSEMan().GetStatusEffects());
+        }
+
+        [Fact]
+        public void AFallenWarriorDuelsInTheFirstStageAndItsDefeatRewardsASetRunestone() => WithLegendarySet(3, () =>
+        {
+            StandInWorld.Start(9301);
+            EndgameEncounterTests.Enter(Offer("ve_givetablet 1 Ashlands", "fallen_warrior"));
+            var warrior = Placed("FallenWarrior").Single().GetComponent<Character>();
+            Assert.Equal(Character.Faction.Boss, warrior.m_faction);
+            Hit(warrior, 1e7f);
+            StandInWorld.Frames(10);
+
+            for (int stage = 0; stage < 3; stage++)
+            {
+                NextStage();
+                Assert.Empty(Placed("FallenWarrior"));
+            }
+            Run("ve_nextroom");
+            StandInWorld.Frames(100);
+            Assert.Equal("Tier 1 complete.", MessageHud.instance.m_messages.Last());
+            string ledger = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", "quests-9301.yaml"));
+            string items = ledger.Split('\n').Single(line => line.TrimStart().StartsWith("items: ")).Split(": ")[1];
+            Assert.Contains("TestSet", Encoding.UTF8.GetString(Convert.FromBase64String(items)));
+        });
+
+        [Fact]
+        public void AFrozenHordeStartsAtItsMonolithAndPaysShardsForEachReleasedEnemyKilled()
+        {
+            EndgameEncounterTests.Enter(Offer("ve_givetablet 1 Ashlands", "frozen_horde"));
+            Transform hud = Hud.instance.transform.Find("hudroot/FrozenHordeRewards");
+            TMP_Text shards = hud.Find("Currency").GetComponent<TMP_Text>();
+            Assert.True(hud.gameObject.activeSelf);
+            Assert.Equal("0 Frost Shards", shards.text);
+
+            GameObject monolith = Placed("ve_event_horde_monolith").Single();
+            Player player = Player.m_localPlayer;
+            player.transform.position = monolith.transform.position;
+            Assert.True(monolith.GetComponent<Interactable>().Interact(player, false, false));
+            StandInWorld.Frames(60);
+            Character[] members = Character.GetAllCharacters().Where(c => c.m_nview.GetZDO().GetString("VE_HordeKey", "").Length > 0).ToArray();
+            GameObject[] shells = Placed("ve_event_horde_ice");
+            Assert.Equal((6, 6), (members.Length, shells.Length));
+            Assert.NotNull(player.GetSEMan().GetStatusEffect("VE_HordeStatus_frozen_horde_0".GetStableHashCode()));
+            float health = members[0].GetHealth();
+            Hit(members[0], 10f);
+            Assert.Equal(health, members[0].GetHealth());
+
+            // Breaking one shell chooses its enemy; the others stay frozen and go when the countdown ends.
+            int index = shells[0].GetComponent<ZNetView>().GetZDO().GetInt("VE_HordeIndex");
+            Hit(shells[0].transform, 1e4f);
+            StandInWorld.Frames(3000);
+            Character chosen = members.Single(m => m != null);
+            Assert.Equal(index, chosen.m_nview.GetZDO().GetInt("VE_HordeIndex"));
+            Hit(chosen, 1e7f);
+            StandInWorld.Frames(20);
+            Assert.Equal("10 Frost Shards", shards.text);
+        }
+
+        [Fact]
+        public void AnUberBossOfferingEndsTheRunInItsArenaWithTheOtherOfferingsEventsOnEveryStagesFloor() => WithLegendarySet(5, () =>
+        {
+            Run("ve_givetablet 15 Ashlands");
+            // Enchanted rare with Epic Loot, the tablet holds two offerings.
+            Player.m_localPlayer.GetInventory().GetAllItems().Last().SaveMagicItem(new MagicItem { Rarity = ItemRarity.Rare });
+            // The tablet is given above, so placing it runs no line.
+            EndgameEncounterTests.Enter(Offer("", "boss_eikthyr", "buff_shrine"));
+            Assert.Contains("Tier 15. Ten waves, ending with Uber Eikthyr.", MessageHud.instance.m_messages);
+            for (int stage = 0; ; stage++)
+            {
+                StandInWorld.Frames(60);
+                // No room has event markers, so each stage's shrine stands on a position generated on its floor.
+                Vector3 shrine = Placed("ve_event_buff_shrine").First().transform.position;
+                Assert.True(Physics.Raycast(shrine + Vector3.up, Vector3.down, out RaycastHit floor, 2f));
+                Assert.True(Physics.Raycast(Player.m_localPlayer.transform.position + Vector3.up, Vector3.down, out RaycastHit under, 2f));
+                Assert.Equal(("Floor", under.collider), (floor.collider.name, floor.collider));
+                if (stage == 3) break;
+                NextStage();
+            }
+            Assert.Contains("uber_arena", Object.FindObjectsOfType<RoomRun>().Select(run => run.RoomName));
+            Assert.Single(Placed("VE_UberEikthyr"));
+        });
+
+        [Fact]
+        public void TheAltarTakesOfferingsWithinTheTabletsTierAndSlots()
+        {
+            Offer("ve_givetablet 1 Ashlands", "boss_eikthyr", "buff_shrine", "frozen_horde");
+            Assert.Equal(new[] { "Uber Eikthyr Offering works on tiers 15–15.", "Offering placed.", "This tablet allows 1 offering." }, MessageHud.instance.m_messages.TakeLast(3));
+            Assert.Equal(new[] { "ve_offering_boss_eikthyr", "ve_offering_frozen_horde" },
+                Player.m_localPlayer.GetInventory().GetAllItems().Select(item => item.m_dropPrefab.name).Where(name => name.StartsWith("ve_offering_")));
+        }
+    }
+}
