@@ -90,7 +90,7 @@ namespace Tests
         [Fact]
         public void AFallenWarriorDuelsInTheFirstStageAndItsDefeatRewardsASetRunestone() => WithLegendarySet(3, () =>
         {
-            StandInWorld.Start(9301);
+            StandInWorld.Start(9401);
             EndgameEncounterTests.Enter(Offer("ve_givetablet 1 Ashlands", "fallen_warrior"));
             var warrior = Placed("FallenWarrior").Single().GetComponent<Character>();
             Assert.Equal(Character.Faction.Boss, warrior.m_faction);
@@ -105,9 +105,11 @@ namespace Tests
             Run("ve_nextroom");
             StandInWorld.Frames(100);
             Assert.Equal("Tier 1 complete.", MessageHud.instance.m_messages.Last());
-            string ledger = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", "quests-9301.yaml"));
+            string ledger = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", "quests-9401.yaml"));
             string items = ledger.Split('\n').Single(line => line.TrimStart().StartsWith("items: ")).Split(": ")[1];
-            Assert.Contains("TestSet", Encoding.UTF8.GetString(Convert.FromBase64String(items)));
+            var rewards = new Inventory("Rewards", null, 8, 4);
+            rewards.Load(new ZPackage(items));
+            Assert.Contains(rewards.GetAllItems(), item => item.m_customData.Values.Any(magic => magic.EndsWith("|TestSet")));
         });
 
         [Fact]
@@ -163,7 +165,7 @@ namespace Tests
                 if (stage == 3) break;
                 NextStage();
             }
-            Assert.Contains("uber_arena", Object.FindObjectsOfType<RoomRun>().Select(run => run.RoomName));
+            Assert.Contains("uber_eikthyr_grove", Object.FindObjectsOfType<RoomRun>().Select(run => run.RoomName));
             Assert.Single(Placed("VE_UberEikthyr"));
         });
 

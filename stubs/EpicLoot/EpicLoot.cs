@@ -185,11 +185,32 @@ namespace EpicLoot
             {
                 magic.Effects.Add(new MagicItemEffect(effect["type"].GetValue<string>(), effect["value"]?.GetValue<float>() ?? 1f));
             }
-            var item = new ItemDrop.ItemData();
-            item.m_shared.m_name = "$mod_epicloot_runestone";
-            item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            ItemDrop.ItemData item = Runestone().GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = Runestone();
             item.SaveMagicItem(magic);
             return item;
+        }
+
+        private static UnityEngine.GameObject runestone;
+
+        /// <summary>Epic Loot's runestone item: a blank placeholder prefab in the world's item list, so a saved runestone loads again.</summary>
+        private static UnityEngine.GameObject Runestone()
+        {
+            if (runestone == null)
+            {
+                runestone = new UnityEngine.GameObject("EpicLootRunestone");
+                runestone.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(runestone);
+                ItemDrop.ItemData.SharedData shared = runestone.AddComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_name = "$mod_epicloot_runestone";
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            }
+            if (ObjectDB.instance.GetItemPrefab(runestone.name) == null)
+            {
+                ObjectDB.instance.m_items.Add(runestone);
+                ObjectDB.instance.UpdateRegisters();
+            }
+            return runestone;
         }
     }
 
