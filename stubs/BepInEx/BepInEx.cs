@@ -48,13 +48,6 @@ namespace BepInEx
         public System.Version MinimumVersion { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInProcess : Attribute
-    {
-        public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; }
-        public string ProcessName { get; }
-    }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
@@ -217,13 +210,6 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
-        public T[] AcceptableValues { get; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Contains(v);
-    }
 
     public class ConfigDescription
     {
@@ -376,9 +362,6 @@ namespace BepInEx.Configuration
             entry = _entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
             return entry != null;
         }
-
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
 
         internal void OnChanged(ConfigEntryBase entry)
         {

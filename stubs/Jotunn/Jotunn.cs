@@ -188,11 +188,9 @@ namespace Jotunn.Configs
         public string Description { get; set; }
         public string PieceTable { get; set; } = "";
         public string Category { get; set; } = "";
-        public string CraftingStation { get; set; }
         public bool AllowedInDungeons { get; set; }
         public Sprite Icon { get; set; }
         public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
-        public void AddRequirement(RequirementConfig requirement) => Requirements = Requirements.Concat(new[] { requirement }).ToArray();
     }
 
     public class ItemConfig
@@ -203,9 +201,7 @@ namespace Jotunn.Configs
         public int MinStationLevel { get; set; } = 1;
         public int Amount { get; set; } = 1;
         public bool Enabled { get; set; } = true;
-        public Sprite[] Icons { get; set; }
         public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
-        public void AddRequirement(RequirementConfig requirement) => Requirements = Requirements.Concat(new[] { requirement }).ToArray();
     }
 
     public class LocationConfig
@@ -214,10 +210,8 @@ namespace Jotunn.Configs
         public Heightmap.Biome Biome { get; set; }
         public int Quantity { get; set; }
         public bool Priotized { get; set; }
-        public bool Prioritized { get; set; }
         public float ExteriorRadius { get; set; }
         public bool ClearArea { get; set; }
-        public bool Unique { get; set; }
         public string Group { get; set; } = "";
         public float MinDistanceFromSimilar { get; set; }
         public float MinDistance { get; set; }
@@ -260,7 +254,6 @@ namespace Jotunn.Entities
 
         public GameObject Prefab { get; }
         public bool FixReference { get; set; }
-        public bool IsValid() => Prefab != null && Prefab.GetComponent<ZNetView>() != null;
     }
 
     public class CustomItem
@@ -270,11 +263,6 @@ namespace Jotunn.Entities
             ItemPrefab = itemPrefab;
             ItemDrop = itemPrefab.GetComponent<ItemDrop>();
             FixReference = fixReference;
-        }
-
-        public CustomItem(GameObject itemPrefab, bool fixReference, ItemConfig itemConfig) : this(itemPrefab, fixReference)
-        {
-            Config = itemConfig;
         }
 
         public CustomItem(string name, string basePrefabName) : this(PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName), false) { }
@@ -310,9 +298,6 @@ namespace Jotunn.Entities
             }
             Config = pieceConfig;
         }
-
-        public CustomPiece(string name, string baseName, PieceConfig pieceConfig)
-            : this(PrefabManager.Instance.CreateClonedPrefab(name, baseName), false, pieceConfig) { }
 
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
@@ -379,11 +364,6 @@ namespace Jotunn.Entities
         }
 
         public void AddTranslation(ref string language, Dictionary<string, string> translations) => AddTranslation(language, translations);
-
-        public void AddTranslation(string language, string key, string value) => AddTranslation(language, new Dictionary<string, string> { [key] = value });
-
-        public string TryTranslate(string word) =>
-            _translations.TryGetValue("English", out Dictionary<string, string> words) && words.TryGetValue(word.TrimStart('$'), out string value) ? value : word;
     }
 
     /// <summary>
@@ -406,20 +386,10 @@ namespace Jotunn.Entities
         internal CoroutineHandler OnClientReceive { get; }
         internal string Routed => "JotunnRPC_" + Name;
 
-        public void Initiate() => SendPackage(ZRoutedRpc.instance.GetServerPeerID(), new ZPackage());
-
         public void SendPackage(long target, ZPackage package)
         {
             package.SetPos(0);
             ZRoutedRpc.instance.InvokeRoutedRPC(target, Routed, new ZPackage(package.GetArray()));
-        }
-
-        public void SendPackage(List<ZNetPeer> peers, ZPackage package)
-        {
-            foreach (ZNetPeer peer in peers)
-            {
-                SendPackage(peer.m_uid, package);
-            }
         }
 
         internal void Receive(long sender, ZPackage package)
@@ -581,11 +551,6 @@ namespace Jotunn.Managers
         {
             public static T GetPrefab<T>(string name) where T : Object =>
                 Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.name == name);
-
-            public static Object GetPrefab(Type type, string name) =>
-                Resources.FindObjectsOfTypeAll(type).FirstOrDefault(o => o.name == name);
-
-            public static void Clear() { }
             public static void Clear<T>() where T : Object { }
         }
     }
@@ -617,8 +582,6 @@ namespace Jotunn.Managers
             PrefabManager.Instance.RegisterToZNetScene(customItem.ItemPrefab);
             return true;
         }
-
-        public CustomItem GetItem(string name) => _items.FirstOrDefault(i => i.ItemPrefab.name == name);
 
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
         {
@@ -724,7 +687,6 @@ namespace Jotunn.Managers
         public static LocalizationManager Instance { get; } = new LocalizationManager();
         private readonly CustomLocalization _localization = new CustomLocalization();
         public CustomLocalization GetLocalization() => _localization;
-        public static string TryTranslate(string word) => Instance._localization.TryTranslate(word);
     }
 
     public class ZoneManager
@@ -749,13 +711,6 @@ namespace Jotunn.Managers
                 }
                 return _container;
             }
-        }
-
-        public GameObject CreateLocationContainer(string name)
-        {
-            var container = new GameObject(name);
-            container.transform.SetParent(Holder.transform, false);
-            return container;
         }
 
         /// <summary>Copies a location prefab into the inactive holder and returns the copy.</summary>
@@ -819,11 +774,6 @@ namespace Jotunn.Managers
             {
                 cmd.Run(args.Args.Skip(1).ToArray(), args.Context);
             }, cmd.IsCheat, cmd.IsNetwork, cmd.OnlyServer, cmd.IsSecret, false, false, () => cmd.CommandOptionList());
-        }
-
-        public class ReadOnlyCollectionOfCommands : System.Collections.ObjectModel.ReadOnlyCollection<ConsoleCommand>
-        {
-            public ReadOnlyCollectionOfCommands(IList<ConsoleCommand> list) : base(list) { }
         }
     }
 

@@ -15,18 +15,9 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
-    public struct Ray
-    {
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get; set; }
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    }
-
-    public class PhysicsMaterial : Object { public float dynamicFriction, staticFriction, bounciness; }
+    public class PhysicsMaterial : Object { }
 
     public class Collider : Component
     {
@@ -34,10 +25,7 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { hit = default(RaycastHit); return false; }
     }
 
     public class BoxCollider : Collider
@@ -74,22 +62,15 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
-        public float drag { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
     }
 
     public static class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5) => Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask);
 
         /// <summary>The nearest enabled, active, non-trigger box collider of a masked layer that the ray enters (boxes are unrotated).</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -130,14 +111,8 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
             }
             return hitInfo.collider != null;
         }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default(RaycastHit); return false; }
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
@@ -150,7 +125,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public int[] triangles { get; set; } = new int[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Color[] colors { get; set; } = new Color[0];
         public Vector4[] tangents { get; set; } = new Vector4[0];
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
@@ -161,9 +135,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public void RecalculateNormals() { }
         public void RecalculateBounds() { }
         public void RecalculateTangents() { }
-        public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; }
-        public void SetTriangles(List<int> values, int submesh) => triangles = values.ToArray();
-        public void SetTriangles(int[] values, int submesh) => triangles = values;
     }
 
     public struct BoneWeight
@@ -197,10 +168,8 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
 
         public Texture2D(int width, int height) { this.width = width; this.height = height; _pixels = new Color[width * height]; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height) { }
         public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); for (int i = 0; i < 16; i++) t._pixels[i] = Color.white; return t; } }
         public static Texture2D blackTexture => new Texture2D(4, 4);
-        public bool isReadable => true;
         public Color GetPixel(int x, int y) => _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * width), (int)(v * height));
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color; }
@@ -223,8 +192,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int width, int height) { this.width = width; this.height = height; _pixels = new Color[width * height]; return true; }
-        public void Resize(int width, int height) => Reinitialize(width, height);
     }
 
     public class RenderTexture : Texture
@@ -236,7 +203,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) { }
         public bool Create() => true;
-        public void Release() { }
     }
 
     public class Sprite : Object
@@ -246,7 +212,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public Rect textureRect => rect;
         public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width, rect.height, 0));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture?.name ?? "" };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
@@ -255,7 +220,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
     public class Shader : Object
     {
         private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
-        public static Shader Find(string name) => new Shader { name = name };
         public bool isSupported { get; set; } = true;
         public static int PropertyToID(string name)
         {
@@ -265,18 +229,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
             }
             return id;
         }
-        public static void SetGlobalFloat(string name, float value) { }
-        public static void SetGlobalFloat(int id, float value) { }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalColor(int id, Color value) { }
-        public static void SetGlobalVector(string name, Vector4 value) { }
-        public static void SetGlobalVector(int id, Vector4 value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
-        public static void SetGlobalTexture(int id, Texture value) { }
-        public static float GetGlobalFloat(string name) => 0f;
-        public static float GetGlobalFloat(int id) => 0f;
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
     }
 
     /// <summary>A material holds the values set on it, under their property ids.</summary>
@@ -310,24 +262,16 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public void SetFloat(int id, float value) => _values[id] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => Get(id, 0f);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int id, int value) => SetFloat(id, value);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int id, Color value) => _values[id] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => Get(id, Color.white);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int id, Vector4 value) => _values[id] = value;
-        public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
-        public Vector4 GetVector(int id) => Get(id, Vector4.zero);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int id, Texture value) => _values[id] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id, null);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         private readonly Dictionary<string, string> _tags = new Dictionary<string, string>();
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => _tags.TryGetValue(tag, out string value) ? value : defaultValue;
     }
@@ -335,15 +279,10 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
     public class MaterialPropertyBlock
     {
         private readonly Material _values = new Material((Shader)null);
-        public void SetFloat(string name, float value) => _values.SetFloat(name, value);
         public void SetFloat(int id, float value) => _values.SetFloat(id, value);
         public void SetColor(string name, Color value) => _values.SetColor(name, value);
         public void SetColor(int id, Color value) => _values.SetColor(id, value);
-        public void SetVector(string name, Vector4 value) => _values.SetVector(name, value);
-        public void SetVector(int id, Vector4 value) => _values.SetVector(id, value);
         public void SetTexture(int id, Texture value) => _values.SetTexture(id, value);
-        public float GetFloat(int id) => _values.GetFloat(id);
-        public Color GetColor(int id) => _values.GetColor(id);
         public void Clear() { }
     }
 
@@ -359,8 +298,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public Bounds localBounds { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
-        public int sortingOrder { get; set; }
-        private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
         public void SetPropertyBlock(MaterialPropertyBlock block) { }
         public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
@@ -383,20 +320,14 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         private Vector3[] _points = new Vector3[0];
         public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
         public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public LineAlignment alignment { get; set; }
         public void SetPosition(int index, Vector3 position) => _points[index] = position;
-        public Vector3 GetPosition(int index) => _points[index];
     }
-    public enum LineAlignment { View, TransformZ }
 
     public class LODGroup : Component
     {
-        public bool enabled { get; set; } = true;
         public void SetLODs(LOD[] lods) { }
         public LOD[] GetLODs() => new LOD[0];
         public void RecalculateBounds() { }
@@ -405,9 +336,7 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
 
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-        public LOD(float height, Renderer[] renderers) { screenRelativeTransitionHeight = height; this.renderers = renderers; }
     }
 
     public enum LightType { Spot, Directional, Point, Area }
@@ -420,7 +349,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
-        public int cullingMask { get; set; } = -1;
         public LightRenderMode renderMode { get; set; }
     }
 
@@ -428,17 +356,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
 
     public class Camera : Behaviour
     {
-        public static Camera main { get; set; }
-        public float fieldOfView { get; set; } = 60f;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 local = transform.InverseTransformPoint(position);
-            float scale = Screen.height / (2f * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * Math.Max(local.z, 0.001f));
-            return new Vector3(Screen.width / 2f + local.x * scale, Screen.height / 2f + local.y * scale, local.z);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => transform.position + transform.forward * position.z;
     }
 
     public static class Screen
@@ -449,8 +366,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
 
     public static class Application
     {
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
         public static string version => "0.221.4";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
     }
@@ -474,35 +389,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public TextAsset() { }
         public TextAsset(string text) { this.text = text; }
         public string text { get; set; } = "";
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
-    }
-
-    public class AnimationCurve
-    {
-        public Keyframe[] keys { get; set; }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
-        public int length => keys.Length;
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time <= keys[i].time)
-                {
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
-                }
-            }
-            return keys[keys.Length - 1].value;
-        }
-    }
-
-    public struct Keyframe
-    {
-        public float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
     public enum GradientMode { Blend, Fixed, PerceptualBlend }
@@ -514,7 +400,6 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
         public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-        public Color Evaluate(float time) => colorKeys.Length == 0 ? Color.white : colorKeys[0].color;
     }
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color color, float time) { this.color = color; this.time = time; } }
@@ -526,28 +411,15 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public void SetTrigger(string name) => _values[name] = true;
-        public void SetTrigger(int id) => _values[id.ToString()] = true;
-        public void SetBool(string name, bool value) => _values[name] = value;
-        public void SetBool(int id, bool value) => _values[id.ToString()] = value;
-        public bool GetBool(string name) => _values.TryGetValue(name, out object v) && v is bool b && b;
-        public bool GetBool(int id) => GetBool(id.ToString());
-        public void SetFloat(string name, float value) => _values[name] = value;
-        public void SetFloat(int id, float value) => _values[id.ToString()] = value;
-        public float GetFloat(string name) => _values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public float GetFloat(int id) => GetFloat(id.ToString());
         public void SetInteger(string name, int value) => _values[name] = value;
-        public void SetInteger(int id, int value) => _values[id.ToString()] = value;
         public int GetInteger(string name) => _values.TryGetValue(name, out object v) && v is int i ? i : 0;
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) { }
         public void Update(float deltaTime) { }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => default(AnimatorStateInfo);
     }
 
-    public struct AnimatorStateInfo { public float normalizedTime => 0f; public bool IsName(string name) => false; public bool IsTag(string tag) => false; }
+    public struct AnimatorStateInfo { public bool IsName(string name) => false; }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
     public class RuntimeAnimatorController : Object { }
-    public class Animation : Behaviour { public bool Play() => true; public bool Play(string name) => true; public void Stop() { } public bool isPlaying => false; }
 
     /// <summary>A loaded sound; as the engine's loaded assets, Resources finds it by type.</summary>
     public class AudioClip : Object
@@ -561,20 +433,11 @@ public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance 
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
-        public float maxDistance { get; set; } = 500f;
         public float time { get; set; }
-        public int priority { get; set; } = 128;
-        public float spread { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) { }
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 }
 
@@ -596,6 +459,5 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "main";
-        public bool IsValid() => true;
     }
 }

@@ -6,7 +6,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public sealed class GameObject : Object
     {
@@ -40,9 +39,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => ActiveSelfField;
         public bool activeInHierarchy => !Destroyed && ActiveSelfField && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public SceneManagement.Scene scene => default(SceneManagement.Scene);
-
-        public bool CompareTag(string value) => tag == value;
 
         public void SetActive(bool value)
         {
@@ -127,8 +123,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => Components.FirstOrDefault(c => !c.Destroyed && type.IsInstanceOfType(c));
 
-        public Component GetComponent(string type) => Components.FirstOrDefault(c => !c.Destroyed && c.GetType().Name == type);
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -137,37 +131,11 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
 
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => transform.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => transform.GetComponentsInParent<T>();
-
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            SendMessage(methodName, null, options);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (MonoBehaviour b in Components.OfType<MonoBehaviour>().ToList())
-            {
-                var method = b.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                if (method != null)
-                {
-                    method.Invoke(b, method.GetParameters().Length == 0 ? null : new[] { value });
-                }
-            }
-        }
 
         public static GameObject Find(string name) =>
             Engine.Live.OfType<GameObject>().FirstOrDefault(g => !g.Destroyed && g.activeInHierarchy && (g.name == name || g.transform.GetPath() == name.TrimStart('/')));
@@ -208,28 +176,18 @@ namespace UnityEngine
 
         public GameObject gameObject => Owner;
         public Transform transform => Owner?.transform;
-        public string tag { get => Owner.tag; set => Owner.tag = value; }
 
         public override string name { get => base.name; set { if (Owner != null) Owner.name = value; else base.name = value; } }
         internal void SetName(string value) => base.name = value;
-
-        public bool CompareTag(string value) => Owner.tag == value;
         public T GetComponent<T>() => Owner.GetComponent<T>();
-        public Component GetComponent(Type type) => Owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => Owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => Owner.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => Owner.GetComponents(results);
         public T GetComponentInChildren<T>() => Owner.transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Owner.transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => Owner.transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Owner.transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => Owner.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => Owner.GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>() => Owner.transform.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => Owner.transform.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => Owner.transform.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Owner.transform.GetComponentsInParent<T>();
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => Owner.SendMessage(methodName, value, options);
 
         internal override void DestroyNow()
         {
@@ -308,12 +266,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var method = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)method.Invoke(this, null));
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null)
@@ -323,10 +275,6 @@ namespace UnityEngine
             }
         }
 
-        public void StopCoroutine(IEnumerator routine) => _routines.RemoveAll(c => c.Frames.Contains(routine) && (c.Done = true));
-
-        public void StopCoroutine(string methodName) { }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in _routines)
@@ -334,26 +282,6 @@ namespace UnityEngine
                 c.Done = true;
             }
             _routines.Clear();
-        }
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time, -1f));
-
-        public void CancelInvoke() => StopAllCoroutines();
-        public void CancelInvoke(string methodName) => StopAllCoroutines();
-
-        private IEnumerator InvokeLater(string methodName, float time, float repeat)
-        {
-            yield return new WaitForSeconds(time);
-            do
-            {
-                Engine.Send(this, methodName);
-                if (repeat < 0f)
-                {
-                    yield break;
-                }
-                yield return new WaitForSeconds(repeat);
-            }
-            while (true);
         }
 
         internal void StepRoutines()
@@ -491,13 +419,10 @@ namespace UnityEngine
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -565,12 +490,9 @@ namespace UnityEngine
             return current;
         }
 
-        public Transform FindChild(string name) => Find(name);
-
         internal string GetPath() => _parent == null ? gameObject.name : _parent.GetPath() + "/" + gameObject.name;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
@@ -582,40 +504,7 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(position + vector);
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo) =>
-            position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self)
-            {
-                localRotation = localRotation * q;
-            }
-            else
-            {
-                rotation = q * rotation;
-            }
-        }
-
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
         public void Rotate(Vector3 axis, float angle, Space relativeTo) => rotation = relativeTo == Space.Self ? rotation * Quaternion.AngleAxis(angle, axis) : Quaternion.AngleAxis(angle, axis) * rotation;
-
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction.sqrMagnitude > 0f)
-            {
-                rotation = Quaternion.LookRotation(direction, worldUp);
-            }
-        }
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
@@ -663,16 +552,6 @@ namespace UnityEngine
                 }
             }
             return default(T);
-        }
-
-        internal new T[] GetComponentsInParent<T>()
-        {
-            var all = new List<T>();
-            for (Transform t = this; t != null; t = t._parent)
-            {
-                all.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return all.ToArray();
         }
     }
 }

@@ -10,11 +10,9 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
 
     public class ParticleSystem : Component
     {
@@ -32,30 +30,22 @@ namespace UnityEngine
             public Gradient gradientMax { get; set; }
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; colorMin = colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; color = max; }
-            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
             public float constant { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public MinMaxCurve(float constant) : this() { this.constant = constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; constant = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-            public float Evaluate(float time) => constant;
         }
 
         public struct Particle
         {
             public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
             public Color32 startColor { get; set; }
-            public float startSize { get; set; }
-            public float remainingLifetime { get; set; }
-            public float startLifetime { get; set; }
         }
 
         public class MainModule
@@ -66,73 +56,38 @@ namespace UnityEngine
             public float startSpeedMultiplier { get; set; } = 1f;
             public MinMaxCurve startLifetime { get; set; } = 5f;
             public float duration { get; set; } = 5f;
-            public bool loop { get; set; } = true;
             public bool playOnAwake { get; set; } = true;
             public int maxParticles { get; set; } = 1000;
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
             public ParticleSystemScalingMode scalingMode { get; set; }
         }
 
-        public class EmissionModule
-        {
-            public bool enabled { get; set; } = true;
-        }
-
-        public struct Burst { public Burst(float time, short count) { } public Burst(float time, float count) { } }
-
         public class ShapeModule
         {
-            public bool enabled { get; set; } = true;
             public float radius { get; set; } = 1f;
-            public float angle { get; set; } = 25f;
-            public Vector3 scale { get; set; } = Vector3.one;
             public Vector3 position { get; set; }
-            public Vector3 rotation { get; set; }
         }
 
         public class VelocityOverLifetimeModule
         {
-            public bool enabled { get; set; }
             public float xMultiplier { get; set; } = 1f;
             public float yMultiplier { get; set; } = 1f;
             public float zMultiplier { get; set; } = 1f;
             public float radialMultiplier { get; set; } = 1f;
         }
 
-        public class LimitVelocityOverLifetimeModule { public bool enabled { get; set; } public float limitMultiplier { get; set; } = 1f; }
-        public class NoiseModule { public bool enabled { get; set; } public MinMaxCurve strength { get; set; } }
+        public class LimitVelocityOverLifetimeModule { public float limitMultiplier { get; set; } = 1f; }
 
         public MainModule main { get; } = new MainModule();
-        public EmissionModule emission { get; } = new EmissionModule();
         public ShapeModule shape { get; } = new ShapeModule();
         public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
-        public NoiseModule noise { get; } = new NoiseModule();
         public int particleCount => _particles.Count;
-        public bool isPlaying => _playing;
         public bool isEmitting => _playing;
-        public float time { get; set; }
-
-        public void Play() => _playing = true;
         public void Play(bool withChildren) => _playing = true;
         public void Stop() => _playing = false;
         public void Stop(bool withChildren) => _playing = false;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { _playing = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) _particles.Clear(); }
-        public void Pause() => _playing = false;
-        public void Clear() => _particles.Clear();
-        public void Clear(bool withChildren) => _particles.Clear();
-        public void Simulate(float t) { }
-        public void Simulate(float t, bool withChildren, bool restart) { }
-        public bool IsAlive() => _playing || _particles.Count > 0;
-        public bool IsAlive(bool withChildren) => IsAlive();
-
-        public void Emit(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _particles.Add(new Particle { position = transform.position, startColor = main.startColor.color, remainingLifetime = main.startLifetime.constant });
-            }
-        }
 
         public int GetParticles(Particle[] particles)
         {
@@ -150,8 +105,6 @@ namespace UnityEngine
 
     public class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode { get; set; }
-        public Mesh mesh { get; set; }
         public Material trailMaterial { get; set; }
     }
 
@@ -340,8 +293,6 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-
         public Object LoadAsset(string name, Type type)
         {
             string key = Path.GetFileNameWithoutExtension(name);
@@ -365,9 +316,7 @@ namespace UnityEngine
         }
 
         public T[] LoadAllAssets<T>() where T : Object => _assets.Values.OfType<T>().ToArray();
-        public Object[] LoadAllAssets() => _assets.Values.ToArray();
         public string[] GetAllAssetNames() => _assets.Keys.Select(name => _paths.TryGetValue(name, out string path) ? path : name).ToArray();
-        public bool Contains(string name) => _assets.ContainsKey(Path.GetFileNameWithoutExtension(name));
 
         public void Unload(bool unloadAllLoadedObjects)
         {
@@ -384,11 +333,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
-        public static Object[] FindObjectsOfTypeAll(Type type) => Engine.Live.Where(type.IsInstanceOfType).ToArray();
     }
 
     public enum KeyCode
@@ -401,18 +346,6 @@ namespace UnityEngine
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
     }
-
-    public static class Input
-    {
-        public static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
-        public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => Held.Contains(key);
-        public static bool GetKey(string name) => false;
-        public static bool GetKeyDown(string name) => false;
-        public static bool GetMouseButtonDown(int button) => Held.Contains(KeyCode.Mouse0 + button);
-    }
-
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public class Font : Object
@@ -450,6 +383,4 @@ namespace UnityEngine
         public int index, size, advance, minX, maxX, minY, maxY;
         public Vector2 uvBottomLeft, uvBottomRight, uvTopLeft, uvTopRight;
     }
-
-    public class Terrain : Behaviour { public static Terrain activeTerrain => null; public float SampleHeight(Vector3 position) => 0f; }
 }

@@ -48,14 +48,9 @@ public class HitData
         }
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-        public DamageTypes Clone() => this;
     }
 
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512, Physical = 31, Elemental = 224 }
-
-    [Serializable]
-    public struct DamageModPair { public DamageType m_type; public DamageModifier m_modifier; }
 
     [Serializable]
     public struct DamageModifiers
@@ -85,7 +80,6 @@ public class HitData
     public Character GetAttacker() => m_attacker.IsNone() ? null : Character.GetAllCharacters().FirstOrDefault(c => c.GetZDOID() == m_attacker);
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
-    public HitData Clone() => (HitData)MemberwiseClone();
 
     public void Serialize(ZPackage pkg)
     {
@@ -128,15 +122,11 @@ public class Skills : MonoBehaviour
         ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
         Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999
     }
-
-    private readonly Dictionary<SkillType, float> _levels = new Dictionary<SkillType, float>();
-    public float GetSkillLevel(SkillType type) => _levels.TryGetValue(type, out float level) ? level : 0f;
 }
 
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public string m_tooltip = "";
     public Sprite m_icon;
     public float m_ttl;
@@ -267,7 +257,6 @@ public class SEMan
     }
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) => _effects.RemoveAll(e => e.NameHash() == nameHash) > 0;
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => _effects.Remove(se);
     public bool HaveStatusEffect(int nameHash) => _effects.Any(e => e.NameHash() == nameHash);
     public StatusEffect GetStatusEffect(int nameHash) => _effects.FirstOrDefault(e => e.NameHash() == nameHash);
     public List<StatusEffect> GetStatusEffects() => _effects;
@@ -388,7 +377,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_eitr;
     public float m_maxEitr;
     public HitData.DamageModifiers m_damageModifiers;
-    public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
     public ZNetView m_nview;
     public SEMan m_seman;
@@ -566,7 +554,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public void TakeOff() => m_flying = true;
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
-    public virtual void OnDamaged(HitData hit) { }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { }
     public virtual bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
@@ -590,7 +577,6 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
@@ -727,7 +713,6 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     private bool m_debugFly;
     private bool m_noPlacementCost;
-    private bool m_godMode;
     private GameObject m_placementGhost;
     private PieceTable m_buildPieces;
     private Piece m_selectedPiece;
@@ -735,8 +720,6 @@ public class Player : Humanoid
     private long _playerId;
     public float m_maxCarryWeight = 300f;
     public Skills m_skills;
-    private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
-    private readonly HashSet<string> m_uniques = new HashSet<string>();
     private Vector3 _lookDir = Vector3.forward;
     private Vector3 m_queuedDodgeDir;
     public float m_queuedDodgeTimer;
@@ -919,7 +902,6 @@ public class Player : Humanoid
     public override bool IsDebugFlying() => m_debugFly;
     public bool InDebugFlyMode() => m_debugFly;
     public float GetMaxCarryWeight() => m_maxCarryWeight;
-    public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
     public Vector3 GetAimDir(Vector3 fromPoint) => _lookDir;
     public bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildTool() => m_buildPieces;
@@ -1145,7 +1127,6 @@ public class BaseAI : MonoBehaviour
         transform.position = new Vector3(next.x, transform.position.y, next.z);
         return false;
     }
-    public virtual bool IsSleeping() => false;
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
 
     private void FixedUpdate()
@@ -1192,13 +1173,11 @@ public class Projectile : MonoBehaviour, IProjectile
     public GameObject m_spawnOnHit;
     public HitData.DamageTypes m_damage;
     public float m_gravity;
-    public float m_ttl = 4f;
     public Vector3 m_vel;
     public bool m_didHit;
     public ItemDrop.ItemData m_weapon;
     public Character m_owner;
     public ZNetView m_nview;
-    public EffectList m_hitEffects = new EffectList();
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
@@ -1245,8 +1224,6 @@ public class Projectile : MonoBehaviour, IProjectile
             target.Damage(hit);
         }
     }
-
-    public Vector3 GetVelocity() => m_vel;
     public string GetTooltipString(int itemQuality) => "";
 }
 
@@ -1256,7 +1233,6 @@ public static class Heightmap
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
     [Flags]
     public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
-    public static float GetHeight(Vector3 point) => 0f;
 }
 
 public class PlayerController : MonoBehaviour

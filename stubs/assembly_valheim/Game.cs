@@ -16,7 +16,6 @@ using Object = UnityEngine.Object;
 public class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
-    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
     public delegate List<string> ConsoleOptionsFetcher();
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
@@ -39,8 +38,6 @@ public class Terminal : MonoBehaviour
         public string[] Args;
         public string FullLine;
         public Terminal Context;
-        public int Length => Args.Length;
-        public string this[int i] => Args[i];
     }
 
     public class ConsoleCommand
@@ -55,7 +52,6 @@ public class Terminal : MonoBehaviour
         public bool RemoteCommand;
         public bool OnlyAdmin;
         private readonly ConsoleEvent action;
-        private readonly ConsoleEventFailable actionFailable;
         private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
@@ -76,28 +72,10 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false, bool isNetwork = false,
-            bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool dedicatedCommand = false,
-            ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
-            : this(command, description, (ConsoleEvent)null, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, dedicatedCommand, optionsFetcher, alwaysRefreshTabOptions, remoteCommand, onlyAdmin)
-        {
-            actionFailable = action;
-        }
-
         public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
 
         public bool RunAction(ConsoleEventArgs args)
         {
-            if (actionFailable != null)
-            {
-                object result = actionFailable(args);
-                if (result is string error)
-                {
-                    args.Context.AddString("Error executing command: " + error);
-                    return false;
-                }
-                return !(result is bool ok) || ok;
-            }
             action?.Invoke(args);
             return true;
         }
@@ -132,8 +110,6 @@ public class Terminal : MonoBehaviour
         }
     }
 
-    public void AddString(string user, string text, Talker.Type type, bool timestamp = false) => AddString(user + ": " + text);
-
     /// <summary>Tab completion: the word being typed becomes the next option that starts with it.</summary>
     private void tabCycle(string word, List<string> options, bool usePrefix)
     {
@@ -155,7 +131,6 @@ public class Terminal : MonoBehaviour
             m_search.text = string.Join("  ", options?.Where(o => o.StartsWith(word, StringComparison.OrdinalIgnoreCase)) ?? Enumerable.Empty<string>());
         }
     }
-    public void Print(string text) => AddString(text);
 }
 
 public class Console : Terminal
@@ -192,11 +167,6 @@ public class Chat : Terminal
     }
 
     public bool HasFocus() => _focus;
-}
-
-public class Talker : MonoBehaviour
-{
-    public enum Type { Whisper, Normal, Shout, Ping }
 }
 
 public class MessageHud : MonoBehaviour
@@ -242,7 +212,6 @@ public class Minimap : MonoBehaviour
         public bool m_checked;
         public bool m_doubleSize;
         public long m_ownerID;
-        public Sprite m_icon;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
     }
@@ -320,17 +289,6 @@ public class Minimap : MonoBehaviour
         m_pinUpdateRequired = true;
     }
 
-    public bool RemovePin(Vector3 pos, float radius)
-    {
-        PinData pin = m_pins.FirstOrDefault(p => Utils.DistanceXZ(p.m_pos, pos) < radius);
-        if (pin == null)
-        {
-            return false;
-        }
-        RemovePin(pin);
-        return true;
-    }
-
     public void SetMapMode(MapMode mode) => m_mode = mode;
     public void ShowPointOnMap(Vector3 point) => SetMapMode(MapMode.Large);
     public Vector3 ScreenToWorldPoint(Vector3 mousePos) => new Vector3(mousePos.x, 0f, mousePos.y);
@@ -338,7 +296,6 @@ public class Minimap : MonoBehaviour
     public void OnMapDblClick() { }
     public void RemovePinUnderPointer() { }
     public static bool InTextInput() => _textInput;
-    public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
     public void Explore(Vector3 p, float radius) { }
 }
 
@@ -355,7 +312,6 @@ public class Hud : MonoBehaviour
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance { get; private set; }
-    public RectTransform m_container;
     public RectTransform m_crafting;
     public TMP_Text m_recipeDecription;
     public TMP_Text m_recipeName;
@@ -772,8 +728,6 @@ public static class ZInput
     public static bool GetButtonDown(string name) => Down.Contains(name);
     public static void ResetButtonStatus(string name) => Down.Remove(name);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Down.Contains(key.ToString());
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Down.Contains(key.ToString());
-    public static bool GetMouseButtonDown(int button) => Down.Contains("Mouse" + button);
     public static bool IsGamepadActive() => false;
     public static bool IsExclusiveGamepadActive() => false;
     public static float GetJoyRightStickX(bool smooth = true) => 0f;
@@ -796,18 +750,7 @@ public class Localization
         return System.Text.RegularExpressions.Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => _words.TryGetValue(m.Groups[1].Value, out string w) ? w : m.Value);
     }
 
-    public string Localize(string text, params string[] words)
-    {
-        string result = Localize(text);
-        for (int i = 0; i < words.Length; i++)
-        {
-            result = result.Replace("$" + (i + 1), Localize(words[i]));
-        }
-        return result;
-    }
-
     public void AddWord(string key, string value) => _words[key] = value;
-    public static bool IsLoaded => true;
 }
 
 public enum GlobalKeys
@@ -850,14 +793,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-    public float GetGroundHeight(Vector3 p) => 0f;
-    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
-    public bool IsZoneLoaded(Vector3 point) => true;
-    public bool IsZoneLoaded(Vector2s zoneID) => true;
 }
 
 /// <summary>The world's terrain: the stand-in world is flat at height zero.</summary>
@@ -919,8 +854,6 @@ public static class Utils
     }
 
     public enum IterativeSearchType { DepthFirst, BreadthFirst }
-
-    public static float Pull(float value, float target, float pull) => Mathf.MoveTowards(value, target, pull);
 }
 
 public static class PlayFabManager
@@ -992,7 +925,6 @@ namespace SoftReferenceableAssets
         public SoftReference(T asset) { Asset = asset; }
         public T Asset { get; private set; }
         public bool IsValid => Asset != null;
-        public bool IsLoaded => Asset != null;
         public void Load() { }
         public void Release() { }
     }

@@ -40,13 +40,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_durabilityPerLevel = 50f;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
-            public HitData.DamageTypes m_damagesPerLevel;
             public PieceTable m_buildPieces;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public float m_aiAttackInterval = 2f;
             public bool m_tamedOnly;
-            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
 
         public int m_stack = 1;
@@ -77,20 +75,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetWeight(int stack) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         public bool IsEquipable() => m_shared.m_itemType != ItemType.Material && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Misc && m_shared.m_itemType != ItemType.Trophy;
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Torch;
-        public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
-        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
-        {
-            HitData.DamageTypes damage = m_shared.m_damages;
-            if (quality > 1)
-            {
-                damage.Add(m_shared.m_damagesPerLevel, quality - 1);
-            }
-            return damage;
-        }
-        public int GetValue() => m_shared.m_value * m_stack;
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showSetBonus = true) =>
@@ -197,8 +183,6 @@ public class Inventory
         m_width = w;
         m_height = h;
     }
-
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -374,9 +358,6 @@ public class Inventory
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
 
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
-        m_inventory.FirstOrDefault(i => (isPrefabName ? Key(i) : i.m_shared.m_name) == name && (quality < 0 || i.m_quality == quality));
-
     public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
 
     public void MoveAll(Inventory fromInventory)
@@ -470,7 +451,6 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
@@ -509,10 +489,7 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
     public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
-    public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
-    public List<ItemDrop> GetAllItems(ItemDrop.ItemData.ItemType type, string startWith) =>
-        m_items.Select(i => i.GetComponent<ItemDrop>()).Where(d => d != null && d.m_itemData.m_shared.m_itemType == type && d.name.StartsWith(startWith)).ToList();
 }
 
 public class Container : MonoBehaviour, Hoverable, Interactable
@@ -615,7 +592,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
 public class TombStone : MonoBehaviour, Hoverable, Interactable
 {
-    public string m_text = "$piece_tombstone";
     private ZNetView m_nview;
     private Container m_container;
 
@@ -654,14 +630,11 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
-    public int GetLevel(bool checkExtensions = true) => 1;
 }
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public Piece GetSelectedPiece() => m_pieces.Count > 0 ? m_pieces[0].GetComponent<Piece>() : null;
 }
 
 public class Piece : StaticTarget, Hoverable
@@ -682,10 +655,8 @@ public class Piece : StaticTarget, Hoverable
     public Sprite m_icon;
     public PieceCategory m_category;
     public Requirement[] m_resources = new Requirement[0];
-    public bool m_enabled = true;
     public bool m_canBeRemoved = true;
     public bool m_allowedInDungeons;
-    public CraftingStation m_craftingStation;
     public GlobalKeys m_freeBuildKey = GlobalKeys.FreeBuild;
     private ZNetView m_nview;
     private long m_creator;
@@ -737,16 +708,10 @@ public class StaticTarget : MonoBehaviour
 public class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
-    public HitData.DamageModifiers m_damages;
-    public EffectList m_destroyedEffect = new EffectList();
     private ZNetView m_nview;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
-
-    public float GetHealthPercentage() => m_nview == null || !m_nview.IsValid() ? 1f : Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
-    public void Repair() { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, m_health); }
     public void Destroy(HitData hitData = null, bool blockDrop = false) => ZNetScene.instance.Destroy(gameObject);
-    public void Remove(bool blockDrop = false) => Destroy(null, blockDrop);
 }
 
 public class Ship : MonoBehaviour
@@ -880,8 +845,6 @@ public class Door : MonoBehaviour
     public string m_name = "door";
     public ItemDrop m_keyItem;
 }
-public class Bed : MonoBehaviour { }
-public class Sign : MonoBehaviour { }
 public class Trader : MonoBehaviour
 {
     public class TradeItem

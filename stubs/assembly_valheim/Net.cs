@@ -60,8 +60,6 @@ public class ZPackage
     public void Write(double data) => _writer.Write(data);
     public void Write(bool data) => _writer.Write(data);
     public void Write(byte data) => _writer.Write(data);
-    public void Write(char data) => _writer.Write(data);
-    public void Write(short data) => _writer.Write(data);
     public void Write(string data) => _writer.Write(data ?? "");
     public void Write(Vector3 v) { _writer.Write(v.x); _writer.Write(v.y); _writer.Write(v.z); }
     public void Write(Vector2i v) { _writer.Write(v.x); _writer.Write(v.y); }
@@ -89,7 +87,6 @@ public class ZPackage
     public double ReadDouble() => _reader.ReadDouble();
     public bool ReadBool() => _reader.ReadBoolean();
     public byte ReadByte() => _reader.ReadByte();
-    public char ReadChar() => _reader.ReadChar();
     public string ReadString() => _reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(_reader.ReadInt32(), _reader.ReadInt32());
@@ -102,19 +99,6 @@ public class ZPackage
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)_stream.Length;
     public void SetPos(int pos) => _stream.Position = pos;
-
-    public void Clear()
-    {
-        _stream.SetLength(0);
-        _stream.Position = 0;
-    }
-
-    public void Load(byte[] data)
-    {
-        Clear();
-        _writer.Write(data);
-        _stream.Position = 0;
-    }
 
     internal static void WriteValue(ZPackage pkg, object value)
     {
@@ -249,13 +233,9 @@ public class ZDO
 
     public ZDOID m_uid;
     public bool Persistent = true;
-    public ZDO.ObjectType Type;
     public uint DataRevision;
     public ushort OwnerRevision;
-    public bool Created = true;
     public bool SaveClone;
-
-    public enum ObjectType : byte { Default, Prioritized, Solid, Terrain }
 
     public ZDO() { }
 
@@ -276,7 +256,6 @@ public class ZDO
     public void SetPrefab(int prefab) => _prefab = prefab;
     public long GetOwner() => _owner;
     public void SetOwner(long uid) { _owner = uid; OwnerRevision++; }
-    public bool HasOwner() => _owner != 0L;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
 
     private void Changed() => DataRevision++;
@@ -309,22 +288,16 @@ public class ZDO
 
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => _floats.TryGetValue(hash, out float v) ? v : defaultValue;
-    public bool GetFloat(int hash, out float value) => _floats.TryGetValue(hash, out value);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => _vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public bool GetVec3(int hash, out Vector3 value) => _vecs.TryGetValue(hash, out value);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => _quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => _ints.TryGetValue(hash, out int v) ? v : defaultValue;
-    public bool GetInt(int hash, out int value) => _ints.TryGetValue(hash, out value);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => _ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => _longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => _strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public bool GetString(int hash, out string value) => _strings.TryGetValue(hash, out value);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => _bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
@@ -333,23 +306,6 @@ public class ZDO
         long user = GetLong(hashPair.Key);
         uint id = (uint)GetLong(hashPair.Value);
         return user == 0L || id == 0U ? ZDOID.None : new ZDOID(user, id);
-    }
-
-    /// <summary>Writes the object's place, owner and values as it travels to a peer.</summary>
-    public void Serialize(ZPackage pkg)
-    {
-        pkg.Write(_position);
-        pkg.Write(_rotation);
-        pkg.Write(_prefab);
-        pkg.Write(_owner);
-        pkg.Write(Persistent);
-        Write(pkg, _floats, pkg.Write);
-        Write(pkg, _vecs, pkg.Write);
-        Write(pkg, _quats, pkg.Write);
-        Write(pkg, _ints, pkg.Write);
-        Write(pkg, _longs, pkg.Write);
-        Write(pkg, _strings, pkg.Write);
-        Write(pkg, _bytes, pkg.Write);
     }
 
     /// <summary>Takes the place, owner and values a peer sent.</summary>
@@ -368,16 +324,6 @@ public class ZDO
         Read(pkg, _strings, pkg.ReadString);
         Read(pkg, _bytes, pkg.ReadByteArray);
         DataRevision++;
-    }
-
-    private static void Write<T>(ZPackage pkg, Dictionary<int, T> values, Action<T> write)
-    {
-        pkg.Write(values.Count);
-        foreach (KeyValuePair<int, T> pair in values)
-        {
-            pkg.Write(pair.Key);
-            write(pair.Value);
-        }
     }
 
     private static void Read<T>(ZPackage pkg, Dictionary<int, T> values, Func<T> read)
@@ -461,14 +407,6 @@ public class ZDOMan
         return zdo;
     }
 
-    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash = 0)
-    {
-        var zdo = new ZDO(uid, position);
-        zdo.SetPrefab(prefabHash);
-        m_objectsByID[uid] = zdo;
-        return zdo;
-    }
-
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
     public void DestroyZDO(ZDO zdo)
@@ -502,8 +440,6 @@ public class ZDOMan
     public void ForceSendZDO(long peerID, ZDOID id) { }
 
     private void RPC_ZDOData(ZRpc rpc, ZPackage pkg) { }
-
-    internal void Clear() => m_objectsByID.Clear();
 }
 
 public class ZRpc
@@ -512,21 +448,7 @@ public class ZRpc
 
     /// <summary>The other end of this connection; a call made here runs the handler registered there.</summary>
     public ZRpc Remote { get; set; }
-
-    public void Register(string name, Action<ZRpc> f) => _handlers[name.GetStableHashCode()] = (rpc, pkg) => f(rpc);
     public void Register<T>(string name, Action<ZRpc, T> f) => _handlers[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, (T)ZPackage.ReadValue(pkg, typeof(T)));
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => _handlers[name.GetStableHashCode()] = (rpc, pkg) =>
-    {
-        T t = (T)ZPackage.ReadValue(pkg, typeof(T));
-        f(rpc, t, (U)ZPackage.ReadValue(pkg, typeof(U)));
-    };
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => _handlers[name.GetStableHashCode()] = (rpc, pkg) =>
-    {
-        T t = (T)ZPackage.ReadValue(pkg, typeof(T));
-        U u = (U)ZPackage.ReadValue(pkg, typeof(U));
-        f(rpc, t, u, (V)ZPackage.ReadValue(pkg, typeof(V)));
-    };
-    public void Unregister(string name) => _handlers.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -549,8 +471,6 @@ public class ZRpc
         handler(this, pkg);
         return true;
     }
-
-    public bool IsConnected() => Remote != null;
 }
 
 public interface ISocket
@@ -625,33 +545,9 @@ public class ZRoutedRpc
     }
 
     public long GetServerPeerID() => ZNet.instance != null && ZNet.instance.IsServer() ? ZNet.GetUID() : ZNet.instance?.GetServerPeer()?.m_uid ?? 0L;
-
-    public void Register(string name, Action<long> f) => Add(name, (s, p) => f(s));
     public void Register<T>(string name, Action<long, T> f) => Add(name, (s, p) => f(s, (T)ZPackage.ReadValue(p, typeof(T))));
-    public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, (s, p) =>
-    {
-        T t = (T)ZPackage.ReadValue(p, typeof(T));
-        f(s, t, (U)ZPackage.ReadValue(p, typeof(U)));
-    });
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, (s, p) =>
-    {
-        T t = (T)ZPackage.ReadValue(p, typeof(T));
-        U u = (U)ZPackage.ReadValue(p, typeof(U));
-        f(s, t, u, (V)ZPackage.ReadValue(p, typeof(V)));
-    });
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, (s, p) =>
-    {
-        T t = (T)ZPackage.ReadValue(p, typeof(T));
-        U u = (U)ZPackage.ReadValue(p, typeof(U));
-        V v = (V)ZPackage.ReadValue(p, typeof(V));
-        f(s, t, u, v, (B)ZPackage.ReadValue(p, typeof(B)));
-    });
 
     private void Add(string name, Action<long, ZPackage> handler) => _functions[name.GetStableHashCode()] = new RoutedMethod(handler);
-
-    public void Unregister(string name) => _functions.Remove(name.GetStableHashCode());
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);

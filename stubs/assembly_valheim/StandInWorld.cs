@@ -18,8 +18,6 @@ public static class StandInWorld
     private static List<GameObject> _items;
     private static List<GameObject> _scenePrefabs;
 
-    public static GameObject Root => _root;
-
     /// <summary>Makes a blank placeholder prefab under an inactive holder, so its behaviours do not run.</summary>
     public static GameObject Prefab(string name, params Type[] components)
     {

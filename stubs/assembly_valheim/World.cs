@@ -15,7 +15,6 @@ public class World
     public string m_name = "";
     public string m_seedName = "";
     public long m_uid;
-    public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
 
     public class PlayerHistoryEntry
     {
@@ -105,7 +104,6 @@ public class ZNet : MonoBehaviour
     public bool IsAdmin(string hostName) => _adminList.Contains(hostName);
     public void AddAdmin(string hostName) => _adminList.Add(hostName);
     public bool LocalPlayerIsAdminOrHost() => IsServer() || IsAdmin(ZNet.GetUID().ToString());
-    public bool IsConnected(long uid) => uid == _uid || _peers.Any(p => p.m_uid == uid);
     public double GetTimeSeconds() => Time.time;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(Time.time);
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { }
@@ -183,7 +181,6 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<int, Action<long, ZPackage>> _functions = new Dictionary<int, Action<long, ZPackage>>();
     public bool m_persistent = true;
-    public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
 
     private void Awake()
@@ -218,7 +215,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
     // The view keeps a loaded asset alive while it exists; the stand-in never unloads assets.
@@ -238,14 +234,6 @@ public class ZNetView : MonoBehaviour
         U u = (U)ZPackage.ReadValue(p, typeof(U));
         f(s, t, u, (V)ZPackage.ReadValue(p, typeof(V)));
     };
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => _functions[name.GetStableHashCode()] = (s, p) =>
-    {
-        T t = (T)ZPackage.ReadValue(p, typeof(T));
-        U u = (U)ZPackage.ReadValue(p, typeof(U));
-        V v = (V)ZPackage.ReadValue(p, typeof(V));
-        f(s, t, u, v, (B)ZPackage.ReadValue(p, typeof(B)));
-    };
-    public void Unregister(string name) => _functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(long targetID, string method, params object[] parameters) =>
         ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
@@ -289,7 +277,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
     public bool IsAreaReady(Vector3 point) => true;
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view : null;
@@ -337,7 +324,6 @@ public class PlayerProfile
     public string m_filename = "";
     private string _playerName = "";
     private long _playerID;
-    public readonly Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public byte[] m_playerData;
 
     public FileHelpers.FileSource m_fileSource;
@@ -350,7 +336,6 @@ public class PlayerProfile
     }
 
     public string GetName() => _playerName;
-    public void SetName(string name) => _playerName = name;
     public long GetPlayerID() => _playerID;
     public void SetPlayerID(long id, string name) { _playerID = id; _playerName = name; }
     public string GetFilename() => m_filename;
