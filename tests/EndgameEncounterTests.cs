@@ -84,6 +84,8 @@ namespace Tests
             Assert.InRange(Player.m_localPlayer.transform.position.x, 10500f, 12000f);
             for (int room = 0; room < 3; room++)
             {
+                // The first room's waves die to damage; the next two are skipped as ve_nextroom does.
+                if (room > 0) Run("ve_nextroom");
                 ClearRoom();
                 Use(Portal("Enter next room"));
             }
