@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using EpicLoot;
-using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 using ValheimEndgame;
@@ -20,10 +19,7 @@ namespace Tests
         /// </summary>
         internal static Transform PlaceTablet(string line, MagicItem magic = null)
         {
-            GameObject proxy = StandInWorld.Spawn("LocationProxy", new Vector3(0f, 0f, 2f));
-            proxy.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_location, "MWL_MapRoom1".GetStableHashCode());
-            Object.Instantiate(ZoneManager.Instance.GetCustomLocation("MWL_MapRoom1").Prefab, proxy.transform);
-            StandInWorld.Frames();
+            EndgameRunTests.PlaceMapRoom(new Vector3(0f, 0f, 2f));
             Player player = Player.m_localPlayer;
             Run(line);
             ItemDrop.ItemData tablet = player.GetInventory().GetAllItems().Last();
@@ -33,6 +29,30 @@ namespace Tests
             gui.OnSelectedItem(gui.m_playerGrid, tablet, tablet.m_gridPos, InventoryGrid.Modifier.Move);
             StandInWorld.Frames(5);
             return gui.transform.Find("EndgameAltar");
+        }
+
+        /// <summary>Places the tablet, gives each offering by console and drags it into the altar panel's next offering slot.</summary>
+        internal static Transform Offer(string tablet, params string[] offerings)
+        {
+            Transform panel = PlaceTablet(tablet);
+            InventoryGui gui = InventoryGui.instance;
+            for (int slot = 0; slot < offerings.Length; slot++)
+            {
+                Run("ve_giveoffering " + offerings[slot]);
+                gui.SetupDragItem(Player.m_localPlayer.GetInventory().GetAllItems().Last(), Player.m_localPlayer.GetInventory(), 1);
+                panel.Find("OfferingSlot" + slot).GetComponent<UIInputHandler>().m_onLeftDown(null);
+                StandInWorld.Frames(5);
+            }
+            return panel;
+        }
+
+        /// <summary>Strikes a creature or a breakable object as the player does.</summary>
+        internal static void Hit(Component target, float damage)
+        {
+            var hit = new HitData { m_attacker = Player.m_localPlayer.GetZDOID() };
+            hit.m_damage.m_blunt = damage;
+            if (target is Character character) character.Damage(hit);
+            else target.GetComponent<Destructible>().Damage(hit);
         }
 
         /// <summary>Activates the placed tablet in the panel and enters the first portal.</summary>
@@ -61,9 +81,7 @@ namespace Tests
                 StandInWorld.Frames(100);
                 foreach (Character creature in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToArray())
                 {
-                    var hit = new HitData { m_attacker = Player.m_localPlayer.GetZDOID() };
-                    hit.m_damage.m_blunt = 1e7f;
-                    creature.Damage(hit);
+                    Hit(creature, 1e7f);
                 }
             }
         }

@@ -16,33 +16,10 @@ namespace Tests
     /// <summary>Offering events placed with the tablet, each inside a room of an encounter started as a player starts it.</summary>
     public class EndgameOfferingEventTests : Started
     {
-        /// <summary>Places the tablet, gives each offering by console and drags it into the altar panel's next offering slot.</summary>
-        private static Transform Offer(string tablet, params string[] offerings)
-        {
-            Transform panel = EndgameEncounterTests.PlaceTablet(tablet);
-            InventoryGui gui = InventoryGui.instance;
-            for (int slot = 0; slot < offerings.Length; slot++)
-            {
-                Run("ve_giveoffering " + offerings[slot]);
-                gui.SetupDragItem(Player.m_localPlayer.GetInventory().GetAllItems().Last(), Player.m_localPlayer.GetInventory(), 1);
-                panel.Find("OfferingSlot" + slot).GetComponent<UIInputHandler>().m_onLeftDown(null);
-                StandInWorld.Frames(5);
-            }
-            return panel;
-        }
-
         /// <summary>The placed objects of a prefab, nearest to the player first.</summary>
         private static GameObject[] Placed(string prefab) => Object.FindObjectsOfType<ZNetView>().Select(view => view.gameObject)
             .Where(placed => Utils.GetPrefabName(placed) == prefab)
             .OrderBy(placed => (placed.transform.position - Player.m_localPlayer.transform.position).sqrMagnitude).ToArray();
-
-        private static void Hit(Component target, float damage)
-        {
-            var hit = new HitData { m_attacker = Player.m_localPlayer.GetZDOID() };
-            hit.m_damage.m_blunt = damage;
-            if (target is Character character) character.Damage(hit);
-            else target.GetComponent<Destructible>().Damage(hit);
-        }
 
         /// <summary>Clears the room by console and walks through its exit to the next stage.</summary>
         private static void NextStage()
@@ -65,7 +42,7 @@ namespace Tests
         [Fact]
         public void AShrineGrantsItsBuffOncePerPlayerInsideTheRoomForItsDuration()
         {
-            EndgameEncounterTests.Enter(Offer("ve_givetablet 1 Ashlands", "buff_shrine"));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 1 Ashlands", "buff_shrine"));
             GameObject shrine = Placed("ve_event_buff_shrine").Single();
             var hover = shrine.GetComponent<Hoverable>();
             bool health = hover.GetHoverName() == "Shrine of Health Regeneration";
@@ -91,10 +68,10 @@ namespace Tests
         public void AFallenWarriorDuelsInTheFirstStageAndItsDefeatRewardsASetRunestone() => WithLegendarySet(3, () =>
         {
             StandInWorld.Start(9401);
-            EndgameEncounterTests.Enter(Offer("ve_givetablet 1 Ashlands", "fallen_warrior"));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 1 Ashlands", "fallen_warrior"));
             var warrior = Placed("FallenWarrior").Single().GetComponent<Character>();
             Assert.Equal(Character.Faction.Boss, warrior.m_faction);
-            Hit(warrior, 1e7f);
+            EndgameEncounterTests.Hit(warrior, 1e7f);
             StandInWorld.Frames(10);
 
             for (int stage = 0; stage < 3; stage++)
@@ -115,7 +92,7 @@ namespace Tests
         [Fact]
         public void AFrozenHordeStartsAtItsMonolithAndPaysShardsForEachReleasedEnemyKilled()
         {
-            EndgameEncounterTests.Enter(Offer("ve_givetablet 1 Ashlands", "frozen_horde"));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 1 Ashlands", "frozen_horde"));
             Transform hud = Hud.instance.transform.Find("hudroot/FrozenHordeRewards");
             TMP_Text shards = hud.Find("Currency").GetComponent<TMP_Text>();
             Assert.True(hud.gameObject.activeSelf);
@@ -131,16 +108,16 @@ namespace Tests
             Assert.Equal((6, 6), (members.Length, shells.Length));
             Assert.NotNull(player.GetSEMan().GetStatusEffect("VE_HordeStatus_frozen_horde_0".GetStableHashCode()));
             float health = members[0].GetHealth();
-            Hit(members[0], 10f);
+            EndgameEncounterTests.Hit(members[0], 10f);
             Assert.Equal(health, members[0].GetHealth());
 
             // Breaking one shell chooses its enemy; the others stay frozen and go when the countdown ends.
             int index = shells[0].GetComponent<ZNetView>().GetZDO().GetInt("VE_HordeIndex");
-            Hit(shells[0].transform, 1e4f);
+            EndgameEncounterTests.Hit(shells[0].transform, 1e4f);
             StandInWorld.Frames(3000);
             Character chosen = members.Single(m => m != null);
             Assert.Equal(index, chosen.m_nview.GetZDO().GetInt("VE_HordeIndex"));
-            Hit(chosen, 1e7f);
+            EndgameEncounterTests.Hit(chosen, 1e7f);
             StandInWorld.Frames(20);
             Assert.Equal("10 Frost Shards", shards.text);
         }
@@ -152,7 +129,7 @@ namespace Tests
             // Enchanted rare with Epic Loot, the tablet holds two offerings.
             Player.m_localPlayer.GetInventory().GetAllItems().Last().SaveMagicItem(new MagicItem { Rarity = ItemRarity.Rare });
             // The tablet is given above, so placing it runs no line.
-            EndgameEncounterTests.Enter(Offer("", "boss_eikthyr", "buff_shrine"));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("", "boss_eikthyr", "buff_shrine"));
             Assert.Contains("Tier 15. Ten waves, ending with Uber Eikthyr.", MessageHud.instance.m_messages);
             for (int stage = 0; ; stage++)
             {
@@ -172,7 +149,7 @@ namespace Tests
         [Fact]
         public void TheAltarTakesOfferingsWithinTheTabletsTierAndSlots()
         {
-            Offer("ve_givetablet 1 Ashlands", "boss_eikthyr", "buff_shrine", "frozen_horde");
+            EndgameEncounterTests.Offer("ve_givetablet 1 Ashlands", "boss_eikthyr", "buff_shrine", "frozen_horde");
             Assert.Equal(new[] { "Uber Eikthyr Offering works on tiers 15–15.", "Offering placed.", "This tablet allows 1 offering." }, MessageHud.instance.m_messages.TakeLast(3));
             Assert.Equal(new[] { "ve_offering_boss_eikthyr", "ve_offering_frozen_horde" },
                 Player.m_localPlayer.GetInventory().GetAllItems().Select(item => item.m_dropPrefab.name).Where(name => name.StartsWith("ve_offering_")));

@@ -24,7 +24,7 @@ namespace Tests
         }
 
         /// <summary>Places the map room as the game places a location: a proxy holding its hash, the location inside.</summary>
-        private static ZDO PlaceMapRoom(Vector3 position)
+        internal static ZDO PlaceMapRoom(Vector3 position)
         {
             GameObject proxy = StandInWorld.Spawn("LocationProxy", position);
             ZDO record = proxy.GetComponent<ZNetView>().GetZDO();

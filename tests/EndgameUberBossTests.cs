@@ -26,13 +26,8 @@ namespace Tests
             UniqueLegendaryHelper.Legendaries["TestLegendary"] = new LegendaryInfo { ID = "TestLegendary", Rarity = 5, SetID = "TestSet" };
             try
             {
-                Transform panel = EndgameEncounterTests.PlaceTablet("ve_givetablet 15 Ashlands");
+                EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 15 Ashlands", offering));
                 Player player = Player.m_localPlayer;
-                Run("ve_giveoffering " + offering);
-                InventoryGui.instance.SetupDragItem(player.GetInventory().GetAllItems().Last(), player.GetInventory(), 1);
-                panel.Find("OfferingSlot0").GetComponent<UIInputHandler>().m_onLeftDown(null);
-                StandInWorld.Frames(5);
-                EndgameEncounterTests.Enter(panel);
                 for (int room = 0; room < 3; room++)
                 {
                     Run("ve_nextroom");
@@ -58,12 +53,7 @@ namespace Tests
         private static EndgameRoom Room(string id) => Object.FindObjectsOfType<EndgameRoom>().Single(room => room.RoomId == id);
         private static EndgameRoom Arena => Room("uber_arena");
 
-        private static void Hurt(Character character, float fraction)
-        {
-            var hit = new HitData { m_attacker = Player.m_localPlayer.GetZDOID() };
-            hit.m_damage.m_blunt = character.GetMaxHealth() * fraction;
-            character.Damage(hit);
-        }
+        private static void Hurt(Character character, float fraction) => EndgameEncounterTests.Hit(character, character.GetMaxHealth() * fraction);
 
         private static GameObject[] Spawned(string prefab) =>
             Object.FindObjectsOfType<ZNetView>().Select(view => view.gameObject).Where(o => o.name == prefab + "(Clone)").ToArray();

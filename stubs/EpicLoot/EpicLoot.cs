@@ -185,8 +185,9 @@ namespace EpicLoot
             {
                 magic.Effects.Add(new MagicItemEffect(effect["type"].GetValue<string>(), effect["value"]?.GetValue<float>() ?? 1f));
             }
-            ItemDrop.ItemData item = Runestone().GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = Runestone();
+            UnityEngine.GameObject prefab = Runestone();
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
             item.SaveMagicItem(magic);
             return item;
         }

@@ -884,7 +884,7 @@ public class Player : Humanoid
     /// <summary>A player swimming past the world's edge is pulled under; one standing there is not.</summary>
     private void EdgeOfWorldKill(float dt)
     {
-        if (!IsDead() && IsSwimming() && Utils.DistanceXZ(Vector3.zero, transform.position) > 10500f)
+        if (!IsDead() && Utils.DistanceXZ(Vector3.zero, transform.position) > 10500f && IsSwimming())
         {
             SetHealth(0f);
         }
