@@ -127,6 +127,18 @@ namespace Tests
                 Receive(1L, "TierQuests", reply);
                 Assert.Equal(250, Count("Coins"));
                 Assert.Equal("ack", server.Outbox.Last(call => call.Key == "JotunnRPC_TierQuests").Value.ReadPackage().ReadString());
+
+                // A completed tier raises the progress tier only when the tiers before it are completed.
+                string next = coins.Replace("delivery: *o0", "delivery:");
+                foreach (int tier in new[] { 6, 5 })
+                {
+                    next = next.Replace("  - 4\n", "  - 4\n  - " + tier + "\n");
+                    reply = new ZPackage();
+                    reply.Write(next);
+                    Receive(1L, "TierQuests", reply);
+                    Assert.Equal(tier == 5, MessageHud.instance.m_messages.Any(message => message.StartsWith("Progress tier")));
+                }
+                Assert.Contains(MessageHud.instance.m_messages, message => message.StartsWith("Progress tier 6."));
             }
             finally
             {

@@ -61,7 +61,7 @@ namespace ValheimEndgame
             foreach(var item in pending.ToArray()){
                 var owner=EncounterIdentity.Owner(item.Run); if(owner==null) continue;
                 var state=(RoomState)owner.GetInt("VE_Room_State",0);
-                // Once the room is resolving or later, or this id is already marked done, a report
+                // Once the room is complete or later, or this id is already marked done, a report
                 // can no longer count, so it is dropped instead of retried.
                 if(state==RoomState.Complete || state==RoomState.Failed || state==RoomState.Recovery ||
                    state==RoomState.Closing || owner.GetBool(DoneKey+item.Id)){ pending.Remove(item); continue; }
