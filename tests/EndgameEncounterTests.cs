@@ -19,12 +19,12 @@ namespace Tests
         /// </summary>
         internal static Transform PlaceTablet(string line, MagicItem magic = null)
         {
-            EndgameRunTests.PlaceMapRoom(new Vector3(0f, 0f, 2f));
+            EndgameRunTests.PlaceMapRoom(EndgameRunTests.MapRoomSite);
             Player player = Player.m_localPlayer;
             Run(line);
             ItemDrop.ItemData tablet = player.GetInventory().GetAllItems().Last();
             if (magic != null) tablet.SaveMagicItem(magic);
-            Object.FindObjectOfType<TabletStand>().Interact(player, false, false);
+            EndgameRunTests.WalkToTabletStand().Interact(player, false, false);
             InventoryGui gui = InventoryGui.instance;
             gui.OnSelectedItem(gui.m_playerGrid, tablet, tablet.m_gridPos, InventoryGrid.Modifier.Move);
             StandInWorld.Frames(5);
@@ -69,6 +69,7 @@ namespace Tests
         internal static void Use(RoomPortal portal)
         {
             Player.m_localPlayer.transform.position = portal.transform.position;
+            StandInWorld.Frames();
             Assert.True(portal.Interact(Player.m_localPlayer, false, false));
             StandInWorld.Frames(600);
         }
@@ -114,7 +115,7 @@ namespace Tests
                 MessageHud.instance.m_messages.TakeLast(4));
 
             Use(Portal("Return to Dungeon Master"));
-            Assert.Equal(new Vector3(0f, 0f, 2f), Player.m_localPlayer.transform.position);
+            Assert.Equal(EndgameRunTests.MapRoomSite, Player.m_localPlayer.transform.position);
             StandInWorld.Frames(600);
             Assert.Equal((RoomState.Idle, false), (altar.State, altar.HasTablet));
             Assert.Single(Object.FindObjectsOfType<RoomRun>());
@@ -170,7 +171,7 @@ namespace Tests
             StandInWorld.Frames(600);
             RoomRun altar = Object.FindObjectsOfType<RoomRun>().Single();
             Assert.Equal((RoomState.Idle, false), (altar.State, altar.HasTablet));
-            Assert.Equal(new Vector3(0f, 0f, 2f), player.transform.position);
+            Assert.Equal(EndgameRunTests.MapRoomSite, player.transform.position);
             Assert.Equal(altar.RecoveryPoint.position + Vector3.up * 0.2f, Object.FindObjectOfType<ItemDrop>().transform.position);
         }
     }

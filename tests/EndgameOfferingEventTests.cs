@@ -1,10 +1,8 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Text;
 using BepInEx;
 using EpicLoot;
-using EpicLoot.LegendarySystem;
 using TMPro;
 using UnityEngine;
 using ValheimEndgame;
@@ -29,14 +27,6 @@ namespace Tests
             Vector3 at = Player.m_localPlayer.transform.position;
             EndgameEncounterTests.Use(Object.FindObjectsOfType<RoomPortal>().Where(portal => portal.GetHoverName() == "Enter next room")
                 .OrderBy(portal => (portal.transform.position - at).sqrMagnitude).First());
-        }
-
-        /// <summary>Runs a test with an Epic Loot legendary of a set at a rarity, which set runestones need, and removes it after.</summary>
-        private static void WithLegendarySet(int rarity, Action test)
-        {
-            UniqueLegendaryHelper.Legendaries.Add("TestBlade", new LegendaryInfo { ID = "TestBlade", Rarity = rarity, SetID = "TestSet" });
-            try { test(); }
-            finally { UniqueLegendaryHelper.Legendaries.Remove("TestBlade"); }
         }
 
         [Fact]
@@ -65,7 +55,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AFallenWarriorDuelsInTheFirstStageAndItsDefeatRewardsASetRunestone() => WithLegendarySet(3, () =>
+        public void AFallenWarriorDuelsInTheFirstStageAndItsDefeatRewardsASetRunestone()
         {
             StandInWorld.Start(9401);
             EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 1 Ashlands", "fallen_warrior"));
@@ -86,8 +76,8 @@ namespace Tests
             string items = ledger.Split('\n').Single(line => line.TrimStart().StartsWith("items: ")).Split(": ")[1];
             var rewards = new Inventory("Rewards", null, 8, 4);
             rewards.Load(new ZPackage(items));
-            Assert.Contains(rewards.GetAllItems(), item => item.m_customData.Values.Any(magic => magic.EndsWith("|TestSet")));
-        });
+            Assert.Contains(rewards.GetAllItems(), item => item.m_customData.Values.Any(magic => magic.EndsWith("|StandInSet3")));
+        }
 
         [Fact]
         public void AFrozenHordeStartsAtItsMonolithAndPaysShardsForEachReleasedEnemyKilled()
@@ -123,7 +113,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AnUberBossOfferingEndsTheRunInItsArenaWithTheOtherOfferingsEventsOnEveryStagesFloor() => WithLegendarySet(5, () =>
+        public void AnUberBossOfferingEndsTheRunInItsArenaWithTheOtherOfferingsEventsOnEveryStagesFloor()
         {
             Run("ve_givetablet 15 Ashlands");
             // Enchanted rare with Epic Loot, the tablet holds two offerings.
@@ -144,7 +134,7 @@ namespace Tests
             }
             Assert.Contains("uber_eikthyr_grove", Object.FindObjectsOfType<RoomRun>().Select(run => run.RoomName));
             Assert.Single(Placed("VE_UberEikthyr"));
-        });
+        }
 
         [Fact]
         public void TheAltarTakesOfferingsWithinTheTabletsTierAndSlots()

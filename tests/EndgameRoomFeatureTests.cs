@@ -47,7 +47,7 @@ namespace Tests
         public void InsideItsRoomTheMapShowsTheMapRoomTheRoomMusicPlaysAndASwimmerPastTheWorldsEdgeLives()
         {
             EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 1 Ashlands"));
-            Assert.Equal(new Vector3(0f, 0f, 2f), Minimap.instance.m_mapCenter);
+            Assert.Equal(EndgameRunTests.MapRoomSite, Minimap.instance.m_mapCenter);
             Assert.Equal("Ashland - Fortress", MusicMan.instance.m_currentMusic.m_clips[0].name);
 
             Player player = Player.m_localPlayer;

@@ -23,6 +23,9 @@ namespace Tests
             return item;
         }
 
+        /// <summary>Where the tests place the map room: well away from the spawn, so a player walks there to use its altar.</summary>
+        internal static readonly Vector3 MapRoomSite = new Vector3(0f, 0f, 60f);
+
         /// <summary>Places the map room as the game places a location: a proxy holding its hash, the location inside.</summary>
         internal static ZDO PlaceMapRoom(Vector3 position)
         {
@@ -32,6 +35,15 @@ namespace Tests
             Object.Instantiate(ZoneManager.Instance.GetCustomLocation("MWL_MapRoom1").Prefab, proxy.transform);
             StandInWorld.Frames();
             return record;
+        }
+
+        /// <summary>Walks the player from where it stands to beside the map room's tablet stand.</summary>
+        internal static TabletStand WalkToTabletStand()
+        {
+            TabletStand stand = Object.FindObjectOfType<TabletStand>();
+            Player.m_localPlayer.transform.position = stand.transform.position + Vector3.right;
+            StandInWorld.Frames();
+            return stand;
         }
 
         /// <summary>Delivers a Jotunn package from the peer and returns the package the server answered with, if any.</summary>
@@ -68,13 +80,13 @@ namespace Tests
         [Fact]
         public void TheAltarPanelOpensFromTheTabletStandAndRefusesWhatIsNotATablet()
         {
-            PlaceMapRoom(new Vector3(0f, 0f, 2f));
+            PlaceMapRoom(MapRoomSite);
             Player player = Player.m_localPlayer;
             ItemDrop.ItemData tablet = MakeTablet(3, "Ash");
             player.GetInventory().AddItem(tablet);
             ItemDrop.ItemData wood = player.GetInventory().AddItem("Wood", 5, 1, 0, 0L, "");
 
-            Assert.True(Object.FindObjectOfType<TabletStand>().Interact(player, false, false));
+            Assert.True(WalkToTabletStand().Interact(player, false, false));
             InventoryGui gui = InventoryGui.instance;
             Transform panel = gui.transform.Find("EndgameAltar");
             Assert.True(InventoryGui.IsVisible() && panel.gameObject.activeSelf && !gui.m_crafting.gameObject.activeSelf);
@@ -92,7 +104,7 @@ namespace Tests
         [Fact]
         public void EncounterActionsAndRoomOccupancyFromAPeerGetTheAnswersForAnAltarWithNoRoomLoaded()
         {
-            ZDO altar = PlaceMapRoom(new Vector3(0f, 0f, 2f));
+            ZDO altar = PlaceMapRoom(MapRoomSite);
             ZNetPeer peer = ZNet.instance.Connect(Peer, "client", "Client");
             ZDO character = ZDOMan.instance.CreateNewZDO(new Vector3(1f, 0f, 0f), "Player".GetStableHashCode());
             character.SetOwner(Peer);
@@ -143,7 +155,7 @@ namespace Tests
         [Fact]
         public void AValkyrieRideAskedByAPeerIsAnsweredWithTheMapRoomLanding()
         {
-            ZDO room = PlaceMapRoom(new Vector3(0f, 0f, 2f));
+            ZDO room = PlaceMapRoom(MapRoomSite);
             ZNetPeer peer = ZNet.instance.Connect(Peer, "client", "Client");
             peer.m_refPos = new Vector3(400f, 0f, 0f);
             ZDO platform = ZDOMan.instance.CreateNewZDO(peer.m_refPos, "StartPlatform".GetStableHashCode());

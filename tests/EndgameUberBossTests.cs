@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using EpicLoot.LegendarySystem;
 using UnityEngine;
 using ValheimEndgame;
 using Xunit;
@@ -22,32 +21,26 @@ namespace Tests
         private static void Fight(string offering, long world, Action<Character> fight, string arena = "uber_arena")
         {
             StandInWorld.Start(world);
-            // The tier-15 completion reward rolls a set rune, which needs an Epic Loot legendary set.
-            UniqueLegendaryHelper.Legendaries["TestLegendary"] = new LegendaryInfo { ID = "TestLegendary", Rarity = 5, SetID = "TestSet" };
-            try
+            EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 15 Ashlands", offering));
+            Player player = Player.m_localPlayer;
+            for (int room = 0; room < 3; room++)
             {
-                EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 15 Ashlands", offering));
-                Player player = Player.m_localPlayer;
-                for (int room = 0; room < 3; room++)
-                {
-                    Run("ve_nextroom");
-                    EndgameEncounterTests.ClearRoom();
-                    EndgameEncounterTests.Use(EndgameEncounterTests.Portal("Enter next room"));
-                }
-                // A well-fed player, who outlives a hit.
-                player.m_health = 5000f;
-                player.SetHealth(5000f);
-                StandInWorld.Frames(50);
-                Character boss = Character.GetAllCharacters().Single(c => c.name.StartsWith("VE_Uber"));
-                Assert.Equal(0f, Utils.DistanceXZ(Room(arena).BossSpawn.position, boss.transform.position), 3);
-
-                fight(boss);
-                foreach (Destructible guardian in Object.FindObjectsOfType<Destructible>()) guardian.Damage(new HitData { m_damage = { m_chop = 1e7f } });
+                Run("ve_nextroom");
                 EndgameEncounterTests.ClearRoom();
-                string kills = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", $"leaderboard-{world}.yaml"));
-                Assert.Contains("UberKills:\n    " + Utils.GetPrefabName(boss.gameObject) + ": 1\n", kills);
+                EndgameEncounterTests.Use(EndgameEncounterTests.Portal("Enter next room"));
             }
-            finally { UniqueLegendaryHelper.Legendaries.Remove("TestLegendary"); }
+            // A well-fed player, who outlives a hit.
+            player.m_health = 5000f;
+            player.SetHealth(5000f);
+            StandInWorld.Frames(50);
+            Character boss = Character.GetAllCharacters().Single(c => c.name.StartsWith("VE_Uber"));
+            Assert.Equal(0f, Utils.DistanceXZ(Room(arena).BossSpawn.position, boss.transform.position), 3);
+
+            fight(boss);
+            foreach (Destructible guardian in Object.FindObjectsOfType<Destructible>()) guardian.Damage(new HitData { m_damage = { m_chop = 1e7f } });
+            EndgameEncounterTests.ClearRoom();
+            string kills = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "data", "ValheimEndgame", $"leaderboard-{world}.yaml"));
+            Assert.Contains("UberKills:\n    " + Utils.GetPrefabName(boss.gameObject) + ": 1\n", kills);
         }
 
         private static EndgameRoom Room(string id) => Object.FindObjectsOfType<EndgameRoom>().Single(room => room.RoomId == id);

@@ -1,7 +1,8 @@
 // Stand-in for the Epic Loot plugin: the members this project's plugins call, doing their work on
 // the item's data. A magic item is kept in the item's custom data as "rarity|effect=value;...|set".
 // The API registers magic effect definitions and requirements, hands out the legendary items and
-// their sets, makes set items and describes an item's magic as JSON.
+// their sets, makes set items and describes an item's magic as JSON. Like the mod, it holds legendary
+// items in sets from its start: its own StandInLegendary3/4/5, each in StandInSet3/4/5, at rarity 3, 4 and 5.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -242,8 +243,10 @@ namespace EpicLoot.LegendarySystem
 
     public static class UniqueLegendaryHelper
     {
-        /// <summary>The legendary items Epic Loot knows, by id.</summary>
-        public static readonly Dictionary<string, LegendaryInfo> Legendaries = new Dictionary<string, LegendaryInfo>();
+        /// <summary>The legendary items Epic Loot knows, by id: its own, one in a set at each rarity that set runes ask for.</summary>
+        public static readonly Dictionary<string, LegendaryInfo> Legendaries = new[] { 3, 4, 5 }
+            .Select(rarity => new LegendaryInfo { ID = "StandInLegendary" + rarity, Rarity = rarity, SetID = "StandInSet" + rarity })
+            .ToDictionary(legendary => legendary.ID);
 
         public static bool TryGetLegendaryInfo(string legendaryID, out LegendaryInfo legendaryInfo) =>
             Legendaries.TryGetValue(legendaryID, out legendaryInfo);

@@ -67,7 +67,7 @@ public static class StandInWorld
         items.Single(i => i.name == "Bow").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Bows;
         items.Single(i => i.name == "SpearFlint").GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Spears;
 
-        GameObject player = Prefab("Player", typeof(ZNetView), typeof(Player), typeof(PlayerController), typeof(CapsuleCollider), typeof(Rigidbody));
+        GameObject player = Prefab("Player", typeof(ZNetView), typeof(Player), typeof(PlayerController), typeof(CapsuleCollider), typeof(Rigidbody), typeof(ZSyncTransform));
         GameObject tombstone = Prefab("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone), typeof(BoxCollider));
         tombstone.GetComponent<Container>().m_width = 8;
         tombstone.GetComponent<Container>().m_height = 4;

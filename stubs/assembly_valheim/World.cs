@@ -446,6 +446,15 @@ public class ZSyncTransform : MonoBehaviour
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
+    /// <summary>Each frame the owner writes the object's place into its network record.</summary>
+    private void LateUpdate()
+    {
+        if (m_nview != null && m_nview.IsOwner())
+        {
+            SyncNow();
+        }
+    }
+
     /// <summary>Writes the object's place into its network record at once.</summary>
     public void SyncNow()
     {
