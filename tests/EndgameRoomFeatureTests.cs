@@ -1,5 +1,6 @@
 using System.Linq;
 using EpicLoot;
+using HarmonyLib;
 using StarLevelSystem.modules;
 using UnityEngine;
 using ValheimEndgame;
@@ -65,6 +66,53 @@ namespace Tests
             Player.m_localPlayer.transform.position = room.position + new Vector3(12f, 0f, 0f);
             StandInWorld.Frames(200);
             Assert.Equal(-6f, Mathf.DeltaAngle(0f, room.Find("Blueprint/Interior/VE_EikthyrGroveDeer/Grove Deer Head").localRotation.eulerAngles.y), 2);
+        }
+
+        [Fact]
+        public void WalkingIntoAnArcaneGateTakesThePlayerToItsPartnerWhichSendsThemBackOnlyOnceTheyHaveLeftIt()
+        {
+            EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 1 Ashlands"));
+            Transform gates = Room("ashlands_gate").Find("ArcanePortals");
+            Vector3 a = gates.Find("Gate_A").position, b = gates.Find("Gate_B").position;
+            Player player = Player.m_localPlayer;
+            player.transform.position = a;
+            StandInWorld.Frames(150);
+            Assert.Equal(b, player.transform.position);
+            player.transform.position = b + Vector3.right * 3f;
+            StandInWorld.Frames(5);
+            player.transform.position = b;
+            StandInWorld.Frames(5);
+            Assert.Equal(a, player.transform.position);
+        }
+
+        [Fact]
+        public void ACreaturePushedOutOfItsRoomIsPutBackOnTheFloorAtOneOfItsSpawns()
+        {
+            EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 1 Ashlands"));
+            StandInWorld.Frames(300);
+            Transform room = Room("ashlands_gate");
+            Character creature = Character.GetAllCharacters().First(c => !c.IsPlayer());
+            creature.transform.position = room.position + new Vector3(24f, 1f, 0f);
+            // The run's own once-a-second check for escaped creatures would come later than this frame.
+            StandInWorld.Frames(1);
+            Assert.Contains(new[] { "Spawn1", "Spawn2" }, spawn => Vector3.Distance(room.Find(spawn).position + Vector3.down * .8f, creature.transform.position) < .01f);
+        }
+
+        [Fact]
+        public void AnArmedTrapIsSetOffByAParticipantWhoWalksOntoItAndNotByACreature()
+        {
+            var magic = new MagicItem { Rarity = ItemRarity.Rare };
+            magic.Effects.Add(new MagicItemEffect("VE_BearTraps", 1f));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 2 Ashlands", magic));
+            StandInWorld.Frames(300);
+            Trap trap = Object.FindObjectsOfType<Trap>().First();
+            bool SetOff() => (bool)AccessTools.Field(typeof(Trap), "m_triggered").GetValue(trap);
+            Character.GetAllCharacters().First(c => !c.IsPlayer()).transform.position = trap.transform.position;
+            StandInWorld.Frames(5);
+            Assert.False(SetOff());
+            Player.m_localPlayer.transform.position = trap.transform.position;
+            StandInWorld.Frames(5);
+            Assert.True(SetOff());
         }
     }
 }

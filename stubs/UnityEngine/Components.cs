@@ -1,8 +1,9 @@
 // Stand-in for the Unity engine: physics, rendering, light, audio and particle components as
 // plain holders of their settings. A ray finds the box colliders it crosses; other physics queries
-// find nothing.
+// find nothing. The physics step sends the trigger messages of overlapping bounds.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -117,6 +118,52 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static void SyncTransforms() { }
+
+        private static HashSet<(Collider trigger, Collider body)> _touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>
+        /// The physics step's trigger messages: when an enabled collider under a rigidbody starts or stops overlapping
+        /// the bounds of an enabled trigger (under another rigidbody or none), OnTriggerEnter or OnTriggerExit goes to
+        /// the behaviours of both objects, each given the other's collider. A pair whose collider is destroyed,
+        /// disabled or inactive is dropped without a message.
+        /// </summary>
+        internal static void Step()
+        {
+            var colliders = new HashSet<Collider>(Object.FindObjectsOfType<Collider>().Where(c => c.enabled));
+            var bodies = colliders.Where(c => !c.isTrigger).Select(c => (collider: c, body: c.GetComponentInParent<Rigidbody>())).Where(b => b.body != null).ToList();
+            var touching = new HashSet<(Collider, Collider)>();
+            foreach (Collider trigger in colliders.Where(c => c.isTrigger))
+            {
+                Rigidbody own = trigger.GetComponentInParent<Rigidbody>();
+                Bounds bounds = trigger.bounds;
+                foreach ((Collider collider, Rigidbody body) in bodies)
+                {
+                    if (body != own && bounds.Intersects(collider.bounds))
+                    {
+                        touching.Add((trigger, collider));
+                    }
+                }
+            }
+            var left = _touching.Where(pair => !touching.Contains(pair) && colliders.Contains(pair.trigger) && colliders.Contains(pair.body)).ToList();
+            var entered = touching.Where(pair => !_touching.Contains(pair)).ToList();
+            _touching = touching;
+            left.ForEach(pair => Tell(pair, "OnTriggerExit"));
+            entered.ForEach(pair => Tell(pair, "OnTriggerEnter"));
+        }
+
+        private static void Tell((Collider trigger, Collider body) pair, string message)
+        {
+            foreach ((Collider own, Collider other) in new[] { (pair.trigger, pair.body), (pair.body, pair.trigger) })
+            {
+                foreach (MonoBehaviour behaviour in own ? own.GetComponents<MonoBehaviour>() : new MonoBehaviour[0])
+                {
+                    if (behaviour)
+                    {
+                        Engine.Send(behaviour, message, other);
+                    }
+                }
+            }
+        }
     }
 
     public class Mesh : Object

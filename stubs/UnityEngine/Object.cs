@@ -131,7 +131,8 @@ namespace UnityEngine
 
     /// <summary>
     /// The frame routine of the stand-in engine: Awake on add, Start before the first update,
-    /// FixedUpdate/Update/LateUpdate every frame, coroutines stepped, destroys applied at frame end.
+    /// FixedUpdate, the physics step's trigger messages, Update and LateUpdate every frame,
+    /// coroutines stepped, destroys applied at frame end.
     /// </summary>
     public static class Engine
     {
@@ -143,10 +144,10 @@ namespace UnityEngine
 
         internal static void QueueDestroy(Object obj, float delay) => Doomed.Add((obj, Time.time + delay));
 
-        /// <summary>Calls a Unity message (Awake, Start, Update...) on a behaviour if its class declares it.</summary>
-        public static void Send(object target, string message)
+        /// <summary>Calls a Unity message (Awake, Start, Update, OnTriggerEnter...) on a behaviour if its class declares it.</summary>
+        public static void Send(object target, string message, params object[] args)
         {
-            MethodInfo method = Find(target.GetType(), message);
+            MethodInfo method = Find(target.GetType(), message, Array.ConvertAll(args, arg => arg.GetType()));
             if (method == null)
             {
                 return;
@@ -154,7 +155,7 @@ namespace UnityEngine
             object result;
             try
             {
-                result = method.Invoke(target, null);
+                result = method.Invoke(target, args);
             }
             catch (TargetInvocationException error)
             {
@@ -168,13 +169,13 @@ namespace UnityEngine
             }
         }
 
-        private static MethodInfo Find(Type type, string message)
+        private static MethodInfo Find(Type type, string message, Type[] parameters)
         {
             if (!Methods.TryGetValue((type, message), out MethodInfo method))
             {
                 for (Type t = type; t != null && method == null && t != typeof(MonoBehaviour); t = t.BaseType)
                 {
-                    method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, parameters, null);
                 }
                 Methods[(type, message)] = method;
             }
@@ -220,6 +221,11 @@ namespace UnityEngine
             }
             foreach (string message in new[] { "FixedUpdate", "Update" })
             {
+                if (message == "Update")
+                {
+                    // The physics step follows FixedUpdate, as the engine's does.
+                    Physics.Step();
+                }
                 foreach (MonoBehaviour b in Running())
                 {
                     if (b.isActiveAndEnabled && b.Started)

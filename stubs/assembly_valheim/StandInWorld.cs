@@ -145,7 +145,7 @@ public static class StandInWorld
             "staff_greenroots_tentaroot", "SeekerBrood", "Seeker", "Blob", "BlobElite", "Hatchling", "Tick", "Charred_Melee_Fader", "Charred_Archer_Fader",
             "SeekerBrute", "GoblinBrute", "FallenWarrior" })
         {
-            prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(Rigidbody)));
+            prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(CapsuleCollider), typeof(Rigidbody)));
         }
         // A boss's model: its animator and the skin renderer that its Ascendant look names, with a mesh and a root bone.
         foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" })
@@ -172,7 +172,10 @@ public static class StandInWorld
         Child(fireHit, "sfx");
         prefabs.Add(fireHit);
         prefabs.Add(Prefab("Rock_3", typeof(MeshRenderer)));
-        prefabs.Add(Prefab("piece_trap_troll", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Trap)));
+        // A trap is set off through its trigger collider.
+        GameObject trap = Prefab("piece_trap_troll", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Trap), typeof(BoxCollider));
+        trap.GetComponent<BoxCollider>().isTrigger = true;
+        prefabs.Add(trap);
         prefabs.Add(Prefab("piece_Charred_Balista", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Turret)));
         prefabs.Add(Prefab("piece_groundtorch_blue", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Fireplace)));
         GameObject marble = Prefab("blackmarble_1x1", typeof(MeshRenderer));
