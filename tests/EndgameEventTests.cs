@@ -304,23 +304,25 @@ namespace Tests
         [Fact]
         public void CameraToolsGetsTheReplayAndStagingHooksOnlyOnceItIsLoaded()
         {
-            string ShieldedQueen() => Logged(() =>
+            bool ShieldedQueen()
             {
-                ZDO queen = Spawn("VE_UberQueen").GetComponent<ZNetView>().GetZDO();
-                queen.SetOwner(Peer);
-                queen.Set("VE_LegionShield", true);
+                GameObject queen = Spawn("VE_UberQueen");
+                ZDO zdo = queen.GetComponent<ZNetView>().GetZDO();
+                zdo.SetOwner(Peer);
+                zdo.Set("VE_LegionShield", true);
                 StandInWorld.Frames();
-            });
+                return queen.transform.Find("vfx_GoblinShield") != null;
+            }
             // The start found no cameraTools, so its replay state reaches nothing.
             ReplayHooks.Replaying = true;
             try
             {
-                Assert.Contains("Uber boss visual missing: vfx_GoblinShield", ShieldedQueen());
+                Assert.True(ShieldedQueen());
 
                 Chainloader.Load(typeof(cameraTools.CameraTools));
                 foreach (string link in new[] { "ValheimEndgame.CameraToolsReplay", "ValheimEndgame.CameraToolsStaging" })
                     typeof(Plugin).Assembly.GetType(link).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-                Assert.DoesNotContain("Uber boss visual missing", ShieldedQueen());
+                Assert.False(ShieldedQueen());
                 Assert.Null(ReplayHooks.Builders["VE_Room_"]("VE_Room_mines_hall", Vector3.zero, Quaternion.identity));
                 Assert.Equal(new[] { "ashlands_gate", "ashlands_keep", "uber_eikthyr_grove", "uber_arena" }, StageHooks.Rooms());
                 Assert.Null(StageHooks.Build("mines_hall", Vector3.zero));

@@ -1,5 +1,6 @@
 using System.Linq;
 using EpicLoot;
+using HarmonyLib;
 using StarLevelSystem.modules;
 using UnityEngine;
 using ValheimEndgame;
@@ -49,6 +50,16 @@ namespace Tests
             EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 1 Ashlands"));
             Assert.Equal(new Vector3(0f, 0f, 2f), Minimap.instance.m_mapCenter);
             Assert.Equal("Ashland - Fortress", MusicMan.instance.m_currentMusic.m_clips[0].name);
+            Transform gate = Room("ashlands_gate");
+            Assert.True(gate.Find("Water").GetComponent<WaterVolume>().m_waterSurface.material.GetFloat("_WaterEdge") > 2f * Utils.DistanceXZ(Vector3.zero, gate.position));
+            // With continuous music off, the room's track stops once its clip has played out (the blank clip has no length).
+            Settings.ContinousMusic = false;
+            try
+            {
+                StandInWorld.Frames(2);
+                Assert.Null(MusicMan.instance.m_currentMusic);
+            }
+            finally { Settings.ContinousMusic = true; }
 
             Player player = Player.m_localPlayer;
             player.transform.position = Room("ashlands_gate").Find("Water").position;
@@ -65,6 +76,31 @@ namespace Tests
             Player.m_localPlayer.transform.position = room.position + new Vector3(12f, 0f, 0f);
             StandInWorld.Frames(200);
             Assert.Equal(-6f, Mathf.DeltaAngle(0f, room.Find("Blueprint/Interior/VE_EikthyrGroveDeer/Grove Deer Head").localRotation.eulerAngles.y), 2);
+        }
+
+        [Fact]
+        public void ABallistasShotsAreTaggedForItsRunAndHitItsParticipantsButNotItsCreatures()
+        {
+            var magic = new MagicItem { Rarity = ItemRarity.Rare };
+            magic.Effects.Add(new MagicItemEffect("VE_Ballistae", 1f));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 2 Ashlands", magic));
+            Turret ballista = Object.FindObjectsOfType<Turret>().First();
+            // The turret shoots as the game's turret does when it fires.
+            Projectile Shoot()
+            {
+                AccessTools.Method(typeof(Turret), "ShootProjectile").Invoke(ballista, null);
+                return ((GameObject)AccessTools.Field(typeof(Turret), "m_lastProjectile").GetValue(ballista)).GetComponent<Projectile>();
+            }
+            Player player = Player.m_localPlayer;
+            Projectile shot = Shoot();
+            Assert.Equal("ballista-shot", shot.m_nview.GetZDO().GetString("VE_HazardSlot"));
+            shot.OnHit(player.GetCollider(), player.transform.position, false, Vector3.up);
+            Assert.True(shot.m_didHit);
+            StandInWorld.Frames(300);
+            Character creature = Character.GetAllCharacters().First(c => !c.IsPlayer());
+            shot = Shoot();
+            shot.OnHit(creature.GetCollider(), creature.transform.position, false, Vector3.up);
+            Assert.False(shot.m_didHit);
         }
     }
 }

@@ -81,6 +81,8 @@ namespace Tests
             {
                 StandInWorld.Frames(100);
                 Assert.Equal(Arena.PileSpawns.Select(p => (p.position.x, p.position.z)), Spawned("VE_Elder_ProtectiveNest").Select(n => (n.transform.position.x, n.transform.position.z)));
+                // The shield shows on the Elder and each nest links to it.
+                Assert.True(elder.transform.Find("vfx_GoblinShield").gameObject.activeSelf && Spawned("VE_Elder_ProtectiveNest").All(n => n.transform.Find("vfx_ExtensionConnection") != null));
                 Hurt(elder, 0.5f);
                 Assert.Equal(elder.GetMaxHealth(), elder.GetHealth());
             });
@@ -122,13 +124,25 @@ namespace Tests
         }
 
         [Fact]
-        public void UberQueenHatchesVampiricTicksAtItsHealthBrackets()
+        public void UberQueenHatchesVampiricTicksAtItsHealthBracketsAndUnderminesWhereItBurrows()
         {
             Fight("boss_queen", 9306, queen =>
             {
                 Hurt(queen, 0.55f);
                 StandInWorld.Frames(60);
                 Assert.Equal(8, Spawned("VE_VampiricTick").Length);
+                // Below its undermine health the queen burrows with its teleport: the hive nest and the undermine stay where it went down.
+                var teleport = new ItemDrop.ItemData { m_dropPrefab = new GameObject("SeekerQueen_Teleport") };
+                teleport.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                teleport.m_shared.m_attack.m_attackProjectile = new GameObject("burrow", typeof(Burrow));
+                Humanoid humanoid = (Humanoid)queen;
+                Vector3 from = queen.transform.position;
+                humanoid.EquipItem(teleport);
+                humanoid.StartAttack(null, false);
+                humanoid.OnAttackTrigger();
+                GameObject undermine = Spawned("VE_Undermine").Single();
+                Assert.All(new[] { undermine, Spawned("VE_HiveNest").Single() }, o => Assert.Equal((from.x, from.z), (o.transform.position.x, o.transform.position.z)));
+                Assert.Same(queen, undermine.GetComponent<Projectile>().m_owner);
             });
         }
 
@@ -147,6 +161,14 @@ namespace Tests
                 StandInWorld.Frames(2);
                 Assert.All(minions, minion => Assert.True(minion == null));
             });
+        }
+
+        /// <summary>The teleport's trigger in the game carries the queen off; here it carries it 8 m.</summary>
+        private sealed class Burrow : MonoBehaviour, IProjectile
+        {
+            public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) =>
+                owner.transform.position += Vector3.back * 8f;
+            public string GetTooltipString(int itemQuality) => "";
         }
     }
 }

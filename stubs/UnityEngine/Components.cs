@@ -291,7 +291,21 @@ namespace UnityEngine
         private Material[] _materials = new Material[0];
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        [NonSerialized] private bool _ownMaterial;
+        /// <summary>The renderer's own copy of its material, made on first use, so edits stay out of the shared one.</summary>
+        public Material material
+        {
+            get
+            {
+                if (!_ownMaterial && sharedMaterial != null)
+                {
+                    sharedMaterial = new Material(sharedMaterial);
+                    _ownMaterial = true;
+                }
+                return sharedMaterial;
+            }
+            set => sharedMaterial = value;
+        }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);

@@ -1,6 +1,6 @@
 // Stand-in for the game's environment and location pieces (assembly_valheim): EnvMan keeps the
-// forced environment, a MusicVolume asks MusicMan for its music while the local player is inside,
-// CircleProjector, Teleport and BossStone hold their settings.
+// forced environment, a MusicVolume asks MusicMan for its music while the local player is inside
+// (MusicMan plays the music's clip in its music source), CircleProjector, Teleport and BossStone hold their settings.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -138,13 +138,19 @@ public class MusicMan : MonoBehaviour
         m_musicSource = GetComponent<AudioSource>();
     }
 
-    /// <summary>The location music asked for is the music playing.</summary>
+    /// <summary>The location music asked for is the music playing: a music started plays its clip in the music source.</summary>
     private void Update()
     {
         NamedMusic music = string.IsNullOrEmpty(m_locationMusic) ? null : FindMusic(m_locationMusic);
         if (music != null && music != m_currentMusic)
         {
             m_lastStartedMusic = music;
+            m_musicSource.clip = music.m_clips.Length > 0 ? music.m_clips[0] : null;
+            m_musicSource.Play();
+        }
+        else if (music == null && m_currentMusic != null)
+        {
+            m_musicSource.Stop();
         }
         m_currentMusic = music;
     }

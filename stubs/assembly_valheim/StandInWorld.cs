@@ -145,7 +145,7 @@ public static class StandInWorld
             "staff_greenroots_tentaroot", "SeekerBrood", "Seeker", "Blob", "BlobElite", "Hatchling", "Tick", "Charred_Melee_Fader", "Charred_Archer_Fader",
             "SeekerBrute", "GoblinBrute", "FallenWarrior" })
         {
-            prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(Rigidbody)));
+            prefabs.Add(Prefab(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(CapsuleCollider), typeof(Rigidbody)));
         }
         // A boss's model: its animator and the skin renderer that its Ascendant look names, with a mesh and a root bone.
         foreach (string name in new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" })
@@ -211,6 +211,15 @@ public static class StandInWorld
         GameObject valkyrie = Prefab("Valkyrie", typeof(ZNetView), typeof(Valkyrie));
         prefabs.Single(p => p.name == "Player").GetComponent<Player>().m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(valkyrie);
         prefabs.Add(valkyrie);
+        // The Uber bosses' local visuals: the fire phase's flames, the guardians' shield and its break, a nest's link to its boss.
+        foreach (string name in new[] { "vfx_Burning", "vfx_GoblinShield", "fx_GoblinShieldBreak", "vfx_ExtensionConnection" })
+        {
+            prefabs.Add(Prefab(name));
+        }
+        // The bolt the ballista shoots, a network projectile.
+        GameObject bolt = Prefab("Charred_Balista_bolt", typeof(ZNetView), typeof(Projectile));
+        prefabs.Single(p => p.name == "piece_Charred_Balista").GetComponent<Turret>().m_projectile = bolt;
+        prefabs.Add(bolt);
         // Music the game streams by name.
         new AudioClip { name = "Ashland - Fortress" };
     }
@@ -243,7 +252,11 @@ public static class StandInWorld
         scene.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(_scenePrefabs);
         scene.SetActive(true);
 
-        foreach (Type type in new[] { typeof(MusicMan), typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Console), typeof(Chat) })
+        // The music manager as the game's prefab holds it, with the source it plays its music into.
+        GameObject music = new GameObject("MusicMan", typeof(AudioSource));
+        music.transform.SetParent(_root.transform, false);
+        music.AddComponent<MusicMan>();
+        foreach (Type type in new[] { typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Console), typeof(Chat) })
         {
             GameObject go = new GameObject(type.Name);
             go.transform.SetParent(_root.transform, false);
