@@ -214,6 +214,15 @@ public static class StandInWorld
         GameObject valkyrie = Prefab("Valkyrie", typeof(ZNetView), typeof(Valkyrie));
         prefabs.Single(p => p.name == "Player").GetComponent<Player>().m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(valkyrie);
         prefabs.Add(valkyrie);
+        // The Uber bosses' local visuals: the fire phase's flames, the guardians' shield and its break, a nest's link to its boss.
+        foreach (string name in new[] { "vfx_Burning", "vfx_GoblinShield", "fx_GoblinShieldBreak", "vfx_ExtensionConnection" })
+        {
+            prefabs.Add(Prefab(name));
+        }
+        // The bolt the ballista shoots, a network projectile.
+        GameObject bolt = Prefab("Charred_Balista_bolt", typeof(ZNetView), typeof(Projectile));
+        prefabs.Single(p => p.name == "piece_Charred_Balista").GetComponent<Turret>().m_projectile = bolt;
+        prefabs.Add(bolt);
         // Music the game streams by name.
         new AudioClip { name = "Ashland - Fortress" };
     }
@@ -246,7 +255,11 @@ public static class StandInWorld
         scene.AddComponent<ZNetScene>().m_prefabs = new List<GameObject>(_scenePrefabs);
         scene.SetActive(true);
 
-        foreach (Type type in new[] { typeof(MusicMan), typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Console), typeof(Chat) })
+        // The music manager as the game's prefab holds it, with the source it plays its music into.
+        GameObject music = new GameObject("MusicMan", typeof(AudioSource));
+        music.transform.SetParent(_root.transform, false);
+        music.AddComponent<MusicMan>();
+        foreach (Type type in new[] { typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Console), typeof(Chat) })
         {
             GameObject go = new GameObject(type.Name);
             go.transform.SetParent(_root.transform, false);
