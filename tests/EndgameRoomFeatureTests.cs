@@ -66,5 +66,22 @@ namespace Tests
             StandInWorld.Frames(200);
             Assert.Equal(-6f, Mathf.DeltaAngle(0f, room.Find("Blueprint/Interior/VE_EikthyrGroveDeer/Grove Deer Head").localRotation.eulerAngles.y), 2);
         }
+
+        [Fact]
+        public void AnOrbTotemsFireballHitsAParticipantOnItsOrbit()
+        {
+            var magic = new MagicItem { Rarity = ItemRarity.Rare };
+            magic.Effects.Add(new MagicItemEffect("VE_FireballTotems", 1f));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 2 Ashlands", magic));
+            GameObject totem = Hazard("fireball");
+            Player player = Player.m_localPlayer;
+            // On the orbit: its four fireballs circle the totem 5 m out, 1 m up.
+            player.transform.position = totem.transform.position + Vector3.right * 5f;
+            // A well-fed player, who outlives a hit.
+            player.m_health = 5000f;
+            player.SetHealth(5000f);
+            StandInWorld.Frames(150);
+            Assert.True(player.GetHealth() < 5000f);
+        }
     }
 }

@@ -48,6 +48,14 @@ namespace Tests
 
         private static void Hurt(Character character, float fraction) => EndgameEncounterTests.Hit(character, character.GetMaxHealth() * fraction);
 
+        /// <summary>The boss attacks with its weapon of that name, as its AI does.</summary>
+        private static void Attack(Character boss, string weapon)
+        {
+            var humanoid = (Humanoid)boss;
+            humanoid.EquipItem(humanoid.GetInventory().GetAllItems().Single(item => item.m_dropPrefab.name == weapon));
+            humanoid.StartAttack(null, false);
+        }
+
         private static GameObject[] Spawned(string prefab) =>
             Object.FindObjectsOfType<ZNetView>().Select(view => view.gameObject).Where(o => o.name == prefab + "(Clone)").ToArray();
 
@@ -64,6 +72,12 @@ namespace Tests
                 Vector3 cloud = Spawned("VE_Eikthyr_StormCloud").Single().transform.position;
                 Assert.Equal((player.transform.position.x, player.transform.position.z), (cloud.x, cloud.z));
                 Assert.True(player.GetHealth() < player.GetMaxHealth());
+
+                // The vortex's first pulse pulls a player 10 m off toward the boss, down to its 6 m minimum.
+                player.transform.position = eikthyr.transform.position - Vector3.right * 10f;
+                Attack(eikthyr, "VE_Eikthyr_Vortex");
+                StandInWorld.Frames(200);
+                Assert.Equal(6f, Utils.DistanceXZ(eikthyr.transform.position, player.transform.position), 3);
             }, "uber_eikthyr_grove");
         }
 
@@ -99,6 +113,15 @@ namespace Tests
                 Hurt(moder, 0.55f);
                 StandInWorld.Frames(400);
                 Assert.Equal(2, Spawned("VE_Moder_Wyvern").Count(w => w.transform.position.y > moder.transform.position.y + 8f));
+
+                // Below 30% health its fire phase makes it immune to fire, and to fire only.
+                Hurt(moder, 0.2f);
+                StandInWorld.Frames(30);
+                float health = moder.GetHealth();
+                moder.Damage(new HitData { m_damage = { m_fire = 1000f } });
+                Assert.Equal(health, moder.GetHealth());
+                moder.Damage(new HitData { m_damage = { m_frost = 1000f } });
+                Assert.Equal(health - 1000f, moder.GetHealth());
             });
         }
 
@@ -111,6 +134,13 @@ namespace Tests
                 Player player = Player.m_localPlayer;
                 Assert.Equal(player.transform.position, Spawned("VE_fx_LightningStrike").Single().transform.position);
                 Assert.Equal(player.GetMaxHealth() - 800f, player.GetHealth());
+
+                // While its beam plays, it turns toward the player, from facing away to facing them.
+                player.transform.position = yagluth.transform.position + Vector3.right * 10f;
+                yagluth.transform.rotation = Quaternion.LookRotation(-Vector3.right);
+                Attack(yagluth, "VE_Yagluth_BeamSweep");
+                StandInWorld.Frames(200);
+                Assert.Equal(0f, Vector3.Angle(Vector3.right, yagluth.transform.forward), 1);
             });
         }
 

@@ -408,16 +408,24 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+        private string _state = "";
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public void SetInteger(string name, int value) => _values[name] = value;
         public int GetInteger(string name) => _values.TryGetValue(name, out object v) && v is int i ? i : 0;
         public void Update(float deltaTime) { }
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => default(AnimatorStateInfo);
+        /// <summary>The state a trigger leads to is the one it names; the animator stays in it until sent to another.</summary>
+        public void SetTrigger(string name) => _state = name;
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => new AnimatorStateInfo(_state);
     }
 
-    public struct AnimatorStateInfo { public bool IsName(string name) => false; }
+    public struct AnimatorStateInfo
+    {
+        private readonly string _name;
+        internal AnimatorStateInfo(string name) { _name = name; }
+        public bool IsName(string name) => name == _name;
+    }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
     public class RuntimeAnimatorController : Object { }
 

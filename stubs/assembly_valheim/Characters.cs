@@ -1,8 +1,9 @@
 // Stand-in for the game's creatures and the player (assembly_valheim): Character, Humanoid, Player
 // with its inventory, custom data, debug flight and build placement, BaseAI, Projectile, HitData,
 // Skills, StatusEffect (stat, tick and shield effects), Attack. Deaths leave ragdolls and
-// tombstones; a player's teleport lands once the destination is ready. Animation, movement physics
-// and combat visuals are left out.
+// tombstones; a player's teleport lands once the destination is ready. A hit's damage types are
+// scaled by the character's damage modifiers; an attack sends its animation to the character's
+// animator. Other animation, movement physics and combat visuals are left out.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -328,10 +329,12 @@ public class Attack
     public ItemDrop.ItemData m_weapon;
     public Attack Clone() => (Attack)MemberwiseClone();
 
+    /// <summary>Starts the attack: the character's animator is sent the attack's animation.</summary>
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;
         m_weapon = weapon;
+        character.m_zanim.SetTrigger(m_attackAnimation);
         return true;
     }
 
@@ -361,6 +364,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
 
     private static readonly List<Character> s_characters = new List<Character>();
+    /// <summary>What a damage modifier leaves of its damage type, as its name says: immune and ignored nothing, resistant less, weak more.</summary>
+    private static readonly Dictionary<HitData.DamageModifier, float> s_modifierFactors = new Dictionary<HitData.DamageModifier, float>
+    {
+        { HitData.DamageModifier.Normal, 1f }, { HitData.DamageModifier.Immune, 0f }, { HitData.DamageModifier.Ignore, 0f },
+        { HitData.DamageModifier.VeryResistant, 0.25f }, { HitData.DamageModifier.Resistant, 0.5f }, { HitData.DamageModifier.SlightlyResistant, 0.75f },
+        { HitData.DamageModifier.SlightlyWeak, 1.25f }, { HitData.DamageModifier.Weak, 1.5f }, { HitData.DamageModifier.VeryWeak, 2f }
+    };
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
@@ -490,12 +500,19 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_nview.InvokeRPC("RPC_Damage", hit);
     }
 
+    /// <summary>The owner scales each damage type by the character's modifier for it, then applies the damage.</summary>
     public virtual void RPC_Damage(long sender, HitData hit)
     {
         if (IsDead())
         {
             return;
         }
+        HitData.DamageModifiers mods = m_damageModifiers;
+        hit.m_damage.m_blunt *= s_modifierFactors[mods.m_blunt]; hit.m_damage.m_slash *= s_modifierFactors[mods.m_slash];
+        hit.m_damage.m_pierce *= s_modifierFactors[mods.m_pierce]; hit.m_damage.m_chop *= s_modifierFactors[mods.m_chop];
+        hit.m_damage.m_pickaxe *= s_modifierFactors[mods.m_pickaxe]; hit.m_damage.m_fire *= s_modifierFactors[mods.m_fire];
+        hit.m_damage.m_frost *= s_modifierFactors[mods.m_frost]; hit.m_damage.m_lightning *= s_modifierFactors[mods.m_lightning];
+        hit.m_damage.m_poison *= s_modifierFactors[mods.m_poison]; hit.m_damage.m_spirit *= s_modifierFactors[mods.m_spirit];
         ApplyDamage(hit, true, true);
     }
 

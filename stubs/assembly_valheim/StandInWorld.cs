@@ -154,6 +154,8 @@ public static class StandInWorld
             SkinnedMeshRenderer skin = Child(visual, "Body", typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>();
             skin.sharedMesh = new Mesh { name = "Body" };
             skin.rootBone = visual.transform;
+            // Its network animation sends the animations of its attacks to that animator.
+            prefabs.Single(p => p.name == name).AddComponent<ZSyncAnimation>();
         }
         // The Elder screams with its own weapon.
         prefabs.Single(p => p.name == "gd_king").GetComponent<Humanoid>().m_defaultItems = new[] { items.Single(i => i.name == "gd_king_scream") };

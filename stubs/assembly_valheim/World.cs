@@ -490,4 +490,12 @@ public class ZSyncAnimation : MonoBehaviour
             m_animator.speed = speed;
         }
     }
+
+    public void SetTrigger(string name)
+    {
+        if (m_animator != null)
+        {
+            m_animator.SetTrigger(name);
+        }
+    }
 }
