@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace Tests
 {
-    /// <summary>What a started encounter brings into its room: tablet hazards, totems and creature modifiers, the grove's deer, map, music and water.</summary>
+    /// <summary>What a started encounter brings into its room: tablet hazards, totems and creature modifiers, the grove's deer, map, music and water, arcane gates, the room catcher, traps and ballistae.</summary>
     public class EndgameRoomFeatureTests : Started
     {
         private static Transform Room(string id) => Object.FindObjectsOfType<EndgameRoom>().First(room => room.RoomId == id).transform;
