@@ -55,6 +55,13 @@ namespace Tests
             else target.GetComponent<Destructible>().Damage(hit);
         }
 
+        /// <summary>Makes the player a well-fed one, who outlives a hit.</summary>
+        internal static void FeedWell(Player player)
+        {
+            player.m_health = 5000f;
+            player.SetHealth(5000f);
+        }
+
         /// <summary>Activates the placed tablet in the panel and enters the first portal.</summary>
         internal static void Enter(Transform panel)
         {

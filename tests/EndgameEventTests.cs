@@ -68,8 +68,7 @@ namespace Tests
             Player player = Player.m_localPlayer;
             ZDO cursed = player.m_nview.GetZDO();
             int curse = "VE_ElderMovementCurse".GetStableHashCode();
-            elder.EquipItem(elder.GetInventory().GetAllItems().Single(item => item.m_dropPrefab.name == "gd_king_scream"));
-            elder.StartAttack(null, false);
+            EndgameUberBossTests.Attack(elder, "gd_king_scream");
             elder.OnAttackTrigger();
             Assert.True(player.GetSEMan().HaveStatusEffect(curse));
             Assert.Equal(elder.GetZDOID(), cursed.GetZDOID("VE_ElderCurseBoss"));

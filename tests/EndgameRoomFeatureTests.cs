@@ -160,9 +160,7 @@ namespace Tests
             Player player = Player.m_localPlayer;
             // On the orbit: its four fireballs circle the totem 5 m out, 1 m up.
             player.transform.position = totem.transform.position + Vector3.right * 5f;
-            // A well-fed player, who outlives a hit.
-            player.m_health = 5000f;
-            player.SetHealth(5000f);
+            EndgameEncounterTests.FeedWell(player);
             StandInWorld.Frames(150);
             Assert.True(player.GetHealth() < 5000f);
         }

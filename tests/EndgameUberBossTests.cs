@@ -29,9 +29,7 @@ namespace Tests
                 EndgameEncounterTests.ClearRoom();
                 EndgameEncounterTests.Use(EndgameEncounterTests.Portal("Enter next room"));
             }
-            // A well-fed player, who outlives a hit.
-            player.m_health = 5000f;
-            player.SetHealth(5000f);
+            EndgameEncounterTests.FeedWell(player);
             StandInWorld.Frames(50);
             Character boss = Character.GetAllCharacters().Single(c => c.name.StartsWith("VE_Uber"));
             Assert.Equal(0f, Utils.DistanceXZ(Room(arena).BossSpawn.position, boss.transform.position), 3);
@@ -49,7 +47,7 @@ namespace Tests
         private static void Hurt(Character character, float fraction) => EndgameEncounterTests.Hit(character, character.GetMaxHealth() * fraction);
 
         /// <summary>The boss attacks with its weapon of that name, as its AI does.</summary>
-        private static void Attack(Character boss, string weapon)
+        internal static void Attack(Character boss, string weapon)
         {
             var humanoid = (Humanoid)boss;
             humanoid.EquipItem(humanoid.GetInventory().GetAllItems().Single(item => item.m_dropPrefab.name == weapon));
@@ -160,8 +158,8 @@ namespace Tests
                 teleport.m_shared.m_attack.m_attackProjectile = new GameObject("burrow", typeof(Burrow));
                 Humanoid humanoid = (Humanoid)queen;
                 Vector3 from = queen.transform.position;
-                humanoid.EquipItem(teleport);
-                humanoid.StartAttack(null, false);
+                humanoid.GetInventory().AddItem(teleport);
+                Attack(queen, "SeekerQueen_Teleport");
                 humanoid.OnAttackTrigger();
                 GameObject undermine = Spawned("VE_Undermine").Single();
                 Assert.All(new[] { undermine, Spawned("VE_HiveNest").Single() }, o => Assert.Equal((from.x, from.z), (o.transform.position.x, o.transform.position.z)));
