@@ -192,6 +192,13 @@ namespace Tests
             StandInWorld.Frames(1600);
             Assert.Equal("A Valkyrie carries you to Drelthor's Machine.", MessageHud.instance.m_messages.Last());
             Assert.Equal((room.GetPosition().x, room.GetPosition().z), (player.transform.position.x, player.transform.position.z));
+
+            // The drop lets the player go: back at the platform, they ride again.
+            player.transform.position = Vector3.zero;
+            Assert.True(ride.GetComponent<Interactable>().Interact(player, false, false));
+            ((YesNoPopup)UnifiedPopup.Top).YesHandler();
+            StandInWorld.Frames(1600);
+            Assert.Equal((room.GetPosition().x, room.GetPosition().z), (player.transform.position.x, player.transform.position.z));
         }
     }
 }

@@ -161,9 +161,17 @@ namespace Tests
                 humanoid.GetInventory().AddItem(teleport);
                 Attack(queen, "SeekerQueen_Teleport");
                 humanoid.OnAttackTrigger();
-                GameObject undermine = Spawned("VE_Undermine").Single();
-                Assert.All(new[] { undermine, Spawned("VE_HiveNest").Single() }, o => Assert.Equal((from.x, from.z), (o.transform.position.x, o.transform.position.z)));
+                GameObject undermine = Spawned("VE_Undermine").Single(), nest = Spawned("VE_HiveNest").Single();
+                Assert.All(new[] { undermine, nest }, o => Assert.Equal((from.x, from.z), (o.transform.position.x, o.transform.position.z)));
                 Assert.Same(queen, undermine.GetComponent<Projectile>().m_owner);
+                // The nest's first larva comes 3 s after the burrow, and breaking the nest kills its brood.
+                StandInWorld.Frames(140);
+                Assert.Empty(Spawned("VE_Legion_Larva"));
+                StandInWorld.Frames(20);
+                GameObject larva = Spawned("VE_Legion_Larva").Single();
+                nest.GetComponent<Destructible>().Damage(new HitData { m_damage = { m_pickaxe = 1e4f } });
+                StandInWorld.Frames(2);
+                Assert.True(larva == null);
             });
         }
 

@@ -309,9 +309,11 @@ public class Valkyrie : MonoBehaviour
         }
     }
 
+    /// <summary>Lets the local player go, which ends their intro.</summary>
     public void DropPlayer(bool destroy = false)
     {
         m_droppedPlayer = true;
+        Player.m_localPlayer?.SetIntro(false);
         if (destroy)
         {
             ZNetScene.instance.Destroy(gameObject);
