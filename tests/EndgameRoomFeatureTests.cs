@@ -71,11 +71,16 @@ namespace Tests
         [Fact]
         public void TheGroveDeersHeadTurnsTowardAPlayerInItsRoom()
         {
-            EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 1 Ashlands uber_eikthyr_grove"));
-            Transform room = Room("uber_eikthyr_grove");
-            Player.m_localPlayer.transform.position = room.position + new Vector3(12f, 0f, 0f);
-            StandInWorld.Frames(200);
-            Assert.Equal(-6f, Mathf.DeltaAngle(0f, room.Find("Blueprint/Interior/VE_EikthyrGroveDeer/Grove Deer Head").localRotation.eulerAngles.y), 2);
+            // The second run's grove room is built after the first run's was torn down, which destroyed that room's head rig.
+            for (int run = 0; run < 2; run++)
+            {
+                if (run > 0) { Run("ve_endencounter"); StandInWorld.Frames(600); }
+                EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 1 Ashlands uber_eikthyr_grove"));
+                Transform room = Room("uber_eikthyr_grove");
+                Player.m_localPlayer.transform.position = room.position + new Vector3(12f, 0f, 0f);
+                StandInWorld.Frames(200);
+                Assert.Equal(-6f, Mathf.DeltaAngle(0f, room.Find("Blueprint/Interior/VE_EikthyrGroveDeer/Grove Deer Head").localRotation.eulerAngles.y), 2);
+            }
         }
 
         [Fact]

@@ -370,9 +370,10 @@ namespace UnityEngine
         private static bool Serialized(FieldInfo field) =>
             field.IsPublic || field.IsDefined(typeof(SerializeField)) || field.DeclaringType.Assembly == typeof(Engine).Assembly;
 
-        internal static object CopyObject(object value, Dictionary<object, object> map) => CopyValue(value, map);
+        /// <summary>Copies an asset as Instantiate does: a new object of its type, its fields copied; the objects they name stay shared.</summary>
+        internal static object CopyObject(object value, Dictionary<object, object> map) => CopyValue(value, map, true);
 
-        private static object CopyValue(object value, Dictionary<object, object> map)
+        private static object CopyValue(object value, Dictionary<object, object> map, bool asset = false)
         {
             if (value == null || value is string || value.GetType().IsPrimitive || value.GetType().IsEnum || value is Delegate)
             {
@@ -383,7 +384,7 @@ namespace UnityEngine
                 return mapped;
             }
             Type type = value.GetType();
-            if (value is Object unityObject && !(value is ScriptableObject) || type.Namespace == "System.Reflection" || value is Type)
+            if (value is Object && !(value is ScriptableObject) && !asset || type.Namespace == "System.Reflection" || value is Type)
             {
                 return value;
             }
@@ -407,7 +408,7 @@ namespace UnityEngine
                 }
                 return list;
             }
-            if (!type.IsValueType && !type.IsDefined(typeof(SerializableAttribute)) && !(value is ScriptableObject))
+            if (!type.IsValueType && !type.IsDefined(typeof(SerializableAttribute)) && !(value is Object))
             {
                 return value;
             }
