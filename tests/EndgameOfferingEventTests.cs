@@ -92,7 +92,12 @@ namespace Tests
             Player player = Player.m_localPlayer;
             player.transform.position = monolith.transform.position;
             Assert.True(monolith.GetComponent<Interactable>().Interact(player, false, false));
-            StandInWorld.Frames(60);
+            // Its start sound plays on the game's SFX mixer group; the frost filter is on the camera while the countdown runs.
+            StandInWorld.Frames();
+            AudioSource Sound(string name) => Object.FindObjectsOfType<AudioSource>().Single(source => source.name == name + "(Clone)");
+            Assert.Equal("SFX", Sound("sfx_ve_horde_start").outputAudioMixerGroup.name);
+            StandInWorld.Frames(59);
+            Assert.True(GameCamera.instance.GetComponents<Behaviour>().Single(filter => filter.GetType().Name == "FrozenHordeOverlay").enabled);
             Character[] members = Character.GetAllCharacters().Where(c => c.m_nview.GetZDO().GetString("VE_HordeKey", "").Length > 0).ToArray();
             GameObject[] shells = Placed("ve_event_horde_ice");
             Assert.Equal((6, 6), (members.Length, shells.Length));
@@ -104,7 +109,11 @@ namespace Tests
             // Breaking one shell chooses its enemy; the others stay frozen and go when the countdown ends.
             int index = shells[0].GetComponent<ZNetView>().GetZDO().GetInt("VE_HordeIndex");
             EndgameEncounterTests.Hit(shells[0].transform, 1e4f);
-            StandInWorld.Frames(3000);
+            StandInWorld.Frames(15);
+            // The shell's ice shatters with its sound, in a frost cloud.
+            Assert.Equal("SFX", Sound("sfx_ve_horde_icebreak").outputAudioMixerGroup.name);
+            Assert.All(new[] { "vfx_frozengd_destroyed(Clone)", "fx_frostcloud(Clone)" }, effect => Assert.NotNull(GameObject.Find(effect)));
+            StandInWorld.Frames(2985);
             Character chosen = members.Single(m => m != null);
             Assert.Equal(index, chosen.m_nview.GetZDO().GetInt("VE_HordeIndex"));
             EndgameEncounterTests.Hit(chosen, 1e7f);

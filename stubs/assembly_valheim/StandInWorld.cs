@@ -1,7 +1,7 @@
 // Stand-in for the game's own start of a world: the game's prefabs are blank placeholders (only the
 // components the plugins read), made once per process as the game loads its assets once; each world
 // start builds ZNet with a world (the server loads it), ZNetScene and ObjectDB over those prefabs,
-// the music and environment managers, the zone system, HUD, console, map, inventory screen, shop and texts window, and spawns the local
+// the music, audio and environment managers, the game camera, the zone system, HUD, console, map, inventory screen, shop and texts window, and spawns the local
 // player with a hammer.
 using System;
 using System.Collections.Generic;
@@ -193,6 +193,11 @@ public static class StandInWorld
         Child(guardStone, "AreaMarker", typeof(CircleProjector)).GetComponent<CircleProjector>().m_prefab = segment;
         prefabs.Add(Prefab("dungeon_queen_door", typeof(ZNetView), typeof(Door)));
         prefabs.Add(Prefab("RuneStone_Mistlands_bosshint", typeof(RuneStone)));
+        // The Frozen Horde's thaw and shatter, and a game sound on the SFX mixer group that its own sounds borrow.
+        prefabs.Add(Prefab("fx_frostcloud"));
+        prefabs.Add(Prefab("vfx_frozengd_destroyed"));
+        prefabs.Add(Prefab("sfx_rock_destroyed", typeof(AudioSource)));
+        prefabs.Last().GetComponent<AudioSource>().outputAudioMixerGroup = new UnityEngine.Audio.AudioMixerGroup { name = "SFX" };
         // A placed location is a proxy network object holding the location's hash; the map room altar reads it.
         prefabs.Add(Prefab("LocationProxy", typeof(ZNetView), typeof(LocationProxy)));
         GameObject portal = Prefab("portal_wood");
@@ -261,7 +266,11 @@ public static class StandInWorld
         GameObject music = new GameObject("MusicMan", typeof(AudioSource));
         music.transform.SetParent(_root.transform, false);
         music.AddComponent<MusicMan>();
-        foreach (Type type in new[] { typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Console), typeof(Chat) })
+        // The game camera on the camera the game renders with.
+        GameObject camera = new GameObject("GameCamera", typeof(Camera));
+        camera.transform.SetParent(_root.transform, false);
+        camera.AddComponent<GameCamera>();
+        foreach (Type type in new[] { typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap), typeof(Console), typeof(Chat), typeof(AudioMan) })
         {
             GameObject go = new GameObject(type.Name);
             go.transform.SetParent(_root.transform, false);
