@@ -93,10 +93,10 @@ namespace Tests
             player.transform.position = monolith.transform.position;
             Assert.True(monolith.GetComponent<Interactable>().Interact(player, false, false));
             // Its start sound plays on the game's SFX mixer group; the frost filter is on the camera while the countdown runs.
-            StandInWorld.Frames();
+            StandInWorld.Frames(2);
             AudioSource Sound(string name) => Object.FindObjectsOfType<AudioSource>().Single(source => source.name == name + "(Clone)");
-            Assert.Equal("SFX", Sound("sfx_ve_horde_start").outputAudioMixerGroup.name);
-            StandInWorld.Frames(59);
+            Assert.Equal(("SFX", true), (Sound("sfx_ve_horde_start").outputAudioMixerGroup.name, Sound("sfx_ve_horde_start").isPlaying));
+            StandInWorld.Frames(58);
             Assert.True(GameCamera.instance.GetComponents<Behaviour>().Single(filter => filter.GetType().Name == "FrozenHordeOverlay").enabled);
             Character[] members = Character.GetAllCharacters().Where(c => c.m_nview.GetZDO().GetString("VE_HordeKey", "").Length > 0).ToArray();
             GameObject[] shells = Placed("ve_event_horde_ice");

@@ -1,6 +1,6 @@
 // Stand-in for the game's environment and location pieces (assembly_valheim): EnvMan keeps the
 // forced environment, a MusicVolume asks MusicMan for its music while the local player is inside
-// (MusicMan plays the music's clip in its music source), CircleProjector, Teleport and BossStone hold their settings.
+// (MusicMan plays the music's clip in its music source), a sound plays its clip as it starts, CircleProjector, Teleport and BossStone hold their settings.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -267,4 +267,12 @@ public class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
     public float m_minPitch = 1f;
+
+    /// <summary>A game sound plays its clip on its audio source as it starts.</summary>
+    private void Start()
+    {
+        AudioSource source = GetComponent<AudioSource>();
+        source.clip = m_audioClips.FirstOrDefault();
+        source.Play();
+    }
 }
