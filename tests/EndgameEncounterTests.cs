@@ -62,11 +62,12 @@ namespace Tests
             player.SetHealth(5000f);
         }
 
-        /// <summary>Activates the placed tablet in the panel and enters the first portal.</summary>
-        internal static void Enter(Transform panel)
+        /// <summary>Activates the placed tablet in the panel, runs the check given for the opened encounter, and enters the first portal.</summary>
+        internal static void Enter(Transform panel, System.Action opened = null)
         {
             panel.GetComponentsInChildren<Button>(true).Single(b => b.name == "Activate").onClick.Invoke();
             StandInWorld.Frames(30);
+            opened?.Invoke();
             Use(Portal("Enter room"));
         }
 
@@ -106,7 +107,8 @@ namespace Tests
             Assert.Contains("Reward rolls</color><pos=72%>3", shown);
             Assert.Contains("a new Tier 2 tablet for each rewarded player", shown);
 
-            Enter(panel);
+            // The encounter opens with the portal's opening sound at the altar.
+            Enter(panel, () => Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "SFX(Clone)" && t.position == Object.FindObjectsOfType<RoomRun>().Single(run => run.name == "Altar").transform.position));
             Assert.InRange(Player.m_localPlayer.transform.position.x, 10500f, 12000f);
             for (int room = 0; room < 3; room++)
             {

@@ -84,6 +84,16 @@ namespace Tests
             Assert.False(player.GetSEMan().HaveStatusEffect(curse));
             Curse(2);
             Assert.True(player.GetSEMan().HaveStatusEffect(curse));
+
+            // The root the curse adds starts with the immobilize effect on the player.
+            Assert.Equal("fx_Immobilize", ObjectDB.instance.GetStatusEffect("VE_ElderRoot".GetStableHashCode()).m_startEffects.m_effectPrefabs.Single().m_prefab.name);
+            // A peer's player whom the curse roots bursts its seed here too, with the burst's sound.
+            Player rooted = Spawn("Player").GetComponent<Player>();
+            rooted.m_nview.GetZDO().SetOwner(Peer);
+            rooted.m_nview.GetZDO().Set("VE_ElderCurseRootedAt", ZNet.instance.GetTime().Ticks);
+            StandInWorld.Frames();
+            Vector3 seed = rooted.GetHeadPoint() + Vector3.up * 0.6f;
+            Assert.All(new[] { "vfx_BombBlob_explode_poison", "sfx_oozebomb_explode" }, name => Assert.Equal(seed, GameObject.Find(name).transform.position));
         }
 
         [Fact]
@@ -363,6 +373,9 @@ namespace Tests
             StandInWorld.Frames(10);
             Assert.True(blob == null);
             Assert.True(bonemass.GetHealthPercentage() > 0.5f);
+            // The heal shows on the boss, and the healer's end where it stood.
+            Assert.Equal(bonemass.GetCenterPoint(), GameObject.Find("vfx_Potion_health_medium(Clone)").transform.position);
+            Assert.NotNull(GameObject.Find("vfx_blob_frost_death(Clone)"));
 
             Character queen = Spawn("VE_UberQueen", 30f).GetComponent<Character>();
             queen.m_nview.GetZDO().SetOwner(Peer);

@@ -90,6 +90,12 @@ namespace Tests
                 Assert.True(elder.transform.Find("vfx_GoblinShield").gameObject.activeSelf && Spawned("VE_Elder_ProtectiveNest").All(n => n.transform.Find("vfx_ExtensionConnection") != null));
                 Hurt(elder, 0.5f);
                 Assert.Equal(elder.GetMaxHealth(), elder.GetHealth());
+
+                // A player who comes close sends it off with a teleport, the ghost's death effect where it left and where it lands.
+                Vector3 from = elder.transform.position;
+                Player.m_localPlayer.transform.position = from + Vector3.right * 4f;
+                StandInWorld.Frames(300);
+                Assert.Equal(new[] { from, elder.transform.position }, Object.FindObjectsOfType<Transform>().Where(t => t.name == "vfx_ghost_death(Clone)").Select(t => t.position));
             });
         }
 

@@ -221,6 +221,14 @@ public static class StandInWorld
         {
             prefabs.Add(Prefab(name));
         }
+        // Game effects: the Elder curse's burst and root, the boss healer's heal and end, the Elder's teleport; the portal's opening sound is its SFX child.
+        foreach (string name in new[] { "vfx_BombBlob_explode_poison", "sfx_oozebomb_explode", "fx_Immobilize", "vfx_Potion_health_medium", "vfx_blob_frost_death", "vfx_ghost_death" })
+        {
+            prefabs.Add(Prefab(name));
+        }
+        GameObject portalOpened = Prefab("fx_portal_connected");
+        Child(portalOpened, "SFX");
+        prefabs.Add(portalOpened);
         // The bolt the ballista shoots, a network projectile.
         GameObject bolt = Prefab("Charred_Balista_bolt", typeof(ZNetView), typeof(Projectile));
         prefabs.Single(p => p.name == "piece_Charred_Balista").GetComponent<Turret>().m_projectile = bolt;
