@@ -193,9 +193,7 @@ public static class StandInWorld
         Child(guardStone, "AreaMarker", typeof(CircleProjector)).GetComponent<CircleProjector>().m_prefab = segment;
         prefabs.Add(Prefab("dungeon_queen_door", typeof(ZNetView), typeof(Door)));
         prefabs.Add(Prefab("RuneStone_Mistlands_bosshint", typeof(RuneStone)));
-        // The Frozen Horde's thaw and shatter, and a game sound on the SFX mixer group that its own sounds borrow.
-        prefabs.Add(Prefab("fx_frostcloud"));
-        prefabs.Add(Prefab("vfx_frozengd_destroyed"));
+        // A game sound on the SFX mixer group that the Frozen Horde's own sounds borrow.
         prefabs.Add(Prefab("sfx_rock_destroyed", typeof(AudioSource)));
         prefabs.Last().GetComponent<AudioSource>().outputAudioMixerGroup = new UnityEngine.Audio.AudioMixerGroup { name = "SFX" };
         // A placed location is a proxy network object holding the location's hash; the map room altar reads it.
@@ -221,13 +219,11 @@ public static class StandInWorld
         GameObject valkyrie = Prefab("Valkyrie", typeof(ZNetView), typeof(Valkyrie));
         prefabs.Single(p => p.name == "Player").GetComponent<Player>().m_valkyrie = new SoftReferenceableAssets.SoftReference<GameObject>(valkyrie);
         prefabs.Add(valkyrie);
-        // The Uber bosses' local visuals: the fire phase's flames, the guardians' shield and its break, a nest's link to its boss.
-        foreach (string name in new[] { "vfx_Burning", "vfx_GoblinShield", "fx_GoblinShieldBreak", "vfx_ExtensionConnection" })
-        {
-            prefabs.Add(Prefab(name));
-        }
-        // Game effects: the Elder curse's burst and root, the boss healer's heal and end, the Elder's teleport; the portal's opening sound is its SFX child.
-        foreach (string name in new[] { "vfx_BombBlob_explode_poison", "sfx_oozebomb_explode", "fx_Immobilize", "vfx_Potion_health_medium", "vfx_blob_frost_death", "vfx_ghost_death" })
+        // Blank game effects: the Uber bosses' local visuals (the fire phase's flames, the guardians' shield and its break, a nest's link
+        // to its boss), the Elder curse's burst and root, the boss healer's heal and end, the Elder's teleport, the Frozen Horde's
+        // thaw and shatter; the portal's opening sound is its SFX child.
+        foreach (string name in new[] { "vfx_Burning", "vfx_GoblinShield", "fx_GoblinShieldBreak", "vfx_ExtensionConnection", "vfx_BombBlob_explode_poison",
+            "sfx_oozebomb_explode", "fx_Immobilize", "vfx_Potion_health_medium", "vfx_blob_frost_death", "vfx_ghost_death", "fx_frostcloud", "vfx_frozengd_destroyed" })
         {
             prefabs.Add(Prefab(name));
         }
