@@ -83,7 +83,7 @@ namespace DraviFen.BodyBounties
             text.gameObject.SetActive(true);
             text.fontSize = size;
             text.enableAutoSizing = false;
-            text.alignment = TextAlignmentOptions.Left | TextAlignmentOptions.Top;
+            text.alignment = TextAlignmentOptions.TopLeft;
             text.textWrappingMode = TextWrappingModes.Normal;
             // Rich text is off so player-supplied text, such as owner names, is shown literally.
             text.richText = false;
