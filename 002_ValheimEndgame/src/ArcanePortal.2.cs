@@ -63,7 +63,7 @@ namespace ValheimEndgame
             // Null check covers destroyed players; the 4-unit release radius also clears arrivals
             // whose trigger exit never fired because they were teleported away.
             if (arrived.Count > 0)
-                arrived.RemoveWhere(visitor => visitor == null || Vector3.Distance(visitor.transform.position, transform.position) > ReleaseDistance);
+                arrived.RemoveWhere(visitor => visitor == null || (!visitor.IsTeleporting() && Vector3.Distance(visitor.transform.position, transform.position) > ReleaseDistance));
         }
 
         private void OnTriggerEnter(Collider other)

@@ -59,8 +59,8 @@ public sealed class ArcanePortal : MonoBehaviour, Hoverable
         if (arrived.Count > 0)
         {
             // Arrivals may use this gate again once they have walked away from it.
-            arrived.RemoveWhere(player => player == null ||
-                Vector3.Distance(player.transform.position, transform.position) > ReleaseDistance);
+            arrived.RemoveWhere(player => player == null || (!player.IsTeleporting() &&
+                Vector3.Distance(player.transform.position, transform.position) > ReleaseDistance));
         }
     }
 
