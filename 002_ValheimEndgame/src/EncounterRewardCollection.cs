@@ -322,7 +322,7 @@ internal sealed class EncounterRewardCollection : MonoBehaviour
 		// An item dragged from outside cannot be dropped into the reward grid.
 		if (fromRewards && __instance.m_dragItem is not null && !ReferenceEquals(__instance.m_dragInventory, active.inventory))
 			return false;
-		// Outside the reward grid, only split clicks are refused.
-		return fromRewards || mod != InventoryGrid.Modifier.Split;
+		// Outside the reward grid, only move clicks are refused.
+		return fromRewards || mod != InventoryGrid.Modifier.Move;
 	}
 }
