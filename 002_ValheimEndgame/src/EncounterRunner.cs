@@ -248,7 +248,7 @@ public sealed class EncounterShield : MonoBehaviour
   {
    // The remaining time and saved absorbed damage are carried onto the live effect.
    shield=(creature.GetSEMan().GetStatusEffect(ShieldHash)??creature.GetSEMan().AddStatusEffect(ShieldHash,false))!;
-   if(shield==null)throw new InvalidOperationException("Could not apply shaman shield.");shield.m_ttl=(float)remaining;
+   if(shield==null)throw new InvalidOperationException("Could not apply shaman shield.");shield.m_ttl=(float)remaining;shield.m_time=0f;
    if(shield is SE_Shield h)h.m_damage=data.GetFloat("VE_ShieldDamage",0);restored=true;
   }
   // Once the effect disappears, the shield is marked broken permanently. Otherwise its damage is

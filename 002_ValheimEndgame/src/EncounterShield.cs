@@ -64,6 +64,7 @@ public sealed class EncounterShield : MonoBehaviour
             shield = creature.GetSEMan().GetStatusEffect(ShieldHash) ?? creature.GetSEMan().AddStatusEffect(ShieldHash, false);
             if (shield == null) throw new InvalidOperationException("Could not apply shaman shield.");
             shield.m_ttl = (float)seconds;
+            shield.m_time = 0f;
             if (shield is SE_Shield absorbing) absorbing.m_damage = data.GetFloat("VE_ShieldDamage", 0);
             restored = true;
         }
