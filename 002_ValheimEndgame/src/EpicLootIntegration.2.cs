@@ -96,7 +96,7 @@ internal static class EpicLootIntegration
         // The empty string is the by-ref error slot, and Epic Loot writes its failure message back
         // into args[1].
         object?[] args = [payload, ""];
-        if (Call("CreateMagicItem", args) is not ItemDrop.ItemData reward) throw new InvalidOperationException("Epic Loot could not create the completion set runestone: " + args[1]);
+        if (Api.GetMethod("CreateMagicItem", [typeof(string), typeof(string).MakeByRefType()])!.Invoke(null, args) is not ItemDrop.ItemData reward) throw new InvalidOperationException("Epic Loot could not create the completion set runestone: " + args[1]);
         // Forces a single runestone whatever stack size Epic Loot assigns.
         reward.m_stack = 1;
         return reward;

@@ -173,7 +173,7 @@ namespace ValheimEndgame
             });
             // Epic Loot writes an error text into args[1], which goes into the exception message.
             var args = new object[] { build, "" };
-            var item = Call("CreateMagicItem", args) as ItemDrop.ItemData
+            var item = Api.GetMethod("CreateMagicItem", new[] { typeof(string), typeof(string).MakeByRefType() }).Invoke(null, args) as ItemDrop.ItemData
                 ?? throw new InvalidOperationException("Epic Loot could not create the completion set runestone: " + args[1]);
             // Exactly one runestone is handed out.
             item.m_stack = 1;
