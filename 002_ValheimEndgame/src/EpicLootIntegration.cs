@@ -257,7 +257,7 @@ namespace ValheimEndgame
                     conditions = new
                     {
                         lootRoll = forced?.Name == "Lootbags" || forced?.Name == "Alert" || forced?.Name == "Big" || forced?.Name == "BossSummoner",
-                        onlyFromSetItem = true,
+                        onlyFromSetItem = false,
                         mutuallyExclusive,
                         itemTypes = new[] { "Tablet" },
                         rarities = values.Keys.ToArray(),
