@@ -268,6 +268,11 @@ namespace Tests
             // The rewards open as a container that cannot be closed while it holds anything.
             Container container = InventoryGui.instance.m_currentContainer;
             Assert.Equal(2, container.GetInventory().NrOfItems());
+            // A move click on the player's own item deposits nothing into the rewards.
+            ItemDrop.ItemData stone = player.GetInventory().AddItem("Stone", 5, 1, 0, 0L, "");
+            InventoryGui.instance.OnSelectedItem(InventoryGui.instance.m_playerGrid, stone, stone.m_gridPos, InventoryGrid.Modifier.Move);
+            Assert.Equal(2, container.GetInventory().NrOfItems());
+            Assert.Equal(5, Count("Stone"));
             InventoryGui.instance.Hide();
             Assert.Equal("Take every reward item before closing.", MessageHud.instance.m_messages.Last());
             Assert.Same(container, InventoryGui.instance.m_currentContainer);
