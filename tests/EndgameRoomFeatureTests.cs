@@ -131,6 +131,26 @@ namespace Tests
         }
 
         [Fact]
+        public void AShamanShieldKeepsItsTimeLeftWhenItsCreatureComesBackToItsOwner()
+        {
+            var magic = new MagicItem { Rarity = ItemRarity.Rare };
+            magic.Effects.Add(new MagicItemEffect("VE_ShamanShields", 1f));
+            EndgameEncounterTests.Enter(EndgameEncounterTests.PlaceTablet("ve_givetablet 2 Ashlands", magic));
+            StandInWorld.Frames(300);
+            Character creature = Character.GetAllCharacters().First(c => !c.IsPlayer());
+            int shield = "GoblinShaman_shield".GetStableHashCode();
+            // Six of the shield's ten seconds on, the creature passes to a peer and back.
+            while (creature.GetSEMan().GetStatusEffect(shield).m_time < 6f) StandInWorld.Frames();
+            ZDO zdo = creature.GetComponent<ZNetView>().GetZDO();
+            zdo.SetOwner(7L);
+            StandInWorld.Frames();
+            zdo.SetOwner(ZDOMan.GetSessionID());
+            StandInWorld.Frames(2);
+            Assert.True(creature.GetSEMan().HaveStatusEffect(shield));
+            Assert.False(zdo.GetBool("VE_ShieldBroken"));
+        }
+
+        [Fact]
         public void ABallistasShotsAreTaggedForItsRunAndHitItsParticipantsButNotItsCreatures()
         {
             var magic = new MagicItem { Rarity = ItemRarity.Rare };

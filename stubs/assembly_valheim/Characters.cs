@@ -430,6 +430,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_nview != null && m_nview.IsOwner())
         {
             CustomFixedUpdate(Time.fixedDeltaTime);
+            // The local player's effects advance in its Update.
+            if (!IsPlayer()) m_seman.Update(Time.fixedDeltaTime);
         }
     }
 

@@ -251,7 +251,13 @@ public static class StandInWorld
         GameObject objectDb = new GameObject("ObjectDB");
         objectDb.SetActive(false);
         objectDb.transform.SetParent(_root.transform, false);
-        objectDb.AddComponent<ObjectDB>().m_items = new List<GameObject>(_items);
+        ObjectDB db = objectDb.AddComponent<ObjectDB>();
+        db.m_items = new List<GameObject>(_items);
+        // The game's Fuling shaman shield, which encounter creatures can spawn with.
+        SE_Shield shamanShield = ScriptableObject.CreateInstance<SE_Shield>();
+        shamanShield.name = "GoblinShaman_shield";
+        shamanShield.m_ttl = 10f;
+        db.m_StatusEffects.Add(shamanShield);
         objectDb.SetActive(true);
 
         ZNet.m_isServer = server;
