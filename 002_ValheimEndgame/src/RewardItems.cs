@@ -81,17 +81,17 @@ namespace ValheimEndgame
             for (int roll = 0; roll < rolls; roll++)
             {
                 int rarity = SelectRarity(catalog);
-                List<(RewardItem Item, double CumulativeWeight)> selection = catalog.Eligible(catalog.Fallback(rarity, tier), tier);
+                List<(RewardItem Item, double Weight)> selection = catalog.Eligible(catalog.Fallback(rarity, tier), tier);
                 // Each entry's weight is subtracted in turn, and the first entry that brings the
                 // value to zero or below wins. For weights 2, 1, 1 and a value of 2.5, the second
                 // entry is chosen.
-                double value = UnityEngine.Random.value * selection.Sum(c => c.CumulativeWeight);
+                double value = UnityEngine.Random.value * selection.Sum(c => c.Weight);
                 // This default covers rounding that leaves the value above zero after the last
                 // entry.
                 RewardItem selected = selection.Last().Item;
-                foreach ((RewardItem item, double cumulativeWeight) in selection)
+                foreach ((RewardItem item, double weight) in selection)
                 {
-                    value -= cumulativeWeight;
+                    value -= weight;
                     if (value <= 0) { selected = item; break; }
                 }
 
