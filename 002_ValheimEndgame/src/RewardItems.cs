@@ -64,8 +64,7 @@ namespace ValheimEndgame
             // A tablet for the next tier, capped at 15, is always granted first.
             items.Add(NewTablet(ObjectDB.instance.GetItemPrefab(TabletItem.PrefabName(Math.Min(tier + 1, 15))), ""));
 
-            int rolls = catalog.Rolls(tier, bonus);
-            AppendRolls(catalog, tier, rolls, items);
+            AppendRolls(catalog, tier, catalog.Rolls(tier, bonus), items);
             if (record != null && events != null) EncounterEvents.AddRewards(record, events, tier, items);
             // The inventory is eight columns wide and has enough rows for all items, never fewer
             // than eight. For 70 items that is 9 rows.
@@ -130,16 +129,16 @@ namespace ValheimEndgame
 
         private static int SelectRarity(RewardCatalog catalog)
         {
-            double remaining = 0;
+            double consumed = 0;
             for (int index = 0; index < catalog.Rarities.Count; index++)
             {
                 double probability = catalog.Rarities[index].Probability;
                 // This turns each rarity's overall probability into its chance given that all
                 // earlier rarities missed. For 0.5, 0.3, 0.2 the checks are 0.5, 0.6 and 1.0, so
                 // the last always hits.
-                double conditional = probability / (1 - remaining);
+                double conditional = probability / (1 - consumed);
                 if (probability > 0 && (conditional >= 1 || UnityEngine.Random.value < conditional)) return index;
-                remaining += probability;
+                consumed += probability;
             }
             // This is reached only when the probabilities sum to less than one. It returns -1 if
             // no rarity is positive.
