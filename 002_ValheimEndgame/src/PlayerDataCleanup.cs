@@ -153,7 +153,7 @@ namespace ValheimEndgame
             var parts = value.Split('|');
             Guid id;
             if (parts.Length != 2 || !Guid.TryParseExact(parts[0], "N", out id) ||
-                !int.TryParse(parts[1], out int reward) || reward < 0 || reward > 1000)
+                !int.TryParse(parts[1], out int deaths) || deaths < 0 || deaths > 1000)
             {
                 return null;
             }
