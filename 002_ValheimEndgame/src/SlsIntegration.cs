@@ -154,11 +154,11 @@ namespace ValheimEndgame
                 (LevelSelection.GetMethod("SelectCreatureBiomeSettings") ?? throw new MissingMethodException("SLS biome selection required.")).Invoke(null, biome);
                 // The stored level is zeroed for the roll and restored afterwards.
                 zdo.Set(ZDOVars.s_level, 0);
-                int stars = (int)WorldRoll.Invoke(null, new object[] { creature, zdo, biome[2], biome[3], biome[4], 0, true });
+                int level = (int)WorldRoll.Invoke(null, new object[] { creature, zdo, biome[2], biome[3], biome[4], 0, true });
                 // The add-on returns a level, so 1 means no stars. Anything below 1 is rejected,
                 // and a level of 3 becomes 2 stars.
-                if (stars < 1) throw new InvalidOperationException("SLS returned an invalid creature level.");
-                return stars - 1;
+                if (level < 1) throw new InvalidOperationException("SLS returned an invalid creature level.");
+                return level - 1;
             }
             finally
             {
