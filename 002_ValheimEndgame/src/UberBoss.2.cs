@@ -15,7 +15,7 @@ internal sealed class UberBossOwnedObject : MonoBehaviour
     private const string LinkPrefab = "vfx_ExtensionConnection";
     private ZNetView view;
     private GameObject link;
-    private bool leveled;
+    private bool adoptionTried;
     public string Kind = "";
     internal ZDOID BossId => view != null && view.IsValid() ? view.GetZDO().GetZDOID(BossKey) : ZDOID.None;
     private void Awake() { view = GetComponent<ZNetView>(); }
@@ -78,8 +78,8 @@ internal sealed class UberBossOwnedObject : MonoBehaviour
     {
         // The flag is set before any check, so adoption is tried once. An object spawned with no
         // boss within 60 m stays unowned.
-        if (leveled) return;
-        leveled = true;
+        if (adoptionTried) return;
+        adoptionTried = true;
         if (BossId != ZDOID.None) return;
         Character owner = UberBossRegistry.Nearest(transform.position, 60);
         if (owner == null) return;
