@@ -91,7 +91,7 @@ internal sealed class RoomPlacements : MonoBehaviour
         IEnumerator<(Transform Transform, Vector3 Position)> generated = null;
         int generatedCount = 0;
         // Only tests spacing against positions already chosen. The caller records the pick.
-        bool Assign(Vector3 position)
+        bool IsSpaced(Vector3 position)
         {
             if (!selectedPositions.All(selected => (selected - position).sqrMagnitude >= MinimumSpacing * MinimumSpacing)) return false;
             return true;
@@ -99,7 +99,7 @@ internal sealed class RoomPlacements : MonoBehaviour
         bool TrySurvey((string Path, int Minimum, int Maximum) request)
         {
             // Takes the first authored spot, in authored order, that meets the spacing rule.
-            Transform candidate = available.FirstOrDefault(item => positions.TryGetValue(item, out Vector3 position) && Assign(position));
+            Transform candidate = available.FirstOrDefault(item => positions.TryGetValue(item, out Vector3 position) && IsSpaced(position));
             if (candidate == null) return false;
             available.Remove(candidate);
             assigned[request.Path].Add((positions[candidate], candidate.rotation));
@@ -114,7 +114,7 @@ internal sealed class RoomPlacements : MonoBehaviour
             while (generated.MoveNext())
             {
                 var item = generated.Current;
-                if (!Assign(item.Position)) continue;
+                if (!IsSpaced(item.Position)) continue;
                 assigned[request.Path].Add((item.Position, item.Transform.rotation));
                 selectedPositions.Add(item.Position);
                 generatedCount++;
