@@ -181,11 +181,11 @@ internal sealed class RewardRollBudget(double tierDifficulty, double tierBonusPe
     internal bool Capped { get; } = capped;
     internal int Rolls { get; } = rolls;
 }
-internal sealed class RewardOdds(string rarity, double probability, List<(RewardItem item, double percentage)> items)
+internal sealed class RewardOdds(string rarity, double probability, List<(RewardItem item, double probability)> items)
 {
     internal string Rarity { get; } = rarity;
     internal double Probability { get; } = probability;
-    internal List<(RewardItem item, double percentage)> Items { get; } = items;
+    internal List<(RewardItem item, double probability)> Items { get; } = items;
 }
 
 public sealed class RewardItem
