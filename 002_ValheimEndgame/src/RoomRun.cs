@@ -538,8 +538,7 @@ namespace ValheimEndgame
                     Debug.LogError("[Valheim Endgame] Start requires recovery: " + problem);
                     Tell("The encounter could not start safely. Return through the exit and close the room."); yield break;
                 }
-                var effects = Effects;
-                Encounter = new EncounterRunner(this, definition, effects, positions);
+                Encounter = new EncounterRunner(this, definition, Effects, positions);
                 // The runner's progress is saved before Active is set, so a restore after a crash
                 // finds waves to resume.
                 Encounter.Save();
@@ -654,8 +653,7 @@ namespace ValheimEndgame
             var positions = SpawnPoints();
             if (positions.Length == 0 || !SafeArrival())
                 throw new InvalidOperationException("Saved room floor is unavailable.");
-            var effects = Effects;
-            var runner = new EncounterRunner(this, definition, effects, positions);
+            var runner = new EncounterRunner(this, definition, Effects, positions);
             runner.Restore(Data.GetString("VE_Room_Progress", ""));
             Encounter = runner;
             SetState(RoomState.Active);
@@ -1246,16 +1244,16 @@ namespace ValheimEndgame
         {
             point = default;
             if (room == null) return false;
-            var point_ = room.GetComponent<EndgameRoom>().BossSpawn;
-            return point_ != null && FindFloor(point_.position, out point);
+            var bossSpawn = room.GetComponent<EndgameRoom>().BossSpawn;
+            return bossSpawn != null && FindFloor(bossSpawn.position, out point);
         }
 
         internal Vector3[] PilePoints()
         {
             if (room == null) return Array.Empty<Vector3>();
             var result = new List<Vector3>();
-            foreach (var midpoint in room.GetComponent<EndgameRoom>().PileSpawns)
-                if (midpoint != null && FindFloor(midpoint.position, out var point)) result.Add(point);
+            foreach (var pileSpawn in room.GetComponent<EndgameRoom>().PileSpawns)
+                if (pileSpawn != null && FindFloor(pileSpawn.position, out var point)) result.Add(point);
             return result.ToArray();
         }
 
