@@ -24,7 +24,7 @@ internal static class UberAdditionalAssets
     /// </summary>
     internal static void Register()
     {
-        var staff = Creature(Heldyr, "Eikthyr", "Heldyr", 50000, .5f);
+        var heldyr = Creature(Heldyr, "Eikthyr", "Heldyr", 50000, .5f);
         // The ragdoll stays at unit scale and takes the creature's scale through the death effect;
         // scale is synced so other clients see the same size.
         var ragdoll = PrefabManager.Instance.CreateClonedPrefab(Heldyr + "_Ragdoll", "eikthyr_ragdoll");
@@ -36,11 +36,11 @@ internal static class UberAdditionalAssets
         PrefabManager.Instance.AddPrefab(new CustomPrefab(ragdoll, false));
         // Only death effects that spawn a Ragdoll are redirected, so Heldyr leaves the cloned
         // ragdoll, which drops nothing.
-        foreach (var effect in staff.GetComponent<Character>().m_deathEffects.m_effectPrefabs)
+        foreach (var effect in heldyr.GetComponent<Character>().m_deathEffects.m_effectPrefabs)
             if (effect.m_prefab != null && effect.m_prefab.GetComponent<Ragdoll>() != null)
             { effect.m_prefab = ragdoll; effect.m_inheritParentScale = true; effect.m_multiplyParentVisualScale = false; }
-        staff.GetComponent<Humanoid>().m_defaultItems = new[] { UberBossAssets.Weapon("VE_Heldyr_Antler", PrefabManager.Instance.GetPrefab("Eikthyr_antler")) };
-        staff.GetComponent<Humanoid>().m_defaultItems[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_damages = new HitData.DamageTypes { m_blunt = 10, m_lightning = 15 };
+        heldyr.GetComponent<Humanoid>().m_defaultItems = new[] { UberBossAssets.Weapon("VE_Heldyr_Antler", PrefabManager.Instance.GetPrefab("Eikthyr_antler")) };
+        heldyr.GetComponent<Humanoid>().m_defaultItems[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_damages = new HitData.DamageTypes { m_blunt = 10, m_lightning = 15 };
         var neck = Creature(Neck, "Neck", "Lightning Neck", 10_000, 1);
         // Lightning Neck gets no weapon; its behaviour comes from LightningRunner.
         neck.GetComponent<Humanoid>().m_defaultItems = System.Array.Empty<GameObject>(); neck.GetComponent<Character>().m_runSpeed = 9; neck.AddComponent<LightningRunner>();
