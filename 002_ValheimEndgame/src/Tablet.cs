@@ -75,12 +75,9 @@ namespace ValheimEndgame
         internal ItemDrop.ItemData Save()
         {
             Validate();
-            // saved and item are the same reference, so Save writes into the wrapped item in
-            // place.
-            var saved = item;
-            if (saved.m_customData == null)
+            if (item.m_customData == null)
             {
-                saved.m_customData = new Dictionary<string, string>();
+                item.m_customData = new Dictionary<string, string>();
             }
             item.m_customData[AttemptsKey] = Attempts.ToString(CultureInfo.InvariantCulture);
             // A null Theme or Room leaves any stored key untouched. Save never removes keys.
