@@ -325,7 +325,7 @@ namespace ValheimEndgame
             var balance = Plugin.Instance.Catalog.Tablets;
             // Balance values are copied first, so a tablet without magic still carries the
             // configured values.
-            var empty = new TabletEffects
+            var effects = new TabletEffects
             {
                 ProtectionReductionPercent = balance.ProtectionReductionPercent,
                 TotemRadius = balance.TotemRadius,
@@ -343,10 +343,10 @@ namespace ValheimEndgame
             var json = Call("GetMagicItemJson", item) as string;
             if (string.IsNullOrWhiteSpace(json))
             {
-                return empty;
+                return effects;
             }
             var data = CompatibleReader.Deserialize<MagicData>(json);
-            empty.HasModifiers = data.Effects.Count > 0;
+            effects.HasModifiers = data.Effects.Count > 0;
             var seen = new HashSet<string>();
             foreach (var effect in data.Effects)
             {
@@ -362,8 +362,8 @@ namespace ValheimEndgame
                 var population = populationEffects.TryGetValue(effect.EffectType, out var value);
                 // The bonus is added before the type checks below, which can still throw.
                 var rewardBonus = RewardBonus(rewards, effect.EffectType, effect.EffectValue);
-                empty.LootBonusPercent += rewardBonus;
-                empty.RewardContributions.Add(new RewardContribution(EffectLabel(effect.EffectType, effect.EffectValue), rewardBonus));
+                effects.LootBonusPercent += rewardBonus;
+                effects.RewardContributions.Add(new RewardContribution(EffectLabel(effect.EffectType, effect.EffectValue), rewardBonus));
                 if (population)
                 {
                     if (value.Item1 == "boss")
@@ -374,22 +374,22 @@ namespace ValheimEndgame
                         {
                             throw new System.InvalidOperationException("This tablet uses an unsupported boss count. Create a new tablet with current effects.");
                         }
-                        empty.ExtraBossesPerWave = (int)effect.EffectValue;
+                        effects.ExtraBossesPerWave = (int)effect.EffectValue;
                     }
                     else
                     {
                         // Converts a percent to a multiplier: 25 becomes 1.25.
-                        empty.PopulationByRole[value.Item1] = 1 + effect.EffectValue / 100;
+                        effects.PopulationByRole[value.Item1] = 1 + effect.EffectValue / 100;
                     }
                 }
                 else if (forcedEffects.TryGetValue(effect.EffectType, out var forced))
                 {
                     // Two tokens with the same Name would give the same trait twice.
-                    if (empty.ForcedModifiers.Any(existing => existing.Name == forced.Name))
+                    if (effects.ForcedModifiers.Any(existing => existing.Name == forced.Name))
                     {
                         throw new System.InvalidOperationException("Conflicting tablet SLS modifier " + forced.Name + ". Create a new tablet with current effects.");
                     }
-                    empty.ForcedModifiers.Add(new ForcedCreatureModifier { Name = forced.Name, Type = forced.Type });
+                    effects.ForcedModifiers.Add(new ForcedCreatureModifier { Name = forced.Name, Type = forced.Type });
                 }
                 else if (effect.EffectType.StartsWith("VE_", StringComparison.Ordinal)
                          && hazards.ContainsKey(effect.EffectType.Substring(3)))
@@ -401,18 +401,18 @@ namespace ValheimEndgame
                         {
                             throw new System.InvalidOperationException("Totem modifiers require a whole spawn count from 1 to 4.");
                         }
-                        empty.TotemCounts[totemKind] = (int)effect.EffectValue;
+                        effects.TotemCounts[totemKind] = (int)effect.EffectValue;
                     }
                     // If a hazard key has no matching property, GetProperty returns null and this
                     // line throws.
-                    typeof(TabletEffects).GetProperty(propertyName).SetValue(empty, true, null);
+                    typeof(TabletEffects).GetProperty(propertyName).SetValue(effects, true, null);
                 }
                 else
                 {
                     throw new System.InvalidOperationException("Unsupported tablet effect " + effect.EffectType + ". Create a new tablet with current effects.");
                 }
             }
-            return empty;
+            return effects;
         }
 
         internal sealed class MagicData { public int Rarity { get; set; } public List<MagicEffect> Effects { get; set; } = new List<MagicEffect>(); }
