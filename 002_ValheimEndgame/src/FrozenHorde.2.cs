@@ -73,17 +73,17 @@ namespace ValheimEndgame
             int creatures = Number(snapshot.Parameters, "creatures", 6);
             // This is the last wave whose index is a multiple of 3 and has no boss entry, or 0 if
             // no wave qualifies. For example, with 9 waves where wave 6 holds the boss, the
-            // candidates are 0 and 3, so bossWave is 3.
-            int bossWave = Enumerable.Range(0, definition.Waves.Count)
+            // candidates are 0 and 3, so lastBosslessWave is 3.
+            int lastBosslessWave = Enumerable.Range(0, definition.Waves.Count)
                 .Where(index => index % 3 == 0 &&
                     !definition.Waves[index].Any(entry => entry.Role == "boss"))
                 .DefaultIfEmpty(0)
                 .Last();
             for (int room = 0; room * 3 < definition.Waves.Count; ++room)
             {
-                // Each room draws from its first wave, but never from a wave past bossWave. In the
+                // Each room draws from its first wave, but never from a wave past lastBosslessWave. In the
                 // 9-wave example, room 2 uses Min(6, 3) = 3, so its horde has no boss entries.
-                var pool = definition.Waves[Math.Min(room * 3, bossWave)];
+                var pool = definition.Waves[Math.Min(room * 3, lastBosslessWave)];
                 for (int index = 0; index < creatures; ++index)
                 {
                     var source = pool[UnityEngine.Random.Range(0, pool.Count)];
