@@ -252,8 +252,8 @@ sealed class GroveDeerTracking : MonoBehaviour
         {
             // Vertices move from the model's space into the deer's space, which is what the
             // identity bind pose below depends on.
-            Vector3 modelSpace = deer.InverseTransformPoint(model.TransformPoint(vertices[i]));
-            vertices[i] = modelSpace;
+            Vector3 deerSpace = deer.InverseTransformPoint(model.TransformPoint(vertices[i]));
+            vertices[i] = deerSpace;
             // Normals and tangents are converted only when the mesh has one per vertex. Otherwise
             // they are written back unchanged.
             if (normals.Length == vertices.Length)
@@ -272,9 +272,9 @@ sealed class GroveDeerTracking : MonoBehaviour
             // The head weight is 0 below y 1.25 and 1 above y 1.6, and likewise 0 below z 0.35 and
             // 1 above z 0.75. Example: y 1.425 and z 0.55 each give 0.5, so the vertex is 0.25
             // head and 0.75 deer.
-            float neck = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.25f, 1.6f, modelSpace.y));
+            float neck = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1.25f, 1.6f, deerSpace.y));
             // Only the upper front of the statue follows the head.
-            neck *= Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 0.75f, modelSpace.z));
+            neck *= Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 0.75f, deerSpace.z));
             // The two weights always sum to 1.
             weights[i] = new BoneWeight
             {
@@ -388,7 +388,7 @@ sealed class GroveDeerTracking : MonoBehaviour
         // The owner keeps an eligible booking, so the head does not switch between players while
         // the booked one stays valid.
         if (!run.IsOwner || target != null) return;
-        Player newest = null;
+        Player lowestId = null;
         if (active)
         {
             foreach (Player player in Player.GetAllPlayers())
@@ -396,14 +396,14 @@ sealed class GroveDeerTracking : MonoBehaviour
                 if (!Eligible(player)) continue;
                 // Picks the eligible player with the lowest player ID, which is the same result
                 // whatever order the players are listed in.
-                if (newest == null || player.GetPlayerID() < newest.GetPlayerID()) newest = player;
+                if (lowestId == null || player.GetPlayerID() < lowestId.GetPlayerID()) lowestId = player;
             }
         }
 
         // 0 means no target. The shared value is written only when it changes.
-        long booked = newest == null ? 0 : newest.GetPlayerID();
+        long booked = lowestId == null ? 0 : lowestId.GetPlayerID();
         if (booked != bookedFor) run.HazardData.Set(targetKey, booked);
-        target = newest;
+        target = lowestId;
     }
 
     /// <summary>
