@@ -144,18 +144,18 @@ internal abstract class AscendantLook : MonoBehaviour
     {
         AscendantTemplates templates = Templates;
         if (templates == null || !templates.Supported) return;
-        Transform hand = transform.Find("Visual");
+        Transform visual = transform.Find("Visual");
         // Every transform under Visual, by name.
         var bones = new Dictionary<string, Transform>();
         // When names repeat, the transform found last replaces the earlier one.
-        foreach (Transform transform in hand.GetComponentsInChildren<Transform>(true)) bones[transform.name] = transform;
+        foreach (Transform transform in visual.GetComponentsInChildren<Transform>(true)) bones[transform.name] = transform;
         Transform order = templates.Look.transform.Find("BoneOrder");
-        SkinnedMeshRenderer body = hand.Find(templates.SkinRenderer).GetComponent<SkinnedMeshRenderer>();
+        SkinnedMeshRenderer body = visual.Find(templates.SkinRenderer).GetComponent<SkinnedMeshRenderer>();
         // One shared bounds around the whole boss, taken from the skin renderer, for every swapped and added renderer.
         Bounds bounds = BossBounds(body);
         foreach (string name in templates.BodyRenderers)
         {
-            SkinnedMeshRenderer renderer = hand.Find(name).GetComponent<SkinnedMeshRenderer>();
+            SkinnedMeshRenderer renderer = visual.Find(name).GetComponent<SkinnedMeshRenderer>();
             bool hide = name == templates.HideRenderer;
             // The mask is read per vertex, so it only lines up with a mesh of the expected vertex
             // count.
@@ -171,15 +171,15 @@ internal abstract class AscendantLook : MonoBehaviour
             var materials = new Material[own.Length];
             for (int i = 0; i < own.Length; i++)
             {
-                Material attachment = own[i];
-                Material material = Instance(templates.BodyFor(attachment));
+                Material original = own[i];
+                Material material = Instance(templates.BodyFor(original));
                 // The boss's own textures carry over, so the new shader draws his vanilla surface.
                 foreach (string property in CopiedTextures)
                 {
-                    if (attachment.HasProperty(property)) material.SetTexture(property, attachment.GetTexture(property));
+                    if (original.HasProperty(property)) material.SetTexture(property, original.GetTexture(property));
                 }
-                if (attachment.HasProperty("_EmissionColor")) material.SetColor("_EmissionColor", attachment.GetColor("_EmissionColor"));
-                if (attachment.HasProperty("_Cutoff")) material.SetFloat("_Cutoff", attachment.GetFloat("_Cutoff"));
+                if (original.HasProperty("_EmissionColor")) material.SetColor("_EmissionColor", original.GetColor("_EmissionColor"));
+                if (original.HasProperty("_Cutoff")) material.SetFloat("_Cutoff", original.GetFloat("_Cutoff"));
                 if (hide)
                 {
                     material.SetTexture("_HideMask", templates.HideMask);
@@ -194,7 +194,7 @@ internal abstract class AscendantLook : MonoBehaviour
         }
         foreach (string name in templates.DisabledRenderers)
         {
-            Transform found = hand.Find(name);
+            Transform found = visual.Find(name);
             // Only renderers that were on are recorded, so Restore never turns on one that was
             // already off.
             if (found != null && found.TryGetComponent(out Renderer parts) && parts.enabled)
@@ -208,14 +208,14 @@ internal abstract class AscendantLook : MonoBehaviour
         Transform[] bindPose = order.Cast<Transform>().Select(b => bones[b.name]).ToArray();
         Material attached = null;
         // The look's skinned parts, bound to the boss's own bones in the template's bone order.
-        var almost = new List<Renderer>();
+        var added = new List<Renderer>();
         foreach (SkinnedMeshRenderer source in templates.Look.transform.Find("Skinned").GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             // One instance, from the first skinned part, is shared by all added parts, the debris
             // included. With no skinned parts it stays null.
             attached ??= Instance(source.sharedMaterial);
-            var clone = new GameObject(source.name) { layer = hand.gameObject.layer };
-            clone.transform.SetParent(hand, false);
+            var clone = new GameObject(source.name) { layer = visual.gameObject.layer };
+            clone.transform.SetParent(visual, false);
             var skin = clone.AddComponent<SkinnedMeshRenderer>();
             skin.sharedMesh = source.sharedMesh;
             skin.sharedMaterial = attached;
@@ -223,7 +223,7 @@ internal abstract class AscendantLook : MonoBehaviour
             skin.rootBone = body.rootBone;
             skin.localBounds = bounds;
             created.Add(clone);
-            almost.Add(skin);
+            added.Add(skin);
         }
         // Parts attached to named bones: those with a mesh drift as debris, the rest become points for effects.
         foreach (Transform template in templates.Look.transform.Find("Bones"))
@@ -233,12 +233,12 @@ internal abstract class AscendantLook : MonoBehaviour
             {
                 GameObject clone = UnityEngine.Object.Instantiate(child.gameObject, point, false);
                 clone.name = child.name;
-                clone.layer = hand.gameObject.layer;
+                clone.layer = visual.gameObject.layer;
                 created.Add(clone);
                 if (clone.TryGetComponent(out MeshRenderer mesh))
                 {
                     mesh.sharedMaterial = attached;
-                    almost.Add(mesh);
+                    added.Add(mesh);
                     // Seeding from the name gives same-named parts the same motion. Drift is
                     // 0.06–0.16, the period 2.5–5 s, spin 10–40 degrees per second and phase 0–2π.
                     var rng = new Random(child.name.GetHashCode());
@@ -255,13 +255,13 @@ internal abstract class AscendantLook : MonoBehaviour
             }
         }
         // The added renderers join the first LOD, so they are shown and culled together with the boss.
-        if (hand.TryGetComponent(out LODGroup group))
+        if (visual.TryGetComponent(out LODGroup group))
         {
             // GetLODs returns a copy each call: one copy is kept for Restore and the other is
             // edited.
             originalLods = group.GetLODs();
             LOD[] lods = group.GetLODs();
-            if (lods.Length > 0) lods[0].renderers = lods[0].renderers.Concat(almost).ToArray();
+            if (lods.Length > 0) lods[0].renderers = lods[0].renderers.Concat(added).ToArray();
             group.SetLODs(lods);
         }
         OnApplied();
@@ -301,8 +301,8 @@ internal abstract class AscendantLook : MonoBehaviour
         quieted.Clear();
         if (originalLods != null)
         {
-            Transform hand = transform.Find("Visual");
-            if (hand != null && hand.TryGetComponent(out LODGroup group)) group.SetLODs(originalLods);
+            Transform visual = transform.Find("Visual");
+            if (visual != null && visual.TryGetComponent(out LODGroup group)) group.SetLODs(originalLods);
             originalLods = null;
         }
         foreach (GameObject attached in created)
