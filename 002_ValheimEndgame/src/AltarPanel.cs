@@ -320,11 +320,11 @@ internal sealed class AltarPanel : MonoBehaviour
         viewport.transform.SetParent(panel.transform, false);
         Place((RectTransform)viewport.transform, x, y, width, height);
         viewport.GetComponent<Image>().color = Color.clear;
-        var rows = viewport.GetComponent<ScrollRect>();
-        rows.viewport = (RectTransform)viewport.transform;
-        rows.horizontal = false;
-        rows.movementType = ScrollRect.MovementType.Clamped;
-        rows.scrollSensitivity = 30;
+        var scrollRect = viewport.GetComponent<ScrollRect>();
+        scrollRect.viewport = (RectTransform)viewport.transform;
+        scrollRect.horizontal = false;
+        scrollRect.movementType = ScrollRect.MovementType.Clamped;
+        scrollRect.scrollSensitivity = 30;
         var bar = UnityEngine.Object.Instantiate(gui.m_recipeListScroll, panel.transform);
         bar.name = $"{name}Scrollbar";
         Place((RectTransform)bar.transform, x + width + 6f, y, 12f, height);
@@ -332,9 +332,9 @@ internal sealed class AltarPanel : MonoBehaviour
         bar.onValueChanged = new Scrollbar.ScrollEvent();
         bar.direction = Scrollbar.Direction.BottomToTop;   // upright on a vertical scroller
         bar.gameObject.SetActive(true);
-        rows.verticalScrollbar = bar;
-        rows.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
-        return rows;
+        scrollRect.verticalScrollbar = bar;
+        scrollRect.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
+        return scrollRect;
     }
 
     private void SlotClicked()
