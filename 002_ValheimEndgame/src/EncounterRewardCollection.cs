@@ -143,11 +143,11 @@ internal sealed class EncounterRewardCollection : MonoBehaviour
 	[HarmonyPrefix, HarmonyPatch(typeof(Container), nameof(Container.Awake))]
 	private static bool InitializeContainer(Container __instance)
 	{
-		var reward = __instance.GetComponent<EncounterRewardCollection>();
-		if (reward == null)
+		var collection = __instance.GetComponent<EncounterRewardCollection>();
+		if (collection == null)
 			return true;
 		// Skipping Awake keeps the reward inventory in place of a newly created one.
-		__instance.m_inventory = reward.inventory;
+		__instance.m_inventory = collection.inventory;
 		return false;
 	}
 
