@@ -82,16 +82,16 @@ namespace ValheimEndgame
                 ?? dialog.transform.Find("TextArea")
                 ?? dialog.m_textArea.GetComponentInParent<ScrollRect>().transform;
             original = area.gameObject;
-            RectTransform parent = (RectTransform)area;
+            RectTransform areaRect = (RectTransform)area;
 
             // The panel is a sibling of the content area. Copying the anchors, pivot, size and
             // position gives it the identical rectangle.
             RectTransform root = Rect("EndgameLeaderboard", area.parent);
-            root.anchorMin = parent.anchorMin;
-            root.anchorMax = parent.anchorMax;
-            root.pivot = parent.pivot;
-            root.sizeDelta = parent.sizeDelta;
-            root.anchoredPosition = parent.anchoredPosition;
+            root.anchorMin = areaRect.anchorMin;
+            root.anchorMax = areaRect.anchorMax;
+            root.pivot = areaRect.pivot;
+            root.sizeDelta = areaRect.sizeDelta;
+            root.anchoredPosition = areaRect.anchoredPosition;
             panel = root.gameObject;
 
             // Own scroll area with a clipping viewport for the wide table.
