@@ -82,9 +82,9 @@ internal static class HazardAssets
         foreach (ParticleSystem particle in effect.GetComponentsInChildren<ParticleSystem>(true))
         {
             var main = particle.main;
-            bool ground = particle.name.StartsWith("shockwave", StringComparison.Ordinal);
-            main.startSizeMultiplier *= ground ? factor : surface;
-            if (ground) continue;
+            bool shockwave = particle.name.StartsWith("shockwave", StringComparison.Ordinal);
+            main.startSizeMultiplier *= shockwave ? factor : surface;
+            if (shockwave) continue;
             main.startSpeedMultiplier *= factor;
             ParticleSystem.ShapeModule shape = particle.shape;
             shape.radius *= factor;
