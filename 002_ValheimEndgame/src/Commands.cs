@@ -21,20 +21,20 @@ namespace ValheimEndgame
         }).ToList();
         public override void Run(string[] args)
         {
-            var t = Console.instance; var count = 1;
+            var terminal = Console.instance; var count = 1;
             // With one argument the count stays 1. && binds tighter than ||, so the count is
             // parsed and range-checked only when a second argument is given. NumberStyles.None
             // rejects signs and spaces, so "+3" prints help.
-            if (args.Length < 1 || args.Length > 2 || args.Length == 2 && (!int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out count) || count < 1 || count > 10)) { t.AddString(Help); return; }
-            var e = EncounterEvents.Get(args[0]); if (e == null) { t.AddString("Specify an event: " + string.Join(", ", CommandOptionList())); return; }
-            var p = Player.m_localPlayer; if (p == null) { t.AddString("Enter a world before giving yourself offerings."); return; }
+            if (args.Length < 1 || args.Length > 2 || args.Length == 2 && (!int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out count) || count < 1 || count > 10)) { terminal.AddString(Help); return; }
+            var e = EncounterEvents.Get(args[0]); if (e == null) { terminal.AddString("Specify an event: " + string.Join(", ", CommandOptionList())); return; }
+            var p = Player.m_localPlayer; if (p == null) { terminal.AddString("Enter a world before giving yourself offerings."); return; }
             // The item data is cloned so that the stack size and cheat flag do not touch the
             // prefab's shared data. m_dropPrefab links the copy back to its prefab.
             var prefab = PrefabManager.Instance.GetPrefab(e.OfferingPrefab); var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = prefab; item.m_stack = count; item.m_cheated = true;
             // Room for the whole stack is checked before adding. A failed add is also reported as
             // no room.
-            var inventory = p.GetInventory(); if (!inventory.CanAddItem(item, count) || !inventory.AddItem(item)) { t.AddString("Your inventory has no room for the offerings."); return; }
-            t.AddString(string.Format("Added {0} {1}.", count, e.OfferingName));
+            var inventory = p.GetInventory(); if (!inventory.CanAddItem(item, count) || !inventory.AddItem(item)) { terminal.AddString("Your inventory has no room for the offerings."); return; }
+            terminal.AddString(string.Format("Added {0} {1}.", count, e.OfferingName));
         }
     }
     internal sealed class GiveTabletCommand : ConsoleCommand
