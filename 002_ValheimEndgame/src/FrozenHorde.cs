@@ -177,7 +177,7 @@ internal sealed class FrozenHordeMonolith : MonoBehaviour, Interactable, Hoverab
         // The host or server may always release. Other senders must own a participant player's
         // ZDO.
         bool hostOrServer = sender == ZNet.GetUID() || sender == ZRoutedRpc.instance.GetServerPeerID();
-        if (!hostOrServer && !Player.GetAllPlayers().Any(player => run.IsParticipant(player.GetPlayerID()) && ((Character)player).m_nview.GetZDO().GetOwner() == sender))
+        if (!hostOrServer && !Player.GetAllPlayers().Any(player => run.IsParticipant(player.GetPlayerID()) && player.m_nview.GetZDO().GetOwner() == sender))
             return;
         // OR keeps earlier releases, so releasing the same index twice changes nothing.
         anchor.Set("VE_HordeReleased", anchor.GetInt("VE_HordeReleased", 0) | (1 << index));
