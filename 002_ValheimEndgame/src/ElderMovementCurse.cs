@@ -110,7 +110,7 @@ public sealed class ElderMovementCurse : StatusEffect
         if (distance < threshold) return;
         // A new timestamp is what makes every client burst the seed.
         m_character.m_nview.GetZDO().Set(RootedAtKey, ZNet.instance.GetTime().Ticks);
-        ((Player)(object)m_character).m_queuedDodgeTimer = 0f;
+        ((Player)m_character).m_queuedDodgeTimer = 0f;
         if (m_character.GetSEMan().AddStatusEffect(ElderRoot.Hash, true) is ElderRoot root)
             root.m_ttl = rootDuration;
         // One root per curse; the curse ends here.
