@@ -93,9 +93,8 @@ internal sealed class BuffShrineEvent : EncounterEvent
         int count = Count(stage.Parameters);
         for (int index = 0; index < count; index++)
         {
-            int shrine = index;
             // Keys "shrine0", "shrine1", … give each shrine its own spawn-once slot per room.
-            stage.SpawnOnce("shrine" + shrine.ToString(CultureInfo.InvariantCulture),
+            stage.SpawnOnce("shrine" + index.ToString(CultureInfo.InvariantCulture),
                 ShrinePrefab,
                 instance =>
                 {
