@@ -352,7 +352,7 @@ namespace ValheimEndgame
             if(network.IsServer()) {
                 // The host handles its own requests directly, with admin rights and the account
                 // "local".
-                var result=Handle(Player.m_localPlayer.GetPlayerID(),"local",true,action,tier,transaction); Apply(result); return;
+                Apply(Handle(Player.m_localPlayer.GetPlayerID(),"local",true,action,tier,transaction)); return;
             }
             var package=new ZPackage(); package.Write(action); package.Write(tier); package.Write(transaction);
             rpc.SendPackage(ZRoutedRpc.instance.GetServerPeerID(),package);
