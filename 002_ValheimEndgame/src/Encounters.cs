@@ -54,7 +54,7 @@ namespace ValheimEndgame
             if (!CanResolveUber(boss)) return null;
             // Uber encounters take tier-15 pacing, or the fallback event when tier 15 is absent or
             // disabled.
-            var resolved = Monsters!.BuildUber(boss, UberBossCatalog.DisplayName(boss), Pacing(15));
+            var resolved = Monsters!.BuildUber(boss, UberBossCatalog.DisplayName(boss), Pacing(MonsterCatalog.MaximumTier));
             resolved.Rewards = Rewards ?? throw new InvalidOperationException("Missing rewards.yaml configuration.");
             return resolved;
         }
@@ -180,7 +180,7 @@ namespace ValheimEndgame
             // Wave indices are grouped by WavesPerRoom, so this returns the room holding the last
             // boss wave. For example, a boss at wave index 9 gives stage 3. It returns -1 when no
             // wave has a boss.
-            return final >= 0 ? final / 3 : -1;
+            return final >= 0 ? final / WavesPerRoom : -1;
         }
     }
 
@@ -302,7 +302,7 @@ namespace ValheimEndgame
                     c.Stars.MaxStars > 9958))
                     throw new ArgumentException("Invalid Tier 1 star range: " + item.Key);
                 // Wave-limit keys are tiers 1–15 and values are per-wave caps of 1–100.
-                if (c.WaveLimits.Any(limit => limit.Key is < 1 or > MaximumTier || limit.Value is < 1 or > 100))
+                if (c.WaveLimits.Any(limit => limit.Key is < MinimumTier or > MaximumTier || limit.Value is < 1 or > 100))
                     throw new ArgumentException("Invalid wave limit: " + item.Key);
             }
             foreach (var roster in new[] { Minibosses, Bosses })
