@@ -12,7 +12,7 @@ internal static class Encumbrance
     /// <summary>
     /// Hashes the same string as Name; the two must stay equal.
     /// </summary>
-    internal static readonly int Hash = StringExtensionMethods.GetStableHashCode("VE_Encumbrance");
+    internal static readonly int Hash = StringExtensionMethods.GetStableHashCode(Name);
     private static bool registered;
 
     internal static void Register()
