@@ -80,7 +80,7 @@ internal sealed class LegionLarva : MonoBehaviour
     {
         if (view == null || !view.IsValid() || !view.IsOwner() || character.IsDead()) return;
         // These literal keys must equal HiveNest.BornKey and HiveNest.NestKey.
-        var z = view.GetZDO(); long born = z.GetLong("VE_LegionBorn", 0L);
+        var z = view.GetZDO(); long born = z.GetLong(HiveNest.BornKey, 0L);
         // A zero birth time means the larva was never adopted and never grows; with LarvaSeconds
         // 20 it becomes a seeker 20 seconds after birth.
         if (born == 0 || ZNet.instance.GetTime().Ticks - born < (Plugin.Instance?.Catalog?.UberQueen.LarvaSeconds ?? 20f) * TimeSpan.TicksPerSecond) return;
@@ -88,9 +88,9 @@ internal sealed class LegionLarva : MonoBehaviour
         // Waits while the boss is not loaded.
         var boss = bossObject == null ? null : bossObject.GetComponent<Character>(); if (boss == null) return;
         var seeker = UnityEngine.Object.Instantiate(PrefabManager.Instance.GetPrefab("VE_Legion_Seeker"), transform.position, transform.rotation);
-        HiveNest.Adopt(seeker, boss, z.GetZDOID("VE_LegionNest")); seeker.GetComponent<BaseAI>()?.Alert();
+        HiveNest.Adopt(seeker, boss, z.GetZDOID(HiveNest.NestKey)); seeker.GetComponent<BaseAI>()?.Alert();
         // If the nest is not loaded, its child list is left as it was.
-        ZNetScene.instance.FindInstance(z.GetZDOID("VE_LegionNest"))?.GetComponent<HiveNest>()?.Replace(z.m_uid, seeker.GetComponent<ZNetView>().GetZDO().m_uid);
+        ZNetScene.instance.FindInstance(z.GetZDOID(HiveNest.NestKey))?.GetComponent<HiveNest>()?.Replace(z.m_uid, seeker.GetComponent<ZNetView>().GetZDO().m_uid);
         ZNetScene.instance.Destroy(gameObject);
     }
 }
