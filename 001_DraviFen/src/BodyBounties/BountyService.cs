@@ -108,9 +108,9 @@ namespace DraviFen.BodyBounties
             {
                 if (record.State == BountyState.Cancelled ||
                     record.State == BountyState.Reclaimed) continue;
-                var oldId = ZDOMan.instance.GetZDO(ParseId(record.Stone));
+                var linked = ZDOMan.instance.GetZDO(ParseId(record.Stone));
                 // A stored ID that still resolves to the same corpse needs no relink.
-                if (oldId != null && IsStone(oldId, record)) continue;
+                if (linked != null && IsStone(linked, record)) continue;
                 // Records without a time of death fall back to the tombstone's map
                 // coordinates. Pickup validates ownership, prefab, and contents again.
                 var stone = stones.FirstOrDefault(s => IsStone(s, record));
