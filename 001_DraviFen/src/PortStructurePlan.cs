@@ -31,12 +31,12 @@ namespace DraviFen {
                 }
             }
 
-            var zones = new List<ZDO>();
-            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(proxy.transform.position), new(3, 0, false), zones, null);
+            var sectorObjects = new List<ZDO>();
+            ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(proxy.transform.position), new(3, 0, false), sectorObjects, null);
             var plan = new PortStructurePlan();
             var matched = new HashSet<ZDOID>();
             foreach (var entry in template) {
-                var comparing = zones.Where(
+                var comparing = sectorObjects.Where(
                     zdo => Vector3.Distance(zdo.GetPosition(), entry.Position) < 0.1f).ToList();
                 var matches = comparing.Where(
                     zdo => zdo.GetPrefab() == entry.Prefab
@@ -80,7 +80,7 @@ namespace DraviFen {
                 }
                 // Every player-built object in the searched zones must be loaded, because an
                 // unloaded one could not be tested for overlap.
-                foreach (var zdo in zones.Where(zdo => zdo.GetLong(ZDOVars.s_creator, 0) != 0L)) {
+                foreach (var zdo in sectorObjects.Where(zdo => zdo.GetLong(ZDOVars.s_creator, 0) != 0L)) {
                     var instance = ZNetScene.instance.FindInstance(zdo);
                     if (instance == null) {
                         throw new InvalidOperationException("Nearby player construction is not loaded.");
@@ -108,12 +108,12 @@ namespace DraviFen {
             var bounds = new Bounds(entry.Position, Vector3.one * 0.05f);
             var root = entry.Template.transform;
             foreach (var renderer in root.GetComponentsInChildren<Renderer>(true)) {
-                var local = renderer.bounds;
+                var rendererBounds = renderer.bounds;
                 // Each bit of i picks the sign of one axis. For example, i = 5 (binary 101) gives
                 // the corner (+x, -y, +z).
                 for (var i = 0; i < 8; i++) {
-                    var offset = local.center + Vector3.Scale(
-                        local.extents,
+                    var corner = rendererBounds.center + Vector3.Scale(
+                        rendererBounds.extents,
                         new(
                             (i & 1) == 0 ? -1f : 1f,
                             (i & 2) == 0 ? -1f : 1f,
@@ -122,7 +122,7 @@ namespace DraviFen {
                     // corner is moved into the root's frame, then placed with the entry's pose.
                     // Root scale is not applied, and the result is an axis-aligned box around the
                     // rotated corners.
-                    var localOffset = Quaternion.Inverse(root.rotation) * (offset - root.position);
+                    var localOffset = Quaternion.Inverse(root.rotation) * (corner - root.position);
                     bounds.Encapsulate(entry.Position + (entry.Rotation * localOffset));
                 }
             }
