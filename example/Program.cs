@@ -15,13 +15,13 @@ Chainloader.Load(typeof(Jotunn.Main), typeof(EpicLoot.EpicLoot), typeof(StarLeve
     typeof(ValheimEndgame.Plugin), typeof(DraviFen.DraviFenPlugin));
 foreach (PluginInfo plugin in Chainloader.PluginInfos.Values)
 {
-    var methods = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).ToList();
-    var applied = methods.SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
+    var patchInfos = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).ToList();
+    var applied = patchInfos.SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
         .Where(patch => patch.owner == plugin.Metadata.GUID).Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();
     int declared = plugin.Instance.GetType().Assembly.GetTypes().Count(type => type.IsDefined(typeof(HarmonyPatch), false)
         || type.GetMethods(AccessTools.allDeclared).Any(method => method.IsDefined(typeof(HarmonyPatch), false)));
     System.Console.WriteLine("Loaded " + plugin + ": " + applied.Count + " patch classes applied (" + declared + " declared), "
-        + methods.Count(info => info.Owners.Contains(plugin.Metadata.GUID)) + " game methods patched");
+        + patchInfos.Count(info => info.Owners.Contains(plugin.Metadata.GUID)) + " game methods patched");
 }
 StandInWorld.Start();
 StandInWorld.Frames(3);
