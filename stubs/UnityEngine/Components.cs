@@ -74,7 +74,7 @@ namespace UnityEngine
     {
 
         /// <summary>The nearest enabled, active, non-trigger box collider of a masked layer that the ray enters (boxes are unrotated).</summary>
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             hitInfo = default(RaycastHit);
             direction = direction.normalized;
@@ -112,14 +112,14 @@ namespace UnityEngine
             }
             return hitInfo.collider != null;
         }
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = -5, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = -5, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
         public static void SyncTransforms() { }
 
-        private static HashSet<(Collider trigger, Collider body)> _touching = new HashSet<(Collider, Collider)>();
+        private static HashSet<(Collider trigger, Collider other)> _touching = new HashSet<(Collider, Collider)>();
 
         /// <summary>
         /// The physics step's trigger messages: when an enabled collider under a rigidbody starts or stops overlapping
@@ -144,7 +144,7 @@ namespace UnityEngine
                     }
                 }
             }
-            var left = _touching.Where(pair => !touching.Contains(pair) && colliders.Contains(pair.trigger) && colliders.Contains(pair.body)).ToList();
+            var left = _touching.Where(pair => !touching.Contains(pair) && colliders.Contains(pair.trigger) && colliders.Contains(pair.other)).ToList();
             var entered = touching.Where(pair => !_touching.Contains(pair)).ToList();
             _touching = touching;
             left.ForEach(pair => Tell(pair, "OnTriggerExit"));
