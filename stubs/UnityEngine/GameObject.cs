@@ -15,22 +15,19 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name) : this(name, true) { }
+        public GameObject(string name)
+        {
+            this.name = name;
+            Attach(new Transform());
+            Engine.Track(this);
+        }
 
-        public GameObject(string name, params Type[] components) : this(name, true)
+        public GameObject(string name, params Type[] components) : this(name)
         {
             foreach (Type type in components)
             {
                 AddComponent(type);
             }
-        }
-
-        internal GameObject(string name, bool track)
-        {
-            this.name = name;
-            Transform t = new Transform();
-            Attach(t);
-            Engine.Track(this);
         }
 
         public Transform transform => (Transform)Components[0];

@@ -289,7 +289,7 @@ namespace UnityEngine
             List<Transform> all = source.transform.SelfAndDescendants().ToList();
             foreach (Transform t in all)
             {
-                var go = new GameObject(t.gameObject.name, false);
+                var go = new GameObject(t.gameObject.name);
                 if (t is RectTransform)
                 {
                     go.AddComponent(typeof(RectTransform));
