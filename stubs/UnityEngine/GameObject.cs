@@ -328,8 +328,7 @@ namespace UnityEngine
                     c.Frames.Pop();
                     continue;
                 }
-                object yielded = top.Current;
-                switch (yielded)
+                switch (top.Current)
                 {
                     case WaitForSeconds wait:
                         c.Waiting = Time.time + wait.Seconds;
