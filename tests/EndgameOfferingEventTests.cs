@@ -35,7 +35,7 @@ namespace Tests
             EndgameEncounterTests.Enter(EndgameEncounterTests.Offer("ve_givetablet 1 Ashlands", "buff_shrine"));
             GameObject shrine = Placed("ve_event_buff_shrine").Single();
             var hover = shrine.GetComponent<Hoverable>();
-            bool health = hover.GetHoverName() == "Shrine of Health Regeneration";
+            bool healthShrine = hover.GetHoverName() == "Shrine of Health Regeneration";
             Assert.EndsWith(" for 120 seconds\n[<color=yellow><b>$KEY_Use</b></color>] Receive the buff (once per player)", hover.GetHoverText());
 
             Player player = Player.m_localPlayer;
@@ -43,7 +43,7 @@ namespace Tests
             Assert.True(shrine.GetComponent<Interactable>().Interact(player, false, false));
             StandInWorld.Frames(50);
             var buff = (SE_Stats)player.GetSEMan().GetStatusEffects().Single(effect => effect.name.StartsWith("VE_Shrine_"));
-            Assert.Equal((120f, health ? 1.25f : 1f, health ? 0f : 0.1f), (buff.m_ttl, buff.m_healthRegenMultiplier, buff.m_speedModifier));
+            Assert.Equal((120f, healthShrine ? 1.25f : 1f, healthShrine ? 0f : 0.1f), (buff.m_ttl, buff.m_healthRegenMultiplier, buff.m_speedModifier));
             // A second use grants nothing: the running buff keeps its clock.
             shrine.GetComponent<Interactable>().Interact(player, false, false);
             StandInWorld.Frames();
