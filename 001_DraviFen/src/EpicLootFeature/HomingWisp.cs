@@ -156,9 +156,9 @@ internal static class HomingWisp
             Object.DestroyImmediate(audio);
         }
 
-        foreach (var lightCollider in _template.GetComponentsInChildren<Collider>(true))
+        foreach (var collider in _template.GetComponentsInChildren<Collider>(true))
         {
-            Object.DestroyImmediate(lightCollider);
+            Object.DestroyImmediate(collider);
         }
 
         foreach (var body in _template.GetComponentsInChildren<Rigidbody>(true))
