@@ -59,8 +59,8 @@ namespace DraviFen.BodyBounties
         {
             Image image = Rect("Surface", parent, x, y, width, height).gameObject.AddComponent<Image>();
             Transform template = InventoryGui.instance.m_crafting.transform.Find(path);
-            Image templateImage = (Object)template != null ? (Image)template.GetComponent<Image>() : null;
-            if ((Object)templateImage != null)
+            Image templateImage = template != null ? template.GetComponent<Image>() : null;
+            if (templateImage != null)
             {
                 image.sprite = templateImage.sprite;
                 image.material = templateImage.material;
@@ -107,7 +107,7 @@ namespace DraviFen.BodyBounties
             // Removes the controller binding and hint copied from the prefab.
             foreach (UIGamePad gamepad in button.GetComponentsInChildren<UIGamePad>(true))
             {
-                if ((Object)gamepad.m_hint != null) gamepad.m_hint.SetActive(false);
+                if (gamepad.m_hint != null) gamepad.m_hint.SetActive(false);
                 Object.DestroyImmediate(gamepad);
             }
             foreach (UITooltip tooltip in button.GetComponentsInChildren<UITooltip>(true))
@@ -119,9 +119,9 @@ namespace DraviFen.BodyBounties
             TMP_Text label = System.Array.Find(labels, delegate(TMP_Text item) { return item.transform.parent == button.transform; })
                 ?? (labels.Length != 0 ? labels[0] : null);
             foreach (TMP_Text extra in labels)
-                if ((Object)extra != label)
+                if (extra != label)
                     extra.gameObject.SetActive(false);
-            if ((Object)label != null)
+            if (label != null)
             {
                 RectTransform rect = label.rectTransform;
                 rect.anchorMin = Vector2.zero;
@@ -143,13 +143,13 @@ namespace DraviFen.BodyBounties
                     // readable, and the label is drawn above the highlight.
                     label.transform.SetAsLastSibling();
                     ButtonTextColor color = button.GetComponentInChildren<ButtonTextColor>(true);
-                    if ((Object)color != null) color.m_disabledColor = Color.white;
+                    if (color != null) color.m_disabledColor = Color.white;
                     label.color = Color.white;
                 }
             }
 
             Transform highlight = button.transform.Find("Selected");
-            if ((Object)highlight != null) highlight.gameObject.SetActive(selected);
+            if (highlight != null) highlight.gameObject.SetActive(selected);
             button.gameObject.SetActive(true);
             return button;
         }
@@ -171,7 +171,7 @@ namespace DraviFen.BodyBounties
             scroll.content = Rect("Rows", viewport, 0, 0, width - 18f, height);
 
             Scrollbar prefab = InventoryGui.instance.m_recipeListScroll;
-            if ((Object)prefab != null)
+            if (prefab != null)
             {
                 Scrollbar bar = Object.Instantiate(prefab, viewport);
                 Place((RectTransform)bar.transform, width - 14f, 0, 12f, height);
@@ -231,7 +231,7 @@ namespace DraviFen.BodyBounties
         internal static bool Selecting { get { return BountyMapPicker.IsOpen; } }
         internal static bool Visible
         {
-            get { return (Object)_panel != null && _panel.activeInHierarchy; }
+            get { return _panel != null && _panel.activeInHierarchy; }
         }
 
         internal static void Initialize()
@@ -259,7 +259,7 @@ namespace DraviFen.BodyBounties
             // SetActive(false) comes before Destroy because Destroy only takes effect at the end
             // of the frame. Visible reads activeInHierarchy, so it turns false at once and code
             // running later this frame sees no open window.
-            if ((Object)_panel != null)
+            if (_panel != null)
             {
                 _panel.SetActive(false);
                 Object.Destroy(_panel);
@@ -336,7 +336,7 @@ namespace DraviFen.BodyBounties
 
         static void DrawList()
         {
-            if ((Object)Player.m_localPlayer == null) return;
+            if (Player.m_localPlayer == null) return;
             Transform panel = Panel();
             _showingList = true;
             string[] tabs = { "Available", "Accepted", "My bounties" };
@@ -375,7 +375,7 @@ namespace DraviFen.BodyBounties
                 BountyRecord record = list[index];
                 // Rows are 70 tall and 76 apart, leaving a 6 gap.
                 Image row = BountyUi.Surface(scroll.content, "selected_frame/selected (1)", 0, index * 76, 325, 70);
-                row.color = (object)record == selected ? new Color(1f, 0.85f, 0.3f, 0.30f) : new Color(1f, 1f, 1f, 0.04f);
+                row.color = record == selected ? new Color(1f, 0.85f, 0.3f, 0.30f) : new Color(1f, 1f, 1f, 0.04f);
                 row.raycastTarget = true;
                 Button button = row.gameObject.AddComponent<Button>();
                 button.targetGraphic = row;
@@ -445,7 +445,7 @@ namespace DraviFen.BodyBounties
 
         static void RestorePins()
         {
-            if ((Object)Minimap.instance == null || (Object)Player.m_localPlayer == null) return;
+            if (Minimap.instance == null || Player.m_localPlayer == null) return;
             // Old pins are removed first, so repeated list replies do not stack duplicate pins.
             // Only bounties this player accepted that are still in Accepted state get a pin.
             foreach (Minimap.PinData pin in AcceptedPins)
@@ -554,7 +554,7 @@ namespace DraviFen.BodyBounties
         {
             // The window and any map selection are torn down when there is no local player or the
             // player is dead.
-            if ((Object)Player.m_localPlayer == null || Player.m_localPlayer.IsDead())
+            if (Player.m_localPlayer == null || Player.m_localPlayer.IsDead())
             {
                 BountyWindow.EndSelection();
                 BountyWindow.Close();
