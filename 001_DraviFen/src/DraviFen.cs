@@ -414,7 +414,7 @@ namespace DraviFen
         private static bool CheckFinalPoint(Player player, Piece piece)
         {
             Attempt attempt = _attempt;
-            if (attempt == null || (UnityEngine.Object)attempt.Piece != (UnityEngine.Object)piece)
+            if (attempt == null || attempt.Piece != piece)
             {
                 return true;
             }
