@@ -79,7 +79,6 @@ internal sealed class LegionLarva : MonoBehaviour
     private void Update()
     {
         if (view == null || !view.IsValid() || !view.IsOwner() || character.IsDead()) return;
-        // These literal keys must equal HiveNest.BornKey and HiveNest.NestKey.
         var z = view.GetZDO(); long born = z.GetLong(HiveNest.BornKey, 0L);
         // A zero birth time means the larva was never adopted and never grows; with LarvaSeconds
         // 20 it becomes a seeker 20 seconds after birth.
