@@ -9,9 +9,6 @@ namespace ValheimEndgame;
 internal static class Encumbrance
 {
     internal const string Name = "VE_Encumbrance";
-    /// <summary>
-    /// Hashes the same string as Name; the two must stay equal.
-    /// </summary>
     internal static readonly int Hash = StringExtensionMethods.GetStableHashCode(Name);
     private static bool registered;
 
