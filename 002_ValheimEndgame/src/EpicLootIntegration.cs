@@ -96,6 +96,10 @@ namespace ValheimEndgame
         private static object Call(string name, params object[] args) =>
             (Api.GetMethod(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
              ?? throw new MissingMethodException("Epic Loot " + name)).Invoke(null, args);
+        /// <summary>
+        /// The CreateMagicItem(string, out string) overload, or null when Epic Loot has none.
+        /// </summary>
+        private static System.Reflection.MethodInfo CreateMagicItem => Api.GetMethod("CreateMagicItem", new[] { typeof(string), typeof(string).MakeByRefType() });
 
         /// <summary>
         /// Tiers 1-3 give rarity 3, 4-6 give 4, and 7-15 give 5.
@@ -126,7 +130,7 @@ namespace ValheimEndgame
             // Both the API version and the CreateMagicItem(string, out string) overload are
             // checked, because CreateSetRune calls that overload.
             if (!(api is int version) || version < 4
-                || Api.GetMethod("CreateMagicItem", new[] { typeof(string), typeof(string).MakeByRefType() }) == null)
+                || CreateMagicItem == null)
             {
                 throw new InvalidOperationException("Set runestone rewards require Epic Loot 0.15.4 with API 4 or newer.");
             }
@@ -173,7 +177,7 @@ namespace ValheimEndgame
             });
             // Epic Loot writes an error text into args[1], which goes into the exception message.
             var args = new object[] { build, "" };
-            var item = Api.GetMethod("CreateMagicItem", new[] { typeof(string), typeof(string).MakeByRefType() }).Invoke(null, args) as ItemDrop.ItemData
+            var item = CreateMagicItem.Invoke(null, args) as ItemDrop.ItemData
                 ?? throw new InvalidOperationException("Epic Loot could not create the completion set runestone: " + args[1]);
             // Exactly one runestone is handed out.
             item.m_stack = 1;
