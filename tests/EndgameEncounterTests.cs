@@ -110,6 +110,7 @@ namespace Tests
             // The encounter opens with the portal's opening sound at the altar.
             Enter(panel, () => Assert.Contains(Object.FindObjectsOfType<Transform>(), t => t.name == "SFX(Clone)" && t.position == Object.FindObjectsOfType<RoomRun>().Single(run => run.name == "Altar").transform.position));
             Assert.InRange(Player.m_localPlayer.transform.position.x, 10500f, 12000f);
+            Vector3 firstRoom = Player.m_localPlayer.transform.position;
             for (int room = 0; room < 3; room++)
             {
                 // The first room's waves die to damage; the next two are skipped as ve_nextroom does.
@@ -123,8 +124,14 @@ namespace Tests
             Assert.Equal(new[] { "Wave 10 of 10", "Room cleared. The exit gate is open.", "Progress tier 1. Dungeon Master tablets: Tier 1 and Tier 2.", "Tier 1 complete." },
                 MessageHud.instance.m_messages.TakeLast(4));
 
+            // An object of another run in the first room blocks the closure past its 30 s, and closure is retried until that object is gone.
+            GameObject other = Object.Instantiate(ZNetScene.instance.GetPrefab("Stone"), firstRoom, Quaternion.identity);
+            other.GetComponent<ZNetView>().GetZDO().Set("VE_Encounter", "another run");
             Use(Portal("Return to Dungeon Master"));
             Assert.Equal(EndgameRunTests.MapRoomSite, Player.m_localPlayer.transform.position);
+            StandInWorld.Frames(1200);
+            Assert.NotEqual(RoomState.Idle, altar.State);
+            ZNetScene.instance.Destroy(other);
             StandInWorld.Frames(600);
             Assert.Equal((RoomState.Idle, false), (altar.State, altar.HasTablet));
             Assert.Single(Object.FindObjectsOfType<RoomRun>());

@@ -374,13 +374,13 @@ internal sealed class EncounterTravel : MonoBehaviour {
             }
             yield return new WaitForSeconds(1f);
         }
-        // A closure that is still blocked leaves the run in Cleanup, with a status the altar shows
+        // A closure that is still blocked leaves the run Failed, with a status the altar shows
         // for a retry.
         if (controller.IsValid()) {
             string occupants = string.Join(", ", Enumerable.Range(0, controller.GetInt("VE_Room_RoomIndex", 0) + 1).Select(index => RoomCleanup.Occupant(RoomLayout.Bounds(controller, index))).Where(name => name != null).Distinct());
             Debug.LogWarning("[Valheim Endgame] Encounter closure stopped: " + blocked + (occupants.Length == 0 ? "" : " Players inside: " + occupants + "."));
             controller.SetOwner(ZNet.GetUID());
-            controller.Set("VE_Room_State", (int)RoomState.Cleanup);
+            controller.Set("VE_Room_State", (int)RoomState.Failed);
             controller.Set("VE_Room_CleanupStatus", blocked + " Retry closure at the altar.");
             WriteSummary(controller); ZDOMan.instance.ForceSendZDO(controller.m_uid);
         }

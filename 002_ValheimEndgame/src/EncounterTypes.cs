@@ -1,7 +1,7 @@
 namespace ValheimEndgame
 {
     /// <summary>
-    /// Declaration order sets the values, Idle 0 to Cleanup 8. Reordering shifts any stored number.
+    /// Declaration order sets the values, Idle 0 to Closing 7. Reordering shifts any stored number.
     /// </summary>
     public enum RoomState
     {
@@ -13,7 +13,6 @@ namespace ValheimEndgame
         Failed,
         Recovery,
         Closing,
-        Cleanup,
     }
 
     internal enum RoomPortalRole
