@@ -178,6 +178,17 @@ namespace Tests
                 nest.GetComponent<Destructible>().Damage(new HitData { m_damage = { m_pickaxe = 1e4f } });
                 StandInWorld.Frames(2);
                 Assert.True(larva == null);
+                // Six seekers of hers raise the Legion shield at her size, and it shows again after her behaviours were paused.
+                for (int i = 0; i < 6; i++)
+                    Object.Instantiate(ZNetScene.instance.GetPrefab("VE_Legion_Seeker"), from + Vector3.right * 5f, Quaternion.identity).GetComponent<ZNetView>().GetZDO().Set("VE_UberBossOwner", queen.GetZDOID());
+                StandInWorld.Frames(60);
+                Assert.Equal(Vector3.one * 2f, queen.transform.Find("vfx_GoblinShield").localScale);
+                MonoBehaviour behaviour = queen.GetComponents<MonoBehaviour>().Single(b => b.GetType().Name == "UberQueen");
+                behaviour.enabled = false;
+                StandInWorld.Frames();
+                behaviour.enabled = true;
+                StandInWorld.Frames();
+                Assert.True(queen.transform.Find("vfx_GoblinShield").gameObject.activeSelf);
             });
         }
 

@@ -143,9 +143,13 @@ namespace ValheimEndgame
                 if (shield != null) shield.SetActive(false);
                 return;
             }
-            // `is null` is true only for a shield never created. A shield that was destroyed is
-            // not recreated here, and the `==` check below returns early.
-            if (shield is null) shield = UberBossAssets.LocalVisual(ShieldPrefab, transform, character.GetCenterPoint(), Quaternion.identity);
+            // A shield is created hidden, also after OnDisable destroyed it, so the setup below
+            // runs when it is first shown.
+            if (shield == null)
+            {
+                shield = UberBossAssets.LocalVisual(ShieldPrefab, transform, character.GetCenterPoint(), Quaternion.identity);
+                if (shield != null) shield.SetActive(false);
+            }
             if (shield == null) return;
             // Position, size and colour are set each time the shield is turned back on.
             if (!shield.activeSelf)
