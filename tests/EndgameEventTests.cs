@@ -94,6 +94,15 @@ namespace Tests
             StandInWorld.Frames();
             Vector3 seed = rooted.GetHeadPoint() + Vector3.up * 0.6f;
             Assert.All(new[] { "vfx_BombBlob_explode_poison", "sfx_oozebomb_explode" }, name => Assert.Equal(seed, GameObject.Find(name).transform.position));
+            // The local player's root bursts once, and a new curse after it bursts nothing.
+            int Bursts() => Object.FindObjectsOfType<Transform>().Count(t => t.name == "vfx_BombBlob_explode_poison");
+            cursed.Set("VE_ElderCurseRootedAt", ZNet.instance.GetTime().Ticks);
+            StandInWorld.Frames();
+            Assert.Equal(2, Bursts());
+            player.GetSEMan().RemoveStatusEffect(curse);
+            Curse(3);
+            StandInWorld.Frames();
+            Assert.Equal(2, Bursts());
         }
 
         [Fact]

@@ -47,8 +47,9 @@ internal sealed class ElderCurseVisual : MonoBehaviour
         if (rootedAt != seenRootedAt)
         {
             // A root seen for the first time bursts only if it is under 3 seconds old, so loading
-            // in near a player rooted long ago replays nothing.
-            if (seenRootedAt != 0L || rootedAt > ZNet.instance.GetTime().Ticks - TimeSpan.TicksPerSecond * 3)
+            // in near a player rooted long ago replays nothing. A new curse writes 0, which bursts
+            // nothing.
+            if (rootedAt != 0L && (seenRootedAt != 0L || rootedAt > ZNet.instance.GetTime().Ticks - TimeSpan.TicksPerSecond * 3))
                 Burst();
             // Recorded either way, so each new timestamp bursts once.
             seenRootedAt = rootedAt;
