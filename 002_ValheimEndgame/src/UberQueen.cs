@@ -148,9 +148,9 @@ namespace ValheimEndgame
             if (shield == null)
             {
                 shield = UberBossAssets.LocalVisual(ShieldPrefab, transform, character.GetCenterPoint(), Quaternion.identity);
-                if (shield != null) shield.SetActive(false);
+                if (shield == null) return;
+                shield.SetActive(false);
             }
-            if (shield == null) return;
             // Position, size and colour are set each time the shield is turned back on.
             if (!shield.activeSelf)
             {
