@@ -64,6 +64,12 @@ namespace Tests
             string log = StartWorld();
             Assert.All(Files, file => Assert.True(File.Exists(Path.Combine(Folder, file))));
             Assert.Contains($"Loaded custom server configuration with {Plugin.Instance.Catalog.Events.Count} endgame encounter(s).", log);
+
+            // An escort wave of 100 is allowed, and its Uber encounter still resolves.
+            string creatures = Path.Combine(Folder, "creatures.yaml");
+            File.WriteAllText(creatures, File.ReadAllText(creatures).Replace("{ prefab: Seeker, amount: 4 }", "{ prefab: Seeker, amount: 100 }"));
+            StartWorld();
+            Assert.Equal(100, Plugin.Instance.Catalog.ResolveUber("VE_UberEikthyr").MaxAlive);
         }
 
         [Fact]

@@ -418,7 +418,7 @@ namespace ValheimEndgame
                 EndMessage = displayName + " has fallen.",
                 SpawnInterval = settings.SpawnInterval,
                 GroupDelay = settings.GroupDelay,
-                MaxAlive = Math.Max(settings.MaxAlive, entries.Sum(entry => entry.Amount)),
+                MaxAlive = Math.Min(100, Math.Max(settings.MaxAlive, entries.Sum(entry => entry.Amount))),
                 Rewards = settings.Rewards
             };
             result.Waves.Add(entries); result.Validate(); return result;
